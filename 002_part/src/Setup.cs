@@ -37,6 +37,9 @@ static class Setup
             if (!Environment.Is64BitOperatingSystem) throw new InvalidOperationException("Требуется Windows x64.");
             // Runs before the real registration is read, so the self-test does not depend on it.
             if (Array.IndexOf(args, "--self-test-installer") >= 0) { TestInstall(); return 0; }
+            // The payload's Uninstall.exe is this program under that name: it removes the folder it runs from.
+            string self = Assembly.GetExecutingAssembly().Location;
+            if (Path.GetFileName(self).Equals("Uninstall.exe", StringComparison.OrdinalIgnoreCase)) { string folder = Path.GetDirectoryName(self); StopApp(folder); RemoveInstallation(folder, Shortcut, Registration); QueueUninstallerRemoval(folder); return 0; }
             string installed = RegisteredFolder(Registration);
             if (quiet)
             {

@@ -442,6 +442,16 @@ namespace App
 			}
 		}
 
+		/// <summary>
+		/// Ends a drag (committing it) and snaps the springs, so no animation runs on a slider
+		/// that is leaving the screen.
+		/// </summary>
+		public void SuspendTransition()
+		{
+			EndDrag();
+			SnapAnimation();
+		}
+
 		protected override AccessibleObject CreateAccessibilityInstance() => new SliderAccessibleObject(this);
 
 		protected override bool IsInputKey(Keys keyData)

@@ -9,7 +9,7 @@ using R=App.Text.StringTable;
 using K=App2.MessageDialog;
 
 namespace App{internal sealed partial class MainForm{
-private sealed class TimerPanel{public Panel card;public Label requested;public Label actual;public Label scope;public FlatCheckBox toggle;public StyledButton measure;public Action read;public Action arrange;public MainForm Host;public Form owner;
+private sealed class TimerPanel{public Panel card;public Label requested;public Label actual;public Label scope;public FlatCheckBox toggle;public AnimatedButton measure;public Action read;public Action arrange;public MainForm Host;public Form owner;
 /// <summary>
 /// The scope text only switches to the background wording while a resolution is actually requested
 /// and the window is hidden or minimized.

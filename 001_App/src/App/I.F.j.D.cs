@@ -14,7 +14,7 @@ public void OnClosing(object sender,FormClosingEventArgs eventArgs){eventArgs.Ca
 public void DoWork(object sender,DoWorkEventArgs eventArgs){eventArgs.Result=TweakOperations.ApplyAll((string label,int value,int total)=>worker.ReportProgress(0,label));}
 public void OnShown(object sender,EventArgs eventArgs){worker.RunWorkerAsync();}
 }
-private sealed class ExportPanel{public ExportWorker Worker;public CloseHandler CloseHandler;public HexTextBox results;public StyledButton close;public MainForm Host;
+private sealed class ExportPanel{public ExportWorker Worker;public CloseHandler CloseHandler;public HexTextBox results;public AnimatedButton close;public MainForm Host;
 /// <summary>
 /// Close becomes usable once the run ends, even after an error. Only tweaks the run reports as
 /// changed are applied afterwards.

@@ -11,7 +11,7 @@ using R=App.Text.StringTable;
 namespace App{internal sealed partial class MainForm{
 private sealed class PathHolder{public MainForm Host;public string path;}
 private sealed class ExportDialogHolder2{public Form dialog;}
-private sealed partial class ConfigPanel{public ExportDialogHolder2 DialogHolder;public PathHolder PathHolder;public CheckedListBox rows;public HexTextBox output;public Label length;public StyledButton copy;public Action<int,bool> update;public Action<string[]> choose;public MetadataRecord profile;public HexTextBox ConfigOutput;public StyledButton apply;public StyledButton restore;public Action show;
+private sealed partial class ConfigPanel{public ExportDialogHolder2 DialogHolder;public PathHolder PathHolder;public CheckedListBox rows;public HexTextBox output;public Label length;public AnimatedButton copy;public Action<int,bool> update;public Action<string[]> choose;public MetadataRecord profile;public HexTextBox ConfigOutput;public AnimatedButton apply;public AnimatedButton restore;public Action show;
 /// <summary>
 /// An index of -1 means no pending check, so the preview relies only on the rows' current states.
 /// Copy stays disabled while the joined output is empty.

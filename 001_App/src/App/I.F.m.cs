@@ -8,7 +8,7 @@ using TweakGuard;
 using R=App.Text.StringTable;
 
 namespace App{internal sealed partial class MainForm{
-private sealed class TweakListPanel{public RestoreWorkerHandler WorkerHandler;public RestoreDialogHolder DialogHolder;public RebootState State;public Label summary;public CheckedListBox rows;public HexTextBox detail;public StyledButton apply;public StyledButton mark;
+private sealed class TweakListPanel{public RestoreWorkerHandler WorkerHandler;public RestoreDialogHolder DialogHolder;public RebootState State;public Label summary;public CheckedListBox rows;public HexTextBox detail;public AnimatedButton apply;public AnimatedButton mark;
 /// <summary>
 /// Rows without a record cannot be checked, because the check is reset to Unchecked inside
 /// ItemCheck. Apply is enabled from the pending new value plus any other checked row, since
@@ -19,7 +19,7 @@ public void OnLoaded(object sender,RunWorkerCompletedEventArgs eventArgs){if(Dia
 if(eventArgs.Error!=null){summary.Text=R.RestoreLoadFailedText();detail.Text=eventArgs.Error.Message+R.RestoreLoadFailedSuffix();return;}
 // The last summary figure counts every row that is neither restorable nor able to be disabled,
 // including rows without a record.
-TweakOutcome[] items=(TweakOutcome[])eventArgs.Result;rows.Items.AddRange(items);int active=items.Count(item=>item.Record!=null&&item.Action==OutcomeAction.Restore),isolated=items.Count(item=>item.Record!=null&&item.Action==OutcomeAction.Disable);summary.Text=string.Format(R.RestoreSummaryFormat(),items.Count(item=>item.Applied),active,isolated,items.Length-active-isolated);if(items.Length==0)detail.Text=R.RestoreEmptyText();else rows.SelectedIndex=0;mark.Enabled=active+isolated>0;State.loaded=true;}
+TweakOutcome[] items=(TweakOutcome[])eventArgs.Result;rows.Items.AddRange(items);int active=items.Count(item=>item.Record!=null&&item.Action==TweakAction.Restore),isolated=items.Count(item=>item.Record!=null&&item.Action==TweakAction.Disable);summary.Text=string.Format(R.RestoreSummaryFormat(),items.Count(item=>item.Applied),active,isolated,items.Length-active-isolated);if(items.Length==0)detail.Text=R.RestoreEmptyText();else rows.SelectedIndex=0;mark.Enabled=active+isolated>0;State.loaded=true;}
 /// <summary>
 /// Refuses to run before the list has loaded or while the guard is busy with another operation.
 /// </summary>

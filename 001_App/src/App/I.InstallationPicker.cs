@@ -7,7 +7,7 @@ using R=App.Text.StringTable;
 namespace App{internal sealed partial class MainForm{
 private sealed class InstallationList{public List<Install> installations;}
 private sealed class PathDialogHolder{public Form dialog;}
-private sealed class InstallationPicker{public PathDialogHolder DialogHolder;public InstallationList InstallationItems;public ListBox list;public StyledButton use;public string selected;public Action<string> accept;
+private sealed class InstallationPicker{public PathDialogHolder DialogHolder;public InstallationList InstallationItems;public ListBox list;public AnimatedButton use;public string selected;public Action<string> accept;
 /// <summary>
 /// An invalid pick keeps the dialog open. For a valid one, the folder is preferred and the config
 /// file lookup is only a fallback.

@@ -66,8 +66,8 @@ namespace App
 			this.motion.FinishTween(this);
 			this.CommitStroke();
 			PointF pointF = this.ToCanvas(e.Location);
-			this.penX.SnapTo((double)pointF.X);
-			this.penY.SnapTo((double)pointF.Y);
+			this.penX.Reset((double)pointF.X);
+			this.penY.Reset((double)pointF.Y);
 			this.active = new Stroke
 			{
 				Color = this.Ink,
@@ -131,8 +131,8 @@ namespace App
 				this.motion.StartSpring(this, new Func<double, bool>(this.Animate), new Action(this.CommitStroke));
 				return;
 			}
-			this.penX.SnapTo((double)pointF.X);
-			this.penY.SnapTo((double)pointF.Y);
+			this.penX.Reset((double)pointF.X);
+			this.penY.Reset((double)pointF.Y);
 			this.AddPoint();
 			this.Invalidate();
 		}
@@ -198,8 +198,8 @@ namespace App
 			}
 			// Snapping to the targets places the final point exactly where the pointer was
 			// released, even if the glide was cut short.
-			this.penX.SnapTo(this.penX.Target);
-			this.penY.SnapTo(this.penY.Target);
+			this.penX.Reset(this.penX.Target);
+			this.penY.Reset(this.penY.Target);
 			this.AddPoint();
 			this.strokes.Add(this.active);
 			using (Graphics graphics = Graphics.FromImage(this.committed))

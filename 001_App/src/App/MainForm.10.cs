@@ -23,7 +23,7 @@ namespace App
                 // update record.
                 if (items.Any(hasUpdateFilter ?? (hasUpdateFilter = NeedsWindowsRestart)))
                 {
-                    if (Host.Confirm(StringTable.GetCachedString3660(), StringTable.GetCachedString3661() + items[0].Update.Title + StringTable.GetCachedString3662())) Host.OpenExternal(StringTable.GetCachedString848(), StringTable.GetCachedString38());
+                    if (Host.Confirm(StringTable.GetCachedString3660(), StringTable.GetCachedString3661() + items[0].Update.Title + StringTable.GetCachedString3662())) Host.OpenTarget(StringTable.GetCachedString848(), StringTable.GetCachedString38());
                     return;
                 }
                 // One confirmation lists every selected driver. Declining here ends the run before
@@ -42,7 +42,7 @@ namespace App
                         // run, even for groups whose terms were already accepted earlier in this
                         // loop.
                         if (App2.MessageDialog.CreateMessageDialog(Host, terms, StringTable.GetCachedString3665() + entries.First().Update.Title, MessageBoxButtons.YesNo,
-                            MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button2, StringTable.GetCachedString3666(), StringTable.LoadText543()) != DialogResult.Yes) return;
+                            MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button2, new[] { StringTable.GetCachedString3666(), StringTable.LoadText543() }) != DialogResult.Yes) return;
                         // The acceptance stored on each item is a SHA-256 hash of the terms text
                         // in Base64, not the text itself. It is set for every driver in the group,
                         // not just the first one.
@@ -53,7 +53,7 @@ namespace App
                 // the user and then followed by a plain reload.
                 Host.LoadIntoView<string>(view, delegate
                 {
-                    return Host.RunWithProgress(StringTable.GetCachedString302(), StringTable.GetCachedString3892(), delegate
+                    return Host.RunAndLog(StringTable.GetCachedString302(), StringTable.GetCachedString3892(), delegate
                     {
                         using (TweakGuard.ElevatedChannel channel = new TweakGuard.ElevatedChannel())
                         {
@@ -76,8 +76,8 @@ namespace App
             public void OpenSelectedLink(object sender, EventArgs e)
             {
                 // The path resolver may return null, and in that case nothing is opened.
-                DriverUpdate selected = view.SelectedTag<DriverUpdate>(); string path = DriverCatalog.ResolveInstallerPath(selected);
-                if (path != null) Host.OpenExternal(path, StringTable.GetCachedString38());
+                DriverUpdate selected = view.GetSelectedTag<DriverUpdate>(); string path = DriverCatalog.ResolveInstallerPath(selected);
+                if (path != null) Host.OpenTarget(path, StringTable.GetCachedString38());
             }
 
             public void OnLoadRequested(object sender, EventArgs e) { load(true); }
@@ -138,6 +138,9 @@ namespace App
             private static string GetIdentity(DriverUpdate driver) { return driver.Update.Identity; }
             private static DriverUpdate GetTaggedRecord(ListViewItem row) { return (DriverUpdate)row.Tag; }
             private static bool IsUpdatable(DriverUpdate driver) { return driver.Update != null && !driver.Update.NeedsWindows; }
+            private static Func<DriverUpdate, bool> hasUpdateFilter, isChecked;
+            private static Func<DriverUpdate, string> driverName, driverVendor;
+            private static Func<ListViewItem, DriverUpdate> driverFromRow;
 
             private sealed class ScanLoader
             {
@@ -159,7 +162,7 @@ namespace App
         }
         private sealed class PackageListController
         {
-            public ListPageView view; public string[][] rows; public Action render; public Action load;
+            public ResultPanel view; public string[][] rows; public Action render; public Action load;
             public MainForm Owner;
             private static Func<string[], ListViewItem> itemConverter;
 
@@ -173,7 +176,7 @@ namespace App
 
             public void LoadRows() { Owner.LoadIntoView<string[][]>(view, LoadPackageRows, SetRows); }
             public void OnRenderRequested(object sender, EventArgs e) { render(); }
-            public void ShowDetail(object sender, EventArgs e) { string[] row = view.SelectedTag<string[]>(); if (row != null) view.Detail.Text = string.Join(Environment.NewLine, row); }
+            public void ShowDetail(object sender, EventArgs e) { string[] row = view.GetSelectedTag<string[]>(); if (row != null) view.Detail.Text = string.Join(Environment.NewLine, row); }
             public void OnVisibleLoad(object sender, EventArgs e) { if (view.Visible) load(); }
             public bool MatchesRow(string[] row) { return row.Length == 4 && view.Matches(row); }
 
@@ -185,7 +188,7 @@ namespace App
         private sealed class LayoutRefresher
         {
             public TableLayoutPanel layout; public FlowLayoutPanel actions; public EventHandler fit;
-            public void OnLayoutChanged(object sender, EventArgs e) { LayoutHelpers.FitActionRow(layout, actions, 1, 34); }
+            public void OnLayoutChanged(object sender, EventArgs e) { ColumnListPanel.FitActionsRow(layout, actions, 1, 34); }
             public void OnLayoutFit(object sender, LayoutEventArgs e) { fit(null, EventArgs.Empty); }
         }
         private sealed class DialogHolder2 { public Form dialog; }
@@ -241,7 +244,7 @@ namespace App
                 actions.Enabled = false;
                 // A read is always issued after a write, on both success and failure, so the
                 // buttons reflect the plan that is actually active.
-                LoadInBackground<string>(dialogHolder.dialog, delegate { return owner9.RunWithProgress(StringTable.GetCachedString43(), StringTable.LoadText397(), delegate { return TweakGuard.TweakOperations.SetPowerPlan(rollback, useBalanced); }); },
+                LoadInBackground<string>(dialogHolder.dialog, delegate { return owner9.RunAndLog(StringTable.GetCachedString43(), StringTable.LoadText397(), delegate { return TweakGuard.TweakOperations.SetPowerPlan(rollback, useBalanced); }); },
                     delegate(string result) { outcome = result; render(); actions.Enabled = true; read(); },
                     delegate(Exception error) { actions.Enabled = true; outcome = error.GetBaseException().Message; render(); read(); });
             }
@@ -283,7 +286,7 @@ namespace App
         }
         private sealed class WindowButtonLayout
         {
-            public CardPanel top; public StyledButton close, min, preferences; public MainForm owner10;
+            public CardPanel top; public AnimatedButton close, min, preferences; public MainForm owner10;
             public void PositionButtons(object sender, EventArgs e)
             {
                 float dpi = DrawingHelpers.GetDpi(owner10); int gap = DrawingHelpers.ScaleByDpi(dpi, 4), offsetY = DrawingHelpers.ScaleByDpi(dpi, 8);
@@ -401,7 +404,7 @@ namespace App
             public void ShowBuildError(Exception error)
             {
                 message.Text = StringTable.GetCachedString3679() + error.GetBaseException().Message;
-                StyledButton restore = owner13.CreateButton(StringTable.GetCachedString3680(), 115); restore.Location = new Point(message.Left, message.Bottom + 8);
+                AnimatedButton restore = owner13.CreateButton(StringTable.GetCachedString3680(), 115); restore.Location = new Point(message.Left, message.Bottom + 8);
                 restore.Click += OnRestoreClicked; page.Controls.Add(restore);
             }
 
@@ -440,7 +443,7 @@ namespace App
                 foreach (Control control in page.Controls) owner13.pageBaseLeft[control] = control.Left;
                 owner13.CenterContent();
                 if (page.Viewport != null) page.Viewport.UpdateScrollRange();
-                owner13.motion.Animate(page, 5, 0, 140, page.SetSlideOffset);
+                owner13.motion.StartTween(page, 5F, 0F, 140, page.SetHeadingOffset);
             }
 
             public void OnRestoreClicked(object sender, EventArgs e) { owner13.ReleasePage(name); }
@@ -468,7 +471,7 @@ namespace App
             public EventHandler layout;
             public MainForm owner14;
             public ContentPage page;
-            public PageCategory category;
+            public PillStrip category;
             public FlowLayoutPanel filters;
             public Control list;
             public Action<int> sizeFilters;
@@ -481,7 +484,7 @@ namespace App
                 Size clientSize = page.ClientSize; left = (clientSize.Width - width) / 2; gap = DrawingHelpers.ScaleByDpi(dpi, 8);
                 sizeFilters(width);
                 category.Location = new Point(left, owner14.GetBodyTop(page));
-                category.SetLayoutSize(width, 30);
+                category.FitToWidth(width, 30);
                 filters.SetBounds(left, category.Bottom + gap, width, filters.GetPreferredSize(new Size(width, 0)).Height);
                 listTop = filters.Bottom + gap;
                 int viewHeight; if (page.Viewport != null) { Size viewportSize = page.Viewport.ClientSize; viewHeight = viewportSize.Height; }
@@ -508,10 +511,10 @@ namespace App
             public Label[] specValues;
             public Panel performance;
             public Label graphTitle;
-            public StyledButton hardware;
-            public StyledButton drivers;
-            public StyledButton diagnostics;
-            public ToggleCheckBox gameMode;
+            public AnimatedButton hardware;
+            public AnimatedButton drivers;
+            public AnimatedButton diagnostics;
+            public ToggleButton gameMode;
             public Panel actions;
             public Panel actionRow;
             public Control[] gameActions;

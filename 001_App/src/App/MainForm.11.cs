@@ -126,7 +126,7 @@ namespace App
         {
             public ContentPage page;
             public CardPanel layout;
-            public StyledButton choose, toggle;
+            public AnimatedButton choose, toggle;
             public FlowLayoutPanel crosshairActions;
             public Label state;
             public ContextMenuStrip picker;
@@ -134,14 +134,14 @@ namespace App
             public ToolStripMenuItem savedDrawing;
             public Panel card, preview;
             public List<StyleButton> styleButtons;
-            public StyledButton color;
+            public AnimatedButton color;
             public List<Button> swatches;
             public HexTextBox hex;
-            public ValueTrack sizeTrack, thicknessTrack, gapTrack, opacityTrack;
+            public Slider2 sizeTrack, thicknessTrack, gapTrack, opacityTrack;
             public FlatCheckBox outline;
-            public StyledButton resetColor;
+            public AnimatedButton resetColor;
             public CrosshairPreview canvas;
-            public StyledButton import;
+            public AnimatedButton import;
             public Action resize;
             public EventHandler syncCrosshair;
             public Func<int> widthForPage;
@@ -167,7 +167,7 @@ namespace App
                 {
                     return;
                 }
-                Owner.settings.Outline = outline.Checked; Owner.settings.B(); Owner.crosshair.A();
+                Owner.settings.Outline = outline.Checked; Owner.settings.SaveAndNotify(); Owner.crosshair.UpdateOverlay();
             }
             public void OnCanvasRepaint(object s, EventArgs e) { canvas.Invalidate(); }
             public void LayoutCrosshairCard()
@@ -190,7 +190,7 @@ namespace App
                 int actionRight = cardWidth - roundedPickerGap;
                 resetColor.Location = new Point(actionRight - resetColor.Width, gridBottom); import.Location = new Point(actionRight - import.Width, b.Invoke(14));
                 canvas.SetBounds(roundedPickerGap, b.Invoke(86), Math.Max(1, cardWidth - 2 * roundedPickerGap), Math.Max(1, preview.Height - b.Invoke(106)));
-                foreach (ValueTrack c in new[] { sizeTrack, thicknessTrack, gapTrack, opacityTrack }) c.Width = Math.Max(1, cardWidth - 2 * roundedPickerGap);
+                foreach (Slider2 c in new[] { sizeTrack, thicknessTrack, gapTrack, opacityTrack }) c.Width = Math.Max(1, cardWidth - 2 * roundedPickerGap);
                 layout.Height = preview.Bottom;
             }
             public void OnResizeRequested(object s, EventArgs e) { resize.Invoke(); }
@@ -227,18 +227,18 @@ namespace App
             public CrosshairPage Owner;
             public ToolStripMenuItem item;
             public CrosshairMenuItemHandler() { }
-            public void OnClick(object s, EventArgs e) { Owner.Owner.crosshair.A((string)item.Tag, Owner.Owner); }
+            public void OnClick(object s, EventArgs e) { Owner.Owner.crosshair.SetStyle((string)item.Tag, Owner.Owner); }
         }
         sealed class CrosshairStyleButtonHandler
         {
             public CrosshairPage Owner;
             public StyleButton button;
-            public void OnClick(object s, EventArgs e) { Owner.Owner.crosshair.A((string)this.button.Tag, Owner.Owner); }
+            public void OnClick(object s, EventArgs e) { Owner.Owner.crosshair.SetStyle((string)this.button.Tag, Owner.Owner); }
         }
         sealed class CrosshairColorHandler
         {
             public CrosshairPage Owner;
-            public StyledButton button;
+            public AnimatedButton button;
             public void OnClick(object s, EventArgs e) { Owner.Owner.SetCrosshairColor((Color)this.button.Tag); }
         }
 
@@ -246,11 +246,11 @@ namespace App
         {
             public ContentPage page;
             public Panel card;
-            public o displays;
-            public StyledButton restore;
+            public StyledComboBox displays;
+            public AnimatedButton restore;
             public FlowLayoutPanel presets;
             public Label master;
-            public ValueTrack track;
+            public Slider2 track;
             public Label values;
             public FlatCheckBox onlyRust;
             public Label limits;
@@ -261,7 +261,7 @@ namespace App
             public GammaPage() { }
             public void OnRustOnlyChanged(object s, EventArgs e)
             {
-                Owner.settings.GammaRustOnly = onlyRust.Checked; if (Owner.gamma.Requested) Owner.gamma.A(Owner.settings); Owner.settings.B();
+                Owner.settings.GammaRustOnly = onlyRust.Checked; if (Owner.gamma.Requested) Owner.gamma.ApplyRequest(Owner.settings); Owner.settings.SaveAndNotify();
             }
             public void SyncGammaState()
             {
@@ -280,25 +280,25 @@ namespace App
                 {
                     state.Text = StringTable.aJZ(); return;
                 }
-                Owner.settings.GammaDisplay = (string)displays.SelectedItem; Owner.settings.GammaProfile = ((GammaPreset)((Control)s).Tag).Name; Owner.settings.GammaIntensity = 100; Owner.gamma.A(Owner.settings); Owner.settings.B();
+                Owner.settings.GammaDisplay = (string)displays.SelectedItem; Owner.settings.GammaProfile = ((GammaPreset)((Control)s).Tag).Name; Owner.settings.GammaIntensity = 100; Owner.gamma.ApplyRequest(Owner.settings); Owner.settings.SaveAndNotify();
             }
             public void OnDisplaySelectionChanged(object s, EventArgs e)
             {
-                if ((Owner.gamma.Requested || Owner.gamma.Active) && !Owner.gamma.B())
+                if ((Owner.gamma.Requested || Owner.gamma.Active) && !Owner.gamma.Reset())
                 {
                     displays.SelectedItem = Owner.settings.GammaDisplay;
                     sync();
                     return;
                 }
-                Owner.settings.GammaDisplay = (string)displays.SelectedItem; Owner.settings.B();
+                Owner.settings.GammaDisplay = (string)displays.SelectedItem; Owner.settings.SaveAndNotify();
             }
             public void OnMasterTrackChanged(object s, EventArgs e) { Owner.settings.GammaColorMaster = track.Value; sync(); }
             public void OnApplyMasterClicked(object s, EventArgs e) { applyMaster(); }
             public void OnRestoreClicked(object s, EventArgs e)
             {
-                if (Owner.gamma.B())
+                if (Owner.gamma.Reset())
                 {
-                    Owner.settings.GammaProfile = StringTable.Lu(); Owner.settings.B();
+                    Owner.settings.GammaProfile = StringTable.Lu(); Owner.settings.SaveAndNotify();
                 }
 
                 else sync();
@@ -342,7 +342,7 @@ namespace App
         {
             public Dictionary<string, Lazy<Control>> cards;
             public HexTextBox search;
-            public PageCategory category;
+            public PillStrip category;
             public Label pathLabel;
             public CardLayoutPanel grid;
             public Action rebuild;

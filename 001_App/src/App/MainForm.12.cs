@@ -123,7 +123,7 @@ namespace App
 
             public MainForm.ProfileFileContext Context;
 
-            public o groups;
+            public StyledComboBox groups;
 
             public CardPanel rows;
 
@@ -171,7 +171,7 @@ namespace App
 
             public string key;
 
-            public o choice;
+            public StyledComboBox choice;
 
             public ChoiceChangedHandler()
             {
@@ -275,9 +275,9 @@ namespace App
         {
             public MainForm.AvailableProfiles Profiles;
 
-            public o left;
+            public StyledComboBox left;
 
-            public o right;
+            public StyledComboBox right;
 
             public HexTextBox output;
 
@@ -366,7 +366,7 @@ namespace App
 
             public MainForm.ExportSource Source;
 
-            public o box;
+            public StyledComboBox box;
 
             public ExportHandler()
             {
@@ -405,7 +405,7 @@ namespace App
 
             public HexTextBox search;
 
-            public PageCategory category;
+            public PillStrip category;
 
             public System.Windows.Forms.Label pathLabel;
 
@@ -751,19 +751,19 @@ namespace App
 
             public HexTextBox search;
 
-            public PageCategory category;
+            public PillStrip category;
 
-            public o risk;
+            public StyledComboBox risk;
 
-            public o stateFilter;
+            public StyledComboBox stateFilter;
 
-            public StyledButton scan;
+            public AnimatedButton scan;
 
-            public StyledButton cancel;
+            public AnimatedButton cancel;
 
-            public StyledButton errors;
+            public AnimatedButton errors;
 
-            public p progress;
+            public SlimProgressBar progress;
 
             public System.Windows.Forms.Label summaryLabel;
 
@@ -888,7 +888,7 @@ namespace App
             /// block re-evaluates the tweak and refreshes its card, so the list never shows a stale
             /// state.
             /// </summary>
-            public void RunTweak(SettingDefinition tweak, App2.P truth)
+            public void RunTweak(SettingDefinition tweak, App2.TweakAction truth)
             {
                 try
                 {

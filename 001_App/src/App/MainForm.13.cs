@@ -76,7 +76,7 @@ namespace App {
                         // Progress comes in on the worker thread, so it is posted to the UI
                         // thread. Stale scans are dropped there, and the percent is clamped to
                         // 0..100 so the progress bar never gets an out-of-range value.
-                        Controller.post(() => { if (!ReferenceEquals(Controller.currentScan, Worker.cancellation)) { return; } Controller.progress.Value = Math.Max(0, Math.Min(100, percent)); Controller.scannedCount++; Controller.scanResults[item.Tweak.Id] = item; Controller.list.A(item.Tweak.Id); });
+                        Controller.post(() => { if (!ReferenceEquals(Controller.currentScan, Worker.cancellation)) { return; } Controller.progress.Value = Math.Max(0, Math.Min(100, percent)); Controller.scannedCount++; Controller.scanResults[item.Tweak.Id] = item; Controller.list.InvalidateItemById(item.Tweak.Id); });
                     }
                 }
                 public ScanController Controller;
@@ -108,13 +108,13 @@ namespace App {
         }
         private sealed class LanguagePageState {
             public HexTextBox result;
-            public o language;
+            public StyledComboBox language;
             public void Translate(object sender, EventArgs e) { result.Text = RandomLinePicker.PickRandom(language.Text); }
             /// <summary>
             /// Skips empty text, because Clipboard.SetText throws on an empty string.
             /// </summary>
             public void CopyResult(object sender, EventArgs e) { if (result.Text.Length > 0) { Clipboard.SetText(result.Text); } }
-            public StyledButton generate;
+            public AnimatedButton generate;
             public Label status;
             public void OpenResult(object sender, EventArgs e) {
                 // If there is no result yet, one is generated first so the clipboard is not empty.
@@ -155,7 +155,7 @@ namespace App {
             /// The setting is stored before applyMode runs, because applyMode reads from settings
             /// and not from the checkbox.
             /// </summary>
-            public void ToggleEconomicalMode(object sender, EventArgs e) { Form.settings.EconomicalInterface = economicalMode.Checked; applyMode(); Form.settings.B(); }
+            public void ToggleEconomicalMode(object sender, EventArgs e) { Form.settings.EconomicalInterface = economicalMode.Checked; applyMode(); Form.settings.SaveAndNotify(); }
             public Label overlayLabel; public ComboBox overlayKey;
             public Label fullLabel; public ComboBox fullKey;
             public Label interactionLabel; public ComboBox interactionKey;
@@ -165,17 +165,17 @@ namespace App {
             /// effect at once. Each combo box must hold a Keys item, because a null selection
             /// throws on the cast.
             /// </summary>
-            public void SaveKeys(object sender, EventArgs e) { Form.settings.OverlayKey = (int)(Keys)overlayKey.SelectedItem; Form.settings.FullPanelKey = (int)(Keys)fullKey.SelectedItem; Form.settings.InteractionKey = (int)(Keys)interactionKey.SelectedItem; Form.settings.GammaKey = (int)(Keys)gammaKey.SelectedItem; Form.settings.B(); Form.RegisterHotkeys(); }
+            public void SaveKeys(object sender, EventArgs e) { Form.settings.OverlayKey = (int)(Keys)overlayKey.SelectedItem; Form.settings.FullPanelKey = (int)(Keys)fullKey.SelectedItem; Form.settings.InteractionKey = (int)(Keys)interactionKey.SelectedItem; Form.settings.GammaKey = (int)(Keys)gammaKey.SelectedItem; Form.settings.SaveAndNotify(); Form.RegisterHotkeys(); }
             public FlatCheckBox start;
-            public void ToggleStartMinimized(object sender, EventArgs e) { Form.settings.StartMinimized = start.Checked; Form.settings.B(); }
+            public void ToggleStartMinimized(object sender, EventArgs e) { Form.settings.StartMinimized = start.Checked; Form.settings.SaveAndNotify(); }
             public FlatCheckBox closeToTray;
-            public void ToggleCloseToTray(object sender, EventArgs e) { Form.settings.CloseToTray = closeToTray.Checked; Form.settings.B(); }
+            public void ToggleCloseToTray(object sender, EventArgs e) { Form.settings.CloseToTray = closeToTray.Checked; Form.settings.SaveAndNotify(); }
             public Label help; public Label display; public Label status;
             /// <summary>
             /// The form is re-centred only when this page is the one currently shown.
             /// </summary>
             public void OnPageResized(object sender, EventArgs e) { layout(); if (ReferenceEquals(Form.content, page)) { Form.CenterContent(); } }
-            public Panel advanced; public Panel resources; public Label gameTitle; public StyledButton gameSettings; public Label exclusionLabel; public HexTextBox exclusions;
+            public Panel advanced; public Panel resources; public Label gameTitle; public AnimatedButton gameSettings; public Label exclusionLabel; public HexTextBox exclusions;
             public void SaveExclusions(object sender, EventArgs e) { Form.settings.BackgroundExclusions = exclusions.Text; configureResources(); }
             public Label resourceStatus; public Action configureResources;
             public void ShowResourceStatus(string message) {

@@ -145,7 +145,7 @@ namespace App
 		{
 			public MainForm.DialogHandler owner16;
 
-			public P output;
+			public HexTextBox output;
 
 			public BackgroundWorker worker;
 
@@ -183,7 +183,7 @@ namespace App
 		{
 			public MainForm.ImportDialogHolder owner17;
 
-			public P output;
+			public HexTextBox output;
 
 			public Action refresh;
 
@@ -271,7 +271,7 @@ namespace App
 		{
 			public MainForm.SettingsDialogHolder owner19;
 
-			public o choices;
+			public StyledComboBox choices;
 
 			public DisplayModes.DeviceMode current;
 
@@ -357,7 +357,7 @@ namespace App
 			public void SaveNotifications(object sender, EventArgs e)
 			{
 				this.owner3.settings.TrayNotifications = this.notifications.Checked;
-				this.owner3.settings.B();
+				this.owner3.settings.SaveAndNotify();
 			}
 
 			public void ToggleStartup(object sender, EventArgs e)
@@ -498,7 +498,7 @@ namespace App
 
 			public MainForm.DriverFlag driverFlag;
 
-			public P report;
+			public HexTextBox report;
 
 			public AnimatedButton check;
 
@@ -889,7 +889,7 @@ namespace App
 		{
 			public MainForm.DialogHost owner6;
 
-			public P notes;
+			public HexTextBox notes;
 
 			public AnimatedButton run;
 
@@ -905,9 +905,9 @@ namespace App
 
 			public LineChart graph;
 
-			public o choice;
+			public StyledComboBox choice;
 
-			public P output;
+			public HexTextBox output;
 
 			public FrameCapture first;
 
@@ -1053,13 +1053,13 @@ namespace App
 						selection.PickerHandler = pickerHandler;
 						selection.Owner = this;
 						selection.Host = this.owner6;
-						selection.one = new o
+						selection.one = new StyledComboBox
 						{
 							Location = new Point(16, SectionCardPadding),
 							Width = 561,
 							AccessibleName = StringTable.ake()
 						};
-						selection.two = new o
+						selection.two = new StyledComboBox
 						{
 							Location = new Point(16, 64),
 							Width = 561,

@@ -28,7 +28,7 @@ namespace App {
         }
         private sealed class SliderLabelUpdater {
             public Label label;
-            public ValueTrack track;
+            public Slider2 track;
             public MainForm Form;
             public string name;
             public Action<int> change;
@@ -36,7 +36,7 @@ namespace App {
             /// Each slider move updates the label, passes the value to the change callback and
             /// redraws the crosshair, so the preview follows the slider at once.
             /// </summary>
-            public void UpdateValue(object sender, EventArgs e) { label.Text = name + StringTable.LoadText650() + track.Value; change(track.Value); Form.crosshair.A(); }
+            public void UpdateValue(object sender, EventArgs e) { label.Text = name + StringTable.LoadText650() + track.Value; change(track.Value); Form.crosshair.UpdateOverlay(); }
         }
         private sealed class DarkTitleBar2 {
             public System.Windows.Forms.Form dialog;
@@ -51,10 +51,10 @@ namespace App {
             public InkPad canvas;
             public Panel sample;
             public Label thickness;
-            public ValueTrack slider;
-            public StyledButton undo;
-            public StyledButton clear;
-            public StyledButton save;
+            public Slider2 slider;
+            public AnimatedButton undo;
+            public AnimatedButton clear;
+            public AnimatedButton save;
             public MainForm Form;
             /// <summary>
             /// Undo, clear and save are enabled only when the canvas has ink, so none of them can
@@ -73,7 +73,7 @@ namespace App {
                 // An empty snapshot returns without closing the dialog. The snapshot is disposed
                 // after it is handed over, and the dialog closes only once the import succeeds.
                 // File errors are shown and keep the dialog open.
-                try { using (var imported = canvas.Snapshot()) { if (imported == null) { return; } Form.crosshair.A(imported); } DialogHost.dialog.DialogResult = DialogResult.OK; }
+                try { using (var imported = canvas.Snapshot()) { if (imported == null) { return; } Form.crosshair.SaveDrawnImage(imported); } DialogHost.dialog.DialogResult = DialogResult.OK; }
                 catch (IOException ex) { MessageDialog.CreateMessageDialog(DialogHost.dialog, ex.Message, StringTable.ajq(), MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1, null); }
                 catch (UnauthorizedAccessException ex) { MessageDialog.CreateMessageDialog(DialogHost.dialog, ex.Message, StringTable.ajq(), MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1, null); }
             }
@@ -100,14 +100,14 @@ namespace App {
         private sealed class FooterLayoutHandlers {
             public DataDirectoryHandler DataDirectoryHandler;
             public System.Windows.Forms.Panel footer;
-            public StyledButton close;
+            public AnimatedButton close;
             public void LayoutClose(object sender, EventArgs e) { float scale = DrawingHelpers.GetDpi(footer); close.Location = new Point(footer.Width - close.Width - DrawingHelpers.ScaleByDpi(scale, 16), (footer.Height - close.Height) / 2); }
             public System.Action arrange;
             public ContentPage canvas;
             public System.Windows.Forms.Panel game;
             public System.Windows.Forms.Panel guard;
-            public StyledButton tasks;
-            public global::Checklist.o viewport;
+            public AnimatedButton tasks;
+            public global::Checklist.PageWrapper viewport;
             public void LayoutContent() { float scale = DrawingHelpers.GetDpi(canvas); int horizontal = DrawingHelpers.ScaleByDpi(scale, 16), vertical = DrawingHelpers.ScaleByDpi(scale, 12), width = Math.Max(1, canvas.ClientSize.Width - 2 * horizontal); game.Location = new Point(horizontal, DrawingHelpers.ScaleByDpi(scale, 14)); game.Width = width; guard.SetBounds(horizontal, game.Bottom + vertical, width, DrawingHelpers.ScaleByDpi(scale, 96)); tasks.Location = new Point(horizontal, guard.Bottom + vertical); }
             public void OnArrange(object sender, EventArgs e) { arrange(); }
             public void OnGameResized(object sender, EventArgs e) { int gap = DrawingHelpers.ScaleByDpi(DrawingHelpers.GetDpi(game), 12); guard.Top = game.Bottom + gap; tasks.Top = guard.Bottom + gap; }
@@ -115,7 +115,7 @@ namespace App {
             /// The viewport is refreshed before and after arrange, so it matches the content both
             /// before and after the layout changes.
             /// </summary>
-            public void RefreshViewport(object sender, EventArgs e) { viewport.a(); arrange(); viewport.a(); }
+            public void RefreshViewport(object sender, EventArgs e) { viewport.UpdateScrollRange(); arrange(); viewport.UpdateScrollRange(); }
         }
     }
 }

@@ -11,9 +11,6 @@ namespace App
 {
     internal sealed partial class MainForm : Form
     {
-        [DllImport("dwmapi.dll", EntryPoint = "DwmSetWindowAttribute")]
-        private static extern int DwmSetWindowAttribute(System.IntPtr hwnd, int attribute, ref int value, int size);
-
         private void ShowPage(ContentPage page, string name)
         {
             var builder = new PageBuilder();
@@ -43,7 +40,7 @@ namespace App
             else if (key == StringTable.LoadText421()) builder.ready(BuildCrosshairPage);
             else if (key == StringTable.LoadText422()) builder.ready(BuildMainPage);
             else if (key == StringTable.LoadText426()) builder.ready(AttachWaveView);
-            else if (key == StringTable.GetCachedString296()) builder.ready(BuildFullWidthPage);
+            else if (key == StringTable.GetCachedString296()) builder.ready(BuildUtilityPage);
             else if (key == StringTable.LoadText431()) builder.ready(BuildGeneratorPage);
             else if (key == StringTable.LoadText432()) builder.ready(BuildLogPage);
             else if (key == StringTable.LoadText433()) builder.ready(BuildAboutPage);
@@ -182,7 +179,7 @@ namespace App
             return page.HeadingParts == null ? top : System.Math.Max(top, page.HeadingParts[1].Bottom + DrawingHelpers.ScaleByDpi(DrawingHelpers.GetDpi(this), 14));
         }
 
-        private EventHandler BindFilterLayout(ContentPage page, PageCategory category, System.Windows.Forms.FlowLayoutPanel filters, System.Windows.Forms.Control list, System.Action<int> sizeFilters)
+        private EventHandler BindFilterLayout(ContentPage page, PillStrip category, System.Windows.Forms.FlowLayoutPanel filters, System.Windows.Forms.Control list, System.Action<int> sizeFilters)
         {
             var filtersLayout = new FiltersLayout();
             filtersLayout.page = page;
@@ -246,7 +243,7 @@ namespace App
             dashboard.performance.Controls.Add(dashboard.diagnostics);
             dashboard.diagnostics.Click += new System.EventHandler(this.OnRefreshClicked);
             var optimize = this.CreateButton(StringTable.LoadText455(), 152); optimize.Click += new System.EventHandler(this.OnApplyDefaultsClicked);
-            dashboard.gameMode = new ToggleCheckBox { Text = StringTable.GetCachedString6(), BackColor = Panel, ForeColor = TextMain, Size = new System.Drawing.Size(171, 34), Font = FontLoader.GetFontByName(9f, StringTable.LoadText456()), Checked = settings.BackgroundResourceMode };
+            dashboard.gameMode = new ToggleButton { Text = StringTable.GetCachedString6(), BackColor = Panel, ForeColor = TextMain, Size = new System.Drawing.Size(171, 34), Font = FontLoader.GetFontByName(9f, StringTable.LoadText456()), Checked = settings.BackgroundResourceMode };
             dashboard.gameMode.CheckedChanged += new System.EventHandler(dashboard.OnModeToggled);
             var optimizeStack = this.CreateButton(StringTable.LoadText457(), 218); optimizeStack.BackColor = DrawingHelpers.Active; optimizeStack.ForeColor = BackgroundColor;
             var revertSystem = this.CreateButton(StringTable.LoadText458(), 213); revertSystem.ForeColor = System.Drawing.Color.FromArgb(247, 173, 177);
@@ -312,7 +309,6 @@ namespace App
             dashboard.page.Disposed += new System.EventHandler(dashboard.DetachEvents);
             dashboard.page.Resize += new System.EventHandler(dashboard.OnPanelResized);
             dashboard.page.VisibleChanged += new System.EventHandler(dashboard.OnPageShown);
-            dashboard.page.DpiChangedAfterParent += new System.EventHandler(dashboard.OnPageResized);
             // Layout and the game mode state are applied once before the first poll. The poll then
             // starts sampling for the new page.
             dashboard.arrange();
@@ -409,7 +405,7 @@ namespace App
             {
                 var colorHandler = new CrosshairColorHandler();
                 colorHandler.Owner = crosshairPage;
-                colorHandler.button = new StyledButton { Location = new System.Drawing.Point(swatchX, 50), Size = new System.Drawing.Size(26, 26), BackColor = swatchColor, FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand, Tag = swatchColor, AccessibleName = System.Drawing.ColorTranslator.ToHtml(swatchColor) };
+                colorHandler.button = new AnimatedButton { Location = new System.Drawing.Point(swatchX, 50), Size = new System.Drawing.Size(26, 26), BackColor = swatchColor, FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand, Tag = swatchColor, AccessibleName = System.Drawing.ColorTranslator.ToHtml(swatchColor) };
                 colorHandler.button.FlatAppearance.BorderSize = 0;
                 colorHandler.button.Click += new System.EventHandler(colorHandler.OnClick);
                 crosshairPage.swatches.Add(colorHandler.button);

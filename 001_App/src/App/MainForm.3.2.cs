@@ -15,10 +15,10 @@ namespace App {
             public Label status;
             public Label programs;
             public Label disk;
-            public StyledButton options;
+            public AnimatedButton options;
             public Panel exclusions;
             public HexTextBox exclusionsText;
-            public StyledButton save;
+            public AnimatedButton save;
             public bool editExclusions;
             public Panel modules;
             public Panel timer;
@@ -73,7 +73,7 @@ namespace App {
             /// The text is trimmed before storing. autoCloseVersion is incremented atomically,
             /// because it is also read off the UI thread.
             /// </summary>
-            public void SaveExclusions(object sender, EventArgs e) { Form.settings.BackgroundExclusions = exclusionsText.Text.Trim(); Form.ApplyResourceSettings(); Interlocked.Increment(ref Form.autoCloseVersion); Form.settings.B(); editExclusions = false; exclusions.Hide(); layout(); options.Focus(); }
+            public void SaveExclusions(object sender, EventArgs e) { Form.settings.BackgroundExclusions = exclusionsText.Text.Trim(); Form.ApplyResourceSettings(); Interlocked.Increment(ref Form.autoCloseVersion); Form.settings.SaveAndNotify(); editExclusions = false; exclusions.Hide(); layout(); options.Focus(); }
             public void OnExclusionsResized(object sender, EventArgs e) { layout(); }
             public void OnModulesResized(object sender, EventArgs e) { layout(); }
         }
@@ -84,8 +84,8 @@ namespace App {
             public int[] values;
             public Label[] labels;
             public FlatCheckBox[] selectors;
-            public StyledButton captures;
-            public StyledButton selectModules;
+            public AnimatedButton captures;
+            public AnimatedButton selectModules;
             public Action update;
             public MainForm Form;
             /// <summary>

@@ -11,8 +11,6 @@ using App2;
 
 namespace App {
     internal sealed partial class MainForm : Form {
-        [DllImport("dwmapi.dll")] private static extern int DwmSetWindowAttribute(IntPtr handle, int attribute, ref int value, int size);
-
         private void BuildMainPage() {
             var d = new GammaPage();
             d.Owner = this;
@@ -21,7 +19,7 @@ namespace App {
             d.card = CreatePanel(920, 540, 0, SectionBodyTop);
             d.page.Controls.Add(d.card);
             AddLabel(d.card, StringTable.LoadText495(), 22, SectionCardPadding, TextMain, 9.5f);
-            d.displays = new ThemedComboBox { Location = new Point(22, 42), Width = 260 };
+            d.displays = new StyledComboBox { Location = new Point(22, 42), Width = 260 };
             // Items are device names, which is why the saved display is matched by name below.
             d.displays.Items.AddRange(Screen.AllScreens.Select<Screen, object>(GetScreenDeviceName).ToArray());
             d.displays.SelectedItem = settings.GammaDisplay;
@@ -33,7 +31,7 @@ namespace App {
             d.presets = new FlowLayoutPanel { Location = new Point(22, 92), WrapContents = true, BackColor = Panel };
             d.master = AddLabel(d.card, StringTable.GetCachedString38(), 22, 0, TextMain, 9.5f);
             // The track ranges from 0 to 100 and starts at the saved master value.
-            d.track = new ValueTrack(motion) { Minimum = 0, Maximum = 100, Value = settings.GammaColorMaster, BackColor = Panel, AccessibleName = StringTable.LoadText497() };
+            d.track = new Slider2(motion) { Minimum = 0, Maximum = 100, Value = settings.GammaColorMaster, BackColor = Panel, AccessibleName = StringTable.LoadText497() };
             d.values = AddLabel(d.card, StringTable.GetCachedString38(), 22, 0, TextMuted, 9.5f);
             d.onlyRust = CreateCheckBox(StringTable.LoadText498(), settings.GammaRustOnly, 22, 0);
             d.limits = AddLabel(d.card, StringTable.LoadText499(), 22, 0, TextMuted, 9.5f);
@@ -85,7 +83,7 @@ namespace App {
             d.cards = d.profiles.ToDictionary<MetadataRecord, string, Lazy<Control>>(GetTweakId, d.CreateLazyCard);
             // Width is clamped between 300 and SectionMaxWidth. For example, a client width of 250
             // gives 246, which is raised to 300.
-            var cards = new FlowLayoutPanel { Location = new Point(0, SectionBodyTop), Height = 76, Width = Math.Min(SectionMaxWidth, Math.Max(300, content.ClientSize.Width - 4)), BackColor = Bg, WrapContents = true, FlowDirection = FlowDirection.LeftToRight };
+            var cards = new FlowLayoutPanel { Location = new Point(0, SectionBodyTop), Height = 76, Width = Math.Min(SectionMaxWidth, Math.Max(300, content.ClientSize.Width - 4)), BackColor = BackgroundColor, WrapContents = true, FlowDirection = FlowDirection.LeftToRight };
             content.Controls.Add(cards);
             d.search = new HexTextBox { Width = 145, Height = 32, ForeColor = TextMuted, BorderStyle = BorderStyle.FixedSingle, Font = FontLoader.GetFont(9f, FontStyle.Regular), Text = StringTable.LoadText501(), AccessibleName = StringTable.LoadText501(), Margin = new Padding(0, 2, 10, 6) };
             d.search.GotFocus += d.OnSearchEnter;
@@ -158,7 +156,7 @@ namespace App {
                 var handler = new SaveProfileHandler();
                 handler.Changes = changed;
                 handler.Context = file;
-                handler.dialog = new Form { Text = StringTable.LoadText512(), ClientSize = new Size(610, 555), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, BackColor = Bg, ForeColor = TextMain, Font = Font, ShowInTaskbar = false, MaximizeBox = false, MinimizeBox = false };
+                handler.dialog = new Form { Text = StringTable.LoadText512(), ClientSize = new Size(610, 555), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, BackColor = BackgroundColor, ForeColor = TextMain, Font = Font, ShowInTaskbar = false, MaximizeBox = false, MinimizeBox = false };
                 try {
                     var layout = new OptionRowLayout();
                     layout.Owner = handler;
@@ -166,7 +164,7 @@ namespace App {
                     layout.Context = file;
                     ApplyDpiScaling(handler.dialog);
                     AddLabel(handler.dialog, StringTable.LoadText513(), SectionCardPadding, 12, TextMuted, 8.5f);
-                    layout.groups = new ThemedComboBox { Location = new Point(SectionCardPadding, 36), Width = 200 };
+                    layout.groups = new StyledComboBox { Location = new Point(SectionCardPadding, 36), Width = 200 };
                     layout.groups.Items.Add(StringTable.LoadText514());
                     foreach(var group in categories.Select<CheckDefinition, string>(GetGroupSummary).Distinct()) layout.groups.Items.Add(group);
                     handler.dialog.Controls.Add(layout.groups);
@@ -184,7 +182,7 @@ namespace App {
                         changed.current.TryGetValue(option.key, out label);
                         var row = new Panel { Size = new Size(539, 37), BackColor = Panel };
                         AddLabel(row, key.Label, 12, 7, TextMain, 8.5f);
-                        option.choice = new ThemedComboBox { Location = new Point(304, 3), Width = 225, AccessibleName = key.Label };
+                        option.choice = new StyledComboBox { Location = new Point(304, 3), Width = 225, AccessibleName = key.Label };
                         // Item 0 always shows the file's current value, or a placeholder when the
                         // key is absent. Leaving a row at index 0 means the key is not changed.
                         option.choice.Items.Add(label == null ? StringTable.LoadText516() : StringTable.LoadText515() + label);
@@ -222,7 +220,7 @@ namespace App {
         /// available profile and a restorable backup. Inspect is always enabled.
         /// </summary>
         private Control CreateProfileCard(MetadataRecord profile, string path, bool canRestore) {
-            var actions = new ProfileActions(); actions.profile = profile; actions.path = path; actions.Owner = this; var card = new RowLayoutPanel { BackColor = Panel, AccessibleName = actions.profile.Name }; card.CreateLabel(actions.profile.Name, TextMain, 12f, StringTable.LoadText520()); card.CreateLabel(StringTable.LoadText521() + actions.profile.Author, TextMuted, 9f, StringTable.LoadText442()); card.CreateLabel(actions.profile.Description, TextMain, 9.5f, StringTable.LoadText442()); card.CreateLabel(actions.profile.Values.Count + StringTable.LoadText522() + actions.profile.Expected, Color.FromArgb(134, 218, 172), 9f, StringTable.LoadText442()); var inspect = CreateButton(StringTable.LoadText523(), 80); inspect.Click += actions.Open; var apply = CreateButton(StringTable.LoadText524(), 100); apply.BackColor = DrawingHelpers.Active; apply.ForeColor = Bg; apply.Enabled = actions.profile.Available && actions.path != null; apply.Click += actions.Save; var factory = CreateButton(StringTable.LoadText396(), 133); factory.Enabled = actions.profile.Available && canRestore; factory.Click += actions.SaveAs; card.AddRow(new Control[] { inspect, apply, factory }); return card; }
+            var actions = new ProfileActions(); actions.profile = profile; actions.path = path; actions.Owner = this; var card = new RowLayoutPanel { BackColor = Panel, AccessibleName = actions.profile.Name }; card.CreateLabel(actions.profile.Name, TextMain, 12f, StringTable.LoadText520()); card.CreateLabel(StringTable.LoadText521() + actions.profile.Author, TextMuted, 9f, StringTable.LoadText442()); card.CreateLabel(actions.profile.Description, TextMain, 9.5f, StringTable.LoadText442()); card.CreateLabel(actions.profile.Values.Count + StringTable.LoadText522() + actions.profile.Expected, Color.FromArgb(134, 218, 172), 9f, StringTable.LoadText442()); var inspect = CreateButton(StringTable.LoadText523(), 80); inspect.Click += actions.Open; var apply = CreateButton(StringTable.LoadText524(), 100); apply.BackColor = DrawingHelpers.Active; apply.ForeColor = BackgroundColor; apply.Enabled = actions.profile.Available && actions.path != null; apply.Click += actions.Save; var factory = CreateButton(StringTable.LoadText396(), 133); factory.Enabled = actions.profile.Available && canRestore; factory.Click += actions.SaveAs; card.AddRow(new Control[] { inspect, apply, factory }); return card; }
 
         /// <summary>
         /// Values are listed sorted by key. An empty value set and an empty source each get a fixed
@@ -236,7 +234,7 @@ namespace App {
             info.path = ReadConfigValue(StringTable.LoadText511());
             // Checked before the item picker opens, so a blocked apply never asks the user to pick
             // items.
-            if(ApplyGuard.IsBlocked()) { MessageDialog.CreateMessageDialog(this, StringTable.LoadText532(), StringTable.LoadText533(), MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1, null); return; }
+            if(GameProcess.IsRunning()) { MessageDialog.CreateMessageDialog(this, StringTable.LoadText532(), StringTable.LoadText533(), MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1, null); return; }
             var keys = PickCheckedItems(profile, restore ? StringTable.LoadText535() : StringTable.LoadText534());
             // Null means the picker was cancelled. An empty list means every item was unchecked.
             // Both leave the file untouched.
@@ -283,7 +281,7 @@ namespace App {
         /// Returns null on cancel. Otherwise returns the key part of each checked item.
         /// </summary>
         private List<string> PickCheckedItems(MetadataRecord profile, string title) {
-            var dialog = new Form { Text = title, ClientSize = new Size(560, 430), BackColor = Bg, ForeColor = TextMain, StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false, Font = Font };
+            var dialog = new Form { Text = title, ClientSize = new Size(560, 430), BackColor = BackgroundColor, ForeColor = TextMain, StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false, Font = Font };
             // Each item's text is the key and value joined by a separator, and the key is
             // recovered by splitting on that separator. A key that contains the separator text
             // would therefore come back cut short. Every item starts checked.

@@ -11,12 +11,6 @@ using TweakGuard;
 
 namespace App {
 	internal sealed partial class MainForm : Form {
-		[DllImport("dwmapi.dll")]
-		private static extern int DwmSetWindowAttribute(
-			IntPtr hwnd,
-			int attribute,
-			ref int value,
-			int size);
 		private void BuildCompareDialog(
 			List<MetadataRecord> other) {
 			AvailableProfiles Some = new AvailableProfiles();
@@ -29,7 +23,7 @@ namespace App {
 			using (Form dialog = new Form {
 				Text = StringTable.LoadText544(),
 				ClientSize = new Size(680, 500),
-				BackColor = Bg,
+				BackColor = BackgroundColor,
 				ForeColor = TextMain,
 				StartPosition = FormStartPosition.CenterParent,
 				Font = this.Font
@@ -37,11 +31,11 @@ namespace App {
 			{
 				ProfileComparer Ctx = new ProfileComparer {
 					Profiles = Some,
-					left = new DarkComboBox {
+					left = new StyledComboBox {
 						 Location = new Point(SectionCardPadding, SectionCardPadding),
 						 Width = 250
 					},
-					right = new DarkComboBox {
+					right = new StyledComboBox {
 						Location = new Point(290, SectionCardPadding),
 						Width = 250
 					}
@@ -100,7 +94,7 @@ Math.Min(
 			Ctx.select = new Form {
 				Text = StringTable.LoadText545(),
 				ClientSize = new Size(420, 130),
-				BackColor = Bg,
+				BackColor = BackgroundColor,
 				ForeColor = TextMain,
 				StartPosition = FormStartPosition.CenterParent,
 				FormBorderStyle = FormBorderStyle.FixedDialog,
@@ -115,7 +109,7 @@ Math.Min(
 				ExportHandler exportHandler = new ExportHandler();
 				exportHandler.Holder = Ctx;
 				exportHandler.Source = Some;
-				exportHandler.box = new DarkComboBox { Location = new Point(16, 16), Width = 388 };
+				exportHandler.box = new StyledComboBox { Location = new Point(16, 16), Width = 388 };
 				foreach (MetadataRecord section in Some.available) {
 					exportHandler.box.Items.Add(section.Name);
 				}
@@ -123,7 +117,7 @@ Math.Min(
 				// Scaling is applied before the button is created and placed, so the button keeps
 				// its fixed unscaled coordinates.
 				ApplyDpiScaling(Ctx.select);
-				StyledButton ok =
+				AnimatedButton ok =
 				this.CreateButton(StringTable.LoadText546(), 140);
 				ok.Location = (new Point(
 264,
@@ -164,7 +158,7 @@ page.CreateCard);
  Math.Max(
   300,
   content.ClientSize.Width - 4)),
-				BackColor = Bg,
+				BackColor = BackgroundColor,
 				WrapContents = true,
 				FlowDirection = FlowDirection.LeftToRight
 			};
@@ -189,7 +183,7 @@ page.CreateCard);
 			page.category = CreateCategoryTabs(StringTable.LoadText514(), page.definitions.Select<CommandEntry, string>(
 GetFileCategory));
 			content.Controls.Add(page.category);
-			StyledButton saveButton = this.CreateButton(StringTable.LoadText549(), 170);
+			AnimatedButton saveButton = this.CreateButton(StringTable.LoadText549(), 170);
 			saveButton.Margin = new Padding(
 0,
 0,
@@ -198,7 +192,7 @@ GetFileCategory));
 );
 			saveButton.Click += page.OnSaveKeys;
 			section.Controls.Add(saveButton);
-			StyledButton resetButton = this.CreateButton(StringTable.LoadText550(), 105);
+			AnimatedButton resetButton = this.CreateButton(StringTable.LoadText550(), 105);
 			resetButton.Margin = new Padding(
 0,
 0,
@@ -207,7 +201,7 @@ GetFileCategory));
 );
 			resetButton.Click += page.OnResetKeys;
 			section.Controls.Add(resetButton);
-			StyledButton logButton = this.CreateButton(StringTable.LoadText503(),
+			AnimatedButton logButton = this.CreateButton(StringTable.LoadText503(),
 125
 );
 			logButton.Margin =
@@ -219,7 +213,7 @@ GetFileCategory));
 );
 			logButton.Click += OnShowLogClicked;
 			section.Controls.Add(logButton);
-			StyledButton restoreButton = this.CreateButton(StringTable.LoadText507(),
+			AnimatedButton restoreButton = this.CreateButton(StringTable.LoadText507(),
 145
 );
 			restoreButton.Margin = new Padding(
@@ -329,16 +323,16 @@ host, page.LoadBindings, page.SetActiveBinds, page.ClearActiveBinds);
 				9f,
 				StringTable.LoadText442());
 			bindStates[actions.definition.Id] = actions.state;
-			StyledButton detailsButton = this.CreateButton(StringTable.LoadText523(), 80);
+			AnimatedButton detailsButton = this.CreateButton(StringTable.LoadText523(), 80);
 			detailsButton.AccessibleName = StringTable.LoadText558() + actions.definition.Name;
 			detailsButton.Click += actions.ShowDetails;
-			StyledButton copyButton = this.CreateButton(StringTable.LoadText559(), 100);
+			AnimatedButton copyButton = this.CreateButton(StringTable.LoadText559(), 100);
 			copyButton.Enabled = !string.IsNullOrEmpty(actions.definition.Action);
 			copyButton.Click += actions.ApplyDefinition;
-			StyledButton applyButton = this.CreateButton(StringTable.LoadText524(), 100);
+			AnimatedButton applyButton = this.CreateButton(StringTable.LoadText524(), 100);
 			applyButton.Enabled = actions.definition.FileApply && !string.IsNullOrEmpty(actions.definition.Action);
 			applyButton.Click += actions.ApplyIfValid;
-			StyledButton restoreButton = this.CreateButton(StringTable.LoadText396(), 133);
+			AnimatedButton restoreButton = this.CreateButton(StringTable.LoadText396(), 133);
 			restoreButton.Enabled = actions.definition.FileApply && canRestore;
 			restoreButton.Click += actions.RestoreFromFile;
 			card.AddRow(new Control[] { detailsButton, copyButton, applyButton, restoreButton });
@@ -371,7 +365,7 @@ this,
 			}
 			// When the config is locked or no path is known, the value is still copied so the user
 			// can paste it by hand, and the message says which of the two cases occurred.
-			if (ConfigLock.IsLocked() || string.IsNullOrEmpty(configPath)) {
+			if (GameProcess.IsRunning() || string.IsNullOrEmpty(configPath)) {
 				CopyTweakValue(definition, key);
 				MessageDialog.CreateMessageDialog(
 this,
@@ -468,7 +462,7 @@ this,
 			holder.dialog = new Form {
 				Text = StringTable.LoadText570(),
 				ClientSize = new Size(590, 245),
-				BackColor = Bg,
+				BackColor = BackgroundColor,
 				ForeColor = TextMain,
 				StartPosition = FormStartPosition.CenterParent,
 				FormBorderStyle = FormBorderStyle.FixedDialog,
@@ -499,10 +493,10 @@ this,
 					BorderStyle = BorderStyle.FixedSingle
 				};
 				AddLabel(holder.dialog, StringTable.LoadText571(), SectionCardPadding, 137, Color.FromArgb(225, 165, 75), 8f);
-				StyledButton copyButton = this.CreateButton(StringTable.LoadText559(), 120);
+				AnimatedButton copyButton = this.CreateButton(StringTable.LoadText559(), 120);
 				copyButton.Location = new Point(318, 183);
 				copyButton.Click += handler.CopyToClipboard;
-				StyledButton confirmButton = this.CreateButton(StringTable.LoadText524(), 120);
+				AnimatedButton confirmButton = this.CreateButton(StringTable.LoadText524(), 120);
 				confirmButton.Location = new Point(450, 183);
 				confirmButton.Click += handler.Confirm;
 				holder.dialog.Controls.Add(handler.key);
@@ -516,25 +510,25 @@ this,
 				}
 			}
 		}
-		private PageCategory CreateCategoryTabs(string label, IEnumerable<string> values) {
-			PageCategory c = new PageCategory(this.motion,
+		private PillStrip CreateCategoryTabs(string label, IEnumerable<string> values) {
+			PillStrip c = new PillStrip(this.motion,
 true
 ) {
-				BackColor = Bg,
+				BackColor = BackgroundColor,
 				AccessibleName = StringTable.LoadText572()
 			};
-			c.AddOption(label,
+			c.AddPill(label,
 100,
  30);
 			// The "all" label is added first, followed by each distinct category once in its
 			// incoming order; the label stays selected at the start so no filter is active.
 			foreach (string item in values.Distinct(
 )) {
-				c.AddOption(item,
+				c.AddPill(item,
 120,
  30);
 			}
-			c.SelectOption(label);
+			c.SelectByCaption(label);
 			return c;
 		}
 		private void BuildCompareDialog(List<SettingDefinition> allTweaks) {
@@ -576,7 +570,7 @@ new TweakState {
   this.content.ClientSize.Width - 4)),
 				Anchor = (
 AnchorStyles.Top),
-				BackColor = Bg,
+				BackColor = BackgroundColor,
 				WrapContents = true,
 				FlowDirection = FlowDirection.LeftToRight,
 				Margin = Padding.Empty,
@@ -607,7 +601,7 @@ FontLoader.GetFont(
 controller.allTweaks.Select<SettingDefinition, string>(GetTweakGroup)
  .OrderBy<string, string>(KeepLabel));
 			content.Controls.Add(controller.category);
-			controller.risk = new DarkComboBox {
+			controller.risk = new StyledComboBox {
 				Width = 112,
 				Font = FontLoader.GetFont(
 8.5f, FontStyle.Regular),
@@ -624,7 +618,7 @@ controller.allTweaks.Select<SettingDefinition, string>(GetTweakGroup)
 			});
 			controller.risk.SelectedIndex = 0;
 			flow.Controls.Add(controller.risk);
-			controller.stateFilter = new DarkComboBox {
+			controller.stateFilter = new StyledComboBox {
 				Width = 178,
 				Font = FontLoader.GetFont(
 8.1f, FontStyle.Regular),
@@ -654,7 +648,7 @@ controller.allTweaks.Select<SettingDefinition, string>(GetTweakGroup)
 			controller.cancel.Margin = new Padding(0, 0, 0, 6);
 			controller.cancel.Enabled = false;
 			flow.Controls.Add(controller.cancel);
-			StyledButton back = CreateButton(StringTable.LoadText507(),
+			AnimatedButton back = CreateButton(StringTable.LoadText507(),
 138
 );
 			back.Margin = new Padding(
@@ -665,7 +659,7 @@ controller.allTweaks.Select<SettingDefinition, string>(GetTweakGroup)
 );
 			back.Click += OnReloadTweaksClicked;
 			flow.Controls.Add(back);
-			StyledButton restore = CreateButton(StringTable.LoadText588(), 125);
+			AnimatedButton restore = CreateButton(StringTable.LoadText588(), 125);
 			restore.Margin = new Padding(0,
 0,
 10,

@@ -11,9 +11,6 @@ namespace App
 {
     internal sealed partial class MainForm : Form
     {
-        [DllImport("dwmapi.dll")]
-        private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attribute, ref int value, int size);
-
         private void RunBenchmark()
         {
             var previous = Cursor; Cursor = Cursors.WaitCursor;
@@ -241,7 +238,7 @@ namespace App
 
         private static Panel CreatePanel(int width, int height, int left, int top)
         {
-            return new Checklist.RoundedPanel
+            return new CardPanel
             {
                 Size = new Size(width, height), Location = new Point(left, top),
                 BackColor = Panel
@@ -260,14 +257,14 @@ namespace App
             return label;
         }
 
-        private ValueTrack AddSlider(Control parent, string name, int left, int top, int min, int max, int value, Action<int> change)
+        private Slider2 AddSlider(Control parent, string name, int left, int top, int min, int max, int value, Action<int> change)
         {
             var state = new SliderLabelUpdater();
             state.name = name;
             state.change = change;
             state.Form = this;
             state.label = AddLabel(parent, state.name + StringTable.LoadText650() + value, left, top, TextMuted, 9.5f);
-            state.track = new ValueTrack(motion)
+            state.track = new Slider2(motion)
             {
                 Location = new Point(left - 4, top + 16), Size = new Size(410, 40),
                 Minimum = min, Maximum = max, Value = value, BackColor = Panel,
@@ -279,18 +276,18 @@ namespace App
             return state.track;
         }
 
-        private StyledButton CreateButton(string text, int width)
+        private AnimatedButton CreateButton(string text, int width)
         {
-            return new StyledButton
+            return new AnimatedButton
             {
                 Motion = motion, Text = text, Width = width, Height = 34, ForeColor = TextMain,
                 Cursor = Cursors.Hand, Font = FontLoader.GetFontByName(9, StringTable.LoadText456())
             };
         }
 
-        private StyledButton CreateButtonWithHeight(string text, int width, int height)
+        private AnimatedButton CreateButtonWithHeight(string text, int width, int height)
         {
-            StyledButton result = CreateButton(text, width); result.Height = height; result.FlatAppearance.BorderSize = 0;
+            AnimatedButton result = CreateButton(text, width); result.Height = height; result.FlatAppearance.BorderSize = 0;
             result.BackColor = Color.Transparent; return result;
         }
 
@@ -359,7 +356,7 @@ namespace App
                 };
                 state.thickness = AddLabel(darkTitle.dialog, StringTable.LoadText652(), 203, 319, TextMuted, 8.5f);
                 state.thickness.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
-                state.slider = new ValueTrack(overlay) {
+                state.slider = new Slider2(overlay) {
                     Minimum = 2, Maximum = 28, Value = 12,
                     Location = new Point(199, 334), Size = new Size(260, 39), BackColor = BackgroundColor,
                     Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right, AccessibleName = StringTable.LoadText653() };

@@ -16,12 +16,6 @@ namespace App
 #region Interface
 sealed partial class MainForm : Form
 {
-    [DllImport("dwmapi.dll", CharSet = CharSet.Unicode)]
-    private static extern int DwmSetWindowAttribute(IntPtr handle,
-        int attribute,
-        ref int value,
-        int size);
-
     private void ShowOptimizerDialog()
     {
         Rectangle signalArea= Screen.FromControl(this).WorkingArea;
@@ -41,41 +35,27 @@ sealed partial class MainForm : Form
         {
             AttachHandleCreated(dialog);
             memoryLive = MemoryStatus.ReadMemoryStatus();
-            var canvas = new ContentPage(BackgroundColor) { Padding = new Padding(0, 0, 0, 15) };
-            var viewport = new SmoothScrollHost(canvas);
-            var game = BuildBackgroundCard(dialog);
-            var guard = CreateSettingsCard();
-            var tasks = CreateButton(StringTable.GetCachedString303(), 183);
-            tasks.Click += (signalSender,signalArgs) => ShowAllowlistDialog(dialog);
+            var handlers = new FooterLayoutHandlers { DataDirectoryHandler = new DataDirectoryHandler { Form = this, dialog = dialog } };
+            var canvas = handlers.canvas = new ContentPage(BackgroundColor) { Padding = new Padding(0, 0, 0, 15) };
+            handlers.viewport = new global::Checklist.PageWrapper(canvas);
+            var game = handlers.game = BuildBackgroundCard(dialog);
+            var guard = handlers.guard = CreateSettingsCard();
+            var tasks = handlers.tasks = CreateButton(StringTable.GetCachedString303(), 183);
+            tasks.Click += handlers.DataDirectoryHandler.OpenDataDirectory;
             canvas.Controls.AddRange(new Control[] { game, guard, tasks });
-            var actions = new Panel { Dock = DockStyle.Bottom, Height = 48, BackColor = BackgroundColor };
-            var close = CreateButton(StringTable.LoadText667(), 112);
+            var actions = handlers.footer = new Panel { Dock = DockStyle.Bottom, Height = 48, BackColor = BackgroundColor };
+            var close = handlers.close = CreateButton(StringTable.LoadText667(), 112);
             close.DialogResult = DialogResult.Cancel;
-            close.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             actions.Controls.Add(close);
             // The Close button is kept right-aligned by hand whenever the bottom bar resizes.
-            actions.Resize += (signalSender, signalArgs) => close.Left = actions.ClientSize.Width - SectionSidePadding - close.Width;
+            actions.Resize += handlers.LayoutClose;
             dialog.CancelButton = close;
-            dialog.Controls.AddRange(new Control[] { viewport, actions });
-            Action arrange = () =>
-            {
-                // The column is between 320 and SectionMaxWidth wide and centred. Left never goes
-                // below SectionSidePadding, and when the minimum of 320 is wider than the space,
-                // the canvas scrolls.
-                int listWidth = Math.Min(SectionMaxWidth, Math.Max(320,
-                    canvas.ClientSize.Width - SectionSidePadding * 2));
-                int left = SectionSidePadding + Math.Max(0,
-                    (canvas.ClientSize.Width - SectionSidePadding * 2 - listWidth) / 2);
-                game.Location = new Point(left, 0);
-                game.Width = listWidth;
-                guard.Location = new Point(left, game.Bottom + 15);
-                guard.Width = listWidth;
-                tasks.Location = new Point(left, guard.Bottom + 15);
-            };
-            canvas.SizeChanged += (signalSender,signalArgs) => arrange();
-            game.SizeChanged += (signalSender,signalArgs) => arrange();
+            dialog.Controls.AddRange(new Control[] { handlers.viewport, actions });
+            handlers.arrange = handlers.LayoutContent;
+            canvas.SizeChanged += handlers.OnArrange;
+            game.SizeChanged += handlers.OnGameResized;
             // Layout is run again on Shown, because DPI scaling has changed sizes by then.
-            dialog.Shown += (signalSender,signalArgs) => arrange();
+            dialog.Shown += handlers.RefreshViewport;
             dialog.ShowDialog(this);
         }
         finally { dialog.Dispose(); }
@@ -83,185 +63,114 @@ sealed partial class MainForm : Form
 
     Panel BuildBackgroundCard(Form owner)
     {
-        var card = CreatePanel(SectionMaxWidth, 405, 0, 0);
+        var panel = new ResourceModePanel { Form = this };
+        var card = panel.card = CreatePanel(SectionMaxWidth, 405, 0, 0);
         AddLabel(card, StringTable.GetCachedString6(), SectionCardPadding, 13, TextMain, 14);
-        var enabled = CreateCheckBox(StringTable.LoadText668(), settings.BackgroundResourceMode,
+        var enabled = panel.enabled = CreateCheckBox(StringTable.LoadText668(), settings.BackgroundResourceMode,
                             SectionCardPadding, 48);
-        var status = AddLabel(card, StringTable.GetCachedString38(), SectionCardPadding, 74,
+        panel.status = AddLabel(card, StringTable.GetCachedString38(), SectionCardPadding, 74,
                            Color.FromArgb(0x7D, 0xD2, 0x9B), 9);
-        var programs = AddLabel(card, StringTable.GetCachedString38(), SectionCardPadding, 97,
+        var programs = panel.programs = AddLabel(card, StringTable.GetCachedString38(), SectionCardPadding, 97,
                              TextMuted, 8.2f);
         programs.AutoSize = false;
         programs.Height = 34;
         programs.AutoEllipsis = true;
-        var disk = AddLabel(card, StringTable.LoadText669(), SectionCardPadding, 134,
+        var disk = panel.disk = AddLabel(card, StringTable.LoadText669(), SectionCardPadding, 134,
                          TextMuted, 8);
         disk.AutoSize = false;
         disk.Height = 34;
         disk.AutoEllipsis = true;
-        var options = CreateButton(StringTable.LoadText670(), 117);
+        var options = panel.options = CreateButton(StringTable.LoadText670(), 117);
         options.Height = 29;
-        var exclusions = CreatePanel(670, 86, SectionCardPadding, 170);
+        var exclusions = panel.exclusions = CreatePanel(670, 86, SectionCardPadding, 170);
         AddLabel(exclusions, StringTable.LoadText671(), 12, 8, TextMuted, 8.5f);
-        var exclusionsText = new HexTextBox {
+        var exclusionsText = panel.exclusionsText = new HexTextBox {
             Location = new Point(12, 29), Height = 27,
             Text = settings.BackgroundExclusions, BackColor = Panel,
             ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle,
             AccessibleName = StringTable.LoadText672()
         };
-        var save = CreateButton(StringTable.LoadText673(), 102);
+        var save = panel.save = CreateButton(StringTable.LoadText673(), 102);
         save.Height = 28;
         exclusions.Controls.AddRange(new Control[] { exclusionsText, save });
-        bool editExclusions = false;
         exclusions.Visible = false;
-        var modules = BuildGameModeCard();
-        var timer = BuildTimerCard(owner);
-        var memory = CreateMemoryCard(owner);
-        var programHint = new ToolTip();
+        var modules = panel.modules = BuildGameModeCard();
+        var timer = panel.timer = BuildTimerCard(owner);
+        var memory = panel.memory = CreateMemoryCard(owner);
+        panel.programHint = new ToolTip();
         card.Controls.AddRange(new Control[] {
             enabled, options, exclusions, modules, timer, memory
         });
-        Action update = () => {
-            status.ForeColor = settings.BackgroundResourceMode
-                ? Color.FromArgb(0x7D, 0xD2, 0x9B) : TextMuted;
-            programHint.SetToolTip(programs,programs.Text);
-            options.Enabled = settings.BackgroundResourceMode;
-            exclusions.Enabled = settings.BackgroundResourceMode;
-        };
-        GameModeUpdated += update;
-        // The handlers are detached on dispose, so the long-lived event does not keep a closed
+        // UpdateStatus shows the mode, the game state and the programs the manager lowered. The
+        // handlers are detached on dispose, so the long-lived event does not keep a closed
         // dialog's controls alive.
-        card.Disposed += (signalSender,signalArgs) => {
-            GameModeUpdated -= update;
-            programHint.Dispose();
-        };
-        enabled.CheckedChanged += (s, e) => {
-            // The guard stops a loop: the handler sets enabled.Checked itself below, which raises
-            // CheckedChanged again, and the value then already matches the setting.
-            if (settings.BackgroundResourceMode == enabled.Checked) return;
-            SetBackgroundResourceMode(enabled.Checked);
-            // The check box is set back from the setting, not from the click, so when
-            // SetBackgroundResourceMode leaves the mode unchanged the box shows the real state.
-            enabled.Checked = settings.BackgroundResourceMode;
-        };
-        bool arranging = false;
-        Action layout = () => {
-            // Setting card.Height below raises SizeChanged, which calls layout again; the flag
-            // makes that nested call return at once instead of recursing.
-            if (arranging) return;
-            arranging = true;
-            try {
-                int width = Math.Max(0,card.ClientSize.Width-SectionCardPadding*2);
-                options.Location = new Point(SectionCardPadding+Math.Max(0,width-options.Width),44);
-                enabled.Width = Math.Max(0,options.Left-SectionCardPadding-8);
-                programs.Width = disk.Width = width;
-                exclusions.Width = width;
-                exclusionsText.Width = Math.Max(0,exclusions.Width-36-save.Width);
-                save.Location = new Point(exclusionsText.Right+12,28);
-                // While the exclusions panel is hidden, the modules card moves up into its place,
-                // so the hidden panel leaves no gap.
-                int top = editExclusions ? exclusions.Bottom+15 : exclusions.Top;
-                modules.Location = new Point(SectionCardPadding,top);
-                timer.Location = new Point(SectionCardPadding,modules.Bottom+15);
-                memory.Location = new Point(SectionCardPadding,timer.Bottom+15);
-                int sectionCardHeight=memory.Bounds.Bottom+15;
-                // Height is assigned only when it differs, so a layout pass that changes nothing
-                // raises no SizeChanged.
-                if(card.Height!=sectionCardHeight) card.Height=sectionCardHeight;
-            }
-            finally { arranging = false; }
-        };
-        options.Click += (s, e) => {
-            editExclusions = !editExclusions;
-            exclusions.Visible = editExclusions;
-            layout();
-        };
-        save.Click += (s,e)=>{
-            settings.BackgroundExclusions=exclusionsText.Text.Trim();
-            settings.SaveAndNotify();
-            update();
-        };
-        card.SizeChanged+=(signalSender,signalArgs)=>layout();
-        card.HandleCreated+=(signalSender,signalArgs)=>layout();
-        layout();
-        update();
+        panel.update = panel.UpdateStatus;
+        GameModeUpdated += panel.update;
+        card.Disposed += panel.UnsubscribeAndDispose;
+        enabled.CheckedChanged += panel.ToggleResourceMode;
+        // ArrangeControls guards itself against the resize events its own bounds changes raise.
+        panel.layout = panel.ArrangeControls;
+        options.Click += panel.ToggleExclusionEditing;
+        save.Click += panel.SaveExclusions;
+        card.SizeChanged += panel.OnExclusionsResized;
+        modules.SizeChanged += panel.OnModulesResized;
+        panel.layout();
+        panel.update();
         return card;
     }
 
     Panel BuildGameModeCard()
     {
-        var card = CreatePanel(500, 242, 0, 0);
+        var layout = new CardLayout { Form = this };
+        var card = layout.card = CreatePanel(500, 242, 0, 0);
         AddLabel(card, StringTable.LoadText674(), 14, 12, TextMain, 10);
-        var toggle = CreateCheckBox(StringTable.LoadText675(),
+        var toggle = layout.toggle = CreateCheckBox(StringTable.LoadText675(),
                             settings.GameLowerPriority, 14, 39);
         toggle.Width = 390;
-        toggle.CheckedChanged += (signalSender, signalArgs) => {
-            settings.GameLowerPriority = toggle.Checked;
-            settings.SaveAndNotify();
-        };
+        toggle.CheckedChanged += layout.ToggleLowerPriority;
         card.Controls.Add(toggle);
-        var standby = AddLabel(card, StringTable.LoadText676(), 14, 191, TextMuted, 8.5f);
-        LoadInBackground<long?>(card, MemoryStatus.ReadWmiTotal,
-            value => {
-                // The total is appended only on success. A null result leaves the label unchanged,
-                // and on failure the label shows the exception message.
-                if (value != null) standby.Text += MemoryStatus.FormatGigabytes(value.Value);
-            }, exception => standby.Text = exception.Message);
-        var values = new[] { 1, 2, 4 };
+        var standby = layout.standby = AddLabel(card, StringTable.LoadText676(), 14, 191, TextMuted, 8.5f);
+        LoadInBackground<long?>(card, MemoryStatus.ReadWmiTotal, layout.ShowStandbyMemory, layout.ShowStandbyError);
+        var values = layout.values = new[] { 1, 2, 4 };
         var names = new[] { StringTable.LoadText677(), StringTable.LoadText678(), StringTable.LoadText679() };
-        var labels = new Label[3];
-        var selectors = new FlatCheckBox[3];
+        var labels = layout.labels = new Label[3];
+        var selectors = layout.selectors = new FlatCheckBox[3];
         for (int i = 0; i < values.Length; i++) {
-            int flag = values[i];
             // Each check box maps to one bit of GameModules: 1, 2 or 4. Checking sets the bit and
             // unchecking clears it, leaving the other bits alone.
             var check = selectors[i] = CreateCheckBox(names[i],
-                (settings.GameModules & flag) != 0, 14, 66 + i * 40);
+                (settings.GameModules & values[i]) != 0, 14, 66 + i * 40);
             check.Width = 370;
             labels[i] = AddLabel(card, StringTable.GetCachedString5(), 34, 88 + i * 40, TextMuted, 8.5f);
             labels[i].AutoSize = false;
             labels[i].Height = 19;
             labels[i].AutoEllipsis = true;
             card.Controls.Add(check);
-            check.CheckedChanged += (signalSender, signalArgs) => {
-                settings.GameModules = check.Checked
-                    ? settings.GameModules | flag
-                    : settings.GameModules & ~flag;
-                settings.SaveAndNotify();
-            };
+            check.CheckedChanged += new GameModuleToggle { Layout = layout, flag = values[i], check = check }.OnToggled;
         }
-        var captures = CreateButton(StringTable.LoadText680(), 145);
+        var captures = layout.captures = CreateButton(StringTable.LoadText680(), 145);
         captures.Location = new Point(14, 211);
         captures.Height = 26;
         captures.Click += OnShowStatusClicked;
         card.Controls.Add(captures);
-        var selectModules = CreateButton(StringTable.LoadText681(), 218);
+        var selectModules = layout.selectModules = CreateButton(StringTable.LoadText681(), 218);
         selectModules.Click += OnResetSettingsClicked;
         card.Controls.Add(selectModules);
-        // update sets Checked from the settings, which raises CheckedChanged and saves values that
-        // are already stored. It is raised through GameModeUpdated and once at creation.
-        Action update = () => {
-            toggle.Checked = settings.GameLowerPriority;
-            for (int i = 0; i < values.Length; i++)
-                selectors[i].Checked = (settings.GameModules & values[i]) != 0;
-        };
-        GameModeUpdated += update;
-        card.Disposed += (signalSender, signalArgs) => GameModeUpdated -= update;
-        var hints = new ToolTip();
-        card.Disposed += (signalSender, signalArgs) => hints.Dispose();
+        // UpdateModules syncs the boxes from the settings and shows the running manager's module
+        // states. It is raised through GameModeUpdated and once at creation.
+        layout.update = layout.UpdateModules;
+        GameModeUpdated += layout.update;
+        card.Disposed += layout.UnsubscribeGameMode;
+        layout.hints = new ToolTip();
+        card.Disposed += layout.DisposeHints;
         // The tooltip follows each label's text, because the ellipsis can cut long text.
         foreach(var label in labels.Concat(new[]{standby}))
-            label.TextChanged+=(s,a)=>{
-                hints.SetToolTip(label,label.Text);
-            };
-        Action resize = () => {
-            foreach (var label in labels)
-                label.Width = Math.Max(0, card.ClientSize.Width - label.Left - 14);
-        };
-        card.Resize += (signalSender,signalArgs)=>resize();
-        card.HandleCreated+=(signalSender, signalArgs) => resize();
-        resize();
-        update();
+            label.TextChanged += new TooltipBinding { Layout = layout, label = label }.ApplyTooltip;
+        layout.resize = layout.ArrangeControls;
+        card.Resize += layout.OnCardResized;
+        card.HandleCreated += layout.OnResizeRequested;
+        layout.resize();
+        layout.update();
         return card;
     }
 
@@ -301,30 +210,18 @@ sealed partial class MainForm : Form
         measure.Height = 29;
         card.Controls.Add(toggle);
         card.Controls.Add(measure);
-        Action read = () => {
-            toggle.Checked = settings.HoldTimerResolution;
-            scope.Text = timerError ?? string.Empty;
-        };
-        TimerUpdated += read;
-        card.Disposed += (signalSender, signalArgs) => { TimerUpdated -= read; };
-        // Returns early when the box already matches the setting, so setting toggle.Checked from
-        // read() after a TimerUpdated event does not save again or re-apply the timer resolution.
-        toggle.CheckedChanged += (signalSender, signalArgs) => {
-            if (settings.HoldTimerResolution == toggle.Checked) return;
-            settings.HoldTimerResolution = toggle.Checked;
-            settings.SaveAndNotify();
-            ApplyTimerResolution();
-            read();
-        };
-        measure.Click += (signalSender,signalArgs) =>
-            MeasureTimerResolution(owner);
-        Action arrange = () => {
-            int width = Math.Max(0,card.ClientSize.Width-SectionCardPadding*2);
-            toggle.Width = width;
-            measure.Location = new Point(SectionCardPadding+Math.Max(0,width-measure.Width),13);
-        };
-        card.Resize += (signalSender,signalArgs)=>arrange();
-        arrange(); read();
+        var panel = new TimerPanel { Host = this, owner = owner, card = card, requested = requested, actual = actual,
+            scope = scope, toggle = toggle, measure = measure };
+        panel.read = panel.RefreshTimerInfo;
+        TimerUpdated += panel.read;
+        card.Disposed += panel.UnsubscribeTimer;
+        // Returns early when the box already matches the setting, so syncing the box from read()
+        // does not save again or re-apply the timer resolution.
+        toggle.CheckedChanged += panel.OnHoldChanged;
+        measure.Click += panel.OnMeasureClicked;
+        panel.arrange = panel.LayoutControls;
+        card.Resize += panel.OnArrangeRequested;
+        panel.arrange(); panel.read();
         return card;
     }
 
@@ -403,28 +300,14 @@ sealed partial class MainForm : Form
             memoryAutoError = null;
             memoryChanged?.Invoke();
         }
-        var worker = new BackgroundWorker();
-        worker.DoWork += (sender, args) => args.Result = CloseBackgroundPrograms(approved, exclusions);
-        Action<RunWorkerCompletedEventArgs> complete = completed => {
-            // memoryBusy is cleared before the version check, so a run that is out of date still
-            // frees the next cleanup.
-            memoryBusy = false;
-            if (version != autoCloseVersion) return;
-            if (automatic) {
-                memoryAutoRunning = false;
-                memoryAutoCompleted = completed.Error == null;
-                memoryAutoError = completed.Error == null ? null : completed.Error.Message;
-            }
-            RecordMemoryMeasurement(action, before);
-        };
-        worker.RunWorkerCompleted += (sender, args) => {
-            worker.Dispose();
-            // BackgroundWorker raises RunWorkerCompleted on the thread it was started from, so the
-            // state is marshalled back to the UI thread only if that thread was not the UI thread.
-            if (InvokeRequired) BeginInvoke(complete, args);
-            else complete(args);
-        };
-        worker.RunWorkerAsync();
+        // The worker clears the standby list and, on automatic runs, closes the approved programs;
+        // its result is applied back on the UI thread.
+        var cleaner = new MemoryCleanWorker { Host = this, automatic = automatic, before = before, action = action,
+            approved = approved, exclusions = exclusions, version = version, worker = new BackgroundWorker() };
+        cleaner.complete = cleaner.ApplyResult;
+        cleaner.worker.DoWork += cleaner.DoWork;
+        cleaner.worker.RunWorkerCompleted += cleaner.OnWorkerCompleted;
+        cleaner.worker.RunWorkerAsync();
     }
 
     private void RecordMemoryMeasurement(string action, MemoryStatus before, MemoryStatus after = null)
@@ -525,15 +408,9 @@ sealed partial class MainForm : Form
 
     private void RegisterPage(ContentPage page, string tab, string file, string displayed)
     {
-        page.RefreshOnShow = () => LoadInBackground<string>(page,
-            () => ReadConfigValue(file),
-            path => {
-                // The page is rebuilt only when the file path now found differs from the one it
-                // shows, compared without regard to case. Read errors are ignored.
-                if (!string.Equals(path, displayed, StringComparison.OrdinalIgnoreCase))
-                    RefreshOnUiThread(tab);
-            },
-            error => { });
+        // The page is rebuilt (or dropped from the cache) only when the file path now found differs
+        // from the one it shows, compared without regard to case. Read errors are ignored.
+        page.RefreshOnShow = new ConfigLoader { Host = this, page = page, tab = tab, file = file, displayed = displayed }.Load;
     }
 
     private void ConfigureFromPath(string path)
@@ -545,8 +422,11 @@ sealed partial class MainForm : Form
 
     private string PickInstallation(IWin32Window owner)
     {
-        List<Install> installations = Install.GetAllInstalls();
-        var dialog=new Form{Text=StringTable.LoadText695(), ClientSize=new Size(650,344),
+        var items = new InstallationList { installations = Install.GetAllInstalls() };
+        List<Install> installations = items.installations;
+        var holder = new PathDialogHolder();
+        var picker = new InstallationPicker { DialogHolder = holder, InstallationItems = items };
+        var dialog=holder.dialog=new Form{Text=StringTable.LoadText695(), ClientSize=new Size(650,344),
             BackColor=BackgroundColor, ForeColor=TextMain, MinimumSize=new Size(440,305),
             Font=Font, StartPosition=FormStartPosition.CenterParent, ShowInTaskbar=false,
             AutoScaleDimensions=new SizeF(96f,96f), AutoScaleMode=AutoScaleMode.Dpi,
@@ -563,9 +443,10 @@ sealed partial class MainForm : Form
                 IntegralHeight = false, AccessibleName = StringTable.LoadText698() };
             foreach (Install installation in installations)
             {
+                var filter = new InstallationFilter { Picker = picker, DialogHolder = holder, InstallationItems = items, installation = installation };
                 string missing = string.Join(StringTable.GetCachedString295(),
                     new[] { StringTable.LoadText511(), StringTable.LoadText561() }
-                        .Where(name => installation.FindConfigFile(name) == null));
+                        .Where(filter.IsUnlisted));
                 list.Items.Add(installation.Label + (missing.Length == 0
                     ? StringTable.GetCachedString38() : StringTable.LoadText699() + missing));
             }
@@ -596,39 +477,23 @@ sealed partial class MainForm : Form
             table.Controls.Add(list, 0, 1);
             table.Controls.Add(buttons, 0, 2);
             dialog.Controls.Add(table);
-            string selected = null;
-            Action<string> accept = path => {
-                selected = path;
-                dialog.DialogResult = DialogResult.OK;
-            };
+            picker.list = list; picker.use = use;
+            // A picked path is checked before the dialog closes; an invalid one keeps it open.
+            picker.accept = picker.SelectPath;
             use.Enabled = false;
-            list.SelectedIndexChanged += (sender, args) => use.Enabled = list.SelectedIndex >= 0;
-            use.Click += (sender, args) => {
-                // The list items are added in the same order as installations, so SelectedIndex
-                // indexes that list directly.
-                if (list.SelectedIndex >= 0) accept(installations[list.SelectedIndex].Path);
-            };
-            list.DoubleClick += (sender, args) => {
-                if (list.SelectedIndex >= 0) accept(installations[list.SelectedIndex].Path);
-            };
-            browse.Click += (sender, args) => {
-                using (var folder = new FolderBrowserDialog())
-                {
-                    if (folder.ShowDialog(dialog) == DialogResult.OK) accept(folder.SelectedPath);
-                }
-            };
-            openFile.Click += (sender, args) => {
-                using (var file = new OpenFileDialog())
-                {
-                    if (file.ShowDialog(dialog) == DialogResult.OK)
-                        accept(Path.GetDirectoryName(file.FileName));
-                }
-            };
+            list.SelectedIndexChanged += picker.OnSelectionChanged;
+            // The list items are added in the same order as installations, so SelectedIndex
+            // indexes that list directly.
+            use.Click += picker.OnItemActivated;
+            list.DoubleClick += picker.OnListDoubleClick;
+            browse.Click += picker.OnBrowseFolder;
+            openFile.Click += picker.OnOpenFile;
             // A single installation is preselected, which also enables Use through
             // SelectedIndexChanged.
             if (installations.Count == 1) list.SelectedIndex = 0;
             dialog.AcceptButton = use;
             if (dialog.ShowDialog(owner) != DialogResult.OK) return null;
+            string selected = picker.selected;
             settings.ConfigPath = selected;
             settings.SaveAndNotify();
             // Cached pages built from the previous installation's files are dropped so they are

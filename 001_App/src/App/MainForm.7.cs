@@ -10,8 +10,6 @@ using TweakGuard;
 
 namespace App {
 internal sealed partial class MainForm : Form {
-    [System.Runtime.InteropServices.DllImport("dwmapi.dll", PreserveSig=true)]
-    private static extern int DwmSetWindowAttribute(IntPtr hwnd,int attr,ref int value,int size);
     private static string JoinFlags(SettingDefinition tweak){
         string separator=StringTable.GetCachedString37();
         // Nulls are filtered out so only the flags that apply are joined. Restart wording is
@@ -89,7 +87,7 @@ internal sealed partial class MainForm : Form {
         var holder=new RestoreDialogHolder();
         // The size is capped at two thirds of the working area of the screen holding this form, so
         // on small screens it shrinks below the fixed size, down to the minimum size.
-        using(holder.dialog=new Form {Text=StringTable.LoadText744(),ClientSize=new Size(Math.Min(885,area.Width*2/3),Math.Min(526,area.Height*2/3)),MinimumSize=new Size(445,340),AutoScaleDimensions=new SizeF(96f,96f),AutoScaleMode=AutoScaleMode.Dpi,BackColor=Bg,ForeColor=TextMain,Font=Font,StartPosition=FormStartPosition.CenterParent,ShowInTaskbar=false,MinimizeBox=false}) {
+        using(holder.dialog=new Form {Text=StringTable.LoadText744(),ClientSize=new Size(Math.Min(885,area.Width*2/3),Math.Min(526,area.Height*2/3)),MinimumSize=new Size(445,340),AutoScaleDimensions=new SizeF(96f,96f),AutoScaleMode=AutoScaleMode.Dpi,BackColor=BackgroundColor,ForeColor=TextMain,Font=Font,StartPosition=FormStartPosition.CenterParent,ShowInTaskbar=false,MinimizeBox=false}) {
         var handler=new RestoreWorkerHandler {DialogHolder=holder,State=state};
         using(handler.worker=new BackgroundWorker()) {
         var panel=new TweakListPanel {WorkerHandler=handler,DialogHolder=holder,State=state};
@@ -139,7 +137,7 @@ internal sealed partial class MainForm : Form {
         if(Guard!=null) Guard.Paused=true;
         try{
         var closer=new CloseHandler();
-        using(closer.dialog=new Form {Text=StringTable.GetCachedString753(),ClientSize=new Size(690,385),BackColor=Bg,ForeColor=TextMain,Font=Font,StartPosition=FormStartPosition.CenterParent}) {
+        using(closer.dialog=new Form {Text=StringTable.GetCachedString753(),ClientSize=new Size(690,385),BackColor=BackgroundColor,ForeColor=TextMain,Font=Font,StartPosition=FormStartPosition.CenterParent}) {
         var exporter=new ExportWorker {CloseHandler=closer};
         using(exporter.worker=new BackgroundWorker {WorkerReportsProgress=true}) {
         var panel=new ExportPanel {Worker=exporter,CloseHandler=closer,Host=this};
@@ -167,7 +165,7 @@ internal sealed partial class MainForm : Form {
         // The path argument is overwritten straight away by the stored config value.
         pathHolder.path=ReadConfigValue(StringTable.LoadText511());
         var holder=new ExportDialogHolder2();
-        using(holder.dialog=new Form {Text=StringTable.GetCachedString755(),ClientSize=new Size(820,611),BackColor=Bg,ForeColor=TextMain,Font=Font,StartPosition=FormStartPosition.CenterParent,ShowInTaskbar=false}) {
+        using(holder.dialog=new Form {Text=StringTable.GetCachedString755(),ClientSize=new Size(820,611),BackColor=BackgroundColor,ForeColor=TextMain,Font=Font,StartPosition=FormStartPosition.CenterParent,ShowInTaskbar=false}) {
         var panel=new ConfigPanel {DialogHolder=holder,PathHolder=pathHolder};
         AddLabel(holder.dialog,StringTable.GetCachedString756(),SectionCardPadding,17,TextMuted,9f);
         var selectDefaults=CreateButton(StringTable.GetCachedString757(),144); selectDefaults.Location=new Point(SectionCardPadding,45); holder.dialog.Controls.Add(selectDefaults);
@@ -240,7 +238,7 @@ internal sealed partial class MainForm : Form {
     }
     private void ShowConfigLog(){
         var handler=new DialogHandler {owner2=this};
-        using(handler.dialog=new Form {Text=StringTable.LoadText454(),ClientSize=new Size(695,453),BackColor=Bg,ForeColor=TextMain,Font=Font,StartPosition=FormStartPosition.CenterParent,ShowInTaskbar=false}) {
+        using(handler.dialog=new Form {Text=StringTable.LoadText454(),ClientSize=new Size(695,453),BackColor=BackgroundColor,ForeColor=TextMain,Font=Font,StartPosition=FormStartPosition.CenterParent,ShowInTaskbar=false}) {
         var reader=new ConfigReadWorker {owner16=handler};
         AddLabel(handler.dialog,StringTable.GetCachedString782(),SectionCardPadding,SectionCardPadding,TextMuted,9.5f);
         ApplyDpiScaling(handler.dialog);
@@ -261,7 +259,7 @@ internal sealed partial class MainForm : Form {
     }
     private void ShowImportDialog(Form owner){
         var holder=new ImportDialogHolder();
-        using(holder.dialog=new Form {Text=StringTable.GetCachedString785(),ClientSize=new Size(680,470),BackColor=Bg,ForeColor=TextMain,Font=Font,StartPosition=FormStartPosition.CenterParent,ShowInTaskbar=false}) {
+        using(holder.dialog=new Form {Text=StringTable.GetCachedString785(),ClientSize=new Size(680,470),BackColor=BackgroundColor,ForeColor=TextMain,Font=Font,StartPosition=FormStartPosition.CenterParent,ShowInTaskbar=false}) {
         var handlers=new ImportHandlers {owner17=holder};
         AddLabel(holder.dialog,StringTable.GetCachedString786(),SectionCardPadding,SectionCardPadding,TextMuted,8.5f);
         ApplyDpiScaling(holder.dialog);
@@ -281,10 +279,10 @@ internal sealed partial class MainForm : Form {
         // a message rather than propagating.
         try{
         var holder=new SettingsDialogHolder();
-        using(holder.dialog=new Form {Text=StringTable.GetCachedString788(),ClientSize=new Size(510,195),BackColor=Bg,ForeColor=TextMain,Font=Font,StartPosition=FormStartPosition.CenterParent,ShowInTaskbar=false}) {
+        using(holder.dialog=new Form {Text=StringTable.GetCachedString788(),ClientSize=new Size(510,195),BackColor=BackgroundColor,ForeColor=TextMain,Font=Font,StartPosition=FormStartPosition.CenterParent,ShowInTaskbar=false}) {
         var theme=new ThemeHandlers {owner19=holder};
         AddLabel(holder.dialog,StringTable.GetCachedString789(),SectionCardPadding,19,TextMuted,8.5f);
-        theme.choices=new DarkComboBox {Location=new Point(SectionCardPadding,56),Width=296};
+        theme.choices=new StyledComboBox {Location=new Point(SectionCardPadding,56),Width=296};
         var modes=DisplayModes.GetAvailableModes();
         theme.current=DisplayModes.GetCurrentMode();
         theme.choices.Items.AddRange(modes.Cast<object>().ToArray());

@@ -119,9 +119,6 @@ namespace App
             { StringTable.GetCachedString1041(), StringTable.GetCachedString1042() }
         };
 
-        [DllImport("dwmapi.dll")]
-        private static extern int DwmSetWindowAttribute(nint hwnd, int attribute, ref int value, int size);
-
         private void OnExitClicked(object sender, EventArgs e)
         {
             ShowDriverDialog(false);
@@ -130,7 +127,7 @@ namespace App
         private void OnLoadSettingsClicked(object sender, EventArgs e)
         {
             ShowPage(StringTable.GetCachedString296());
-            ShowToolPane(StringTable.GetCachedString302());
+            SelectUtilitySection(StringTable.GetCachedString302());
         }
 
         private void OnRefreshClicked(object sender, EventArgs e)
@@ -321,7 +318,7 @@ namespace App
 
         private void OnShowStatusClicked(object sender, EventArgs e)
         {
-            OpenSystemPage(StringTable.GetCachedString372(), StringTable.GetCachedString38());
+            OpenTarget(StringTable.GetCachedString372(), StringTable.GetCachedString38());
         }
 
         private void OnResetSettingsClicked(object sender, EventArgs e)
@@ -380,7 +377,7 @@ namespace App
             e.Result = outcomes;
         }
 
-        private static bool IsAppliedOrRestorable(TweakOutcome outcome) { return outcome.Applied || (outcome.Action == OutcomeAction.Restore && outcome.Record != null); }
+        private static bool IsAppliedOrRestorable(TweakOutcome outcome) { return outcome.Applied || (outcome.Action == TweakAction.Restore && outcome.Record != null); }
         private static bool IsUnrecorded(TweakOutcome outcome) { return outcome.Record == null; }
         private static string GetTweakName(TweakOutcome outcome) { return outcome.Tweak.Name; }
         private static object GetPairText(KeyValuePair<string, string> pair) { return pair.Key + StringTable.GetCachedString856() + pair.Value; }
@@ -416,7 +413,7 @@ namespace App
         {
             public ContentPage page;
             public CardPanel column;
-            public PageCategory nav;
+            public PillStrip nav;
             public Panel frame;
             public Dictionary<string, Control> panes;
             public Action<string> show;
@@ -435,12 +432,12 @@ namespace App
                 {
                     // Any key that matches none of the named panes falls through to the drivers
                     // pane, so an unknown key still gets a pane and is cached under that key.
-                    if (key == StringTable.GetCachedString299()) { control = owner7.CreateFilesPane(); }
-                    else if (key == StringTable.GetCachedString300()) { control = owner7.CreateProgramsPane(); }
-                    else if (key == StringTable.GetCachedString301()) { control = owner7.CreateRestorePointsPane(); }
-                    else if (key == StringTable.GetCachedString302()) { control = owner7.CreateTweaksPane(); }
+                    if (key == StringTable.GetCachedString299()) { control = owner7.BuildCleanupPage(); }
+                    else if (key == StringTable.GetCachedString300()) { control = owner7.BuildRestorePointsPage(); }
+                    else if (key == StringTable.GetCachedString301()) { control = owner7.BuildOptimizationsPage(); }
+                    else if (key == StringTable.GetCachedString302()) { control = owner7.BuildDriversPage(); }
                     else if (key == StringTable.GetCachedString303()) { control = new OptimizationForm(owner7.settings.DataDirectory, true); }
-                    else { control = owner7.CreateDriversPane(); }
+                    else { control = owner7.BuildPackagesPage(); }
                     // The new pane stays hidden until it is docked and added, and is shown only at
                     // the end of this method.
                     control.Hide();
@@ -459,7 +456,7 @@ namespace App
             /// The nav selection is set first and the pane is then shown directly. This does not
             /// depend on the selection raising an event.
             /// </summary>
-            public void NavigateTo(string key) { nav.SelectItem(key); show(key); }
+            public void NavigateTo(string key) { nav.SelectByCaption(key); show(key); }
 
             public void LayoutPage()
             {
@@ -475,7 +472,7 @@ namespace App
                 // 96 DPI is the scale-1 baseline, so 120 DPI gives 1.25.
                 float scale = DrawingHelpers.GetDpi(owner7) / 96f;
                 nav.Top = owner7.GetBodyTop(page);
-                nav.LayoutItems(width, 34);
+                nav.FitToWidth(width, 34);
                 // The gap under the nav is 18 logical pixels. At 144 DPI, scale is 1.5, so the gap
                 // is 27 pixels.
                 int frameTop = nav.Bottom + (int)Math.Round(18f * scale);
@@ -512,7 +509,7 @@ namespace App
         private sealed class AsyncLoadContext<TResult>
         {
             public Action ready;
-            public ToolView view;
+            public ResultPanel view;
             public Action<TResult> show;
 
             /// <summary>
@@ -531,7 +528,7 @@ namespace App
 
         private sealed partial class FilesPage
         {
-            public ToolView view;
+            public ResultPanel view;
             public Button system;
             public ScanResult plan;
             public bool recycle;
@@ -556,14 +553,14 @@ namespace App
             public void OnSelectionChanged(object sender, EventArgs e)
             {
                 // The system-page button is enabled only for a selection that has a native page.
-                CleanupCategory selected = view.GetSelected<CleanupCategory>(); system.Enabled = selected != null && selected.NativePage != null;
+                CleanupCategory selected = view.GetSelectedTag<CleanupCategory>(); system.Enabled = selected != null && selected.NativePage != null;
                 if (selected != null) { view.Detail.Text = selected.Hint; }
             }
 
             public void OnOpenFolderClicked(object sender, EventArgs e)
             {
-                CleanupCategory selected = view.GetSelected<CleanupCategory>();
-                if (selected != null && selected.NativePage != null) { mainForm.OpenSystemPage(selected.NativePage, StringTable.GetCachedString38()); AuditLog.Append(mainForm.settings.DataDirectory, StringTable.GetCachedString299(), selected.Name, StringTable.GetNativePageNote()); }
+                CleanupCategory selected = view.GetSelectedTag<CleanupCategory>();
+                if (selected != null && selected.NativePage != null) { mainForm.OpenTarget(selected.NativePage, StringTable.GetCachedString38()); AuditLog.Append(mainForm.settings.DataDirectory, StringTable.GetCachedString299(), selected.Name, StringTable.GetNativePageNote()); }
             }
 
             public void OnCleanClicked()
@@ -575,20 +572,20 @@ namespace App
                 // recycle items.
                 if (state.current == null || state.current.Files.Count + state.current.RecycleItems == 0) { return; }
                 string ids = string.Join(StringTable.GetCachedString131(), view.List.CheckedItems.Cast<ListViewItem>().Select(state.BuildRowText));
-                if (!mainForm.ConfirmAction(StringTable.GetCachedString309(), ids + StringTable.GetCleanSizeLabel() + FileScanner.FormatSize(state.current.Bytes) + StringTable.GetCleanFilesLabel()
+                if (!mainForm.Confirm(StringTable.GetCachedString309(), ids + StringTable.GetCleanSizeLabel() + FileScanner.FormatSize(state.current.Bytes) + StringTable.GetCleanFilesLabel()
                     + state.current.Files.Count + StringTable.GetCleanRecycleLabel() + state.current.RecycleItems + StringTable.GetCleanConfirmEnd())) { return; }
                 // The recycle bin is emptied only if its category was part of the scan, the plan
                 // has items in it, and the user confirms a second prompt. The prompt is not shown
                 // when the first two conditions fail.
                 state.UseRecycleBin = recycle && state.current.RecycleItems > 0
-                    && mainForm.ConfirmAction(StringTable.GetCachedString178(), StringTable.GetRecycleConfirmStart() + state.current.RecycleItems + StringTable.GetRecycleSizeLabel() + FileScanner.FormatSize(state.current.RecycleBytes) + StringTable.GetRecycleConfirmEnd());
+                    && mainForm.Confirm(StringTable.GetCachedString178(), StringTable.GetRecycleConfirmStart() + state.current.RecycleItems + StringTable.GetRecycleSizeLabel() + FileScanner.FormatSize(state.current.RecycleBytes) + StringTable.GetRecycleConfirmEnd());
                 // The user can decline the recycle prompt when only recycle items were found. In
                 // that case nothing is left to clean.
                 if (state.current.Files.Count == 0 && !state.UseRecycleBin) { return; }
                 // The plan is cleared before the background work starts, so a second click cannot
                 // run the same plan twice. The window handle is captured here on the UI thread.
                 state.owner = mainForm.Handle; plan = null;
-                mainForm.LoadInBackground<string>(view, state.BuildSummary, state.ShowDetail);
+                mainForm.LoadIntoView<string>(view, state.BuildSummary, state.ShowDetail);
             }
 
             public void StartScan(bool start)
@@ -605,7 +602,7 @@ namespace App
                 // The recycle flag records whether the recycle-bin category was among the checked
                 // rows. Cleaning reads this flag later.
                 recycle = renderer.ids.Contains(StringTable.GetCachedString178());
-                mainForm.LoadInBackground<ScanResult>(view, renderer.CreatePlan, renderer.ShowPlan);
+                mainForm.LoadIntoView<ScanResult>(view, renderer.CreatePlan, renderer.ShowPlan);
             }
 
             public void OnScanClicked(object sender, EventArgs e) { scan(false); }

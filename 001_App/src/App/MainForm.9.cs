@@ -23,7 +23,7 @@ var bb=bc+GetCachedString37()+FileScanner.FormatSize(this.current.Files.Where(ld
 if(ba.Text==GetCachedString178())bb=bc+GetCachedString37()+FileScanner.FormatSize(this.current.RecycleBytes);
 return bb;
 }
-public string BuildSummary()=>Page.mainForm.RunOperation(GetCachedString299(),CleanupActionName(),FormatTotal);
+public string BuildSummary()=>Page.mainForm.RunAndLog(GetCachedString299(),CleanupActionName(),FormatTotal);
 public void ShowDetail(string ba)
 {
 Page.view.Status.Text=CleanupDoneAt()+DateTime.Now.ToString(GetCachedString105());
@@ -56,7 +56,7 @@ return;
 }
 private sealed class HistoryPageContext
 {
-public ListPanel view;
+public ResultPanel view;
 public System.Windows.Forms.CheckBox order;
 public Button open;
 public InstalledProduct[] entries;
@@ -75,17 +75,17 @@ this.view.SetItems(bb.Select(ld=>new ListViewItem(new[]{ld.Name,ld.Publisher,ld.
 this.view.Status.Text=ProductsCountPrefix()+this.entries.Length+ProductsTotalLabel()+FileScanner.FormatSize(this.entries.Sum(ld=>ld.Bytes ?? 0))+ProductsTotalSuffix();
 return;
 }
-public void Reload()=>Host.LoadInBackground(view,InstalledProduct.GetInstalled,new Action<InstalledProduct[]>(SetEntries));
+public void Reload()=>Host.LoadIntoView(view,InstalledProduct.GetInstalled,new Action<InstalledProduct[]>(SetEntries));
 public void OnSelectionChanged(object ba,EventArgs bb)
 {
-var bc=view.GetSelected<InstalledProduct>();
+var bc=view.GetSelectedTag<InstalledProduct>();
 open.Enabled=bc!=null;
 view.Detail.Text=bc==null ? GetCachedString38() : bc.Name+GetCachedString131()+(bc.Product==null ? ProductUnknownNote() : ProductKnownNote());
 return;
 }
 public void OnUninstallClicked(object ba,EventArgs bb)
 {
-var bc=view.GetSelected<InstalledProduct>();
+var bc=view.GetSelectedTag<InstalledProduct>();
 // The delegate is built before the null check but only runs through RunOperation after the user
 // confirms, so a null selection never reaches Uninstall.
 var bf=new Func<string>(delegate
@@ -94,7 +94,7 @@ ProcessLauncher.Uninstall(bc);
 return UninstallStarted();
 });
 if(bc==null || !Host.Confirm(UninstallTitle(),UninstallPromptStart()+bc.Name+ConfirmQuestionEnd()))return;
-view.Detail.Text=Host.RunOperation(GetCachedString299(),bc.Name,bf);
+view.Detail.Text=Host.RunAndLog(GetCachedString299(),bc.Name,bf);
 return;
 }
 public void OnSearchChanged(object ba,EventArgs bb)=>render();
@@ -111,8 +111,8 @@ return;
 }
 private sealed class OptimizationPageContext
 {
-public ListPanel view;
-public FilterComboBox mode;
+public ResultPanel view;
+public StyledComboBox mode;
 public HexTextBox name;
 public Button create;
 public Button restore;
@@ -127,7 +127,7 @@ view.SetItems(ba.Select(ld=>new ListViewItem(new[]{ld.Name,ld.TypeName,ld.Displa
 view.Status.Text=PointsCountPrefix()+ba.Length+GetCachedString37()+DeviceRecord.ReadRegistryState();
 view.Detail.Text=PointsHint();
 }
-public void OnShowClicked(object ba,EventArgs bb)=>Host.LoadInBackground(view,DeviceRecord.LoadExportedEntries,showPoints);
+public void OnShowClicked(object ba,EventArgs bb)=>Host.LoadIntoView(view,DeviceRecord.LoadExportedEntries,showPoints);
 public void SetLoading(bool ba)
 {
 // While the journal view is loading or shown, point creation and restore controls are disabled;
@@ -138,19 +138,19 @@ this.remove.Enabled=false;
 // found beside the configured script path.
 if(!ba)
 {
-Host.LoadInBackground(view,DeviceRecord.QueryEntries,showPoints);
+Host.LoadIntoView(view,DeviceRecord.QueryEntries,showPoints);
 }
 else
 {
 var configured=Host.settings.ConfigPath;
 // Snapshot rows carry the config file path as their Tag, not a DeviceRecord, so selecting one
 // leaves delete disabled.
-Host.LoadInBackground(view,()=>{var items=new List<ListViewItem>();var builtIn=RecordJournal.OpenDefault().Entries;items.AddRange(builtIn.Select(ld=>new ListViewItem(new[]{ld.Name,JournalSource(),ld.Batch==null ? UnknownValue() : HasBatchValue()}){Tag=ld}));var script=Install.FindByPath(configured);var path=script==null ? null : script.FindConfigFile(LoadText511());if(!string.IsNullOrEmpty(path))items.AddRange(SnapshotStore.ListSnapshots(path).Select(ld=>new ListViewItem(new[]{ld.ToString(),LoadText511(),SnapshotKind()}){Tag=path}));return items;},new Action<List<ListViewItem>>(ShowLoadedPoints));
+Host.LoadIntoView(view,()=>{var items=new List<ListViewItem>();var builtIn=RecordJournal.OpenDefault().Entries;items.AddRange(builtIn.Select(ld=>new ListViewItem(new[]{ld.Name,JournalSource(),ld.Batch==null ? UnknownValue() : HasBatchValue()}){Tag=ld}));var script=Install.FindByPath(configured);var path=script==null ? null : script.FindConfigFile(LoadText511());if(!string.IsNullOrEmpty(path))items.AddRange(SnapshotStore.ListSnapshots(path).Select(ld=>new ListViewItem(new[]{ld.ToString(),LoadText511(),SnapshotKind()}){Tag=path}));return items;},new Action<List<ListViewItem>>(ShowLoadedPoints));
 }
 }
 public void OnSelectionChanged(object ba,EventArgs bb)
 {
-var bc=view.GetSelected<DeviceRecord>();
+var bc=view.GetSelectedTag<DeviceRecord>();
 remove.Enabled=bc!=null;
 if(bc==null)return;
 view.Detail.Text=bc.Name+PointIdLabel()+bc.Id+GetCachedString37()+bc.DisplayDate;
@@ -161,7 +161,7 @@ public void OnCreateClicked(object ba,EventArgs bb)
 var title=this.name.Text.Trim();
 var bf=new Func<string>(delegate
 {
-return Host.RunOperation(GetCachedString300(),title,()=>DeviceRecord.RunCommand(title));
+return Host.RunAndLog(GetCachedString300(),title,()=>DeviceRecord.RunCommand(title));
 });
 // After the result dialog closes, the system point list is reloaded so the new point appears.
 var bc=new Action<string>(ld=>{MessageDialog.CreateMessageDialog(Host,ld,CreatePointTitle(),MessageBoxButtons.OK,MessageBoxIcon.None,MessageBoxDefaultButton.Button1,null);this.load(false);});
@@ -171,14 +171,14 @@ view.Detail.Text=PointNameRequired();
 name.Focus();
 return;
 }
-Host.LoadInBackground(view,bf,bc);
+Host.LoadIntoView(view,bf,bc);
 }
 public void OnDeleteClicked(object ba,EventArgs bb)
 {
-var bc=view.GetSelected<DeviceRecord>();
+var bc=view.GetSelectedTag<DeviceRecord>();
 var bf=new Action<string>(ld=>{MessageDialog.CreateMessageDialog(Host,ld,DeletePointTitle(),MessageBoxButtons.OK,MessageBoxIcon.None,MessageBoxDefaultButton.Button1,null);this.load(false);});
 if(bc==null || !Host.Confirm(DeletePointTitle(),$"{DeletePointPromptStart()}{bc.Name}{DeletePointPromptDate()}{bc.DisplayDate}{QuestionEnd()}"))return;
-Host.LoadInBackground(view,()=>Host.RunOperation(GetCachedString300(),$"{DeletePointAction()}{bc.Name}{LoadText430()}",bc.ComputeSignature),bf);
+Host.LoadIntoView(view,()=>Host.RunAndLog(GetCachedString300(),$"{DeletePointAction()}{bc.Name}{LoadText430()}",bc.ComputeSignature),bf);
 }
 public void OnRestoreClicked(object ba,EventArgs bb)=>load(mode.SelectedIndex==1);
 public void OnRefreshClicked(object ba,EventArgs bb)=>load(mode.SelectedIndex==1);
@@ -198,8 +198,8 @@ view.Detail.Text=RecordsHint();
 }
 private sealed class TweakPageContext
 {
-public ListPanel view;
-public FilterComboBox filter;
+public ResultPanel view;
+public StyledComboBox filter;
 public Button apply;
 public Button undo;
 public OptimizationEntry[] entries;
@@ -213,7 +213,7 @@ public Action<bool> change;
 public MainForm Host;
 public void UpdateButtons()
 {
-var at=view.GetSelected<OptimizationEntry>();
+var at=view.GetSelectedTag<OptimizationEntry>();
 bool au=at!=null && at.ActualEnabled;
 // canChange is called with a possibly null selection, so it has to accept null.
 this.apply.Enabled=this.canChange(at);
@@ -235,13 +235,13 @@ public void LoadData()
 {
 // Only the first option group and first note of the scan are used, together with the journal
 // entries for undo lookup.
-Host.LoadInBackground(view,()=>{var scanner=new GpuEntry();scanner.Scan();return Tuple.Create(scanner.Options[0].ToArray(),RecordJournal.OpenDefault().Entries,scanner.Notes[0]);},new Action<Tuple<OptimizationEntry[],OptimizationRecord[],string>>(SetData));
+Host.LoadIntoView(view,()=>{var scanner=new GpuEntry();scanner.Scan();return Tuple.Create(scanner.Options[0].ToArray(),RecordJournal.OpenDefault().Entries,scanner.Notes[0]);},new Action<Tuple<OptimizationEntry[],OptimizationRecord[],string>>(SetData));
 return;
 }
 public void ChangeTweak(bool restore)
 {
 string action=null;
-OptimizationEntry at=view.GetSelected<OptimizationEntry>();
+OptimizationEntry at=view.GetSelectedTag<OptimizationEntry>();
 if(!canChange(at))return;
 if(restore)action=RestoreActionLabel();
 else action=at.ActualEnabled?TurnOffLabel():LoadText394();
@@ -250,7 +250,7 @@ else action=at.ActualEnabled?TurnOffLabel():LoadText394();
 string am=GpuEntry.RequiresElevation(at.Record) && !ElevationHelper.IsElevated ? AdminRequiredNote() : GetCachedString38();
 if(!Host.Confirm(GetCachedString301(),$"{action}{ActionSubjectSeparator()}{at.Name}{ConfirmQuestionEnd()}{am}"))return;
 var bm=new Action<string>(d=>{MessageDialog.CreateMessageDialog(Host,d,GetCachedString301(),MessageBoxButtons.OK,MessageBoxIcon.None,MessageBoxDefaultButton.Button1,null);load();});
-Host.LoadInBackground(view,()=>Host.RunOperation(GetCachedString301(),action+ActionNameSeparator()+at.Name,()=>TweakOperations.ApplyTweak(at.Record,restore)),bm);
+Host.LoadIntoView(view,()=>Host.RunAndLog(GetCachedString301(),action+ActionNameSeparator()+at.Name,()=>TweakOperations.ApplyTweak(at.Record,restore)),bm);
 }
 public void OnLoadClicked(object ba,EventArgs bb)=>load();
 public void OnDisableClicked(object ba,EventArgs bb)=>change(false);
@@ -288,9 +288,9 @@ render();
 }
 private sealed partial class DriversPage
 {
-public ListPanel view;
-public FilterComboBox group;
-public FilterComboBox filter;
+public ResultPanel view;
+public StyledComboBox group;
+public StyledComboBox filter;
 public Button install;
 public Button all;
 public Button supplier;
@@ -330,9 +330,9 @@ public void LoadDrivers(bool ba)
 // True asks the loader to check for updates as well; the result replaces the driver data when the
 // background load finishes.
 var bb=new ScanLoader();
-bb.Owner=this;
+bb.owner=this;
 bb.updates=ba;
-Host.LoadInBackground(view,bb.LoadScan,new Action<DriverUpdate[]>(bb.ApplyScan));
+Host.LoadIntoView(view,bb.LoadScan,new Action<DriverUpdate[]>(bb.ApplyScan));
 }
 }
 }

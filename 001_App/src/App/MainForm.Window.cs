@@ -9,8 +9,6 @@ namespace App
 {
     internal sealed partial class MainForm
     {
-        [DllImport("dwmapi.dll", EntryPoint = "DwmSetWindowAttribute")] private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attribute, ref int value, int size);
-
         private bool HandleAction(SettingDefinition action)
         {
             string message;
@@ -19,12 +17,12 @@ namespace App
             {
                 if (id == StringTable.GetCachedString364())
                 {
-                    if (ModuleControl.Supported) this.ShowSetupDialog(); else this.ShowNotice(StringTable.GetCachedString182(), StringTable.GetCachedString38());
+                    if (ModuleControl.Supported) this.ShowSetupDialog(); else this.OpenTarget(StringTable.GetCachedString182(), StringTable.GetCachedString38());
                     return true;
                 }
                 if (id == StringTable.LoadText377())
                 {
-                    this.ShowPage(StringTable.GetCachedString296()); this.FocusSection(StringTable.GetCachedString301()); this.ShowStatus(StringTable.LoadText382());
+                    this.ShowPage(StringTable.GetCachedString296()); this.SelectUtilitySection(StringTable.GetCachedString301()); this.RequestStartupFocus(StringTable.LoadText382());
                     return true;
                 }
                 if (id == StringTable.LoadText375()) { this.ShowAdvancedDialog(); return true; }
@@ -32,21 +30,21 @@ namespace App
                 if (id == StringTable.LoadText378()) { this.ShowDisplayInfo(); return true; }
                 if (id == StringTable.LoadText379())
                 {
-                    if (this.Confirm(action.Name, StringTable.LoadText383())) this.ShowNotice(StringTable.LoadText384(), StringTable.GetCachedString38());
+                    if (this.Confirm(action.Name, StringTable.LoadText383())) this.OpenTarget(StringTable.LoadText384(), StringTable.GetCachedString38());
                     return true;
                 }
                 if (id == StringTable.LoadText380())
                 {
-                    if (this.Confirm(action.Name, StringTable.LoadText385())) this.ShowNotice(StringTable.LoadText386(), StringTable.GetCachedString38());
+                    if (this.Confirm(action.Name, StringTable.LoadText385())) this.OpenTarget(StringTable.LoadText386(), StringTable.GetCachedString38());
                     return true;
                 }
                 if (id == StringTable.LoadText381())
                 {
-                    if (this.Confirm(action.Name, StringTable.LoadText387())) this.ShowNotice(StringTable.LoadText388(), StringTable.GetCachedString38());
+                    if (this.Confirm(action.Name, StringTable.LoadText387())) this.OpenTarget(StringTable.LoadText388(), StringTable.GetCachedString38());
                     return true;
                 }
             }
-            message = GetActionMessage(action.Id);
+            message = MapStatusLabel(action.Id);
             // Returns false, so the caller takes over, when there is no message for this id, or
             // when the action is available and has no status reason. Otherwise the user is only
             // told why it cannot run.
@@ -54,7 +52,7 @@ namespace App
             // The status reason wins over the description, so the confirmation explains the block
             // when there is one.
             if (this.Confirm(action.Name, (TweakService.GetStatusReason(action) ?? action.Description) + StringTable.LoadText389()))
-                this.ShowNotice(message, StringTable.GetCachedString38());
+                this.OpenTarget(message, StringTable.GetCachedString38());
             return true;
         }
 
@@ -70,17 +68,11 @@ namespace App
             FlowLayoutPanel actions = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = true, Margin = Padding.Empty };
             output.Dock = DockStyle.Fill; output.Multiline = true; output.ScrollBars = ScrollBars.Vertical; output.ReadOnly = true; output.Margin = new Padding(0, 0, 0, 8);
             layout.Controls.Add(output, 0, 0); layout.Controls.Add(actions, 0, 1); dialog.Controls.Add(layout);
-            // Caps the flow panel's width to the layout's inner width, so the buttons wrap instead
-            // of running off to the side. Size.Empty removes the cap while the layout has no width
-            // yet.
-            EventHandler fit = delegate
-            {
-                int width = layout.ClientSize.Width - layout.Padding.Horizontal;
-                actions.MaximumSize = width > 0 ? new Size(width, 4096) : Size.Empty;
-            };
-            // This also runs on the panel's own Layout, so the cap holds when buttons are added
-            // before any resize.
-            layout.Resize += fit; actions.Layout += delegate { fit(null, null); };
+            // The actions row grows to hold every line of wrapped buttons. This also runs on the
+            // panel's own Layout, so the row fits when buttons are added before any resize.
+            LayoutRefresher refresher = new LayoutRefresher { layout = layout, actions = actions };
+            refresher.fit = refresher.OnLayoutChanged;
+            layout.Resize += refresher.fit; actions.Layout += refresher.OnLayoutFit;
             return actions;
         }
 
@@ -107,6 +99,7 @@ namespace App
             }
         }
 
+        private static Action applyAction, balancedAction, cachedResetAction;
         private void ShowAdvancedDialog()
         {
             SchemeDialogHolder holder = new SchemeDialogHolder();
@@ -122,13 +115,13 @@ namespace App
                 controller.actions = CreateActionsPanel(dialog, controller.status);
                 // The handlers are created once and kept in fields, so later dialogs reuse the
                 // same delegate instances.
-                if (applyAction == null) applyAction = PlaceholderHandler17;
+                if (applyAction == null) applyAction = NoAction;
                 controller.apply = this.AddActionButton(controller.actions, StringTable.LoadText394(), 112, applyAction);
-                if (balancedAction == null) balancedAction = PlaceholderHandler18;
+                if (balancedAction == null) balancedAction = NoAction;
                 controller.balanced = this.AddActionButton(controller.actions, StringTable.LoadText400(), 151, balancedAction);
-                if (cachedResetAction == null) cachedResetAction = PlaceholderHandler19;
+                if (cachedResetAction == null) cachedResetAction = NoAction;
                 controller.undo = this.AddActionButton(controller.actions, StringTable.LoadText401(), 160, cachedResetAction);
-                this.AddActionButton(controller.actions, StringTable.LoadText402(), 150, ShowUpdateNote);
+                this.AddActionButton(controller.actions, StringTable.LoadText402(), 150, NoAction);
                 controller.read = controller.StartReadScheme;
                 controller.write = controller.WriteScheme;
                 controller.apply.Click += controller.OnApplyClicked;
@@ -217,14 +210,14 @@ namespace App
             buttons.close.Glyph = WindowGlyph.Close; buttons.close.AccessibleName = StringTable.LoadText415(); buttons.close.Click += this.OnCloseRequested;
             buttons.min = this.CreateButtonWithHeight(StringTable.GetCachedString128(), 44, 32);
             buttons.min.Glyph = WindowGlyph.Minimize; buttons.min.AccessibleName = StringTable.LoadText416(); buttons.min.Click += this.OnMinimizeRequested;
-            navigation = new PageCategory(motion, false) { Location = new Point(SectionCardPadding, 59), Size = new Size(900, 46), BackColor = buttons.top.BackColor, AccessibleName = StringTable.LoadText417() };
+            navigation = new PillStrip(motion, false) { Location = new Point(SectionCardPadding, 59), Size = new Size(900, 46), BackColor = buttons.top.BackColor, AccessibleName = StringTable.LoadText417() };
             buttons.preferences = this.CreateButtonWithHeight(StringTable.LoadText418(), 42, 32);
             buttons.preferences.AccessibleName = StringTable.LoadText419();
             buttons.preferences.Glyph = WindowGlyph.Settings; buttons.preferences.Click += this.OnAboutRequested;
             string[] pages = { StringTable.LoadText420(), StringTable.LoadText421(), StringTable.LoadText422(), StringTable.LoadText423(), StringTable.LoadText424(), StringTable.LoadText425(), StringTable.LoadText426(), StringTable.GetCachedString296() };
             foreach (string page in pages)
             {
-                SegmentButton button = navigation.AddButton(page, 130, 42);
+                SegmentButton button = navigation.AddPill(page, 130, 42);
                 button.SolidKeyboardFocus = true;
                 navButtons.Add(button);
             }
@@ -252,6 +245,31 @@ namespace App
             Shown += this.HandleFirstShow;
             Disposed += this.OnFormDisposed;
         }
+
+        private void OnCloseRequested(object sender, EventArgs e) { Close(); }
+        private void OnMinimizeRequested(object sender, EventArgs e) { WindowState = FormWindowState.Minimized; }
+        // The preferences button opens the settings page: ShowPage builds it for any key that is
+        // not a page of its own, and this one is its heading.
+        private void OnAboutRequested(object sender, EventArgs e) { this.ShowPage(StringTable.LoadText419()); }
+        private void OnNavigationChanged(object sender, EventArgs e) { if (!selectingPage) this.ShowPage(navigation.SelectedText); }
+        private void OnWindowResized(object sender, EventArgs e) { this.LayoutNavButtons(); this.OnVisibilityChanged(sender, e); }
+        // PollStatistics stops the timer by itself while the window is hidden or minimized; it is
+        // started again here once the window can be seen and its first page exists.
+        private void OnVisibilityChanged(object sender, EventArgs e)
+        {
+            if (Visible && WindowState != FormWindowState.Minimized && content != null && !statisticsTimer.Enabled) { this.PollStatistics(); statisticsTimer.Start(); }
+        }
+        // A PageWrapper sizes the page it holds; the unwrapped page follows the host here.
+        private void OnLayoutRefresh(object sender, EventArgs e)
+        {
+            foreach (ContentPage page in pageCache.Values) if (page.Viewport == null) page.Size = pageHost.ClientSize;
+            this.CenterContent();
+        }
+        private void OnCardsRefresh(object sender, EventArgs e) { this.SaveWindowBounds(); }
+        // Posted by WndProc on WM_DPICHANGED. Form.DpiChanged and DpiChangedAfterParent exist only
+        // from .NET 4.7 (Mono's Windows Forms has neither), so the grips, which follow
+        // ClientSizeChanged, are placed again from here.
+        private void RefreshAll() { this.LayoutNavButtons(); this.OnLayoutRefresh(this, EventArgs.Empty); this.OnClientSizeChanged(EventArgs.Empty); }
 
         protected override void OnFormClosing(global::System.Windows.Forms.FormClosingEventArgs e)
         {
@@ -331,7 +349,7 @@ namespace App
                 handler.grip.MouseCaptureChanged += handler.FinishDrag;
             }
             layout.place = layout.LayoutGrips;
-            ClientSizeChanged += layout.place; DpiChanged += layout.OnDpiChanged; layout.place(this, EventArgs.Empty);
+            ClientSizeChanged += layout.place; layout.place(this, EventArgs.Empty);
         }
         private EdgeFlags HitTestEdge(EdgeFlags edge, Point location)
         {
@@ -482,7 +500,7 @@ namespace App
             if (content != null && !content.IsDisposed)
             {
                 motion.FinishTween(content);
-                if (DropDownTracker.AnyDropDownOpen) ClearDroppedDowns(content);
+                if (StyledComboBox.AnyDropDownOpen) ClearDroppedDowns(content);
                 // A wrapped page is hidden through its viewport. Hiding only the inner page would
                 // leave the wrapper visible.
                 if (content.Viewport == null) content.Hide(); else content.Viewport.Hide();
@@ -492,7 +510,7 @@ namespace App
             // programmatic selection from a user click. finally clears it even if SelectPage
             // throws.
             selectingPage = true;
-            try { navigation.SelectPage(key); }
+            try { navigation.SelectByCaption(key); }
             finally { selectingPage = false; }
 
             ContentPage built;

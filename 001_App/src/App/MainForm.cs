@@ -11,6 +11,11 @@ using TweakGuard;
 namespace App {
 internal sealed partial class MainForm : Form {
  	private Action<string> utilitySelect,focusUtilityStartup;
+ // The first build kept the click actions of these buttons only as compiler caches, or lost their
+ // bodies (the Show*Note buttons). A button that acts also gets its real Click handler, so they all
+ // share one empty action.
+ private static readonly Action NoAction=delegate{};
+ private void ResetUtilityHandlers(object sender,EventArgs e){utilitySelect=null;focusUtilityStartup=null;}
  private string requestedUtilitySection,requestedStartupFocus;
  /// <summary>
  /// If the Optimizations page is already built, the focus goes to it at once. Otherwise the section
@@ -34,7 +39,7 @@ internal sealed partial class MainForm : Form {
  internal const Int32 SectionCardPadding=18,SectionControlGap=8;
  [DllImport("dwmapi.dll",EntryPoint="DwmSetWindowAttribute")] private static extern Int32 DwmSetWindowAttribute(IntPtr window,Int32 attribute,ref Int32 value,Int32 size);
  private readonly AppSettings settings;private readonly CrosshairOverlay crosshair;private readonly GammaController gamma;private readonly global::App2.CrosshairOverlayForm overlay;
- private readonly System.Windows.Forms.Panel pageHost;private ContentPage content;private readonly Label footer;private readonly ToolTip textHints;private readonly PageCategory navigation;private readonly System.Collections.Generic.List<SegmentButton> navButtons;private readonly System.Collections.Generic.Dictionary<string,ContentPage> pageCache;private readonly System.Collections.Generic.Dictionary<Control,Int32> pageBaseLeft;
+ private readonly System.Windows.Forms.Panel pageHost;private ContentPage content;private readonly Label footer;private readonly ToolTip textHints;private readonly PillStrip navigation;private readonly System.Collections.Generic.List<SegmentButton> navButtons;private readonly System.Collections.Generic.Dictionary<string,ContentPage> pageCache;private readonly System.Collections.Generic.Dictionary<Control,Int32> pageBaseLeft;
  private global::App2.SystemMonitor systemMonitor;private readonly BackgroundWorker statisticsWorker;private readonly System.Windows.Forms.Timer statisticsTimer;private readonly MotionController motion;private Action<global::App2.SystemSample> overviewUpdater;private long lastPageSwitchMs;private IntPtr previousWindow;private bool hotkeysReady,forceExit;
  private EventHandler layoutChangedHandler;private bool selectingPage;
  private readonly global::App2.TimerResolution timerResolution;private readonly System.Windows.Forms.Timer memoryTimer;private global::App2.MemoryStatus memoryBefore,memoryAfter,memoryLive;private string memoryAction;private bool memoryBusy,memoryUnderPressure,memoryMeasured;
@@ -53,7 +58,7 @@ internal sealed partial class MainForm : Form {
  AddHeading(StringTable.GetCachedString296(),StringTable.GetCachedString297(),context.column);
  // Only the subtitle part of the heading is moved to the column's left edge.
  context.page.HeadingParts[1].Left=0;
- context.nav=new PageCategory(motion,true){
+ context.nav=new PillStrip(motion,true){
  BackColor=BackgroundColor,Location=new System.Drawing.Point(0,SectionBodyTop),
  AccessibleName=StringTable.GetCachedString298()};
  context.frame=CreatePanel(1,1,0,0);
@@ -63,7 +68,7 @@ internal sealed partial class MainForm : Form {
   StringTable.GetCachedString301(),StringTable.GetCachedString302(),
   StringTable.GetCachedString303(),StringTable.GetCachedString304()};
  foreach(var section in sections)
- context.nav.AddSection(section,110,34).SolidKeyboardFocus=true;
+ context.nav.AddPill(section,110,34).SolidKeyboardFocus=true;
  context.panes=new System.Collections.Generic.Dictionary<string,Control>();
  context.show=new Action<string>(context.ShowPane);
  context.nav.SelectedIndexChanged+=context.OnNavSelected;
@@ -102,12 +107,12 @@ internal sealed partial class MainForm : Form {
  // row.
  FlatCheckBox checkBox=CreateCheckBox(text,isChecked,0,0);checkBox.Width=width;checkBox.Margin=new Padding(0,5,8,8);panel.Controls.Add(checkBox);return checkBox;
  }
- private FlatComboBox AddActionComboBox(FlowLayoutPanel panel, Int32 width, params String[] values) {
+ private StyledComboBox AddActionComboBox(FlowLayoutPanel panel, Int32 width, params String[] values) {
  // Items must not be empty. SelectedIndex=0 throws ArgumentOutOfRangeException when no values are
  // passed.
- FlatComboBox comboBox=new FlatComboBox{Width=width,Margin=new Padding(0,5,8,8)};comboBox.Items.AddRange(values);comboBox.SelectedIndex=0;panel.Controls.Add(comboBox);return comboBox;
+ StyledComboBox comboBox=new StyledComboBox{Width=width,Margin=new Padding(0,5,8,8)};comboBox.Items.AddRange(values);comboBox.SelectedIndex=0;panel.Controls.Add(comboBox);return comboBox;
  }
- private void LoadIntoView<T>(UtilityView view, Func<T> load, Action<T> show) {
+ private void LoadIntoView<T>(ResultPanel view, Func<T> load, Action<T> show) {
  var context=new AsyncLoadContext<T>();context.view=view;context.show=show;
  // A disabled Actions panel means a load is already running for this view, so a second request is
  // ignored. Actions and List both stay disabled until EnableControls runs on success or failure. A
@@ -129,13 +134,13 @@ internal sealed partial class MainForm : Form {
  private Control BuildCleanupPage() {
  var page=new FilesPage();
  page.mainForm=this;
- page.view=new UtilityView(new[]{StringTable.GetCachedString306(),StringTable.GetCachedString307(),StringTable.GetCachedString308()},new Single[]{.31f,.23f,.46f},true);
- var scan=AddActionButton(page.view.Actions,StringTable.GetCachedString309(),150,PlaceholderHandler01);
+ page.view=new ResultPanel(new[]{StringTable.GetCachedString306(),StringTable.GetCachedString307(),StringTable.GetCachedString308()},new Single[]{.31f,.23f,.46f},true);
+ var scan=AddActionButton(page.view.Actions,StringTable.GetCachedString309(),150,NoAction);
  scan.BackColor=System.Drawing.Color.WhiteSmoke;
  scan.ForeColor=BackgroundColor;
- var repair=AddActionButton(page.view.Actions,StringTable.GetCachedString310(),126,PlaceholderHandler02);
+ var repair=AddActionButton(page.view.Actions,StringTable.GetCachedString310(),126,NoAction);
  AddActionButton(page.view.Actions,StringTable.GetCachedString311(),210,ShowProgramsDialog);
- page.system=AddActionButton(page.view.Actions,StringTable.GetCachedString312(),165,PlaceholderHandler03);
+ page.system=AddActionButton(page.view.Actions,StringTable.GetCachedString312(),165,NoAction);
  // The page starts with no cleanup plan and recycling off. The list gets checkboxes so each
  // category can be ticked.
  page.plan=null;page.recycle=false;page.view.List.CheckBoxes=true;
@@ -155,13 +160,17 @@ internal sealed partial class MainForm : Form {
  LoadInBackground<string[]>(page.view,new Func<string[]>(page.FindFolderMatch),new Action<string[]>(page.OnFolderMatched),null);
  return page.view;
  }
+ private static ListViewItem CreateUtilityItem(CleanupCategory category) {
+ // A category that opens a system page shows that page in the second column.
+ return new ListViewItem(new[]{category.Name,category.NativePage??StringTable.GetCachedString38(),category.Hint}){Tag=category,Checked=category.ByDefault};
+ }
  private void ShowProgramsDialog() {
  // The dialog is modal and disposed by the using block when it closes. Its DPI scaling is based on
  // 96 DPI, and it inherits the main window's font and colours.
  using(var dialog=new Form{Text=StringTable.GetCachedString311(),ClientSize=new Size(720,500),MinimumSize=new Size(520,380),AutoScaleDimensions=new SizeF(96F,96F),AutoScaleMode=AutoScaleMode.Dpi,StartPosition=FormStartPosition.CenterParent,BackColor=BackgroundColor,ForeColor=TextMain,Font=Font,ShowInTaskbar=false})
-{var context=new HistoryPageContext();context.Host=this;context.view=new UtilityView(new[]{StringTable.GetCachedString314(),StringTable.GetCachedString315(),StringTable.GetCachedString316(),StringTable.GetCachedString317(),StringTable.GetCachedString318()},new[]{.34F,.22F,.16F,.12F,.16F},false){Dock=DockStyle.Fill};context.view.Actions.Controls.Add(context.view.Search);
+{var context=new HistoryPageContext();context.Host=this;context.view=new ResultPanel(new[]{StringTable.GetCachedString314(),StringTable.GetCachedString315(),StringTable.GetCachedString316(),StringTable.GetCachedString317(),StringTable.GetCachedString318()},new[]{.34F,.22F,.16F,.12F,.16F},false){Dock=DockStyle.Fill};context.view.Actions.Controls.Add(context.view.Search);
  context.order=AddActionCheckBox(context.view.Actions,StringTable.GetCachedString319(),false,147);
- context.open=AddActionButton(context.view.Actions,StringTable.GetCachedString320(),116,PlaceholderHandler04);var reload=AddActionButton(context.view.Actions,StringTable.GetCachedString321(),112,PlaceholderHandler05);
+ context.open=AddActionButton(context.view.Actions,StringTable.GetCachedString320(),116,NoAction);var reload=AddActionButton(context.view.Actions,StringTable.GetCachedString321(),112,NoAction);
  // The list starts empty until the first reload, so the render code never sees null.
  context.entries=new InstalledProduct[0];
  context.render=new Action(context.RefreshList);
@@ -173,12 +182,12 @@ internal sealed partial class MainForm : Form {
  dialog.Controls.Add(context.view);dialog.Shown+=context.OnReloadRequested;dialog.ShowDialog(this);}}
  private Control BuildRestorePointsPage() {
  var context=new OptimizationPageContext();context.Host=this;
- context.view=new UtilityView(new[]{StringTable.GetCachedString322(),StringTable.GetCachedString323(),StringTable.GetCachedString318()},new Single[]{.53f,.26f,.21f},false);
+ context.view=new ResultPanel(new[]{StringTable.GetCachedString322(),StringTable.GetCachedString323(),StringTable.GetCachedString318()},new Single[]{.53f,.26f,.21f},false);
  context.mode=AddActionComboBox(context.view.Actions,177,StringTable.GetCachedString324(),StringTable.GetCachedString325());context.name=new HexTextBox{Width=149,MaxLength=80,Margin=new Padding(0,5,8,8),BackColor=Panel,ForeColor=TextMain,AccessibleName=StringTable.GetCachedString326()};
  context.view.Actions.Controls.Add(context.name);
- context.create=AddActionButton(context.view.Actions,StringTable.GetCachedString327(),135,PlaceholderHandler06);context.restore=AddActionButton(context.view.Actions,StringTable.GetCachedString328(),199,ShowBackupNote);AddActionButton(context.view.Actions,StringTable.GetCachedString329(),142,ShowRestoreNote);context.remove=AddActionButton(context.view.Actions,StringTable.GetCachedString330(),129,PlaceholderHandler07);
- context.elevated=AddActionButton(context.view.Actions,StringTable.GetCachedString331(),150,PlaceholderHandler08);
- var show=AddActionButton(context.view.Actions,StringTable.GetCachedString321(),107,PlaceholderHandler09);
+ context.create=AddActionButton(context.view.Actions,StringTable.GetCachedString327(),135,NoAction);context.restore=AddActionButton(context.view.Actions,StringTable.GetCachedString328(),199,NoAction);AddActionButton(context.view.Actions,StringTable.GetCachedString329(),142,NoAction);context.remove=AddActionButton(context.view.Actions,StringTable.GetCachedString330(),129,NoAction);
+ context.elevated=AddActionButton(context.view.Actions,StringTable.GetCachedString331(),150,NoAction);
+ var show=AddActionButton(context.view.Actions,StringTable.GetCachedString321(),107,NoAction);
  context.showPoints=new Action<DeviceRecord[]>(context.ShowPoints);
  context.elevated.Click+=context.OnShowClicked;
  context.load=new Action<Boolean>(context.SetLoading);
@@ -192,11 +201,11 @@ internal sealed partial class MainForm : Form {
  }
  private Control BuildOptimizationsPage() {
  var context=new TweakPageContext();context.Host=this;
- context.view=new UtilityView(new[]{StringTable.GetCachedString332(),StringTable.GetCachedString333(),StringTable.GetCachedString315(),StringTable.GetCachedString334()},new Single[]{.32f,.23f,.25f,.2f},false);
+ context.view=new ResultPanel(new[]{StringTable.GetCachedString332(),StringTable.GetCachedString333(),StringTable.GetCachedString315(),StringTable.GetCachedString334()},new Single[]{.32f,.23f,.25f,.2f},false);
  context.view.Actions.Controls.Add(context.view.Search);
  context.filter=AddActionComboBox(context.view.Actions,151,StringTable.GetCachedString335(),StringTable.GetCachedString336(),StringTable.GetCachedString337(),StringTable.GetCachedString338());
- var refresh=AddActionButton(context.view.Actions,StringTable.GetCachedString321(),109,PlaceholderHandler10);context.apply=AddActionButton(context.view.Actions,StringTable.GetCachedString339(),111,PlaceholderHandler11);context.undo=AddActionButton(context.view.Actions,StringTable.GetCachedString340(),107,PlaceholderHandler12);
- AddActionButton(context.view.Actions,StringTable.GetCachedString341(),171,ShowCleanupNote);
+ var refresh=AddActionButton(context.view.Actions,StringTable.GetCachedString321(),109,NoAction);context.apply=AddActionButton(context.view.Actions,StringTable.GetCachedString339(),111,NoAction);context.undo=AddActionButton(context.view.Actions,StringTable.GetCachedString340(),107,NoAction);
+ AddActionButton(context.view.Actions,StringTable.GetCachedString341(),171,NoAction);
  // Entries and saved records start as empty arrays rather than null, so the first render and
  // comparisons work before anything loads.
  context.entries=new OptimizationEntry[0];context.saved=new RustCompanion.OptimizationRecord[0];
@@ -225,12 +234,12 @@ internal sealed partial class MainForm : Form {
  }
  private Control BuildDriversPage() {
  var context=new DriversPage();context.Host=this;
- context.view=new UtilityView(new[]{StringTable.GetCachedString343(),StringTable.GetCachedString306(),StringTable.GetCachedString344(),StringTable.GetCachedString345(),StringTable.GetCachedString333(),StringTable.GetCachedString346()},new Single[]{.25F,.14F,.14F,.18F,.15F,.14F},true);
+ context.view=new ResultPanel(new[]{StringTable.GetCachedString343(),StringTable.GetCachedString306(),StringTable.GetCachedString344(),StringTable.GetCachedString345(),StringTable.GetCachedString333(),StringTable.GetCachedString346()},new Single[]{.25F,.14F,.14F,.18F,.15F,.14F},true);
  context.view.Actions.Controls.Add(context.view.Search);
  context.group=AddActionComboBox(context.view.Actions,132,StringTable.GetCachedString347(),StringTable.GetCachedString216(),StringTable.GetCachedString217(),StringTable.GetCachedString218(),StringTable.GetCachedString219(),StringTable.GetCachedString222(),StringTable.GetCachedString221(),StringTable.GetCachedString223());
  context.filter=AddActionComboBox(context.view.Actions,139,StringTable.GetCachedString348(),StringTable.GetCachedString192(),StringTable.GetCachedString193(),StringTable.GetCachedString195(),StringTable.GetCachedString194());
- var load=AddActionButton(context.view.Actions,StringTable.GetCachedString349(),156,PlaceholderHandler13);
- context.install=AddActionButton(context.view.Actions,StringTable.GetCachedString350(),143,PlaceholderHandler14);context.install.BackColor=System.Drawing.Color.WhiteSmoke;context.install.ForeColor=BackgroundColor;context.all=AddActionButton(context.view.Actions,StringTable.GetCachedString351(),132,PlaceholderHandler15);context.supplier=AddActionButton(context.view.Actions,StringTable.GetCachedString352(),152,PlaceholderHandler16);AddActionButton(context.view.Actions,StringTable.GetCachedString353(),144,ShowCompactNote);
+ var load=AddActionButton(context.view.Actions,StringTable.GetCachedString349(),156,NoAction);
+ context.install=AddActionButton(context.view.Actions,StringTable.GetCachedString350(),143,NoAction);context.install.BackColor=System.Drawing.Color.WhiteSmoke;context.install.ForeColor=BackgroundColor;context.all=AddActionButton(context.view.Actions,StringTable.GetCachedString351(),132,NoAction);context.supplier=AddActionButton(context.view.Actions,StringTable.GetCachedString352(),152,NoAction);AddActionButton(context.view.Actions,StringTable.GetCachedString353(),144,NoAction);
  // scanned is false until a driver load finishes. The auto-load on visibility depends on this
  // state together with the empty data.
  context.data=new DriverUpdate[0];
@@ -246,7 +255,7 @@ internal sealed partial class MainForm : Form {
  }
  private Control BuildPackagesPage() {
  var controller=new PackageListController();controller.Owner=this;
- controller.view=new UtilityView(new[]{StringTable.GetCachedString318(),StringTable.GetCachedString354(),StringTable.GetCachedString355(),StringTable.GetCachedString356()},new Single[]{.2F,.19F,.24F,.37F},false);
+ controller.view=new ResultPanel(new[]{StringTable.GetCachedString318(),StringTable.GetCachedString354(),StringTable.GetCachedString355(),StringTable.GetCachedString356()},new Single[]{.2F,.19F,.24F,.37F},false);
  controller.view.Actions.Controls.Add(controller.view.Search);
  // Starts as an empty row set so RefreshList and search can run before the first load.
  controller.rows=new string[0][];

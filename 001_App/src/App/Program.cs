@@ -74,7 +74,7 @@ namespace App
                         report.Add(ex.Message);
                         Environment.ExitCode = 1;
                     }
-                    MessageDialog.ShowMessage(string.Join(Environment.NewLine, report), StringTable.GetCachedString1087(),
+                    MessageDialog.CreateMessageDialog(string.Join(Environment.NewLine, report), StringTable.GetCachedString1087(),
                         MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1);
                     return;
                 }
@@ -93,7 +93,7 @@ namespace App
                         Application.Run(context);
                         if (context.LicenseExitReason != null)
                         {
-                            MessageDialog.ShowMessage(context.LicenseExitReason, StringTable.GetCachedString1089(),
+                            MessageDialog.CreateMessageDialog(context.LicenseExitReason, StringTable.GetCachedString1089(),
                                 MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
                         }
                     }

@@ -18,9 +18,9 @@ namespace App
             FullRowSelect=true,HideSelection=false};
         internal readonly Label Status=new Label{Dock=DockStyle.Fill,AutoEllipsis=true,
             TextAlign=ContentAlignment.MiddleLeft};
-        internal readonly TextBox Detail=new ThemedTextBox{Dock=DockStyle.Fill,ReadOnly=true,Multiline=true,
+        internal readonly TextBox Detail=new HexTextBox{Dock=DockStyle.Fill,ReadOnly=true,Multiline=true,
             ScrollBars=ScrollBars.Vertical};
-        internal readonly TextBox Search=new ThemedTextBox{Width=146,AccessibleName=StringTable.GetCachedString293()};
+        internal readonly TextBox Search=new HexTextBox{Width=146,AccessibleName=StringTable.GetCachedString293()};
         internal ResultPanel(string[]columns,float[]weights,bool multiple=false){
             var surface=Color.FromArgb(23,23,23);
             BackColor=Color.FromArgb(11,11,11);ForeColor=Color.WhiteSmoke;

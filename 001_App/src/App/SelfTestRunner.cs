@@ -526,7 +526,7 @@ namespace App
                     // The form starts topmost so it can win the foreground, then gives up topmost
                     // so the overlay checks below are not skewed by it.
                     using (var host = new Form { Text = StringTable.mz(), StartPosition = FormStartPosition.CenterScreen, Size = new Size(260, 120), TopMost = true })
-                    using (var comboBox = new o { Location = new Point(10, 10), Width = 200 })
+                    using (var comboBox = new StyledComboBox { Location = new Point(10, 10), Width = 200 })
                     {
                         comboBox.Items.AddRange(new object[] { StringTable.NA(), StringTable.Na(), StringTable.NB() });
                         comboBox.SelectedIndex = 0;
@@ -543,7 +543,7 @@ namespace App
                         using (var overlayForm = new CrosshairOverlayForm(overlaySettings, overlay, gamma, () => host.Handle))
                         {
                             host.Activate();
-                            N.A(host.Handle);
+                            NativeMethods.SetForegroundWindow(host.Handle);
                             Application.DoEvents();
                             WaitForForeground(host);
                             // Showing the overlay must leave the host in the foreground. Only
@@ -551,7 +551,7 @@ namespace App
                             // must hand it back.
                             overlayForm.ToggleOverlay(host.Handle);
                             Application.DoEvents();
-                            IntPtr foreground = N.A();
+                            IntPtr foreground = NativeMethods.GetForegroundWindow();
                             if (foreground == overlayForm.Handle)
                             {
                                 throw new Exception(StringTable.Nb());
@@ -562,14 +562,14 @@ namespace App
                             }
                             overlayForm.TakeFocus();
                             Application.DoEvents();
-                            if (N.A() != overlayForm.Handle)
+                            if (NativeMethods.GetForegroundWindow() != overlayForm.Handle)
                             {
                                 throw new Exception(StringTable.Nc());
                             }
-                            TestDropDownStaysOpen(overlayForm.Controls.OfType<O>().Single().Controls.OfType<o>().Single());
+                            TestDropDownStaysOpen(overlayForm.Controls.OfType<CardPanel>().Single().Controls.OfType<StyledComboBox>().Single());
                             overlayForm.TakeFocus();
                             Application.DoEvents();
-                            if (N.A() != host.Handle)
+                            if (NativeMethods.GetForegroundWindow() != host.Handle)
                             {
                                 throw new Exception(StringTable.ND());
                             }
@@ -610,10 +610,10 @@ namespace App
         {
             // Both springs start at 0 aiming at 100. After one 0.03 step the one built with the
             // larger numbers must be further along.
-            var fastSpring = new X(0, 620, 40) { Target = 100 };
-            var slowSpring = new X(0, 170, 19) { Target = 100 };
-            fastSpring.a(0.03, 0.2);
-            slowSpring.a(0.03, 0.2);
+            var fastSpring = new Spring(0, 620, 40) { Target = 100 };
+            var slowSpring = new Spring(0, 170, 19) { Target = 100 };
+            fastSpring.Step(0.03, 0.2);
+            slowSpring.Step(0.03, 0.2);
             if (fastSpring.Position <= slowSpring.Position)
             {
                 throw new Exception(StringTable.NG());
@@ -623,7 +623,7 @@ namespace App
             // exactly 0, not just close to it.
             for (int step = 0; step < 150; step++)
             {
-                fastSpring.a(0.016, 0.2);
+                fastSpring.Step(0.016, 0.2);
             }
             if (fastSpring.Position != 0 || fastSpring.Velocity != 0)
             {
@@ -631,14 +631,14 @@ namespace App
             }
             using (var form = new Form())
             using (var motion = new MotionController(form))
-            using (var slider = new Y(motion) { Minimum = 2, Maximum = 50, Value = 18, Size = new Size(180, 42) })
+            using (var slider = new Slider2(motion) { Minimum = 2, Maximum = 50, Value = 18, Size = new Size(180, 42) })
             {
                 int commits = 0;
                 slider.ValueCommitted += (sender, args) => commits++;
                 // 150 is clamped to the maximum of 50, and setting the value in code must not
                 // raise ValueCommitted.
                 slider.Value = 150;
-                slider.A();
+                slider.CommitValue();
                 if (slider.Value != 50 || commits != 0)
                 {
                     throw new Exception(StringTable.NH());
@@ -646,8 +646,8 @@ namespace App
                 slider.AccessibilityObject.Value = StringTable.Nh();
                 // Two calls after the accessibility edit give exactly one commit, and the value
                 // must read back as 14.
-                slider.A();
-                slider.A();
+                slider.CommitValue();
+                slider.CommitValue();
                 if (slider.Value != 14 || commits != 1)
                 {
                     throw new Exception(StringTable.NI());
@@ -716,7 +716,7 @@ namespace App
             while (stopwatch.ElapsedMilliseconds < 8000)
             {
                 Application.DoEvents();
-                if (N.A() != form.Handle)
+                if (NativeMethods.GetForegroundWindow() != form.Handle)
                 {
                     foregroundSince = -1;
                 }
@@ -810,7 +810,7 @@ namespace App
         /// Focus comes first. The list must then stay open for about 5.1 seconds while messages are
         /// pumped, and the shared open flag must follow it both ways.
         /// </summary>
-        private static void TestDropDownStaysOpen(o comboBox)
+        private static void TestDropDownStaysOpen(StyledComboBox comboBox)
         {
             if (!comboBox.Focus())
             {
@@ -832,13 +832,13 @@ namespace App
                 }
                 Thread.Sleep(20);
             }
-            if (!o.AnyDropDownOpen)
+            if (!StyledComboBox.AnyDropDownOpen)
             {
                 throw new Exception(StringTable.NZ());
             }
             comboBox.DroppedDown = false;
             Application.DoEvents();
-            if (o.AnyDropDownOpen)
+            if (StyledComboBox.AnyDropDownOpen)
             {
                 throw new Exception(StringTable.Nz());
             }
@@ -1083,14 +1083,14 @@ namespace App
             var stringState = new RegistryState(StringTable.Of(), RegistryValueKind.String);
             var binaryState = new RegistryState(rawBytes, RegistryValueKind.Binary);
             var converted = GpuEntry.A(StringTable.nj(), StringTable.OG(), stringState, binaryState);
-            if (converted == null || ((byte[])GpuEntry.C(converted.After).Value)[0] != 6
-                || !binaryState.SameAs(GpuEntry.C(converted.Before))
+            if (converted == null || ((byte[])GpuEntry.ParseState(converted.After).Value)[0] != 6
+                || !binaryState.SameAs(GpuEntry.ParseState(converted.Before))
                 || GpuEntry.A(StringTable.nj(), StringTable.OG(), stringState, new RegistryState(new byte[] { 7 }, RegistryValueKind.Binary)) != null)
             {
                 throw new Exception(StringTable.Og());
             }
-            var convertedBack = GpuEntry.A(StringTable.nj(), StringTable.OG(), stringState, GpuEntry.C(converted.After));
-            if (convertedBack == null || ((byte[])GpuEntry.C(convertedBack.After).Value)[0] != 7)
+            var convertedBack = GpuEntry.A(StringTable.nj(), StringTable.OG(), stringState, GpuEntry.ParseState(converted.After));
+            if (convertedBack == null || ((byte[])GpuEntry.ParseState(convertedBack.After).Value)[0] != 7)
             {
                 throw new Exception(StringTable.OH());
             }
@@ -1101,8 +1101,8 @@ namespace App
                 // Kind changes are written in both directions. The final read must match the
                 // original binary state exactly.
                 binaryState.Write(hive, subkey, StringTable.OI());
-                TweakService.SetRegistryValueSafely(hive, subkey, StringTable.OI(), binaryState, GpuEntry.C(converted.After));
-                TweakService.SetRegistryValueSafely(hive, subkey, StringTable.OI(), GpuEntry.C(converted.After), binaryState);
+                TweakService.SetRegistryValueSafely(hive, subkey, StringTable.OI(), binaryState, GpuEntry.ParseState(converted.After));
+                TweakService.SetRegistryValueSafely(hive, subkey, StringTable.OI(), GpuEntry.ParseState(converted.After), binaryState);
                 if (!binaryState.SameAs(RegistryState.Read(hive, subkey, StringTable.OI())))
                 {
                     throw new Exception(StringTable.Oi());
@@ -1155,8 +1155,8 @@ namespace App
             var missing = new RegistryState(null, RegistryValueKind.None);
             if (disabled == null
                 || !Equals(disabled.Value, 1)
-                || TweakApplier.ResolveAction(null, false) != App2.P.Disable
-                || TweakApplier.ResolveAction(null, true) != App2.P.Restore
+                || TweakApplier.ResolveAction(null, false) != App2.TweakAction.Disable
+                || TweakApplier.ResolveAction(null, true) != App2.TweakAction.Restore
                 || !TweakService.SelectRegistryValue(enabled, missing, enabled).SameAs(missing))
             {
                 throw new Exception(StringTable.Ol());
@@ -1168,7 +1168,7 @@ namespace App
                 enabled.Write(hive, subkey, StringTable.OM());
                 RegistryState saved = null;
                 // The saved callback must receive the state that existed before the change.
-                TweakService.A(hive, subkey, StringTable.OM(), enabled, GpuEntry.A(enabled), disabled, null, state => saved = state);
+                TweakService.ApplyRegistryState(hive, subkey, StringTable.OM(), enabled, GpuEntry.Describe(enabled), disabled, null, state => saved = state);
                 if (saved == null || !saved.SameAs(enabled) || !disabled.SameAs(RegistryState.Read(hive, subkey, StringTable.OM())))
                 {
                     throw new Exception(StringTable.Om());
@@ -1178,7 +1178,7 @@ namespace App
                 {
                     // The actual value no longer matches the expected before state, so the write
                     // must be refused and the value left as it was.
-                    TweakService.A(hive, subkey, StringTable.OM(), enabled, GpuEntry.A(enabled), missing, saved, state => { });
+                    TweakService.ApplyRegistryState(hive, subkey, StringTable.OM(), enabled, GpuEntry.Describe(enabled), missing, saved, state => { });
                 }
                 catch (InvalidOperationException)
                 {
@@ -1188,7 +1188,7 @@ namespace App
                 {
                     throw new Exception(StringTable.ON());
                 }
-                TweakService.A(hive, subkey, StringTable.OM(), disabled, GpuEntry.A(disabled), saved, saved, state => { });
+                TweakService.ApplyRegistryState(hive, subkey, StringTable.OM(), disabled, GpuEntry.Describe(disabled), saved, saved, state => { });
                 if (!enabled.SameAs(RegistryState.Read(hive, subkey, StringTable.OM())))
                 {
                     throw new Exception(StringTable.On());
@@ -1197,11 +1197,11 @@ namespace App
                 var record = GpuEntry.A(StringTable.nj(), StringTable.Oo(), expandState, missing);
                 // The before state is empty, the identity round-trips the expand string, and byte
                 // 0 of the after state must be 3.
-                if (record == null || record.Before != StringTable.GetCachedString38() || !expandState.SameAs(GpuEntry.C(record.Identity)) || ((byte[])GpuEntry.C(record.After).Value)[0] != 3)
+                if (record == null || record.Before != StringTable.GetCachedString38() || !expandState.SameAs(GpuEntry.ParseState(record.Identity)) || ((byte[])GpuEntry.ParseState(record.After).Value)[0] != 3)
                 {
                     throw new Exception(StringTable.OP());
                 }
-                var multiState = GpuEntry.C(record.After);
+                var multiState = GpuEntry.ParseState(record.After);
                 TweakService.SetRegistryValueSafely(hive, subkey, StringTable.nj(), missing, multiState);
                 TweakService.SetRegistryValueSafely(hive, subkey, StringTable.nj(), multiState, missing);
                 if (RegistryState.Read(hive, subkey, StringTable.nj()).Exists)

@@ -22,7 +22,7 @@ namespace App {
             panel=new MainForm(settings,crosshair,gamma,overlay);
             backgroundPriority=new BackgroundPriorityManager(); panel.AttachResourceMode(backgroundPriority);
             trayMenu=new ContextMenuStrip(); trayMenu.Items.Add(AppText.GetCachedString1091(),null,delegate { panel.RestoreWindow(); });
-            trayMenu.Items.Add(AppText.GetCachedString1092(),null,delegate { overlay.ToggleOverlay(GameWindow.FindHandle()); });
+            trayMenu.Items.Add(AppText.GetCachedString1092(),null,delegate { overlay.ToggleOverlay(NativeMethods.FindHostWindow()); });
             crosshairItem=new ToolStripMenuItem(); crosshairItem.Click+=delegate { crosshair.SetEnabled(!settings.CrosshairEnabled); };
             settings.Changed+=OnSettingsChanged; trayMenu.Items.Add(crosshairItem);
             trayMenu.Items.Add(AppText.GetCachedString1093(),null,delegate { gamma.Reset(); }); trayMenu.Items.Add(new ToolStripSeparator());

@@ -222,6 +222,9 @@ namespace App
             this.onMains = onMains;
         }
 
+        /// <summary>The Windows-backed manager: the power plan, the indexer service and the capture value.</summary>
+        internal OptimizationManager(string folder) : this(folder, CheckCompatibility, ReadCurrent, WriteValue, IsOnMains) { }
+
         internal void SetOptions(int value)
         {
             // Written from any thread and read by Refresh through Volatile.Read.

@@ -248,7 +248,7 @@ namespace App
             // current enabled text counts. Entries whose Before equals After are skipped because
             // they carry no original value.
             var action = log == null ? null : log.Entries.FirstOrDefault(item => item.Kind == StringTable.GetCachedString1432() && item.Target == tweak.Id && item.After == GpuEntry.Describe(EnabledValue(tweak)) && item.Before != item.After);
-            var recorded = action == null ? null : GpuEntry.ParseValue(action.Before);
+            var recorded = action == null ? null : GpuEntry.ParseState(action.Before);
             return SelectRegistryValue(snapshot, recorded, EnabledValue(tweak));
         }
 
@@ -365,7 +365,7 @@ namespace App
                 string reason = GetStatusReason(tweak) ?? GetConflictReason(tweak, before);
                 if (reason != null) throw new InvalidOperationException(reason);
             }
-            ApplyRegistryState(HiveFor(tweak), tweak.RegistryPath, tweak.ValueName, before, expectedBefore, GpuEntry.ParseValue(expectedAfter), null, value => { });
+            ApplyRegistryState(HiveFor(tweak), tweak.RegistryPath, tweak.ValueName, before, expectedBefore, GpuEntry.ParseState(expectedAfter), null, value => { });
             return GpuEntry.Describe(CurrentValue(tweak));
         }
 
@@ -437,15 +437,15 @@ namespace App
         /// keeps the true original. On Revert, the record runs from the current value back to
         /// enabled and is passed with the true flag.
         /// </summary>
-        internal static void ApplyTweakAction(SettingDefinition tweak, string before, string after, TweakDirection action)
+        internal static void ApplyTweakAction(SettingDefinition tweak, string before, string after, TweakAction action)
         {
             RegistryState snapshot = DirectSnapshotState(tweak);
-            if (action == TweakDirection.Apply)
+            if (action == TweakAction.Disable)
             {
-                TweakStore.ApplyRecord(RegistryActionRecord(tweak, snapshot ?? GpuEntry.ParseValue(before), GpuEntry.ParseValue(after)), false);
+                TweakStore.ApplyRecord(RegistryActionRecord(tweak, snapshot ?? GpuEntry.ParseState(before), GpuEntry.ParseState(after)), false);
                 return;
             }
-            TweakStore.ApplyRecord(RegistryActionRecord(tweak, GpuEntry.ParseValue(before), EnabledValue(tweak)), true);
+            TweakStore.ApplyRecord(RegistryActionRecord(tweak, GpuEntry.ParseState(before), EnabledValue(tweak)), true);
         }
 
         public static bool IsEnabled(SettingDefinition tweak)
@@ -500,7 +500,7 @@ namespace App
 
         private static string BuildReport(SettingDefinition tweak, bool restore, ElevatedChannel session)
         {
-            TweakOutcome outcome = TweakApplier.ApplyTweak(tweak, RecordJournal.OpenDefault(), restore ? TweakDirection.Revert : TweakDirection.Apply);
+            TweakOutcome outcome = TweakApplier.ApplyTweak(tweak, RecordJournal.OpenDefault(), restore ? TweakAction.Restore : TweakAction.Disable);
             if (outcome.Record != null) return TweakOperations.ExecuteRequest(outcome, session);
             return outcome.Reason;
         }
@@ -602,7 +602,7 @@ namespace App
         /// </summary>
         private static void ApplyUnattendedProfileTweak(SettingDefinition tweak, bool restore)
         {
-            TweakOutcome outcome = TweakApplier.ApplyTweak(tweak, RecordJournal.OpenDefault(), restore ? TweakDirection.Revert : TweakDirection.Apply);
+            TweakOutcome outcome = TweakApplier.ApplyTweak(tweak, RecordJournal.OpenDefault(), restore ? TweakAction.Restore : TweakAction.Disable);
             if (outcome.Record == null) { if (outcome.Reason == StringTable.LoadText714()) return; throw new InvalidOperationException(outcome.Reason); }
             ApplyOptimizationRecord(outcome.Record, outcome.Record.Before, outcome.Record.After);
             ApplyTweakAction(tweak, outcome.Record.Before, outcome.Record.After, outcome.Action);
@@ -682,7 +682,7 @@ namespace App
             // matching the 0/32 rule in GetConflictReason.
             if (tweak.Id == StringTable.GetCachedString921() && expectedBefore != StringTable.GetCachedString38() && expectedBefore != GpuEntry.Describe(new RegistryState(0, RegistryValueKind.DWord)))
                 throw new InvalidOperationException(StringTable.GetCachedString1958());
-            SetRegistryValueSafely(HiveFor(tweak), tweak.RegistryPath, tweak.ValueName, GpuEntry.ParseValue(expectedBefore), EnabledValue(tweak));
+            SetRegistryValueSafely(HiveFor(tweak), tweak.RegistryPath, tweak.ValueName, GpuEntry.ParseState(expectedBefore), EnabledValue(tweak));
         }
 
         /// <summary>

@@ -13,7 +13,7 @@ namespace App
 	/// key-press flags so the track can darken or lighten without relying on the base button
 	/// visuals.
 	/// </summary>
-	internal sealed class ToggleButton : CheckBox
+	internal class ToggleButton : CheckBox
 	{
 		internal ToggleButton()
 		{
@@ -220,7 +220,7 @@ namespace Checklist
 	/// Shows six fixed steps; rows keeps the fixed index order used by SetRow, while displayRows is
 	/// the on-screen order with pending rows above done ones.
 	/// </summary>
-	internal sealed class ChecklistPanel : ThemedPanel
+	internal sealed class ChecklistPanel : CardPanel
 	{
 		internal ChecklistPanel(MotionController motion)
 		{
@@ -607,10 +607,10 @@ namespace Checklist
 			/// </summary>
 			internal void Reset()
 			{
-				this.Fill.SnapTo((double)(this.Done ? 1 : 0));
-				this.Pop.SnapTo(1.0);
-				this.Check.SnapTo((double)(this.Done ? 1 : 0));
-				this.Line.SnapTo((double)(this.Done ? 1 : 0));
+				this.Fill.Reset((double)(this.Done ? 1 : 0));
+				this.Pop.Reset(1.0);
+				this.Check.Reset((double)(this.Done ? 1 : 0));
+				this.Line.Reset((double)(this.Done ? 1 : 0));
 				this.Elapsed = 1.0;
 			}
 

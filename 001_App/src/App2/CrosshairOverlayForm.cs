@@ -21,13 +21,13 @@ namespace App2
         private readonly CrosshairOverlay _crosshair;
         private readonly GammaController _gamma;
         private readonly Func<IntPtr> _findGameWindow;
-        private readonly OverlayPanel _body;
+        private readonly CardPanel _body;
         private readonly Label _mode;
         private readonly Timer _tracker;
         private readonly Dictionary<string, List<Control>> _pages = new Dictionary<string, List<Control>>();
         private readonly List<Action> _detachPageEvents = new List<Action>();
         private string _activePage;
-        private readonly PageTabs _navigation;
+        private readonly PillStrip _navigation;
         private readonly MotionController _motion;
         private bool _interactive, _raised;
         private IntPtr _interactionTarget;
@@ -35,14 +35,14 @@ namespace App2
         public CrosshairOverlayForm(AppSettings settings, CrosshairOverlay crosshair, GammaController gamma, Func<IntPtr> findGameWindow = null)
         {
             _settings = settings; _crosshair = crosshair; _gamma = gamma;
-            _findGameWindow = findGameWindow ?? new Func<IntPtr>(NativeWindowHelper.FindGameWindow);
+            _findGameWindow = findGameWindow ?? new Func<IntPtr>(App.NativeMethods.FindHostWindow);
             Text = StringTable.OverlayTitle();
             _motion = new MotionController(this);
             VisibleChanged += (s, e) => { if (!Visible) _motion.FinishAll(); };
             FormBorderStyle = FormBorderStyle.None; ShowInTaskbar = false; StartPosition = FormStartPosition.Manual;
             ClientSize = new Size(440, 604); BackColor = Color.FromArgb(8, 8, 8); ForeColor = Color.WhiteSmoke;
             Font = FontLoader.GetFont(9f, FontStyle.Regular); AutoScaleMode = AutoScaleMode.Dpi;
-            _body = new OverlayPanel { Location = new Point(12, 72), Size = new Size(416, 520), BackColor = Color.FromArgb(21, 21, 21) };
+            _body = new CardPanel { Location = new Point(12, 72), Size = new Size(416, 520), BackColor = Color.FromArgb(21, 21, 21) };
             Controls.Add(_body);
             var title = new Label
             {
@@ -53,8 +53,8 @@ namespace App2
             Controls.Add(title);
             Controls.Add(_mode);
             string[] pages = { StringTable.LoadText422(), StringTable.LoadText421(), StringTable.PageControls() };
-            _navigation = new PageTabs(_motion, false) { Location = new Point(12, 36), Size = new Size(426, 35), BackColor = BackColor, AccessibleName = StringTable.PageNavigation() };
-            foreach (var name in pages) _navigation.Add(name, 132, 29);
+            _navigation = new PillStrip(_motion, false) { Location = new Point(12, 36), Size = new Size(426, 35), BackColor = BackColor, AccessibleName = StringTable.PageNavigation() };
+            foreach (var name in pages) _navigation.AddPill(name, 132, 29);
             _navigation.SelectedIndexChanged += (s, e) => SelectPage(_navigation.SelectedText);
             Controls.Add(_navigation);
             _tracker = new Timer { Interval = 1000 };
@@ -94,7 +94,7 @@ namespace App2
 
         public void ToggleOverlay(IntPtr tabTarget)
         {
-            if (Visible) { EnterNonInteractive(true); Hide(); _tracker.Stop(); NativeWindowHelper.ReleaseCursorClip(); }
+            if (Visible) { EnterNonInteractive(true); Hide(); _tracker.Stop(); App.NativeMethods.ReleaseCursorClip(); }
             else { _interactionTarget = tabTarget; PositionOverGame(); Show(); Track(); _tracker.Start(); }
         }
 
@@ -104,12 +104,12 @@ namespace App2
             if (_interactive) { EnterNonInteractive(true); return; }
             // The window that had the foreground is remembered so focus can go back to it when
             // interaction ends.
-            _interactionTarget = NativeWindowHelper.GetForegroundWindow();
+            _interactionTarget = App.NativeMethods.GetForegroundWindow();
             SetInteractive(true); Activate();
             // Activate can fail to bring the form forward; if it did not become the foreground
             // window, interactive mode is undone so the overlay does not sit in a state that takes
             // clicks it cannot receive.
-            if (NativeWindowHelper.GetForegroundWindow() == Handle) SelectNextControl(null, true, true, true, true);
+            if (App.NativeMethods.GetForegroundWindow() == Handle) SelectNextControl(null, true, true, true, true);
             else SetInteractive(false);
         }
 
@@ -125,12 +125,12 @@ namespace App2
             foreach (ComboBox combo in _body.Controls.OfType<ComboBox>()) if (combo.DroppedDown) combo.DroppedDown = false;
             // Ownership is checked before the styles change, because only then does the foreground
             // window still show whether the overlay had focus.
-            bool ownedFocus = OwnsFocus(NativeWindowHelper.GetForegroundWindow());
+            bool ownedFocus = OwnsFocus(App.NativeMethods.GetForegroundWindow());
             SetInteractive(false);
             // Focus is handed back only when the overlay held it, so a window the player switched
             // to on purpose is never pulled behind the game.
             if (allowGameFocus && ownedFocus && _interactionTarget != IntPtr.Zero && _interactionTarget != Handle)
-                NativeWindowHelper.SetForegroundWindow(_interactionTarget);
+                App.NativeMethods.SetForegroundWindow(_interactionTarget);
         }
 
         private void SetInteractive(bool value)
@@ -154,7 +154,7 @@ namespace App2
             // A style change from SetWindowLong only takes effect after a frame-changed
             // SetWindowPos, which these flags ask for without moving, resizing or reordering the
             // window.
-            NativeWindowHelper.SetWindowPos(Handle, IntPtr.Zero, 0, 0, 0, 0, FrameChangedFlags);
+            App.NativeMethods.SetWindowPos(Handle, IntPtr.Zero, 0, 0, 0, 0, FrameChangedFlags);
         }
 
         private void SettingsChanged(object sender, EventArgs e) =>
@@ -175,7 +175,7 @@ namespace App2
             // treat the list as a loss of focus and close it.
             if (_interactive && _body.Controls.OfType<ComboBox>().Any(combo => combo.DroppedDown)) return;
             IntPtr target = _findGameWindow();
-            IntPtr focus = NativeWindowHelper.GetForegroundWindow();
+            IntPtr focus = App.NativeMethods.GetForegroundWindow();
             // Once focus has moved to a window outside this form, interactive mode ends without
             // taking focus back from where the player went.
             if (_interactive && !OwnsFocus(focus)) EnterNonInteractive(false);
@@ -190,7 +190,7 @@ namespace App2
             if (_raised != gameFocused)
             {
                 // Only a confirmed native OS change writes the remembered relation
-                if (NativeWindowHelper.SetWindowPos(Handle, new IntPtr(gameFocused ? -1 : -2),
+                if (App.NativeMethods.SetWindowPos(Handle, new IntPtr(gameFocused ? -1 : -2),
                         0, 0, 0, 0, OwnerOrderFlags)) _raised = gameFocused;
             }
         }
@@ -199,7 +199,7 @@ namespace App2
         {
             IntPtr game = _findGameWindow();
             Point location;
-            if (game != IntPtr.Zero && NativeWindowHelper.GetWindowRect(game, out Rectangle rect))
+            if (game != IntPtr.Zero && App.NativeMethods.GetWindowRect(game, out Rectangle rect))
             {
                 var work = Screen.FromRectangle(rect).WorkingArea;
                 // The overlay sits 24 px inside the game's top-right corner and is clamped 8 px
@@ -224,8 +224,8 @@ namespace App2
             if (_activePage == name) return;
             // Slider transitions are suspended before the controls are detached, so no animation
             // runs on a slider that is leaving the panel.
-            foreach (SliderControl slider in _body.Controls.OfType<SliderControl>()) slider.SuspendTransition();
-            _activePage = name; _navigation.Select(name);
+            foreach (Slider2 slider in _body.Controls.OfType<Slider2>()) slider.SuspendTransition();
+            _activePage = name; _navigation.SelectByCaption(name);
             foreach (ComboBox combo in _body.Controls.OfType<ComboBox>()) if (combo.DroppedDown) combo.DroppedDown = false;
             // Clear only detaches the controls; each page's list in _pages keeps them so they can
             // be added back later, with their handlers, without rebuilding.
@@ -242,7 +242,7 @@ namespace App2
         private void BuildGammaPage()
         {
             Label(StringTable.GammaProfiles(), 14, 14, true);
-            var profiles = new ComboPicker { Location = new Point(14, 42), Width = 205, AccessibleName = StringTable.GammaProfiles() };
+            var profiles = new StyledComboBox { Location = new Point(14, 42), Width = 205, AccessibleName = StringTable.GammaProfiles() };
             profiles.Items.AddRange(GammaPresets.GetImported().Select(profile => (object)profile.Name).ToArray());
             profiles.SelectedItem = _settings.GammaProfile;
             // If the saved profile is not among the imported presets, the first entry is used so
@@ -260,7 +260,7 @@ namespace App2
             _body.Controls.Add(profiles);
 
             Label(StringTable.GammaIntensity(), 14, 82);
-            var intensity = new SliderControl(_motion) { Location = new Point(10, 105), Size = new Size(385, 41),
+            var intensity = new Slider2(_motion) { Location = new Point(10, 105), Size = new Size(385, 41),
                 Minimum = 0, Maximum = 100, Value = _settings.GammaIntensity,
                 BackColor = _body.BackColor, AccessibleName = StringTable.GammaIntensity() };
             // Dragging only updates the value in memory; saving and notifying waits for
@@ -316,7 +316,7 @@ namespace App2
         private void BuildCrosshairPage()
         {
             Label(StringTable.LoadText421(), 14, 14, true);
-            var styles = new ComboPicker { Location = new Point(14, 42), Width = 210, AccessibleName = StringTable.CrosshairStyle() };
+            var styles = new StyledComboBox { Location = new Point(14, 42), Width = 210, AccessibleName = StringTable.CrosshairStyle() };
             styles.Items.AddRange((object[])CrosshairOverlay.Styles);
             styles.SelectedItem = _settings.Style;
 
@@ -373,7 +373,7 @@ namespace App2
                 swatch.Click += delegate { setColor(color); };
                 _body.Controls.Add(swatch);
             }
-            SliderControl sizeTrack, thicknessTrack, gapTrack, opacityTrack;
+            Slider2 sizeTrack, thicknessTrack, gapTrack, opacityTrack;
             sizeTrack = Track(StringTable.GetCachedString317(), 145, 2, 50, _settings.Size, v => _settings.Size = v, preview);
             thicknessTrack = Track(StringTable.LoadText485(), 210, 1, 8, _settings.Thickness, v => _settings.Thickness = v, preview);
             gapTrack = Track(StringTable.LoadText486(), 275, 0, 30, _settings.Gap, v => _settings.Gap = v, preview);
@@ -411,10 +411,10 @@ namespace App2
             _detachPageEvents.Add(() => _settings.Changed -= sync);
         }
 
-        private SliderControl Track(string name, int y, int min, int max, int value, Action<int> set, CrosshairPreview preview)
+        private Slider2 Track(string name, int y, int min, int max, int value, Action<int> set, CrosshairPreview preview)
         {
             var label = Label(name + StringTable.LabelSeparator() + value, 14, y);
-            var slider = new SliderControl(_motion) { Location = new Point(10, y + 17), Size = new Size(385, 42), Minimum = min, Maximum = max, Value = value,
+            var slider = new Slider2(_motion) { Location = new Point(10, y + 17), Size = new Size(385, 42), Minimum = min, Maximum = max, Value = value,
                 BackColor = _body.BackColor, AccessibleName = name };
             // A change updates the label, the setting, the live overlay and the preview right
             // away; only the save waits for the commit.

@@ -128,7 +128,7 @@ namespace App2
                         if (tweak.Id == StringTable.LoadText377())
                         {
                             var plan = new GpuEntry();
-                            plan.Read();
+                            plan.Scan();
                             // Only the first options group is searched. This throws if Options is
                             // empty, and the catch below turns that into an error row.
                             var pluggedIn = plan.Options[0].FirstOrDefault(PluggedInSupported);
@@ -238,7 +238,7 @@ namespace App2
             return problems;
         }
 
-        private static bool PluggedInSupported(OptimizationEntry option) { return string.Equals(option.Name, StringTable.LoadText382(), StringComparison.OrdinalIgnoreCase) && MainForm.Supports(option); }
+        private static bool PluggedInSupported(OptimizationEntry option) { return string.Equals(option.Name, StringTable.LoadText382(), StringComparison.OrdinalIgnoreCase) && MainForm.CanChangeEntry(option); }
         private static string TargetIdentity(SettingDefinition tweak) { return tweak.Id; }
         /// <summary>
         /// Scope comes from RequiresAdmin, so the same path counts as two different targets for
@@ -302,8 +302,8 @@ namespace App2
         private static TweakOutcome PrepareRegistry(TweakOutcome result, RecordJournal store, TweakAction? action)
         {
             var tweak = result.Tweak;
-            var current = GpuEntry.CaptureState(TweakService.ReadRegistryString(tweak));
-            result.Observed = GpuEntry.FormatState(current);
+            var current = GpuEntry.ParseState(TweakService.ReadRegistryString(tweak));
+            result.Observed = GpuEntry.Describe(current);
             result.Actual = Text(current.AsText());
             var enabled = new RegistryState(tweak.EnabledValue, tweak.Kind);
             result.Applied = TweakService.MatchesEnabledValue(tweak, current);
@@ -328,7 +328,7 @@ namespace App2
             result.Scope = result.Action == TweakAction.Restore ? StringTable.GetCachedString1081() : result.Action == TweakAction.Disable ? StringTable.OptimizationScope() : StringTable.SafetyScope();
             // Before and After hold the formatted states, so the record can be used later to go
             // back to Before.
-            result.Record = new OptimizationRecord { Kind = StringTable.RegistryRecordKind(), Target = tweak.Id, Name = tweak.Name, Scope = result.Scope, Before = GpuEntry.FormatState(current), After = GpuEntry.FormatState(destination) };
+            result.Record = new OptimizationRecord { Kind = StringTable.RegistryRecordKind(), Target = tweak.Id, Name = tweak.Name, Scope = result.Scope, Before = GpuEntry.Describe(current), After = GpuEntry.Describe(destination) };
             return result;
         }
 

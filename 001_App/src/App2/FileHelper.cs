@@ -21,7 +21,7 @@ namespace App2
             if (SelfTestDirectory != null
                 && Path.GetFullPath(path).StartsWith(SelfTestDirectory, StringComparison.OrdinalIgnoreCase))
                 return false;
-            return App.UnturnedLoaded.Present();
+            return App.GameProcess.IsRunning();
         }
 
         internal static string[] ReadAllLines(byte[] data)

@@ -18,13 +18,13 @@ namespace App2 {
     internal sealed class OptimizationForm : Form {
         private static readonly Color Surface = Color.FromArgb(22, 22, 22), Ink = Color.FromArgb(242, 242, 242), Muted = Color.FromArgb(181, 181, 186);
 
-        private readonly ListView list; private readonly StepIndicator.ComboPicker filter; private readonly TextBox search, detail; private readonly Label summary;
+        private readonly ListView list; private readonly StyledComboBox filter; private readonly TextBox search, detail; private readonly Label summary;
         private readonly Button reload, change, restore, issues; private ScanReport snapshot; private RustCompanion.OptimizationRecord[] history = new RustCompanion.OptimizationRecord[0];
         private bool busy, writing; internal bool Changed { get; private set; } private readonly string journalFolder;
         [System.Runtime.InteropServices.DllImport("dwmapi.dll")] private static extern int DwmSetWindowAttribute(IntPtr window,int attribute,ref int value,int size);
 
         public OptimizationForm(string folder = null, bool nested = false) {
-            list = new ListView(); filter = new StepIndicator.ComboPicker(); search = new StepIndicator.HexTextBox(); detail = new StepIndicator.HexTextBox(); summary = new Label(); journalFolder = folder;
+            list = new ListView(); filter = new StyledComboBox(); search = new HexTextBox(); detail = new HexTextBox(); summary = new Label(); journalFolder = folder;
             reload = Button(StringTable.GetCachedString321()); change = Button(StringTable.GetCachedString339()); restore = Button(StringTable.GetCachedString340()); issues = Button(StringTable.LoadText589());
             if (nested) { TopLevel = false; FormBorderStyle = FormBorderStyle.None; }
             Text = StringTable.GetCachedString303(); ClientSize = new Size(885, 545); MinimumSize = nested ? Size.Empty : new Size(625, 420);
@@ -44,7 +44,7 @@ namespace App2 {
             toolbar.Controls.AddRange(new Control[] { search, filter, reload });
             summary.Dock = DockStyle.Fill; summary.ForeColor = Muted; summary.AutoEllipsis = true;
             list.View = View.Details; list.FullRowSelect = true; list.MultiSelect = false; list.HideSelection = false; list.AccessibleName = StringTable.ListAccessibleName();
-            var dt = new StepIndicator.ColumnListView(list, new[] { StringTable.NameColumn(), StringTable.FolderColumn(), StringTable.AuthorColumn(), StringTable.GetCachedString334() }, null);
+            var dt = new ColumnListPanel(list, new[] { StringTable.NameColumn(), StringTable.FolderColumn(), StringTable.AuthorColumn(), StringTable.GetCachedString334() }, null);
             dt.Dock = DockStyle.Fill;
             dt.SetColumnWeights(new[] { 35, 27, 20, 18 });
             detail.Dock = DockStyle.Fill; detail.Multiline = true; detail.ReadOnly = true; detail.ScrollBars = ScrollBars.Vertical;
@@ -67,8 +67,8 @@ namespace App2 {
                 if(width<minSearch+maxFilter+maxReload+gaps){ search.Width=Math.Max(1,width-search.Margin.Horizontal); filter.Width=Math.Max(1,Math.Min(maxFilter,width-filter.Margin.Horizontal-maxReload)); }
                 else { filter.Width=maxFilter; search.Width=width-maxFilter-maxReload-gaps; }
                 reload.Width=maxReload;
-                StepIndicator.ColumnListView.FitRow(layout,toolbar,1,34); StepIndicator.ColumnListView.FitRow(layout,footer,5,39); StepIndicator.ColumnListView.FitRow(layout,summary,2); };
-            layout.Resize += delegate { fit(); }; toolbar.Layout += delegate { StepIndicator.ColumnListView.FitRow(layout,toolbar,1,34); }; footer.Layout += delegate { StepIndicator.ColumnListView.FitRow(layout,footer,5,39); }; VisibleChanged += delegate { if (Visible) fit(); }; summary.TextChanged += delegate { StepIndicator.ColumnListView.FitRow(layout,summary,2); };
+                ColumnListPanel.FitActionsRow(layout,toolbar,1,34); ColumnListPanel.FitActionsRow(layout,footer,5,39); ColumnListPanel.FitLabelRow(layout,summary,2); };
+            layout.Resize += delegate { fit(); }; toolbar.Layout += delegate { ColumnListPanel.FitActionsRow(layout,toolbar,1,34); }; footer.Layout += delegate { ColumnListPanel.FitActionsRow(layout,footer,5,39); }; VisibleChanged += delegate { if (Visible) fit(); }; summary.TextChanged += delegate { ColumnListPanel.FitLabelRow(layout,summary,2); };
             Controls.Add(layout);
             fit();
             search.TextChanged += (_, __) => Apply(); filter.SelectedIndexChanged += (_, __) => Apply();
@@ -89,7 +89,7 @@ namespace App2 {
             if (busy) return; busy = true; reload.Enabled = false; summary.Text = StringTable.ScanningText(); RefreshSelection();
             // A failure to read history becomes a scan issue rather than an error, so the entries
             // still show with an empty history.
-            var worker = new BackgroundWorker(); worker.DoWork += (_, e) => { var value=GpuEntry.Scan(); RustCompanion.OptimizationRecord[] all=new RustCompanion.OptimizationRecord[0]; try { all=RecordJournal.OpenDefault().Entries.Where(x => x.Kind == StringTable.OptimizationKind()).ToArray(); } catch (Exception ex) { value.Issues.Add(StringTable.HistoryReadFailedPrefix()+ex.Message); } e.Result = Tuple.Create(value, all); };
+            var worker = new BackgroundWorker(); worker.DoWork += (_, e) => { var value=GpuEntry.ScanSystem(); RustCompanion.OptimizationRecord[] all=new RustCompanion.OptimizationRecord[0]; try { all=RecordJournal.OpenDefault().Entries.Where(x => x.Kind == StringTable.OptimizationKind()).ToArray(); } catch (Exception ex) { value.Issues.Add(StringTable.HistoryReadFailedPrefix()+ex.Message); } e.Result = Tuple.Create(value, all); };
             // Results that arrive after the form is gone are dropped, and busy stays set.
             worker.RunWorkerCompleted += (_, e) => { worker.Dispose(); if (IsDisposed||Disposing) return; busy = false; reload.Enabled = true;
                 if (e.Error != null) { summary.Text = StringTable.ScanFailedPrefix() + e.Error.Message; RefreshSelection(); return; }

@@ -257,7 +257,7 @@ namespace App2
                     .Select(n => n.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? n.Substring(0, n.Length - 4) : n),
                 StringComparer.OrdinalIgnoreCase);
             int shellSession; using (Process self = Process.GetCurrentProcess()) shellSession = self.SessionId;
-            IntPtr ownWindow = App.N.A();
+            IntPtr ownWindow = App.NativeMethods.GetForegroundWindow();
             List<ProcessSnapshot> found = new List<ProcessSnapshot>();
             foreach (Process p in Process.GetProcesses())
                 using (p)
@@ -290,7 +290,7 @@ namespace App2
                         // The PID is only trusted when start time, name and path all still match,
                         // so a reused PID is never asked to close.
                         if (p.StartTime == c.started && Names.Contains(p.ProcessName)
-                            && p.MainWindowHandle != App.N.A()
+                            && p.MainWindowHandle != App.NativeMethods.GetForegroundWindow()
                             && string.Equals(p.MainModule.FileName, c.Path,
                                 StringComparison.OrdinalIgnoreCase)) {
                                 // The caller's check is asked again just before closing, since the

@@ -128,7 +128,7 @@ namespace App2
             if (current != null && rustRunning)
                 throw new System.InvalidOperationException(StringTable.LoadText532());
             byte[] original = IO.ReadAllBytes(record.Scope);
-            var arguments = GpuEntry.b(Convert.ToBase64String(original));
+            var arguments = GpuEntry.SplitLines(Convert.ToBase64String(original));
             string actual;
             if (!ProfileManager.ParseSettings(arguments).TryGetValue(option.ConfigKey, out actual)) actual = StringTable.Rw();
             // Read-only mode returns the parsed value, or the missing-key marker, before any
@@ -153,7 +153,7 @@ namespace App2
         {
             // The running-game check is made only when a write is requested; reads never query the
             // process state.
-            return ApplyRecordInternal(record, expectedCurrent, current, current != null && App.N.c());
+            return ApplyRecordInternal(record, expectedCurrent, current, current != null && App.GameProcess.IsRunning());
         }
     }
 }

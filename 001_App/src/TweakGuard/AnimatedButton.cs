@@ -3,28 +3,36 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 
-namespace TweakGuard
+namespace App
 {
 /// <summary>
-/// Flat button that draws a pill with a label and an arrow. The pill follows the pointer through
-/// springs and shrinks while pressed.
+/// Flat button whose face follows the pointer through springs. Built with a MotionController it
+/// is the unlock form's pill with a label and an arrow; otherwise the face takes BackColor and the
+/// FlatAppearance border. Motion may be null, then every spring snaps at once.
 /// </summary>
 sealed class AnimatedButton:Button
 {
-  readonly global::App.MotionController motion;
-  bool hovering;
+  public global::App.MotionController Motion{get;set;}
+  public WindowGlyph Glyph{get;set;}
+  /// <summary>The face shrinks while pressed only when set.</summary>
+  public bool SpringPress{get;set;}
+  readonly bool arrowStyle;
+  bool hovering,pressed;
   /// <summary>
   /// Press rests at a scale of 1. The pill offsets use softer springs than the label, so the label
   /// lags behind the pill.
   /// </summary>
   readonly global::App.Spring x=new global::App.Spring(0,170,13),y=new global::App.Spring(0,170,13),labelX=new global::App.Spring(0,220,15),labelY=new global::App.Spring(0,220,15),press=new global::App.Spring(1,400,18);
-  internal AnimatedButton(global::App.MotionController u)
+  internal AnimatedButton()
   {
-    motion=u;
     FlatStyle=FlatStyle.Flat;
-    FlatAppearance.BorderSize=0;
     Cursor=Cursors.Hand;
     SetStyle(ControlStyles.UserPaint|ControlStyles.ResizeRedraw|ControlStyles.OptimizedDoubleBuffer,true);
+  }
+  internal AnimatedButton(global::App.MotionController u):this()
+  {
+    Motion=u;arrowStyle=SpringPress=true;
+    FlatAppearance.BorderSize=0;
   }
   protected override void OnMouseEnter(EventArgs e){base.OnMouseEnter(e);hovering=true;Invalidate();}
   protected override void OnMouseMove(MouseEventArgs e)
@@ -60,7 +68,7 @@ sealed class AnimatedButton:Button
     base.OnMouseCaptureChanged(e);
     // Captures lost to other windows or dialogs would otherwise leave the button stuck in its
     // pressed state.
-    if(!Capture&&press.Target!=1)Press(false);
+    if(!Capture&&pressed)Press(false);
   }
   protected override void OnKeyDown(KeyEventArgs e)
   {
@@ -77,39 +85,41 @@ sealed class AnimatedButton:Button
   /// <summary>
   /// Disabling snaps every spring to rest, so no animation runs on a disabled control.
   /// </summary>
-  protected override void OnEnabledChanged(EventArgs e){base.OnEnabledChanged(e);if(!Enabled){hovering=false;press.Target=1;CompleteImmediately();}Invalidate();}
+  protected override void OnEnabledChanged(EventArgs e){base.OnEnabledChanged(e);if(!Enabled){hovering=pressed=false;press.Target=1;CompleteImmediately();}Invalidate();}
   void Press(bool down)
   {
-    press.Target=down?.94:1;
+    pressed=down;
+    if(SpringPress)press.Target=down?.94:1;
     // Releasing from deep in a press adds outward velocity for a small overshoot bounce.
-    if(!down&&press.Position<.99)press.Velocity=3;
+    if(SpringPress&&!down&&press.Position<.99)press.Velocity=3;
     StartVisualFrame();
   }
   void StartVisualFrame()
   {
-    motion.StartSpring(this,Visual,CompleteImmediately);
+    if(Motion==null)CompleteImmediately();else Motion.StartSpring(this,Visual,CompleteImmediately);
   }
   bool Visual(double dt)
   {
     // The non-short-circuit | makes every spring advance on every frame.
-    bool moving=x.Advance(dt,.045)|y.Advance(dt,.045)|labelX.Advance(dt,.045)|labelY.Advance(dt,.045)|press.Advance(dt,.0015);
+    bool moving=x.Step(dt,.045)|y.Step(dt,.045)|labelX.Step(dt,.045)|labelY.Step(dt,.045)|press.Step(dt,.0015);
     Invalidate();
     return moving;
   }
   void CompleteImmediately()
   {
-    x.Complete(0);y.Complete(0);labelX.Complete(0);labelY.Complete(0);press.Complete(press.Target);
+    x.Reset(0);y.Reset(0);labelX.Reset(0);labelY.Reset(0);press.Reset(press.Target);
     Invalidate();
   }
   protected override void OnPaint(PaintEventArgs e)
   {
+    if(!arrowStyle){PaintFace(e.Graphics);return;}
     var g=e.Graphics;g.Clear(BackColor);g.SmoothingMode=SmoothingMode.AntiAlias;
     float w=Width*.86f*(float)press.Position,h=Height*.76f*(float)press.Position;
     var pill=Rectangle.Round(new RectangleF((Width-w)/2f+(float)x.Position,(Height-h)/2f+(float)y.Position,w,h));
     // Skips painting when a press or resize collapses the pill below one pixel.
     if(pill.Width<1||pill.Height<1)return;
     var fill=!Enabled?Color.FromArgb(46,46,52):hovering?Color.White:global::App.DrawingHelpers.Active;
-    if(Enabled&&press.Target<1)fill=global::App.MotionController.Blend(fill,Color.FromArgb(172,160,212),.25f);
+    if(Enabled&&pressed)fill=global::App.MotionController.Blend(fill,Color.FromArgb(172,160,212),.25f);
     using(var p=global::App.SegmentButton.CreateRoundedRectangle(pill,pill.Height/2))
     using(var b=new SolidBrush(fill))g.FillPath(b,p);
     if(Focused&&ShowFocusCues)global::App.DrawingHelpers.DrawRoundedOutline(g,global::App.DrawingHelpers.GetDpi(this),pill,global::App.DrawingHelpers.DarkFocus);
@@ -125,5 +135,44 @@ sealed class AnimatedButton:Button
       g.DrawLines(pen,new[]{new PointF(lineEnd-arrow*.4f,mid-arrow*.38f),new PointF(lineEnd,mid),new PointF(lineEnd-arrow*.4f,mid+arrow*.38f)});
     }
   }
+  /// <summary>
+  /// Rounded face in BackColor (the parent's colour when transparent) with the FlatAppearance
+  /// border; hover lightens and a press darkens it. A window glyph replaces the text when set.
+  /// </summary>
+  void PaintFace(Graphics g)
+  {
+    var back=Parent==null?BackColor:Parent.BackColor;
+    g.Clear(back);g.SmoothingMode=SmoothingMode.AntiAlias;
+    float dpi=DrawingHelpers.GetDpi(this);
+    var inner=DrawingHelpers.GetInnerBounds(this);
+    float w=inner.Width*(float)press.Position,h=inner.Height*(float)press.Position;
+    var face=Rectangle.Round(new RectangleF(inner.X+(inner.Width-w)/2f+(float)x.Position,inner.Y+(inner.Height-h)/2f+(float)y.Position,w,h));
+    if(face.Width<2||face.Height<2)return;
+    var fill=BackColor.A==0?back:BackColor;
+    fill=!Enabled?MotionController.Blend(fill,back,.5f):pressed?MotionController.Blend(fill,Color.Black,.15f):hovering?MotionController.Blend(fill,Color.White,.12f):fill;
+    using(var p=DrawingHelpers.CreateRoundedPath(face,dpi,8))
+    {
+      using(var b=new SolidBrush(fill))g.FillPath(b,p);
+      if(FlatAppearance.BorderSize>0)using(var pen=new Pen(FlatAppearance.BorderColor.IsEmpty?DrawingHelpers.InputLine:FlatAppearance.BorderColor,DrawingHelpers.ScaleByDpi(dpi,FlatAppearance.BorderSize)))g.DrawPath(pen,p);
+    }
+    if(Focused&&ShowFocusCues)DrawingHelpers.DrawRoundedOutline(g,dpi,face,DrawingHelpers.Focus);
+    var ink=Enabled?ForeColor:Color.FromArgb(169,169,178);
+    var label=face;label.Offset((int)Math.Round(labelX.Position-x.Position),(int)Math.Round(labelY.Position-y.Position));
+    if(Glyph==WindowGlyph.None){TextRenderer.DrawText(g,Text,Font,label,ink,TextFormatFlags.EndEllipsis|TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter|TextFormatFlags.NoPrefix|TextFormatFlags.SingleLine|TextFormatFlags.NoPadding);return;}
+    float s=5*dpi/96f,cx=label.Left+label.Width/2f,cy=label.Top+label.Height/2f;
+    using(var pen=new Pen(ink,Math.Max(1,1.4f*dpi/96f)){StartCap=LineCap.Round,EndCap=LineCap.Round})
+    {
+      if(Glyph==WindowGlyph.Close){g.DrawLine(pen,cx-s,cy-s,cx+s,cy+s);g.DrawLine(pen,cx-s,cy+s,cx+s,cy-s);}
+      else if(Glyph==WindowGlyph.Minimize)g.DrawLine(pen,cx-s,cy,cx+s,cy);
+      else
+      {
+        // Settings: a ring with eight short teeth.
+        g.DrawEllipse(pen,cx-s*.55f,cy-s*.55f,s*1.1f,s*1.1f);
+        for(int i=0;i<8;i++){float c=(float)Math.Cos(i*Math.PI/4),n=(float)Math.Sin(i*Math.PI/4);g.DrawLine(pen,cx+c*s*.85f,cy+n*s*.85f,cx+c*s*1.2f,cy+n*s*1.2f);}
+      }
+    }
+  }
 }
+/// <summary>What an AnimatedButton draws instead of its text.</summary>
+enum WindowGlyph{None,Close,Minimize,Settings}
 }

@@ -20,7 +20,7 @@ namespace TweakGuard {
         /// This reveal value is the only state the eye drawing reads; SetRevealed changes its
         /// target and the paint clamps its position.
         /// </summary>
-        private readonly X reveal = new X(0, 300, 24);
+        private readonly Spring reveal = new Spring(0, 300, 24);
 
         internal PasswordRevealButton(MotionController motion, bool eye) {
             this.motion = motion;
@@ -157,7 +157,7 @@ namespace TweakGuard {
         }
 
         private bool StepReveal(double elapsed) {
-            bool moving = reveal.a(elapsed, 0.005);
+            bool moving = reveal.Step(elapsed, 0.005);
             Invalidate();
             return moving;
         }
@@ -166,7 +166,7 @@ namespace TweakGuard {
         /// Snaps to the target so the last frame is exact.
         /// </summary>
         private void SettleReveal() {
-            reveal.A(reveal.Target);
+            reveal.Reset(reveal.Target);
             Invalidate();
         }
     }

@@ -98,9 +98,9 @@ namespace TweakGuard
         }
         static string RemoveKeyFromValue(string before, string after, string key)
         {
-            var beforeLines = GpuEntry.b(before);
+            var beforeLines = GpuEntry.SplitLines(before);
             string value;
-            var afterSettings = ProfileManager.ParseSettings(GpuEntry.b(after));
+            var afterSettings = ProfileManager.ParseSettings(GpuEntry.SplitLines(after));
             var restore = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             HashSet<string> remove = null;
             // If the after state holds the key, its value is carried back into the before lines;

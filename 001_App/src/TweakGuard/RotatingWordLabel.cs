@@ -28,10 +28,10 @@ namespace TweakGuard {
 
         private sealed class WordAnimation {
             internal readonly string Text;
-            internal readonly X[] Letters;
+            internal readonly Spring[] Letters;
             internal WordAnimation(string text, double start) {
                 Text = text;
-                Letters = text.Select(letter => new X(start, 420, 26)).ToArray();
+                Letters = text.Select(letter => new Spring(start, 420, 26)).ToArray();
             }
         }
 
@@ -44,7 +44,7 @@ namespace TweakGuard {
         private float measuredDpi;
         private Font measuredFont;
         private readonly Dictionary<char, float> spacing = new Dictionary<char, float>();
-        private readonly X width = new X(0, 320, 30);
+        private readonly Spring width = new Spring(0, 320, 30);
         private readonly MotionController motion;
         private readonly Timer turn = new Timer { Interval = 2400 };
         private readonly StringFormat format = (StringFormat)StringFormat.GenericTypographic.Clone();
@@ -119,22 +119,22 @@ namespace TweakGuard {
         private bool Step(double delta) {
             if (!moving) return false;
             elapsed += delta;
-            bool active = width.a(delta, 0.06);
+            bool active = width.Step(delta, 0.06);
             if (outgoing != null) {
                 for (int i = 0; i < outgoing.Letters.Length; i++) {
-                    X letter = outgoing.Letters[i];
+                    Spring letter = outgoing.Letters[i];
                     // Outgoing letters start leaving 22 ms apart. A target of -1 moves them
                     // upward, since the paint offsets by position times line height.
                     if (elapsed >= i * 0.022) letter.Target = -1;
-                    active |= letter.a(delta, 0.002);
+                    active |= letter.Step(delta, 0.002);
                 }
             }
             for (int i = 0; i < current.Letters.Length; i++) {
-                X letter = current.Letters[i];
+                Spring letter = current.Letters[i];
                 // Incoming letters start after 60 ms, 28 ms apart. In a 7-letter word the last one
                 // starts at 0.228 s.
                 if (elapsed >= 0.06 + i * 0.028) letter.Target = 0;
-                active |= letter.a(delta, 0.002);
+                active |= letter.Step(delta, 0.002);
             }
             // The turn lasts at least 0.38s, then ends once every letter has landed or after one second.
             if (elapsed < 0.38 || (active && elapsed < 1)) {
@@ -149,8 +149,8 @@ namespace TweakGuard {
             moving = false;
             outgoing = null;
             // Lands every letter and the width, so a static paint shows the word at rest.
-            foreach (X letter in current.Letters) letter.A(0);
-            width.A(width.Target);
+            foreach (Spring letter in current.Letters) letter.Reset(0);
+            width.Reset(width.Target);
             Invalidate();
         }
 
@@ -177,7 +177,7 @@ namespace TweakGuard {
             float gap = lineHeight * 0.28f;
             width.Target = MeasureWord(current.Text);
             // While no turn is running, the width jumps straight to the new word.
-            if (!moving) width.A(width.Target);
+            if (!moving) width.Reset(width.Target);
             float total = leadWidth + gap + (float)width.Position;
             float left = Math.Max(0, (Width - total) / 2), top = (Height - lineHeight) / 2, wordLeft = left + leadWidth + gap;
             ink.Color = Color.FromArgb(179, 179, 189);

@@ -54,7 +54,7 @@ namespace TweakGuard
         private float dpi = 96;
         private string hoverHint;
         private bool selectionExplicit;
-        public event System.Action<SettingDefinition, OptimizationChange> ChangeRequested;
+        public event System.Action<SettingDefinition, TweakAction> ChangeRequested;
         public event System.Action<SettingDefinition> DetailsRequested;
         public TweakCardGrid(Dictionary<string, TweakState> results)
         {
@@ -265,7 +265,7 @@ namespace TweakGuard
             var detail = Detail(cell);
             // Tool-managed items, and unavailable services, get an open arrow in place of the
             // switch. A click on it opens details instead of toggling.
-            if (state.InTool || state.Unavailable && MainForm.IsService(item.Id))
+            if (state.InTool || state.Unavailable && MainForm.IsKnownStatus(item.Id))
                 Action(graphics, detail, CardButtonKind.Open, true);
             else
                 ToggleButton.DrawSwitch(graphics, detail, state.Applied, state.Applied ? activeBrush : trackBrush,
@@ -336,7 +336,7 @@ namespace TweakGuard
                 var state = results[items[next].Id];
                 var restore = Restore(cell);
                 nextHint = restore.Contains(e.Location) ? state.HasSnapshot ? "Restore saved value" : "No saved value"
-                    : Detail(cell).Contains(e.Location) ? (state.InTool || state.Unavailable && MainForm.IsService(items[next].Id) ? "Open in Windows " : "") + (state.Unavailability ?? (state.Applied ? "Set this optimization to Off" : "Set this optimization to On")) + (items[next].RequiresAdmin ? " (requires administrator)" : "")
+                    : Detail(cell).Contains(e.Location) ? (state.InTool || state.Unavailable && MainForm.IsKnownStatus(items[next].Id) ? "Open in Windows " : "") + (state.Unavailability ?? (state.Applied ? "Set this optimization to Off" : "Set this optimization to On")) + (items[next].RequiresAdmin ? " (requires administrator)" : "")
                     : items[next].Name + Environment.NewLine + (state.Unavailability ?? items[next].Description);
             }
             // The tooltip is reset only when the card or hint changes, so moving the mouse does
@@ -446,7 +446,7 @@ namespace TweakGuard
             // Restore, with forcedApply true, always goes to ChangeRequested; Toggle on
             // tool-managed items opens details instead.
             if (forcedApply != true
-                && (state.InTool || state.Unavailable && MainForm.IsService(item.Id)))
+                && (state.InTool || state.Unavailable && MainForm.IsKnownStatus(item.Id)))
             {
                 OpenDetails();
                 return;
@@ -454,7 +454,7 @@ namespace TweakGuard
             if (item.Available && state.Status != OptimizationStates.Working
                 && state.CurrentValue != OptimizationStates.Unknown && state.Error == null
                 && (forcedApply == true || state.Blocked == null))
-                ChangeRequested(item, forcedApply == true ? OptimizationChange.Safe : state.Applied ? OptimizationChange.Off : OptimizationChange.On);
+                ChangeRequested(item, forcedApply == true ? TweakAction.Restore : state.Applied ? TweakAction.Enable : TweakAction.Disable);
         }
         private void OpenDetails()
         {

@@ -126,7 +126,7 @@ namespace TweakGuard
         {
             // Records outside the brokered whitelist, or any record when already elevated, are
             // written directly without the pipe.
-            if (elevated || !GpuEntry.cax(record)) { localWrite(record, oldValue, newValue); return; }
+            if (elevated || !GpuEntry.RequiresElevation(record)) { localWrite(record, oldValue, newValue); return; }
             EnsureConnected();
             remoteWrite(record, oldValue, newValue);
         }
@@ -261,7 +261,7 @@ namespace TweakGuard
                                 // The GUI already has an exact old/new plan. The receiver accepts only the service's
                                 // own current or desired state as the "before" state, which lets an undo use the same
                                 // narrow broker without allowing arbitrary service reconfiguration.
-                                var allowed = GpuEntry.cax(record) && record.Before != record.After && (oldValue == record.Before && newValue == record.After || oldValue == record.After && newValue == record.Before);
+                                var allowed = GpuEntry.RequiresElevation(record) && record.Before != record.After && (oldValue == record.Before && newValue == record.After || oldValue == record.After && newValue == record.Before);
                                 // A request that fails the whitelist is refused with a message;
                                 // the loop continues, so one bad request does not end the session.
                                 if (!allowed) throw new InvalidDataException(StringTable.aGD());

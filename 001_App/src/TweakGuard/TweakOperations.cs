@@ -157,7 +157,7 @@ namespace TweakGuard
 
                             if (item.Kind == StringTable.TF())
                             {
-                                global::App.TweakService.ApplyTweakAction(global::App.TweakService.FindTweakById(item.Target), item.Before, item.After, P.Restore);
+                                global::App.TweakService.ApplyTweakAction(global::App.TweakService.FindTweakById(item.Target), item.Before, item.After, TweakAction.Restore);
                             }
                             else
                             {
@@ -210,7 +210,7 @@ namespace TweakGuard
                     // back, by ordinal comparison. On a tie the deferred batch's id is used, and a
                     // null batch compares as the fallback string.
                     if (deferred != null && StringComparer.Ordinal.Compare(deferred.Batch ?? StringTable.GetCachedString38(), batch) >= 0) batch = deferred.Batch ?? StringTable.GetCachedString38();
-                    return ApplyRecordsCore(history, records, rollback, cancelled, broker.RequestTweak, broker.WriteRecord, global::App.N.c,
+                    return ApplyRecordsCore(history, records, rollback, cancelled, broker.RequestTweak, broker.WriteRecord, global::App.GameProcess.IsRunning,
                         delegate(OptimizationRecord item) { QueueDeferred(item); }, delegate { return deferred != null && (deferred.Batch ?? StringTable.GetCachedString38()) == batch && ClearDeferred(); }, progress, batch);
                 }
                 finally
@@ -347,7 +347,7 @@ namespace TweakGuard
                 try
                 {
                     RecordJournal history = RecordJournal.OpenDefault();
-                    Func<OptimizationRecord, bool> belongs = delegate(OptimizationRecord x) { return global::App.MainForm.A(x, entry); };
+                    Func<OptimizationRecord, bool> belongs = delegate(OptimizationRecord x) { return global::App.MainForm.IsSameRecord(x, entry); };
                     if (restore && !history.Entries.Any(belongs)) throw new InvalidOperationException(StringTable.aGN());
                     // Only a forward apply gets a new batch id. A restore keeps the entry's batch
                     // so it still matches the journal.
@@ -400,7 +400,7 @@ namespace TweakGuard
             lock (Gate)
             {
                 RecordJournal history = RecordJournal.OpenDefault();
-                bool restore = outcome.Action == P.Restore;
+                bool restore = outcome.Action == TweakAction.Restore;
                 Func<OptimizationRecord, bool> belongs = delegate(OptimizationRecord x) { return x.Kind == item.Kind && x.Target == item.Target && String.Equals(x.Scope, item.Scope, StringComparison.OrdinalIgnoreCase); };
                 // For every kind except TF, a restore runs After to Before. TF always runs Before
                 // to After, because its After already holds the restore target.
@@ -459,7 +459,7 @@ namespace TweakGuard
                     if (ex.Message.Contains(StringTable.GetCachedString73())) return StringTable.GetCachedString73();
                     throw;
                 }
-                return restore ? StringTable.aGQ() : outcome.Action == P.Disable ? StringTable.aGp() : StringTable.aGP();
+                return restore ? StringTable.aGQ() : outcome.Action == TweakAction.Disable ? StringTable.aGp() : StringTable.aGP();
             }
         }
 
@@ -561,9 +561,9 @@ namespace TweakGuard
             try
             {
                 OptimizationRecord record = ReadDeferred();
-                // A failed record is never retried automatically. N.c() returning true also
+                // A failed record is never retried automatically. GameProcess.IsRunning() returning true also
                 // postpones it.
-                if (record == null || record.Failure != null || global::App.N.c()) return null;
+                if (record == null || record.Failure != null || global::App.GameProcess.IsRunning()) return null;
                 try
                 {
                     if (record.Kind == StringTable.Xe())

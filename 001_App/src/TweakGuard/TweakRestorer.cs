@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using App;
 using App.Text;
+using Localization = App.Text;
 using App2;
 using RustCompanion;
 
@@ -62,7 +63,7 @@ namespace TweakGuard
             {
                 throw new InvalidDataException(Localization.StringTable.aHF());
             }
-            if (App.N.c())
+            if (App.GameProcess.IsRunning())
             {
                 throw new InvalidOperationException(Localization.StringTable.aHf());
             }
@@ -232,7 +233,7 @@ namespace TweakGuard
                 using (ElevatedChannel channel = new ElevatedChannel())
                 {
                     // Sorted so restores run in a fixed order between runs.
-                    foreach (TweakFinding finding in list.OrderBy(item => GpuEntry.cax(item.Entry.Record)))
+                    foreach (TweakFinding finding in list.OrderBy(item => GpuEntry.RequiresElevation(item.Entry.Record)))
                     {
                         if (!current.Enabled || !current.Entries.Any((TweakGuardEntry stored) => stored.Revision == finding.Entry.Revision))
                         {

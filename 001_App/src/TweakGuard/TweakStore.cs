@@ -7,6 +7,7 @@ using System.Threading;
 using System.Xml.Serialization;
 using App;
 using App.Text;
+using Localization = App.Text;
 using App2;
 using RustCompanion;
 
@@ -258,7 +259,7 @@ namespace TweakGuard
                     {
                         '|'
                     }, StringSplitOptions.RemoveEmptyEntries);
-                    ApplyFileChanges(record.Target, ProfileManager.ParseSettings(GpuEntry.b(record.Before)), ProfileManager.ParseSettings(GpuEntry.b(record.After)), enumerable, remove);
+                    ApplyFileChanges(record.Target, ProfileManager.ParseSettings(GpuEntry.SplitLines(record.Before)), ProfileManager.ParseSettings(GpuEntry.SplitLines(record.After)), enumerable, remove);
                 }
             }
             catch (Exception)
@@ -295,7 +296,7 @@ namespace TweakGuard
             }
             if (record.Kind == Localization.StringTable.nU())
             {
-                return GpuEntry.C(value).A();
+                return GpuEntry.ParseState(value).AsText();
             }
             if (!(value == Localization.StringTable.nL()))
             {

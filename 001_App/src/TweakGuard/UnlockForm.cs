@@ -58,7 +58,7 @@ namespace TweakGuard
             keyField = new PasswordBox(motion) { Bounds = new Rectangle(30, 91, 410, 34), TabIndex = 0 };
             input = keyField.Input;
             animation = new Label { Bounds = keyField.Bounds, TextAlign = ContentAlignment.MiddleCenter, BackColor = BackColor, Font = input.Font, Visible = false };
-            submit = new AnimatedButton(motion) { Text = StringTable.GetUnlockButtonText(), Bounds = new Rectangle(148, 127, 174, 39), BackColor = BackColor, TabIndex = 1 };
+            submit = new global::App.AnimatedButton(motion) { Text = StringTable.GetUnlockButtonText(), Bounds = new Rectangle(148, 127, 174, 39), BackColor = BackColor, TabIndex = 1 };
             message = new Label { TextAlign = ContentAlignment.TopCenter, BackColor = BackColor, Bounds = new Rectangle(20, 167, 430, 33), ForeColor = Color.WhiteSmoke, UseMnemonic = false };
             message.TextChanged += (s, e) => message.AccessibleName = message.Text;
             Controls.AddRange(new Control[] { prompt, keyField, animation, submit, message });

@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using App;
 using App.Text;
+using Localization = App.Text;
 using App2;
 using RustCompanion;
 

@@ -16,8 +16,8 @@ namespace TweakGuard {
         private const string Caption = "Soon";
         private readonly MotionController motion;
         private readonly Font typeface = FontLoader.GetFontByName(48, StringTable.LoadText520());
-        private readonly X[] weights = new X[StringTable.aIE().Length];
-        private readonly X focus = new X(-0.2, 150, 22);
+        private readonly Spring[] weights = new Spring[StringTable.aIE().Length];
+        private readonly Spring focus = new Spring(-0.2, 150, 22);
         private readonly GraphicsPath[] letters = new GraphicsPath[StringTable.aIE().Length];
         private readonly float[] centers = new float[StringTable.aIE().Length];
         private RectangleF typography;
@@ -31,7 +31,7 @@ namespace TweakGuard {
             AccessibleName = StringTable.aIE();
             AccessibleRole = AccessibleRole.StaticText;
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-            for (int i = 0; i < weights.Length; i++) weights[i] = new X(300, 260, 22);
+            for (int i = 0; i < weights.Length; i++) weights[i] = new Spring(300, 260, 22);
         }
 
         internal void StartAnimation() {
@@ -71,22 +71,22 @@ namespace TweakGuard {
             // A cosine sweep from -0.06 to 1.06 every 4.6 s, so the peak briefly passes both
             // edges.
             if (!pointing) focus.Target = -0.06 + 1.12 * (0.5 - 0.5 * Math.Cos(elapsed * 2 * Math.PI / 4.6));
-            focus.a(delta, 0.001);
+            focus.Step(delta, 0.001);
             for (int i = 0; i < weights.Length; i++) {
                 // Centres are normalized to 0..1. At a distance of 0.13 the weight is 300+520/e,
                 // about 491.
                 double distance = (centers[i] - focus.Position) / 0.13;
                 // The weight target ranges from 300 at rest to 820 under the focus.
                 weights[i].Target = 300 + 520 * Math.Exp(-distance * distance);
-                weights[i].a(delta, 0.5);
+                weights[i].Step(delta, 0.5);
             }
             Invalidate();
             return true;
         }
 
         private void Reset() {
-            elapsed = 0; focus.A(-0.2);
-            foreach (X weight in weights) weight.A(300);
+            elapsed = 0; focus.Reset(-0.2);
+            foreach (Spring weight in weights) weight.Reset(300);
             Invalidate();
         }
 

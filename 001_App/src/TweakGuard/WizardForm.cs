@@ -21,19 +21,19 @@ namespace TweakGuard
         private readonly Label heading=new Label(),help=new Label();
         private readonly StepState[]visited=new StepState[Titles.Length];
         private readonly StepIndicator stepProgress;
-        private readonly TextBox filter=new DarkTextBox();
-        private readonly StateComboBox stateFilter=new StateComboBox();
+        private readonly TextBox filter=new HexTextBox();
+        private readonly StyledComboBox stateFilter=new StyledComboBox();
         private readonly TableLayoutPanel filters=new TableLayoutPanel();
         private readonly ListView list;
-        private readonly ListGrid grid;
+        private readonly ColumnListPanel grid;
         private readonly FlowLayoutPanel footer;
         private readonly Button configDetails=CreateButton(StringTable.ShowConfigKeysText(),190);
-        private readonly TextBox detail=new DarkTextBox(),results=new DarkTextBox();
+        private readonly TextBox detail=new HexTextBox(),results=new HexTextBox();
         private readonly FlowLayoutPanel links=new FlowLayoutPanel();
         private readonly TableLayoutPanel layout=new TableLayoutPanel();
         private readonly Button back=CreateButton(StringTable.BackText()),skip=CreateButton(StringTable.SkipText(),112),next=CreateButton(StringTable.NextText(),174),
             rollback=CreateButton(StringTable.RollbackText(),124),stop=CreateButton(StringTable.StopText(),112),retry=CreateButton(StringTable.RetryFailedText(),154);
-        private readonly ProgressIndicator progress=new ProgressIndicator{AccessibleName=StringTable.ProgressAccessibleName()};
+        private readonly SlimProgressBar progress=new SlimProgressBar{AccessibleName=StringTable.ProgressAccessibleName()};
         private readonly BackgroundWorker scan=new BackgroundWorker(),
             operation=new BackgroundWorker{WorkerReportsProgress=true,WorkerSupportsCancellation=true};
         private readonly HashSet<OptimizationEntry>chosen=new HashSet<OptimizationEntry>();
@@ -73,7 +73,7 @@ namespace TweakGuard
             detail.Multiline=true;detail.ReadOnly=true;detail.AccessibleName=StringTable.DetailAccessibleName();
             results.Multiline=true;results.ReadOnly=true;results.ScrollBars=ScrollBars.Vertical;results.AccessibleName=StringTable.ResultsAccessibleName();
             list=new ListView{View=View.Details,FullRowSelect=true,MultiSelect=false,HideSelection=false,CheckBoxes=true,AccessibleName=StringTable.ListAccessibleName()};
-            grid=new ListGrid(list,new[]{StringTable.NameColumnHeader(),StringTable.GetCachedString333(),StringTable.GetCachedString323(),StringTable.GetCachedString334()},IsCheckableItem){Dock=DockStyle.Fill};
+            grid=new ColumnListPanel(list,new[]{StringTable.NameColumnHeader(),StringTable.GetCachedString333(),StringTable.GetCachedString323(),StringTable.GetCachedString334()},IsCheckableItem){Dock=DockStyle.Fill};
             list.SelectedIndexChanged +=delegate{detail.Text =list.SelectedItems.Count ==0 ? StringTable.GetCachedString38() : ((OptimizationEntry)list.SelectedItems[0].Tag).Detail;};
             // Rebuild sets binding while it fills the list, so programmatic checks are not taken
             // as user choices.
@@ -181,10 +181,10 @@ namespace TweakGuard
 			const TextFormatFlags flags =TextFormatFlags.WordBreak |TextFormatFlags.NoPrefix |TextFormatFlags.TextBoxControl;
 			SetRowHeight(1,Math.Max(DrawingHelpers.ScaleByDpi(scale,39),TextRenderer.MeasureText(heading.Text,heading.Font,proposed,flags).Height +4));
 			SetRowHeight(2,Math.Max(DrawingHelpers.ScaleByDpi(scale,40),TextRenderer.MeasureText(help.Text,help.Font,proposed,flags).Height +8));
-            ListGrid.FitRow(layout,footer,8,40);
+            ColumnListPanel.FitActionsRow(layout,footer,8,40);
 			// The progress row takes space only while an operation runs, and the links row
 			// collapses when it has no links.
-			if(links.Controls.Count ==0)SetRowHeight(6,0);else ListGrid.FitRow(layout,links,6,28);SetRowHeight(7,operation.IsBusy ?DrawingHelpers.ScaleByDpi(scale,17):0);}
+			if(links.Controls.Count ==0)SetRowHeight(6,0);else ColumnListPanel.FitActionsRow(layout,links,6,28);SetRowHeight(7,operation.IsBusy ?DrawingHelpers.ScaleByDpi(scale,17):0);}
 		private void SetRowHeight(int u,int v){if (layout.RowStyles[u].Height !=v)layout.RowStyles[u].Height=v;}
 		private void Render()
 		{heading.Text=maximum&&step==4?StringTable.LoadText457():Titles[step];var texts=new[]{StringTable.StepHelp0(),StringTable.StepHelp1(),StringTable.StepHelp2(),StringTable.StepHelp3(),StringTable.StepHelp4()};
@@ -321,7 +321,7 @@ namespace TweakGuard
             // Without elevation, the user is shown which managed items need it. For a rollback
             // this is the deferred batch, otherwise the records about to run. If the check itself
             // throws, the operation is abandoned.
-            if(!ElevationHelper.IsElevated){string[]changed;try{changed=(u ?TweakOperations.GetDeferredBatchEntries() :records.ToArray()).Where(GpuEntry.IsManaged).Select(a=>a.Name).ToArray();
+            if(!ElevationHelper.IsElevated){string[]changed;try{changed=(u ?TweakOperations.GetDeferredBatchEntries() :records.ToArray()).Where(GpuEntry.RequiresElevation).Select(a=>a.Name).ToArray();
                 }catch(Exception x){MessageDialog.CreateMessageDialog(this,x.GetBaseException().Message,StringTable.ElevationCheckFailedTitle(),MessageBoxButtons.OK,MessageBoxIcon.None,MessageBoxDefaultButton.Button1,null);return;}
                 if(changed.Length>0&&MessageDialog.CreateMessageDialog(this,StringTable.ElevationPromptPrefix()+string.Join(StringTable.GetCachedString131(),changed),StringTable.ElevationPromptTitle(),MessageBoxButtons.OKCancel,MessageBoxIcon.Asterisk,MessageBoxDefaultButton.Button1,null)!=DialogResult.OK)return;}
             // finished is set before Render so the results box replaces the list while the worker
