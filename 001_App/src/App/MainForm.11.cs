@@ -247,7 +247,7 @@ namespace App
             public ContentPage page;
             public Panel card;
             public StyledComboBox displays;
-            public AnimatedButton restore;
+            public AnimatedButton restore, modes;
             public FlowLayoutPanel presets;
             public Label master;
             public Slider2 track;
@@ -303,6 +303,7 @@ namespace App
 
                 else sync();
             }
+            public void OnModesClicked(object s, EventArgs e) { Owner.ShowOriginalPicker(); }
             public void LayoutGammaCard()
             {
                 var scaler = new GammaDpiScaler { Owner = this, dpi = DrawingHelpers.GetDpi(Owner) }; Func<int, int> dp = scaler.Scale;
@@ -320,8 +321,9 @@ namespace App
                 values.Location = new Point(gutter, track.Bottom + buttonGap);
                 onlyRust.FitToWidth(usable); onlyRust.Location = new Point(gutter, values.Bottom + buttonGap);
                 limits.Location = new Point(gutter, onlyRust.Bottom + dp(5));
-                state.Location = new Point(gutter, limits.Bottom + dp(12));
-                card.Height = (state.Text.Length > 0 ? state.Bottom : limits.Bottom) + gutter;
+                modes.SetBounds(gutter, limits.Bottom + buttonGap, Math.Min(usable, dp(236)), dp(34));
+                state.Location = new Point(gutter, modes.Bottom + dp(12));
+                card.Height = (state.Text.Length > 0 ? state.Bottom : modes.Bottom) + gutter;
             }
             public void OnGammaSettingsChanged(object s, EventArgs e)
             {

@@ -27,7 +27,8 @@ namespace App {
             // that no longer matches any screen leaves the box unselected.
             if(d.displays.SelectedIndex < 0 && String.IsNullOrEmpty(settings.GammaDisplay)) d.displays.SelectedItem = Screen.PrimaryScreen.DeviceName;
             d.restore = CreateButton(StringTable.LoadText496(), 236);
-            d.card.Controls.AddRange(new Control[] { d.displays, d.restore });
+            d.modes = CreateButton(StringTable.GetCachedString788(), 236);
+            d.card.Controls.AddRange(new Control[] { d.displays, d.restore, d.modes });
             d.presets = new FlowLayoutPanel { Location = new Point(22, 92), WrapContents = true, BackColor = Panel };
             d.master = AddLabel(d.card, StringTable.GetCachedString38(), 22, 0, TextMain, 9.5f);
             // The track ranges from 0 to 100 and starts at the saved master value.
@@ -55,6 +56,7 @@ namespace App {
             d.applyMaster = ApplyCrosshairSettings;
             d.track.ValueCommitted += d.OnApplyMasterClicked;
             d.restore.Click += d.OnRestoreClicked;
+            d.modes.Click += d.OnModesClicked;
             d.layout = d.LayoutGammaCard;
             d.refresh = d.OnGammaSettingsChanged;
             // The settings and gamma objects outlive this page. DetachEvents, run when the page is

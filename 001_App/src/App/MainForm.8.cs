@@ -430,8 +430,8 @@ namespace App
                 // the same control and keep its state.
                 if (!panes.TryGetValue(key, out control))
                 {
-                    // Any key that matches none of the named panes falls through to the drivers
-                    // pane, so an unknown key still gets a pane and is cached under that key.
+                    // Any key that matches none of the named panes falls through to the activity
+                    // log pane, so an unknown key still gets a pane and is cached under that key.
                     if (key == StringTable.GetCachedString299()) { control = owner7.BuildCleanupPage(); }
                     else if (key == StringTable.GetCachedString300()) { control = owner7.BuildRestorePointsPage(); }
                     else if (key == StringTable.GetCachedString301()) { control = owner7.BuildOptimizationsPage(); }

@@ -85,6 +85,13 @@ namespace App
                 // The report itself is built once the dialog is visible.
                 holder.dialog.Shown += handlers.HideReport;
                 holder.dialog.Controls.AddRange(new Control[] { handlers.report, handlers.check, support });
+                // Each vendor gets a button that opens its driver page.
+                for (int i = 0; i < SystemReporter.DriverLinks.Length; i++)
+                {
+                    var link = CreateButton(SystemReporter.DriverLinks[i].Key, 80); link.Location = new Point(418 + i * 89, 401);
+                    link.Click += new UrlOpener { url = SystemReporter.DriverLinks[i].Value }.OpenUrl;
+                    holder.dialog.Controls.Add(link);
+                }
                 holder.dialog.ShowDialog(this);
             }
         }

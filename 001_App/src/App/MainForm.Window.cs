@@ -248,9 +248,29 @@ namespace App
 
         private void OnCloseRequested(object sender, EventArgs e) { Close(); }
         private void OnMinimizeRequested(object sender, EventArgs e) { WindowState = FormWindowState.Minimized; }
-        // The preferences button opens the settings page: ShowPage builds it for any key that is
-        // not a page of its own, and this one is its heading.
-        private void OnAboutRequested(object sender, EventArgs e) { this.ShowPage(StringTable.LoadText419()); }
+        // The preferences button opens the settings page (ShowPage builds it for any key that is
+        // not a page of its own, and this one is its heading) and drops a menu of the other pages
+        // that have no nav button: the name generator, the log and about. A second click or a pick
+        // closes the menu.
+        private Panel preferencesMenu;
+        private void OnAboutRequested(object sender, EventArgs e)
+        {
+            this.ShowPage(StringTable.LoadText419());
+            Control button = (Control)sender;
+            if (preferencesMenu == null)
+            {
+                preferencesMenu = new Panel { Visible = false, Size = new Size(220, 3 * 44), BackColor = Color.FromArgb(29, 29, 32) };
+                // Docked to the top, the item added last sits highest, so they are added bottom up.
+                foreach (string key in new[] { StringTable.LoadText433(), StringTable.LoadText432(), StringTable.LoadText431() })
+                {
+                    Button item = CreateMenuButton(key); item.Click += delegate { preferencesMenu.Hide(); this.ShowPage(key); };
+                    preferencesMenu.Controls.Add(item);
+                }
+                Controls.Add(preferencesMenu);
+            }
+            preferencesMenu.Location = PointToClient(button.PointToScreen(new Point(button.Width - preferencesMenu.Width, button.Height)));
+            preferencesMenu.Visible = !preferencesMenu.Visible; preferencesMenu.BringToFront();
+        }
         private void OnNavigationChanged(object sender, EventArgs e) { if (!selectingPage) this.ShowPage(navigation.SelectedText); }
         private void OnWindowResized(object sender, EventArgs e) { this.LayoutNavButtons(); this.OnVisibilityChanged(sender, e); }
         // PollStatistics stops the timer by itself while the window is hidden or minimized; it is

@@ -60,9 +60,9 @@ namespace App2
             if (before == null || after == null) return "no reading";
             long delta = after.Available - before.Available;
             long magnitude = Math.Abs(delta);
-            // Changes under about 0.005 GB get two decimals so a small but nonzero change does not
+            // Changes under about 0.05 GB get two decimals so a small but nonzero change does not
             // print as 0.0 GB.
-            string text = magnitude > 0 && magnitude < 5368709
+            string text = magnitude > 0 && magnitude < 53687091
                 ? (magnitude / 1073741824.0).ToString("0.00") + " GB"
                 : FormatGigabytes(magnitude);
             // Only losses carry the word "available"; gains and a zero change print with a plus

@@ -1,0 +1,185 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using App;
+using App.Text;
+using App2;
+using Xunit;
+
+// The game-file jobs, opened in the main window as TrayApplicationContext builds it behind the
+// licence. No installation is ever found on Linux (Install normalises a path twice, and an
+// absolute Linux path fails its drive-letter form), so every job that reads or writes the game's
+// settings or keys file has no test; neither have apply (hidden settings pattern), restore (hidden
+// Guid format of the atomic write), import and export (hidden file-dialog filter). What runs is
+// below.
+public class GameFileJobTests
+{
+    [Fact]
+    public void ProfilesPageComparesTwoProfiles()
+    {
+        using (var session = new Session())
+        {
+            ContentPage page = session.Open(StringTable.LoadText423(), StringTable.LoadText505());
+            string[] rows = session.WhileModal(() => Click(page, StringTable.LoadText505()), dialog => All<TextBox>(dialog).Single().Lines);
+            MetadataRecord[] shown = ProfileManager.GetBuiltInProfiles().Where(profile => profile.Available).Take(2).ToArray();
+            Func<MetadataRecord, string, string> value = (profile, key) => profile.Values.ContainsKey(key) ? profile.Values[key] : StringTable.Tu();
+            Assert.Equal(shown[0].Values.Keys.Union(shown[1].Values.Keys, StringComparer.OrdinalIgnoreCase).OrderBy(key => key)
+                .Select(key => key + StringTable.aLX() + value(shown[0], key) + StringTable.aLx() + value(shown[1], key)), rows);
+        }
+    }
+
+    [Fact]
+    public void LaunchOptionsBuilderJoinsTheCheckedArguments()
+    {
+        using (var session = new Session())
+        {
+            ContentPage page = session.Open(StringTable.LoadText423(), StringTable.LoadText509());
+            string[] line = session.WhileModal(() => Click(page, StringTable.LoadText509()), dialog =>
+            {
+                CheckedListBox rows = All<CheckedListBox>(dialog).Single();
+                rows.SetItemChecked(0, true);
+                rows.SetItemChecked(2, true);
+                return All<TextBox>(dialog).Where(box => !box.Multiline).Select(box => box.Text).ToArray();
+            });
+            Assert.Equal(CommandLineBuilder.Arguments[0].Key + StringTable.ArgumentSeparator() + CommandLineBuilder.Arguments[2].Key, line.Single());
+        }
+    }
+
+    [Fact]
+    public void KeyBindingsPageFindsABindingByItsName()
+    {
+        using (var session = new Session())
+        {
+            ContentPage page = session.Open(StringTable.LoadText424(), StringTable.LoadText550());
+            CommandEntry wanted = CommandCatalog.CreateCatalog()[5];
+            All<TextBox>(page).Single(box => box.AccessibleName == StringTable.LoadText548()).Text = wanted.Name;
+            Assert.Equal(new[] { wanted.Name }, All<Control>(page).Where(card => card.Visible && card is App.Layout.RowLayoutPanel).Select(card => card.AccessibleName));
+        }
+    }
+
+    [Fact]
+    public void MalformedBindingIsRefused()
+    {
+        using (var session = new Session())
+        {
+            ContentPage page = session.Open(StringTable.LoadText424(), StringTable.LoadText550());
+            string[] refusal = session.WhileModal(() => Click(page, StringTable.LoadText550()), edit =>
+            {
+                MessageDialog shown = Application.OpenForms.OfType<MessageDialog>().FirstOrDefault(dialog => dialog.Owner == edit);
+                if (shown != null) { string text = All<RichTextBox>(shown).Single().Text; shown.Close(); return new[] { text }; }
+                List<TextBox> boxes = All<TextBox>(edit).ToList();
+                if (boxes[0].Text.Length > 0) return new string[0];
+                boxes[0].Text = "F 5";
+                boxes[1].Text = "bind";
+                Button copy = All<Button>(edit).Single(button => button.Text == StringTable.LoadText559());
+                copy.BeginInvoke((MethodInvoker)copy.PerformClick);
+                return new string[0];
+            });
+            Assert.Equal(new[] { StringTable.XA() }, refusal);
+        }
+    }
+
+    [Fact]
+    public void NameGeneratorGivesANameFromItsList()
+    {
+        using (var session = new Session())
+        {
+            ContentPage page = session.OpenFromMenu(StringTable.LoadText431(), StringTable.LoadText601());
+            Click(page, StringTable.LoadText601());
+            Assert.Equal(RandomLinePicker.PickRandom(StringTable.LoadText597()), All<TextBox>(page).Single(box => box.ReadOnly).Text);
+        }
+    }
+
+    [Fact]
+    public void LogPageShowsTheNewestLinesFirst()
+    {
+        string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringTable.LoadText606(), StringTable.LoadText607());
+        string older = "older " + Guid.NewGuid().ToString("N"), newer = "newer " + Guid.NewGuid().ToString("N");
+        bool existed = File.Exists(log);
+        Directory.CreateDirectory(Path.GetDirectoryName(log));
+        File.AppendAllLines(log, new[] { older, newer });
+        try
+        {
+            using (var session = new Session())
+            {
+                ContentPage page = session.OpenFromMenu(StringTable.LoadText432(), StringTable.LoadText432());
+                TextBox shown = null;
+                session.Pump(() => (shown = All<TextBox>(page).FirstOrDefault()) != null && shown.Text.Contains(older));
+                Assert.True(shown.Text.IndexOf(newer) < shown.Text.IndexOf(older));
+            }
+        }
+        finally { if (existed) File.WriteAllLines(log, File.ReadAllLines(log).Where(line => line != older && line != newer)); else File.Delete(log); }
+    }
+
+    static void Click(Control parent, string text) { All<Button>(parent).First(button => button.Text == text).PerformClick(); }
+
+    static IEnumerable<T> All<T>(Control parent)
+    {
+        foreach (Control child in parent.Controls)
+        {
+            if (child is T match) yield return match;
+            foreach (T nested in All<T>(child)) yield return nested;
+        }
+    }
+
+    // The window as the tray context opens it, with its settings saved in a folder of its own.
+    sealed class Session : IDisposable
+    {
+        readonly TrayApplicationContext tray = new TrayApplicationContext(false, new AppSettings { SaveDirectory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) });
+        readonly MainForm window = Application.OpenForms.OfType<MainForm>().Single();
+
+        // Pages fill in after their first paint and background loads, so messages are pumped until
+        // the condition holds (at most 20 s).
+        public void Pump(Func<bool> done)
+        {
+            for (DateTime end = DateTime.Now.AddSeconds(20); !done() && DateTime.Now < end; System.Threading.Thread.Sleep(10)) Application.DoEvents();
+        }
+
+        // The page a nav button shows, once it holds a control with the text given.
+        public ContentPage Open(string nav, string button)
+        {
+            All<SegmentButton>(window).First(pill => pill.Text == nav).PerformClick();
+            return Shown(button);
+        }
+
+        // The page an item of the preferences button's menu shows.
+        public ContentPage OpenFromMenu(string item, string button)
+        {
+            All<Button>(window).First(preferences => preferences.AccessibleName == StringTable.LoadText419()).PerformClick();
+            All<Button>(window).First(entry => entry.Text == item && entry.Visible).PerformClick();
+            return Shown(button);
+        }
+
+        ContentPage Shown(string button)
+        {
+            ContentPage page = null;
+            Pump(() => (page = All<ContentPage>(window).FirstOrDefault(candidate => candidate.Visible && All<Control>(candidate).Any(control => control.Text == button))) != null);
+            return page;
+        }
+
+        // The dialog that open shows is modal, so it is read from a timer until read gives rows,
+        // then closed.
+        public string[] WhileModal(Action open, Func<Form, string[]> read)
+        {
+            string[] shown = new string[0];
+            DateTime end = DateTime.Now.AddSeconds(20);
+            using (var timer = new Timer { Interval = 50 })
+            {
+                timer.Tick += delegate
+                {
+                    Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Owner == window && form.Visible);
+                    if (dialog == null) return;
+                    shown = read(dialog);
+                    if (shown.Length > 0 || DateTime.Now > end) { timer.Stop(); dialog.Close(); }
+                };
+                timer.Start();
+                open();
+            }
+            return shown;
+        }
+
+        public void Dispose() { tray.Dispose(); }
+    }
+}
