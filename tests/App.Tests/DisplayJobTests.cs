@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -9,6 +8,7 @@ using App;
 using App.Text;
 using App2;
 using Xunit;
+using static WindowDriver;
 
 // The crosshair, in-game panel and display jobs, started as a user starts them in the main window
 // that TrayApplicationContext opens behind the licence, or through its hotkey handler. The
@@ -148,21 +148,6 @@ public class DisplayJobTests
         Assert.Equal(StringTable.mt(), imported.GammaProfile);
     }
 
-    static void WithWindow(AppSettings settings, Action<MainForm> job)
-    {
-        settings.SaveDirectory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        using (new TrayApplicationContext(false, settings))
-            job(Application.OpenForms.OfType<MainForm>().Single());
-    }
-
-    // Pages are built after their first paint, so messages are pumped until the page is there.
-    static void Open(MainForm window, string caption, Func<bool> built)
-    {
-        All<SegmentButton>(window).First(button => button.Text == caption).PerformClick();
-        for (DateTime end = DateTime.Now.AddSeconds(20); !built() && DateTime.Now < end; System.Threading.Thread.Sleep(10))
-            Application.DoEvents();
-    }
-
     static void Commit(ComboBox box, int index)
     {
         box.SelectedIndex = index;
@@ -174,14 +159,5 @@ public class DisplayJobTests
     {
         typeof(Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)
             .Invoke(window, new object[] { Message.Create(window.Handle, 0x0312, new IntPtr(id), IntPtr.Zero) });
-    }
-
-    static IEnumerable<T> All<T>(Control parent)
-    {
-        foreach (Control child in parent.Controls)
-        {
-            if (child is T match) yield return match;
-            foreach (T nested in All<T>(child)) yield return nested;
-        }
     }
 }

@@ -7,6 +7,7 @@ using App;
 using App.Text;
 using App2;
 using Xunit;
+using static WindowDriver;
 
 // The game-file jobs, opened in the main window as TrayApplicationContext builds it behind the
 // licence. No installation is ever found on Linux (Install normalises a path twice, and an
@@ -106,80 +107,10 @@ public class GameFileJobTests
             {
                 ContentPage page = session.OpenFromMenu(StringTable.LoadText432(), StringTable.LoadText432());
                 TextBox shown = null;
-                session.Pump(() => (shown = All<TextBox>(page).FirstOrDefault()) != null && shown.Text.Contains(older));
+                Pump(() => (shown = All<TextBox>(page).FirstOrDefault()) != null && shown.Text.Contains(older));
                 Assert.True(shown.Text.IndexOf(newer) < shown.Text.IndexOf(older));
             }
         }
         finally { if (existed) File.WriteAllLines(log, File.ReadAllLines(log).Where(line => line != older && line != newer)); else File.Delete(log); }
-    }
-
-    static void Click(Control parent, string text) { All<Button>(parent).First(button => button.Text == text).PerformClick(); }
-
-    static IEnumerable<T> All<T>(Control parent)
-    {
-        foreach (Control child in parent.Controls)
-        {
-            if (child is T match) yield return match;
-            foreach (T nested in All<T>(child)) yield return nested;
-        }
-    }
-
-    // The window as the tray context opens it, with its settings saved in a folder of its own.
-    sealed class Session : IDisposable
-    {
-        readonly TrayApplicationContext tray = new TrayApplicationContext(false, new AppSettings { SaveDirectory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) });
-        readonly MainForm window = Application.OpenForms.OfType<MainForm>().Single();
-
-        // Pages fill in after their first paint and background loads, so messages are pumped until
-        // the condition holds (at most 20 s).
-        public void Pump(Func<bool> done)
-        {
-            for (DateTime end = DateTime.Now.AddSeconds(20); !done() && DateTime.Now < end; System.Threading.Thread.Sleep(10)) Application.DoEvents();
-        }
-
-        // The page a nav button shows, once it holds a control with the text given.
-        public ContentPage Open(string nav, string button)
-        {
-            All<SegmentButton>(window).First(pill => pill.Text == nav).PerformClick();
-            return Shown(button);
-        }
-
-        // The page an item of the preferences button's menu shows.
-        public ContentPage OpenFromMenu(string item, string button)
-        {
-            All<Button>(window).First(preferences => preferences.AccessibleName == StringTable.LoadText419()).PerformClick();
-            All<Button>(window).First(entry => entry.Text == item && entry.Visible).PerformClick();
-            return Shown(button);
-        }
-
-        ContentPage Shown(string button)
-        {
-            ContentPage page = null;
-            Pump(() => (page = All<ContentPage>(window).FirstOrDefault(candidate => candidate.Visible && All<Control>(candidate).Any(control => control.Text == button))) != null);
-            return page;
-        }
-
-        // The dialog that open shows is modal, so it is read from a timer until read gives rows,
-        // then closed.
-        public string[] WhileModal(Action open, Func<Form, string[]> read)
-        {
-            string[] shown = new string[0];
-            DateTime end = DateTime.Now.AddSeconds(20);
-            using (var timer = new Timer { Interval = 50 })
-            {
-                timer.Tick += delegate
-                {
-                    Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Owner == window && form.Visible);
-                    if (dialog == null) return;
-                    shown = read(dialog);
-                    if (shown.Length > 0 || DateTime.Now > end) { timer.Stop(); dialog.Close(); }
-                };
-                timer.Start();
-                open();
-            }
-            return shown;
-        }
-
-        public void Dispose() { tray.Dispose(); }
     }
 }

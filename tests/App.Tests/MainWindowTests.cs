@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using App;
 using App.Text;
 using App2;
 using Xunit;
+using static WindowDriver;
 
 // Each test opens the main window as TrayApplicationContext builds it once the licence is
 // unlocked, goes to one page as a user does, and reads the rows that page shows.
@@ -23,21 +23,21 @@ public class MainWindowTests
     [Fact]
     public void CrosshairPageShowsOneButtonPerStyle()
     {
-        string[] shown = ShowPage(Navigate(StringTable.LoadText421()), page => All<StyleButton>(page).Select(button => (string)button.Tag));
+        string[] shown = ShowPage(window => Navigate(window, StringTable.LoadText421()), page => All<StyleButton>(page).Select(button => (string)button.Tag));
         Assert.Equal(CrosshairOverlay.Styles, shown);
     }
 
     [Fact]
     public void GammaPageShowsThePresets()
     {
-        string[] shown = ShowPage(Navigate(StringTable.LoadText422()), page => All<Button>(page).Select(button => button.Tag).OfType<GammaPreset>().Select(preset => preset.Name));
+        string[] shown = ShowPage(window => Navigate(window, StringTable.LoadText422()), page => All<Button>(page).Select(button => button.Tag).OfType<GammaPreset>().Select(preset => preset.Name));
         Assert.Equal(GammaPresets.GetImported().Select(preset => preset.Name), shown);
     }
 
     [Fact]
     public void ToolsPageListsTheCleanupCategories()
     {
-        string[] shown = ShowPage(Navigate(StringTable.GetCachedString296()), page => All<ListView>(page).SelectMany(list => list.Items.Cast<ListViewItem>()).Select(item => item.Text));
+        string[] shown = ShowPage(window => Navigate(window, StringTable.GetCachedString296()), page => All<ListView>(page).SelectMany(list => list.Items.Cast<ListViewItem>()).Select(item => item.Text));
         Assert.Equal(FileScanner.Categories.Select(category => category.Name), shown);
     }
 
@@ -45,42 +45,25 @@ public class MainWindowTests
     public void SettingsPageShowsTheSavedHotkeys()
     {
         var settings = new AppSettings { OverlayKey = (int)Keys.F6, FullPanelKey = (int)Keys.F7, InteractionKey = (int)Keys.F9, GammaKey = (int)Keys.F5 };
-        Action<MainForm> preferences = window => All<Button>(window).First(button => button.AccessibleName == StringTable.LoadText419()).PerformClick();
+        Action<MainForm> preferences = window => OpenPreferences(window);
         string[] shown = ShowPage(preferences, page => All<ComboBox>(page).Select(box => box.Text), settings);
         Assert.Equal(new[] { "F6", "F7", "F9", "F5" }, shown);
-    }
-
-    static Action<MainForm> Navigate(string caption)
-    {
-        return window => All<SegmentButton>(window).First(button => button.Text == caption).PerformClick();
     }
 
     // Pages are built after their first paint, so messages are pumped until the page shows rows.
     static string[] ShowPage(Action<MainForm> open, Func<ContentPage, IEnumerable<string>> rows, AppSettings settings = null)
     {
-        settings = settings ?? new AppSettings();
-        settings.SaveDirectory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        using (new TrayApplicationContext(false, settings))
+        using (var session = new Session(settings))
         {
-            MainForm window = Application.OpenForms.OfType<MainForm>().Single();
-            open?.Invoke(window);
+            open?.Invoke(session.Window);
             string[] shown = new string[0];
-            for (DateTime end = DateTime.Now.AddSeconds(20); shown.Length == 0 && DateTime.Now < end; System.Threading.Thread.Sleep(10))
+            Pump(() =>
             {
-                Application.DoEvents();
-                ContentPage page = All<ContentPage>(window).FirstOrDefault(candidate => candidate.Visible);
+                ContentPage page = All<ContentPage>(session.Window).FirstOrDefault(candidate => candidate.Visible);
                 if (page != null) shown = rows(page).ToArray();
-            }
+                return shown.Length > 0;
+            });
             return shown;
-        }
-    }
-
-    static IEnumerable<T> All<T>(Control parent)
-    {
-        foreach (Control child in parent.Controls)
-        {
-            if (child is T match) yield return match;
-            foreach (T nested in All<T>(child)) yield return nested;
         }
     }
 }

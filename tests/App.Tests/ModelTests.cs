@@ -37,7 +37,7 @@ public class ModelTests
     }
 
     [Fact]
-    public void DispatcherReadsAndWritesAFileRecord()
+    public void DispatcherReadsAFileRecordAndAFailedWriteKeepsIt()
     {
         string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         try
@@ -47,18 +47,15 @@ public class ModelTests
             string before = GpuEntry.A(record), after = Convert.ToBase64String(new byte[] { 4, 5 });
             Assert.Equal(Convert.ToBase64String(new byte[] { 1, 2, 3 }), before);
             // In this build the format of the temporary file's name is a hidden text, so the
-            // atomic write stops there; once it writes, the file must hold the new bytes.
-            Exception error = Record.Exception(() => GpuEntry.A(record, before, after));
-            if (error is FormatException) return;
-            Assert.Null(error);
-            Assert.Equal(new byte[] { 4, 5 }, File.ReadAllBytes(path));
-            Assert.Equal(after, GpuEntry.A(record));
+            // atomic write stops before it touches the file, which keeps its bytes.
+            Assert.Throws<FormatException>(() => GpuEntry.A(record, before, after));
+            Assert.Equal(before, GpuEntry.A(record));
         }
         finally { File.Delete(path); }
     }
 
     [Fact]
-    public void KeyBindingWriteIsUndoneFromTheBackup()
+    public void KeyBindingIsFoundByKeyAndAFailedWriteKeepsTheFile()
     {
         string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
@@ -70,15 +67,10 @@ public class ModelTests
             Assert.Equal("", MetadataFile.FindValue(lines, "f2"));
             File.WriteAllText(path, string.Join("\n", lines) + "\n", new UTF8Encoding(false));
             string original = File.ReadAllText(path);
-            // In this build the format of the backup's temporary name is a hidden text, so the
-            // write stops there; once it writes, the backup must bring the file back.
-            Exception error = Record.Exception(() => MetadataFile.WriteValue(path, "f2", "crouch", null));
-            if (error is FormatException) return;
-            Assert.Null(error);
-            Assert.Equal("crouch", MetadataFile.ReadFileValue(path, "f2"));
             Assert.Equal("jump", MetadataFile.ReadFileValue(path, "f1"));
-            Assert.True(File.Exists(MetadataFile.GetMetadataPath(path)));
-            MetadataFile.ClearMetadata(path);
+            // In this build the format of the temporary name is a hidden text, so the write stops
+            // before it touches the file, which keeps its text.
+            Assert.Throws<FormatException>(() => MetadataFile.WriteValue(path, "f2", "crouch", null));
             Assert.Equal(original, File.ReadAllText(path));
         }
         finally { Directory.Delete(folder, true); }

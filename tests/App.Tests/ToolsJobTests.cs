@@ -8,6 +8,7 @@ using App.Text;
 using App2;
 using Microsoft.Win32;
 using Xunit;
+using static WindowDriver;
 
 // The dashboard, tools, settings and tray jobs, opened in the main window as TrayApplicationContext
 // builds it behind the licence. Jobs that stop here at a hidden text or a call Mono lacks (score,
@@ -21,7 +22,7 @@ public class ToolsJobTests
         using (var session = new Session())
         {
             Label processes = null;
-            session.Pump(() => (processes = All<Label>(session.Window).FirstOrDefault(label => label.Tag is Label caption && caption.Text == StringTable.LoadText467())) != null
+            Pump(() => (processes = All<Label>(session.Window).FirstOrDefault(label => label.Tag is Label caption && caption.Text == StringTable.LoadText467())) != null
                 && int.TryParse(processes.Text, out int count) && count > 0);
             Assert.True(int.Parse(processes.Text) > 0);
         }
@@ -38,11 +39,11 @@ public class ToolsJobTests
             Write(folder, "recent" + StringTable.GetCachedString165(), 0); Write(folder, "other.txt", -8);
             ResultPanel pane = session.OpenTool(StringTable.GetCachedString299());
             Click(pane, StringTable.GetCachedString310());
-            session.Pump(() => pane.Actions.Enabled && pane.Status.Text.StartsWith(StringTable.PlanStatusPrefix()));
+            Pump(() => pane.Actions.Enabled && pane.Status.Text.StartsWith(StringTable.PlanStatusPrefix()));
             Assert.DoesNotContain(old, pane.Detail.Text);
             foreach (ListViewItem row in pane.List.Items) row.Checked = ReferenceEquals(row.Tag, FileScanner.Categories[2]);
             Click(pane, StringTable.GetCachedString310());
-            session.Pump(() => pane.Actions.Enabled && pane.Status.Text.StartsWith(StringTable.PlanStatusPrefix()));
+            Pump(() => pane.Actions.Enabled && pane.Status.Text.StartsWith(StringTable.PlanStatusPrefix()));
             Assert.StartsWith(StringTable.PlanStatusPrefix() + 1 + StringTable.PlanRecycleLabel(), pane.Status.Text);
             Assert.EndsWith(old, pane.Detail.Text);
         }
@@ -74,7 +75,7 @@ public class ToolsJobTests
             Directory.CreateDirectory(session.Settings.DataDirectory);
             File.WriteAllText(Path.Combine(session.Settings.DataDirectory, StringTable.GetCachedString63()), "when\tarea\ttarget\tresult" + Environment.NewLine);
             ResultPanel pane = session.OpenTool(StringTable.GetCachedString304());
-            session.Pump(() => pane.List.Items.Count > 0);
+            Pump(() => pane.List.Items.Count > 0);
             Assert.Equal(new[] { "when", "area", "target", "result" }, pane.List.Items.Cast<ListViewItem>().Single().SubItems.Cast<ListViewItem.ListViewSubItem>().Select(cell => cell.Text));
         }
     }
@@ -84,9 +85,9 @@ public class ToolsJobTests
     {
         using (var session = new Session())
         {
-            All<Button>(session.Window).First(button => button.AccessibleName == StringTable.LoadText419()).PerformClick();
+            OpenPreferences(session.Window);
             ContentPage page = null;
-            session.Pump(() => (page = All<ContentPage>(session.Window).FirstOrDefault(candidate => candidate.Visible && All<ComboBox>(candidate).Any())) != null);
+            Pump(() => (page = All<ContentPage>(session.Window).FirstOrDefault(candidate => candidate.Visible && All<ComboBox>(candidate).Any())) != null);
             All<ComboBox>(page).Last().SelectedItem = Keys.F3;
             Check(page, StringTable.LoadText642(), true);
             Check(page, StringTable.LoadText643(), false);
@@ -115,7 +116,7 @@ public class ToolsJobTests
             bool ended = false;
             session.Tray.ThreadExit += delegate { ended = true; };
             menu.Items.Cast<ToolStripItem>().Single(item => item.Text == StringTable.GetCachedString1094()).PerformClick();
-            session.Pump(() => ended);
+            Pump(() => ended);
             Assert.True(session.Window.IsDisposed);
             Assert.Contains(StringTable.GetCachedString1157() + false, File.ReadAllLines(file));
         }
@@ -159,70 +160,5 @@ public class ToolsJobTests
         return path;
     }
 
-    static void Click(Control parent, string text) { All<Button>(parent).First(button => button.Text == text).PerformClick(); }
-
     static void Check(Control parent, string text, bool value) { All<CheckBox>(parent).First(box => box.Text == text && box.Visible).Checked = value; }
-
-    static IEnumerable<T> All<T>(Control parent)
-    {
-        foreach (Control child in parent.Controls)
-        {
-            if (child is T match) yield return match;
-            foreach (T nested in All<T>(child)) yield return nested;
-        }
-    }
-
-    // The window as the tray context opens it, with its settings saved in a folder of its own.
-    sealed class Session : IDisposable
-    {
-        public readonly AppSettings Settings = new AppSettings { SaveDirectory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) };
-        public readonly TrayApplicationContext Tray;
-        public readonly MainForm Window;
-
-        public Session()
-        {
-            Tray = new TrayApplicationContext(false, Settings);
-            Window = Application.OpenForms.OfType<MainForm>().Single();
-        }
-
-        // Pages and lists fill in after paints and background loads, so messages are pumped until
-        // the condition holds (at most 20 s).
-        public void Pump(Func<bool> done)
-        {
-            for (DateTime end = DateTime.Now.AddSeconds(20); !done() && DateTime.Now < end; System.Threading.Thread.Sleep(10)) Application.DoEvents();
-        }
-
-        public ResultPanel OpenTool(string section)
-        {
-            All<SegmentButton>(Window).First(button => button.Text == StringTable.GetCachedString296()).PerformClick();
-            SegmentButton pill = null;
-            Pump(() => (pill = All<SegmentButton>(Window).FirstOrDefault(button => button.Text == section)) != null);
-            pill.PerformClick();
-            ResultPanel pane = null;
-            Pump(() => (pane = All<ResultPanel>(Window).FirstOrDefault(panel => panel.Visible)) != null);
-            return pane;
-        }
-
-        // The dialog that open shows is modal, so it is read from a timer until it shows rows, then closed.
-        public string[] WhileModal(Action open, Func<Form, string[]> read)
-        {
-            string[] shown = new string[0];
-            DateTime end = DateTime.Now.AddSeconds(20);
-            using (var timer = new Timer { Interval = 50 })
-            {
-                timer.Tick += delegate
-                {
-                    Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Owner == Window && form.Visible);
-                    if (dialog == null) return;
-                    shown = read(dialog);
-                    if (shown.Length > 0 || DateTime.Now > end) { timer.Stop(); dialog.Close(); }
-                };
-                timer.Start();
-                open();
-            }
-            return shown;
-        }
-
-        public void Dispose() { Tray.Dispose(); }
-    }
 }

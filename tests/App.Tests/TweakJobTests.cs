@@ -11,6 +11,7 @@ using App2;
 using RustCompanion;
 using TweakGuard;
 using Xunit;
+using static WindowDriver;
 
 // The tweak, record and game-mode jobs. Most of them stop in this build at a hidden text or a
 // call Mono lacks; what runs here is the timer card's measurement and the rules below.
@@ -20,17 +21,11 @@ public class TweakJobTests
     public void TimerCardMeasuresTheTimer()
     {
         string shown = null;
-        var settings = new AppSettings { SaveDirectory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) };
-        using (new TrayApplicationContext(false, settings))
+        WithWindow(new AppSettings(), window =>
         {
-            MainForm window = Application.OpenForms.OfType<MainForm>().Single();
-            All<Button>(window).First(button => button.AccessibleName == StringTable.LoadText419()).PerformClick();
+            OpenPreferences(window);
             Button gameMode = null;
-            for (DateTime end = DateTime.Now.AddSeconds(20); gameMode == null && DateTime.Now < end; System.Threading.Thread.Sleep(10))
-            {
-                Application.DoEvents();
-                gameMode = All<Button>(window).FirstOrDefault(button => button.Text == StringTable.LoadText648() && button.Visible);
-            }
+            Pump(() => (gameMode = All<Button>(window).FirstOrDefault(button => button.Text == StringTable.LoadText648() && button.Visible)) != null);
             // The game mode dialog is modal, so the clicks inside it run from a timer.
             DateTime deadline = DateTime.Now.AddSeconds(30);
             bool measured = false;
@@ -46,7 +41,7 @@ public class TweakJobTests
             user.Start();
             gameMode.PerformClick();
             user.Dispose();
-        }
+        });
         Assert.NotNull(shown);
         Assert.StartsWith(StringTable.MeasureResultPrefix(), shown);
         Assert.EndsWith(StringTable.MeasureResultSuffix(), shown);
@@ -113,14 +108,5 @@ public class TweakJobTests
                 Assert.Equal(ProcessPriorityClass.Normal, other.PriorityClass);
             }
             finally { other.Kill(); }
-    }
-
-    static IEnumerable<T> All<T>(Control parent)
-    {
-        foreach (Control child in parent.Controls)
-        {
-            if (child is T match) yield return match;
-            foreach (T nested in All<T>(child)) yield return nested;
-        }
     }
 }

@@ -53,22 +53,6 @@ namespace App
             content.Controls.Add(handler.wave);
         }
 
-        private void MeasureTimerResolution(Form owner)
-        {
-            LoadInBackground<double>(owner, TimerResolution.MeasureTimerJitter,
-                value => MessageDialog.CreateMessageDialog(owner, StringTable.MeasureResultPrefix() + value.ToString(StringTable.LoadText594()) + StringTable.MeasureResultSuffix(), StringTable.MeasureResultCaption()),
-                error => MessageDialog.CreateMessageDialog(owner, error.Message + StringTable.MeasureErrorSuffix(), StringTable.MeasureErrorCaption()));
-        }
-
-        /// <summary>Runs on a worker thread: clears the standby list and closes the approved background programs.</summary>
-        private object CloseBackgroundPrograms(HashSet<string> approved, string exclusions)
-        {
-            var cleanup = new MemoryCleanWorker { Host = this, approved = approved, exclusions = exclusions, automatic = true, version = System.Threading.Volatile.Read(ref autoCloseVersion) };
-            var work = new DoWorkEventArgs(null);
-            cleanup.DoWork(this, work);
-            return work.Result;
-        }
-
         private void ShowDriverDialog(bool drivers)
         {
             var holder = new ReportDialogHolder();
