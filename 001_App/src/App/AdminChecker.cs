@@ -2,22 +2,17 @@ using System;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using App.Text;
+using Microsoft.Win32.SafeHandles;
 
 namespace App
 {
     internal static class AdminChecker
     {
-        [DllImport("advapi32.dll", SetLastError = true)]
-        private static extern bool OpenProcessToken(IntPtr process, int access, out IntPtr token);
-
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern bool LookupPrivilegeValue(string system, string name, out long luid);
 
         [DllImport("advapi32.dll", SetLastError = true)]
-        private static extern bool AdjustTokenPrivileges(IntPtr token, bool disableAll, ref TokenPrivilege state, int length, IntPtr previous, IntPtr returnLength);
-
-        [DllImport("kernel32.dll")]
-        private static extern bool CloseHandle(IntPtr handle);
+        private static extern bool AdjustTokenPrivileges(SafeAccessTokenHandle token, bool disableAll, ref TokenPrivilege state, int length, IntPtr previous, IntPtr returnLength);
 
         [DllImport("ntdll.dll")]
         private static extern int NtSetSystemInformation(int infoClass, ref int info, int length);
@@ -31,15 +26,16 @@ namespace App
         /// </summary>
         internal static string ClearStandbyList()
         {
-            if (!OpenProcessToken(System.Diagnostics.Process.GetCurrentProcess().Handle, 0x28, out IntPtr token)) throw new Win32Exception();
-            try
+            SafeAccessTokenHandle token;
+            using (var self = System.Diagnostics.Process.GetCurrentProcess())
+                if (!TweakGuard.ElevatedChannel.OpenProcessToken(self.SafeHandle, 0x28, out token)) throw new Win32Exception();
+            using (token)
             {
                 var privilege = new TokenPrivilege { Count = 1, Attributes = 2 };
                 if (!LookupPrivilegeValue(null, "SeProfileSingleProcessPrivilege", out privilege.Luid)
                     || !AdjustTokenPrivileges(token, false, ref privilege, 0, IntPtr.Zero, IntPtr.Zero)
                     || Marshal.GetLastWin32Error() != 0) throw new Win32Exception();
             }
-            finally { CloseHandle(token); }
             int command = 4;
             int status = NtSetSystemInformation(80, ref command, sizeof(int));
             if (status != 0) throw new Win32Exception(status);

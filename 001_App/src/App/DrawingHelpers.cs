@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace App
@@ -21,8 +20,6 @@ namespace App
         public static readonly Color InputFill = Color.FromArgb(29, 29, 33);
         public static readonly Color InputLine = Color.FromArgb(65, 65, 65);
 
-        [DllImport("user32.dll")] private static extern uint GetDpiForWindow(IntPtr hwnd);
-
         /// <summary>
         /// The window's DPI (96 = 100 %). Before the handle exists, or where GetDpiForWindow is
         /// missing or fails, the screen's or the control's device context answers.
@@ -31,13 +28,12 @@ namespace App
         {
             if (control.IsHandleCreated)
             {
-                try { uint dpi = GetDpiForWindow(control.Handle); if (dpi != 0) return dpi; } catch (EntryPointNotFoundException) { }
+                try { uint dpi = App2.MessageDialog.GetDpiForWindow(control.Handle); if (dpi != 0) return dpi; } catch (EntryPointNotFoundException) { }
             }
             using (Graphics graphics = control.IsHandleCreated ? control.CreateGraphics() : Graphics.FromHwnd(IntPtr.Zero)) return graphics.DpiX;
         }
 
-        /// <summary>Rounds away from zero, so 20 at 120 DPI gives 25.</summary>
-        public static int ScaleByDpi(float dpi, int value) => (int)Math.Round(value * dpi / 96, MidpointRounding.AwayFromZero);
+        public static int ScaleByDpi(float dpi, int value) => App2.MessageDialog.ScaleValue(dpi, value);
 
         /// <summary>The client area less one scaled pixel each side, so a stroke along it is not clipped.</summary>
         public static Rectangle GetInnerBounds(Control control)

@@ -17,9 +17,6 @@ namespace App
         static extern IntPtr CreateDC(string driver, string device, string output, IntPtr mode);
 
         [DllImport("gdi32.dll")]
-        static extern bool DeleteDC(IntPtr dc);
-
-        [DllImport("gdi32.dll")]
         static extern bool GetDeviceGammaRamp(IntPtr dc, byte[] ramp);
 
         [DllImport("gdi32.dll")]
@@ -139,7 +136,7 @@ namespace App
                     }
                     applied = original != null && SetDeviceGammaRamp(dc, BuildRamp(original, settings));
                 }
-                finally { DeleteDC(dc); }
+                finally { NativeMethods.DeleteDC(dc); }
             }
             GammaPreset preset = GammaPresets.FromCatalogState(settings);
             string message;
@@ -154,7 +151,7 @@ namespace App
             {
                 IntPtr dc = CreateDC(device, null, null, IntPtr.Zero);
                 restored = dc != IntPtr.Zero && SetDeviceGammaRamp(dc, original);
-                if (dc != IntPtr.Zero) DeleteDC(dc);
+                if (dc != IntPtr.Zero) NativeMethods.DeleteDC(dc);
                 if (restored) original = null;
             }
             string message;

@@ -10,8 +10,8 @@ using TweakGuard;
 
 namespace App
 {
-    // Members whose handlers already exist in the nested closure classes of MainForm.14/15 and I.*;
-    // these build the dialog or card around them.
+    // The window's dispose and statistics handlers, the dialog helpers, and the dialogs and cards
+    // built around the nested closure classes of MainForm.14/15 and I.*.
     internal sealed partial class MainForm : Form
     {
         private void OnFormDisposed(object sender, EventArgs e) { AppSettings(); }
@@ -56,10 +56,9 @@ namespace App
         private void ShowDriverDialog(bool drivers)
         {
             var holder = new ReportDialogHolder();
-            using (holder.dialog = new Form { Text = drivers ? StringTable.GetCachedString302() : StringTable.LoadText453(), ClientSize = new Size(695, 453), BackColor = BackgroundColor, ForeColor = TextMain, Font = Font, StartPosition = FormStartPosition.CenterParent, ShowInTaskbar = false })
+            using (holder.dialog = CreateDialog(drivers ? StringTable.GetCachedString302() : StringTable.LoadText453(), 695, 453))
             {
                 var handlers = new ReportHandlers { owner20 = holder, driverFlag = new DriverFlag { drivers = drivers } };
-                ApplyDpiScaling(holder.dialog);
                 handlers.report = new HexTextBox { Location = new Point(SectionCardPadding, SectionCardPadding), Size = new Size(658, 372), Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor = Panel, ForeColor = TextMain, Text = StringTable.GetCachedString305() };
                 handlers.check = CreateButton(StringTable.GetCachedString349(), 190); handlers.check.Location = new Point(SectionCardPadding, 401);
                 var support = CreateButton(StringTable.GetCachedString352(), 190); support.Location = new Point(218, 401);
@@ -83,10 +82,9 @@ namespace App
         private void ShowNotesDialog(IWin32Window owner)
         {
             var host = new DialogHost { owner23 = this };
-            using (host.dialog = new Form { Text = StringTable.LoadText455(), ClientSize = new Size(720, 560), BackColor = BackgroundColor, ForeColor = TextMain, Font = Font, StartPosition = FormStartPosition.CenterParent, ShowInTaskbar = false })
+            using (host.dialog = CreateDialog(StringTable.LoadText455(), 720, 560))
             {
                 var panel = new ComparePanel { owner6 = host, archive = new CaptureStore(settings.DataDirectory) };
-                ApplyDpiScaling(host.dialog);
                 panel.notes = new HexTextBox { Location = new Point(SectionCardPadding, 20), Width = 330, BackColor = Panel, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle };
                 panel.run = CreateButton(StringTable.LoadText455(), 160); panel.run.Location = new Point(360, 16);
                 panel.import = CreateButton(StringTable.GetCachedString787(), 172); panel.import.Location = new Point(530, 16);
@@ -116,10 +114,9 @@ namespace App
         {
             var callbacks = new CleanupCallbacks { owner5 = this, completed = completed };
             var handler = new CleanupDialogHandler { callbacks = callbacks };
-            using (handler.dialog = new Form { Text = StringTable.xA(), ClientSize = new Size(635, 360), BackColor = BackgroundColor, ForeColor = TextMain, Font = Font, StartPosition = FormStartPosition.CenterParent, ShowInTaskbar = false, MinimizeBox = false })
+            using (handler.dialog = CreateDialog(StringTable.xA(), 635, 360))
             {
                 var panel = new ExclusionListPanel { dialogHandler = handler, callbacks = callbacks };
-                ApplyDpiScaling(handler.dialog);
                 panel.info = AddLabel(handler.dialog, StringTable.GetCachedString305(), SectionCardPadding, 14, TextMuted, 8.5f);
                 panel.list = new CheckedListBox { Location = new Point(SectionCardPadding, 40), Size = new Size(599, 260), BackColor = Panel, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle, CheckOnClick = true, IntegralHeight = false, HorizontalScrollbar = true };
                 panel.close = CreateButton(StringTable.xA(), 160); panel.close.Location = new Point(SectionCardPadding, 312);
@@ -140,9 +137,8 @@ namespace App
         private void ShowRestoreDialog(Form owner)
         {
             var page = new FindingsPage { Owner = this, Holder = new DialogHolder() };
-            using (page.Holder.dialog = new Form { Text = StringTable.GetCachedString826(), ClientSize = new Size(640, 420), BackColor = BackgroundColor, ForeColor = TextMain, Font = Font, StartPosition = FormStartPosition.CenterParent, ShowInTaskbar = false, MinimizeBox = false })
+            using (page.Holder.dialog = CreateDialog(StringTable.GetCachedString826(), 640, 420))
             {
-                ApplyDpiScaling(page.Holder.dialog);
                 page.findings = Guard.Report == null ? new TweakFinding[0] : Guard.Report.Findings.ToArray();
                 page.list = new CheckedListBox { Location = new Point(SectionCardPadding, SectionCardPadding), Size = new Size(604, 200), BackColor = Panel, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle, IntegralHeight = false };
                 foreach (TweakFinding finding in page.findings) page.list.Items.Add(finding.Entry.Record.Name, false);

@@ -99,7 +99,6 @@ namespace App
             }
         }
 
-        private static Action applyAction, balancedAction, cachedResetAction;
         private void ShowAdvancedDialog()
         {
             SchemeDialogHolder holder = new SchemeDialogHolder();
@@ -113,14 +112,9 @@ namespace App
                 controller.scheme = StringTable.GetCachedString38(); controller.outcome = StringTable.GetCachedString38();
                 controller.render = controller.UpdateStatusText;
                 controller.actions = CreateActionsPanel(dialog, controller.status);
-                // The handlers are created once and kept in fields, so later dialogs reuse the
-                // same delegate instances.
-                if (applyAction == null) applyAction = NoAction;
-                controller.apply = this.AddActionButton(controller.actions, StringTable.LoadText394(), 112, applyAction);
-                if (balancedAction == null) balancedAction = NoAction;
-                controller.balanced = this.AddActionButton(controller.actions, StringTable.LoadText400(), 151, balancedAction);
-                if (cachedResetAction == null) cachedResetAction = NoAction;
-                controller.undo = this.AddActionButton(controller.actions, StringTable.LoadText401(), 160, cachedResetAction);
+                controller.apply = this.AddActionButton(controller.actions, StringTable.LoadText394(), 112, NoAction);
+                controller.balanced = this.AddActionButton(controller.actions, StringTable.LoadText400(), 151, NoAction);
+                controller.undo = this.AddActionButton(controller.actions, StringTable.LoadText401(), 160, NoAction);
                 this.AddActionButton(controller.actions, StringTable.LoadText402(), 150, NoAction);
                 controller.read = controller.StartReadScheme;
                 controller.write = controller.WriteScheme;

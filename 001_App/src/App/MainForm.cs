@@ -11,9 +11,8 @@ using TweakGuard;
 namespace App {
 internal sealed partial class MainForm : Form {
  	private Action<string> utilitySelect,focusUtilityStartup;
- // The first build kept the click actions of these buttons only as compiler caches, or lost their
- // bodies (the Show*Note buttons). A button that acts also gets its real Click handler, so they all
- // share one empty action.
+ // The run action of AddActionButton for buttons that need none of their own; what such a button
+ // does, if anything, is in its Click handler.
  private static readonly Action NoAction=delegate{};
  private void ResetUtilityHandlers(object sender,EventArgs e){utilitySelect=null;focusUtilityStartup=null;}
  private string requestedUtilitySection,requestedStartupFocus;

@@ -851,7 +851,7 @@ namespace App
             // BOM survives.
             byte[] originalBytes = new UTF8Encoding(true).GetPreamble().Concat(Encoding.UTF8.GetBytes(StringTable.nA())).ToArray();
             File.WriteAllBytes(path, originalBytes);
-            var fileRecord = GpuEntry.A(path, Convert.ToBase64String(originalBytes), new[] { StringTable.MB() });
+            var fileRecord = GpuEntry.CreateConfigRecord(path, Convert.ToBase64String(originalBytes), new[] { StringTable.MB() });
             var taskRecord = new OptimizationRecord { Kind = StringTable.na(), Name = StringTable.nB(), Before = StringTable.GetCachedString60(), After = StringTable.GetCachedString23() };
             var failedRecord = new OptimizationRecord { Kind = StringTable.nb(), Name = StringTable.nC(), Before = StringTable.GetCachedString60(), After = StringTable.GetCachedString23() };
             var otherRecord = new OptimizationRecord { Kind = StringTable.nb(), Name = StringTable.nc(), Before = StringTable.GetCachedString60(), After = StringTable.GetCachedString23() };
@@ -935,7 +935,7 @@ namespace App
             var thirdRecord = new OptimizationRecord { Kind = StringTable.nN(), Target = StringTable.nk(), Name = StringTable.GetCachedString226(), Before = StringTable.nL(), After = StringTable.nn() };
             var fourthRecord = new OptimizationRecord { Kind = StringTable.nO(), Target = StringTable.nl(), Name = StringTable.no(), Before = StringTable.nM(), After = StringTable.nP() };
             string content = Convert.ToBase64String(Encoding.UTF8.GetBytes(StringTable.nA()));
-            var fileRecord = GpuEntry.A(Path.Combine(directory, StringTable.LoadText511()), content, new[] { StringTable.MB() });
+            var fileRecord = GpuEntry.CreateConfigRecord(Path.Combine(directory, StringTable.LoadText511()), content, new[] { StringTable.MB() });
             var journal = new RecordJournal(Path.Combine(directory, StringTable.np()));
             OptimizationRecord pending = null;
             bool reject = true;

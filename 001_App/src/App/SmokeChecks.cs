@@ -27,7 +27,7 @@ namespace App
             byte[] data = FileHelper.ReadFileBytes(path, StringTable.LoadText511());
             if (!FileHelper.ReplaceLines(data, FileHelper.ReadAllLines(data)).SequenceEqual(original))
                 throw new Exception(nameof(VerifyConfigFileEditing));
-            FileHelper.WriteFileAtomically(path, FileHelper.ReplaceLines(data, new[] { StringTable.lu(), StringTable.lU() }));
+            RecordJournal.WriteAtomically(path, FileHelper.ReplaceLines(data, new[] { StringTable.lu(), StringTable.lU() }), null);
             if (!File.ReadAllLines(path).SequenceEqual(new[] { StringTable.lu(), StringTable.lU() }))
                 throw new Exception(nameof(VerifyConfigFileEditing));
         }

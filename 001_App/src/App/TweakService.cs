@@ -433,8 +433,8 @@ namespace App
         }
 
         /// <summary>
-        /// On Apply, a stored snapshot takes priority over the caller's before text so the record
-        /// keeps the true original. On Revert, the record runs from the current value back to
+        /// On Disable, a stored snapshot takes priority over the caller's before text so the record
+        /// keeps the true original. Otherwise the record runs from the current value back to
         /// enabled and is passed with the true flag.
         /// </summary>
         internal static void ApplyTweakAction(SettingDefinition tweak, string before, string after, TweakAction action)

@@ -404,7 +404,7 @@ namespace App
 			return true;
 		}
 
-		private static bool IsRunning(string processName)
+		internal static bool IsRunning(string processName)
 		{
 			Process[] processes = Process.GetProcessesByName(processName);
 

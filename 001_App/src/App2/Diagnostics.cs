@@ -129,8 +129,7 @@ namespace App2
                         {
                             var plan = new GpuEntry();
                             plan.Scan();
-                            // Only the first options group is searched. This throws if Options is
-                            // empty, and the catch below turns that into an error row.
+                            // Only the first options group, the power checks, is searched.
                             var pluggedIn = plan.Options[0].FirstOrDefault(PluggedInSupported);
                             if (pluggedIn != null)
                             {

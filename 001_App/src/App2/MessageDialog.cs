@@ -73,7 +73,7 @@ namespace App2 {
         /// Rounds away from zero so that, for example, 20 at 120 DPI gives 25 and 12 at 144 DPI
         /// gives 18 consistently.
         /// </summary>
-        static int ScaleValue(float dpi, int value) { return (int)Math.Round(value * dpi / 96, MidpointRounding.AwayFromZero); }
+        internal static int ScaleValue(float dpi, int value) { return (int)Math.Round(value * dpi / 96, MidpointRounding.AwayFromZero); }
 
         /// <summary>
         /// GetDpiForWindow does not exist on older Windows and returns 0 on failure. In both cases
@@ -146,7 +146,7 @@ namespace App2 {
 
         [DllImport("dwmapi.dll")] static extern int DwmSetWindowAttribute(IntPtr hwnd, int attribute, ref int value, int size);
         [DllImport("user32.dll", EntryPoint = "GetDpiForWindow")]
-        static extern uint GetDpiForWindow(IntPtr hwnd);
+        internal static extern uint GetDpiForWindow(IntPtr hwnd);
 
         static DialogResult[] GetResults(MessageBoxButtons buttons) { switch (buttons) { case MessageBoxButtons.YesNo: return new[] { DialogResult.Yes, DialogResult.No }; case MessageBoxButtons.OKCancel: return new[] { DialogResult.OK, DialogResult.Cancel }; case MessageBoxButtons.YesNoCancel: return new[] { DialogResult.Yes, DialogResult.No, DialogResult.Cancel }; default: return new[] { DialogResult.OK }; } }
 

@@ -252,10 +252,7 @@ namespace App2
         /// </summary>
         public static List<ProcessSnapshot> FindProcesses(string protectedNames)
         {
-            HashSet<string> protectedOnes = new HashSet<string>(
-                (protectedNames ?? string.Empty).Split(',').Select(n => n.Trim())
-                    .Select(n => n.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? n.Substring(0, n.Length - 4) : n),
-                StringComparer.OrdinalIgnoreCase);
+            HashSet<string> protectedOnes = ParseNames(protectedNames);
             int shellSession; using (Process self = Process.GetCurrentProcess()) shellSession = self.SessionId;
             IntPtr ownWindow = App.NativeMethods.GetForegroundWindow();
             List<ProcessSnapshot> found = new List<ProcessSnapshot>();
@@ -271,6 +268,15 @@ namespace App2
                     catch (InvalidOperationException) { }   // it exited as we looked
                     catch (Win32Exception) { }              // access denied reading its path: assume it matters and leave it
             return found.OrderByDescending(c => c.bytes).ToList();
+        }
+
+        /// <summary>Comma-separated program names as a set; an .exe suffix is optional.</summary>
+        internal static HashSet<string> ParseNames(string names)
+        {
+            return new HashSet<string>(
+                (names ?? string.Empty).Split(',').Select(n => n.Trim())
+                    .Select(n => n.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? n.Substring(0, n.Length - 4) : n),
+                StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>Asks each candidate to close its window (a chance to save) and reports the outcome.</summary>

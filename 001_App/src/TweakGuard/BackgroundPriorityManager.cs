@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Threading;
 using App;
@@ -42,9 +41,7 @@ namespace TweakGuard
         /// <summary>exclusions: comma-separated program names, an .exe suffix optional.</summary>
         public void SetEnabled(bool enabled, string exclusions, bool lowerPriority)
         {
-            this.exclusions = new HashSet<string>((exclusions ?? string.Empty).Split(',').Select(name => name.Trim())
-                .Select(name => name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? name.Substring(0, name.Length - 4) : name)
-                .Where(name => name.Length > 0), StringComparer.OrdinalIgnoreCase);
+            this.exclusions = App2.ProcessSnapshot.ParseNames(exclusions);
             this.enabled = enabled; this.lowerPriority = lowerPriority;
             if (!detached) timer.Change(0, 2000);
         }
@@ -126,7 +123,7 @@ namespace TweakGuard
                 timer.Change(Timeout.Infinite, Timeout.Infinite);
                 RestoreAll();
                 Active = false;
-                try { if (Modules != null) Modules.Refresh(false, journal => { }); } catch (Exception) { }
+                if (Modules != null) Modules.Refresh(false, journal => { });
             }
         }
 
@@ -139,9 +136,6 @@ namespace TweakGuard
         /// <summary>One program whose priority was lowered, and the way back.</summary>
         internal sealed class LoweredProcess : IDisposable
         {
-            [DllImport("advapi32.dll", SetLastError = true)]
-            private static extern bool OpenProcessToken(SafeProcessHandle process, uint access, out SafeAccessTokenHandle token);
-
             private readonly Process process;
             private bool isLowered;
             public readonly string Name;
@@ -194,7 +188,7 @@ namespace TweakGuard
             {
                 SafeAccessTokenHandle token;
                 // 8 is TOKEN_QUERY.
-                if (!OpenProcessToken(process.SafeHandle, 8u, out token)) return null;
+                if (!ElevatedChannel.OpenProcessToken(process.SafeHandle, 8u, out token)) return null;
                 using (token)
                 using (var identity = new WindowsIdentity(token.DangerousGetHandle()))
                     return identity.User;

@@ -292,11 +292,6 @@ namespace TweakGuard
             return new OptimizationRecord { Kind = StringTable.Xe(), Target = path, Name = Path.GetFileName(path), Identity = string.Join("|", keys), Before = before, After = after };
         }
 
-        public static OptimizationRecord A(string path, string content, string[] keys)
-        {
-            return CreateConfigRecord(path, content, keys);
-        }
-
         /// <summary>
         /// The record moved onto the file's current content: its keys get their After values
         /// there. Null when they already hold them.

@@ -52,7 +52,7 @@ namespace TweakGuard
         static extern bool GetNamedPipeClientProcessId(SafePipeHandle pipe, out uint id);
 
         [DllImport("advapi32.dll", SetLastError = true)]
-        static extern bool OpenProcessToken(SafeProcessHandle process, uint access, out SafeAccessTokenHandle token);
+        internal static extern bool OpenProcessToken(SafeProcessHandle process, uint access, out SafeAccessTokenHandle token);
 
         [DllImport("kernel32.dll", SetLastError = true)]
         static extern SafeProcessHandle OpenProcess(uint access, bool inherit, uint id);
