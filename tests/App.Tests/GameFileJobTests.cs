@@ -10,13 +10,34 @@ using Xunit;
 using static WindowDriver;
 
 // The game-file jobs, opened in the main window as TrayApplicationContext builds it behind the
-// licence. No installation is ever found on Linux (Install normalises a path twice, and an
-// absolute Linux path fails its drive-letter form), so every job that reads or writes the game's
-// settings or keys file has no test; neither have apply (hidden settings pattern), restore (hidden
+// licence. No installation is ever found on Linux through the registry (Install normalises a path
+// twice, and an absolute Linux path fails its drive-letter form), so every job that reads or
+// writes the game's settings or keys file has no test; neither have apply (hidden settings pattern), restore (hidden
 // Guid format of the atomic write), import and export (hidden file-dialog filter). What runs is
 // below.
 public class GameFileJobTests
 {
+    [Fact]
+    public void LibraryScanReadsSteamsManifestsWithTheirWhitespace()
+    {
+        string working = Environment.CurrentDirectory, folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        Environment.CurrentDirectory = folder;
+        try
+        {
+            // Drive-letter roots, as Steam records them; Mono resolves them under the working folder.
+            string steam = Path.GetFullPath("C:/Steam"), games = Path.Combine(Path.GetFullPath("C:/Games"), Rust.SteamFolder);
+            string game = Path.Combine(games, Rust.Common, "RustGame");
+            Directory.CreateDirectory(Path.Combine(steam, Rust.SteamFolder));
+            Directory.CreateDirectory(game);
+            File.WriteAllText(Path.Combine(game, Rust.Executable), "");
+            File.WriteAllText(Path.Combine(steam, Rust.SteamFolder, Rust.Folders), "\"libraryfolders\"\n{\n\t\"1\"\n\t{\n\t\t\"path\"\t\t\"C:/Games\"\n\t}\n}\n");
+            File.WriteAllText(Path.Combine(games, Rust.Manifest), "\"AppState\"\r\n{\r\n\t\"appid\"\t\t\"252490\"\r\n\t\"installdir\"\t\t\"RustGame\"\r\n}\r\n");
+            Assert.Equal(new[] { game }, Install.ScanForInstalls(new[] { "C:/Steam" }).Select(install => install.Folder));
+        }
+        finally { Environment.CurrentDirectory = working; }
+    }
+
     [Fact]
     public void ProfilesPageComparesTwoProfiles()
     {

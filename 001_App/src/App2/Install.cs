@@ -288,14 +288,16 @@ namespace App2
                 var tokens = new List<string>();
                 var quoted = new List<bool>();
                 var at = 0;
-                // Every character must belong to some token or whitespace; if the regex cannot
-                // match at the current position the whole file is rejected.
+                // Every character must belong to some token or whitespace; if anything else lies
+                // before the next match the whole file is rejected.
                 while (at < text.Length)
                 {
                     var token = Token.Match(text, at);
-                    if (!token.Success) return null;
+                    var start = token.Success ? token.Index : text.Length;
+                    if (!string.IsNullOrWhiteSpace(text.Substring(at, start - at))) return null;
+                    if (!token.Success) break;
 
-                    at += token.Length;
+                    at = start + token.Length;
                     if (token.Groups[1].Success)
                     {
                         // Quoted strings drop the backslash from each escape, so \" becomes " and
