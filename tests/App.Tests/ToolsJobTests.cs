@@ -68,6 +68,19 @@ public class ToolsJobTests
     }
 
     [Fact]
+    public void RestorePointsNoteButtonShowsItsNote()
+    {
+        using (var session = new Session())
+        {
+            ResultPanel pane = session.OpenTool(StringTable.GetCachedString300());
+            Pump(() => pane.Actions.Enabled);
+            string[] shown = session.WhileModal(() => Click(pane, StringTable.GetCachedString329()),
+                dialog => All<RichTextBox>(dialog).Select(box => box.Text).Concat(new[] { dialog.Text }).ToArray());
+            Assert.Equal(new[] { StringTable.RestoreNote(), StringTable.GetCachedString329() }, shown);
+        }
+    }
+
+    [Fact]
     public void ActivityLogListsTheRecordsOfItsFile()
     {
         using (var session = new Session())

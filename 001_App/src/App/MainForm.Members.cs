@@ -79,6 +79,14 @@ namespace App
             }
         }
 
+        private void ShowBackupNote() { MessageDialog.CreateMessageDialog(this, StringTable.BackupNote(), StringTable.GetCachedString328(), MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1, null); }
+
+        private void ShowRestoreNote() { MessageDialog.CreateMessageDialog(this, StringTable.RestoreNote(), StringTable.GetCachedString329(), MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1, null); }
+
+        private void ShowCleanupNote() { MessageDialog.CreateMessageDialog(this, StringTable.CleanupNote(), StringTable.GetCachedString341(), MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1, null); }
+
+        private void ShowUpdateNote() { MessageDialog.CreateMessageDialog(this, StringTable.UpdateNote(), StringTable.LoadText402(), MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1, null); }
+
         private void ShowNotesDialog(IWin32Window owner)
         {
             var host = new DialogHost { owner23 = this };

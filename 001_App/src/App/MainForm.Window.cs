@@ -115,7 +115,7 @@ namespace App
                 controller.apply = this.AddActionButton(controller.actions, StringTable.LoadText394(), 112, NoAction);
                 controller.balanced = this.AddActionButton(controller.actions, StringTable.LoadText400(), 151, NoAction);
                 controller.undo = this.AddActionButton(controller.actions, StringTable.LoadText401(), 160, NoAction);
-                this.AddActionButton(controller.actions, StringTable.LoadText402(), 150, NoAction);
+                this.AddActionButton(controller.actions, StringTable.LoadText402(), 150, ShowUpdateNote);
                 controller.read = controller.StartReadScheme;
                 controller.write = controller.WriteScheme;
                 controller.apply.Click += controller.OnApplyClicked;

@@ -184,7 +184,7 @@ internal sealed partial class MainForm : Form {
  context.view=new ResultPanel(new[]{StringTable.GetCachedString322(),StringTable.GetCachedString323(),StringTable.GetCachedString318()},new Single[]{.53f,.26f,.21f},false);
  context.mode=AddActionComboBox(context.view.Actions,177,StringTable.GetCachedString324(),StringTable.GetCachedString325());context.name=new HexTextBox{Width=149,MaxLength=80,Margin=new Padding(0,5,8,8),BackColor=Panel,ForeColor=TextMain,AccessibleName=StringTable.GetCachedString326()};
  context.view.Actions.Controls.Add(context.name);
- context.create=AddActionButton(context.view.Actions,StringTable.GetCachedString327(),135,NoAction);context.restore=AddActionButton(context.view.Actions,StringTable.GetCachedString328(),199,NoAction);AddActionButton(context.view.Actions,StringTable.GetCachedString329(),142,NoAction);context.remove=AddActionButton(context.view.Actions,StringTable.GetCachedString330(),129,NoAction);
+ context.create=AddActionButton(context.view.Actions,StringTable.GetCachedString327(),135,NoAction);context.restore=AddActionButton(context.view.Actions,StringTable.GetCachedString328(),199,ShowBackupNote);AddActionButton(context.view.Actions,StringTable.GetCachedString329(),142,ShowRestoreNote);context.remove=AddActionButton(context.view.Actions,StringTable.GetCachedString330(),129,NoAction);
  context.elevated=AddActionButton(context.view.Actions,StringTable.GetCachedString331(),150,NoAction);
  var show=AddActionButton(context.view.Actions,StringTable.GetCachedString321(),107,NoAction);
  context.showPoints=new Action<DeviceRecord[]>(context.ShowPoints);
@@ -204,7 +204,7 @@ internal sealed partial class MainForm : Form {
  context.view.Actions.Controls.Add(context.view.Search);
  context.filter=AddActionComboBox(context.view.Actions,151,StringTable.GetCachedString335(),StringTable.GetCachedString336(),StringTable.GetCachedString337(),StringTable.GetCachedString338());
  var refresh=AddActionButton(context.view.Actions,StringTable.GetCachedString321(),109,NoAction);context.apply=AddActionButton(context.view.Actions,StringTable.GetCachedString339(),111,NoAction);context.undo=AddActionButton(context.view.Actions,StringTable.GetCachedString340(),107,NoAction);
- AddActionButton(context.view.Actions,StringTable.GetCachedString341(),171,NoAction);
+ AddActionButton(context.view.Actions,StringTable.GetCachedString341(),171,ShowCleanupNote);
  // Entries and saved records start as empty arrays rather than null, so the first render and
  // comparisons work before anything loads.
  context.entries=new OptimizationEntry[0];context.saved=new RustCompanion.OptimizationRecord[0];
