@@ -1,8 +1,11 @@
 /* Stand-in for the Windows DLLs the program imports (dwmapi, user32, kernel32, winmm, powrprof,
  * psapi, shell32, msi, advapi32, ntdll, Magnification, gdi32) when it runs under Mono on Linux. The
  * <dllmap> entries of the program's .exe.config send every one of those DLL names here.
- * Memory and processor-time readings come from Linux's /proc; every other function answers as
- * Windows does when the feature is absent (FALSE, 0, NULL or an error code) and touches nothing.
+ * Memory and processor-time readings come from Linux's /proc. Devices every Windows machine has
+ * act as present, with their state kept here: one display (named as Mono's Screen names it) with
+ * its gamma ramp, colour effect and display modes, global hotkeys, and the system timer. Every
+ * other function answers as Windows does when the feature is absent (FALSE, 0, NULL or an error
+ * code) and touches nothing.
  * Build: gcc -shared -fPIC -O2 -o libwinapi.so winapi.c */
 #include <stdint.h>
 #include <stdio.h>
@@ -15,6 +18,21 @@ typedef int BOOL; typedef uint32_t UINT; typedef uint64_t U64; typedef void *HAN
 #define E_NOTIMPL ((int)0x80004001)
 #define ERROR_NOT_SUPPORTED 50
 #define TIMERR_NOCANDO 97
+#define DISP_CHANGE_BADMODE (-2)
+#define CDS_TEST 2
+
+/* The one display: its name, device context, gamma ramp (3 x 256 levels) and colour effect. */
+static const char DISPLAY_NAME[] = "Display 0";
+static uint16_t gamma_ramp[3 * 256]; static int gamma_set, open_dcs, mag_ready;
+static float color_effect[25] = { 1, 0, 0, 0, 0, 0, 1, 0, 0, 0, 0, 0, 1, 0, 0, 0, 0, 0, 1, 0, 0, 0, 0, 0, 1 };
+#define DISPLAY_DC ((HANDLE)gamma_ramp)
+/* Whether a UTF-16 name (NULL meaning the primary display when null_ok) names the display. */
+static int is_display(const uint16_t *name, int null_ok) {
+    size_t i = 0;
+    if (!name) return null_ok;
+    for (; DISPLAY_NAME[i]; i++) if (name[i] != (uint16_t)DISPLAY_NAME[i]) return 0;
+    return name[i] == 0;
+}
 
 /* Value of "key" in a /proc file of "key: value" lines, times scale (kB -> bytes); 0 if absent. */
 static U64 proc_value(const char *file, const char *key, U64 scale) {
@@ -35,13 +53,43 @@ BOOL SetLayeredWindowAttributes(HANDLE w, UINT key, uint8_t alpha, UINT flags) {
 HANDLE GetAncestor(HANDLE w, UINT flags) { return NULL; }
 int GetWindowLong(HANDLE w, int index) { return 0; }
 int SetWindowLong(HANDLE w, int index, int value) { return 0; }
-BOOL EnumDisplaySettings(const uint16_t *device, int mode, void *devmode) { return 0; }
-int ChangeDisplaySettingsEx(const uint16_t *device, void *devmode, HANDLE w, UINT flags, void *param) { return -1; /* DISP_CHANGE_FAILED */ }
+/* The display's modes (width, height, refresh rate, at 32 bits per pixel); the first is current at start. */
+typedef struct { uint16_t name[32]; int16_t spec, driver, size, extra; UINT fields; int x, y; UINT orientation, fixed; int16_t color, duplex, yres, tt, collate; uint16_t form[32]; int16_t pixels; UINT bits, width, height, flags, frequency; } DEVMODEW;
+static const UINT modes[][3] = { { 1280, 1024, 60 }, { 1280, 1024, 75 }, { 1024, 768, 60 } };
+static int current_mode;
+#define MODE_COUNT (int)(sizeof modes / sizeof modes[0])
+BOOL EnumDisplaySettings(const uint16_t *device, int mode, DEVMODEW *m) {
+    if (!is_display(device, 1) || mode < -1 || mode >= MODE_COUNT) return 0;
+    const UINT *chosen = modes[mode == -1 ? current_mode : mode];
+    m->fields = 0x5C0000; /* DM_BITSPERPEL | DM_PELSWIDTH | DM_PELSHEIGHT | DM_DISPLAYFREQUENCY */
+    m->orientation = 0; m->flags = 0; m->bits = 32; m->width = chosen[0]; m->height = chosen[1]; m->frequency = chosen[2];
+    return 1;
+}
+int ChangeDisplaySettingsEx(const uint16_t *device, DEVMODEW *m, HANDLE w, UINT flags, void *param) {
+    if (!is_display(device, 1)) return DISP_CHANGE_BADMODE;
+    for (int i = 0; i < MODE_COUNT; i++)
+        if (m->bits == 32 && m->width == modes[i][0] && m->height == modes[i][1] && m->frequency == modes[i][2]) {
+            if (!(flags & CDS_TEST)) current_mode = i;
+            return 0; /* DISP_CHANGE_SUCCESSFUL */
+        }
+    return DISP_CHANGE_BADMODE;
+}
 HANDLE GetForegroundWindow(void) { return NULL; }
 BOOL SetForegroundWindow(HANDLE w) { return 0; }
 BOOL SetWindowPos(HANDLE w, HANDLE after, int x, int y, int cx, int cy, UINT flags) { return 0; }
-BOOL RegisterHotKey(HANDLE w, int id, UINT modifiers, UINT key) { return 0; }
-BOOL UnregisterHotKey(HANDLE w, int id) { return 0; }
+/* Registered hotkeys; a key with the same modifiers (MOD_NOREPEAT aside) can be held by one only. */
+static struct { HANDLE w; int id; UINT modifiers, key; } hotkeys[64]; static int hotkey_count;
+BOOL RegisterHotKey(HANDLE w, int id, UINT modifiers, UINT key) {
+    modifiers &= ~0x4000u;
+    for (int i = 0; i < hotkey_count; i++) if (hotkeys[i].modifiers == modifiers && hotkeys[i].key == key) return 0;
+    if (hotkey_count == 64) return 0;
+    hotkeys[hotkey_count].w = w; hotkeys[hotkey_count].id = id; hotkeys[hotkey_count].modifiers = modifiers; hotkeys[hotkey_count++].key = key;
+    return 1;
+}
+BOOL UnregisterHotKey(HANDLE w, int id) {
+    for (int i = 0; i < hotkey_count; i++) if (hotkeys[i].w == w && hotkeys[i].id == id) { hotkeys[i] = hotkeys[--hotkey_count]; return 1; }
+    return 0;
+}
 BOOL ReleaseCapture(void) { return 0; }
 BOOL GetWindowRect(HANDLE w, void *rect) { return 0; }
 BOOL GetClientRect(HANDLE w, void *rect) { return 0; }
@@ -104,9 +152,10 @@ BOOL AdjustTokenPrivileges(HANDLE token, BOOL disableAll, void *state, UINT leng
 int NtSetSystemInformation(int infoClass, void *info, UINT length) { return (int)0xC0000002; /* STATUS_NOT_IMPLEMENTED */ }
 
 /* winmm */
-UINT timeGetDevCaps(void *caps, UINT size) { return TIMERR_NOCANDO; }
-UINT timeBeginPeriod(UINT period) { return TIMERR_NOCANDO; }
-UINT timeEndPeriod(UINT period) { return TIMERR_NOCANDO; }
+/* The system timer: periods of 1 ms to 1,000,000 ms. */
+UINT timeGetDevCaps(UINT *caps, UINT size) { if (!caps || size < 8) return TIMERR_NOCANDO; caps[0] = 1; caps[1] = 1000000; return 0; }
+UINT timeBeginPeriod(UINT period) { return period >= 1 && period <= 1000000 ? 0 : TIMERR_NOCANDO; }
+UINT timeEndPeriod(UINT period) { return period >= 1 && period <= 1000000 ? 0 : TIMERR_NOCANDO; }
 
 /* powrprof */
 UINT PowerGetActiveScheme(HANDLE root, void **policy) { *policy = NULL; return ERROR_NOT_SUPPORTED; }
@@ -140,16 +189,20 @@ int SHEmptyRecycleBin(HANDLE owner, const uint16_t *root, UINT flags) { return E
 int MsiQueryProductState(const uint16_t *product) { return -1; /* INSTALLSTATE_UNKNOWN */ }
 
 /* gdi32 */
-HANDLE CreateDC(const uint16_t *driver, const uint16_t *device, const uint16_t *output, void *mode) { return NULL; }
-BOOL DeleteDC(HANDLE dc) { return 0; }
+HANDLE CreateDC(const uint16_t *driver, const uint16_t *device, const uint16_t *output, void *mode) { if (!is_display(driver, 0)) return NULL; open_dcs++; return DISPLAY_DC; }
+BOOL DeleteDC(HANDLE dc) { if (dc != DISPLAY_DC || !open_dcs) return 0; open_dcs--; return 1; }
 HANDLE CreateCompatibleDC(HANDLE dc) { return NULL; }
 HANDLE SelectObject(HANDLE dc, HANDLE object) { return NULL; }
 BOOL DeleteObject(HANDLE object) { return 0; }
-BOOL GetDeviceGammaRamp(HANDLE dc, void *ramp) { return 0; }
-BOOL SetDeviceGammaRamp(HANDLE dc, const void *ramp) { return 0; }
+BOOL GetDeviceGammaRamp(HANDLE dc, uint16_t *ramp) {
+    if (dc != DISPLAY_DC || !open_dcs) return 0;
+    for (int i = 0; i < 3 * 256; i++) ramp[i] = gamma_set ? gamma_ramp[i] : (uint16_t)(i % 256 * 257); /* identity until one is set */
+    return 1;
+}
+BOOL SetDeviceGammaRamp(HANDLE dc, const uint16_t *ramp) { if (dc != DISPLAY_DC || !open_dcs) return 0; memcpy(gamma_ramp, ramp, sizeof gamma_ramp); gamma_set = 1; return 1; }
 
 /* Magnification */
-BOOL MagInitialize(void) { return 0; }
-BOOL MagUninitialize(void) { return 0; }
-BOOL MagGetFullscreenColorEffect(float *effect) { return 0; }
-BOOL MagSetFullscreenColorEffect(const float *effect) { return 0; }
+BOOL MagInitialize(void) { mag_ready = 1; return 1; }
+BOOL MagUninitialize(void) { mag_ready = 0; return 1; }
+BOOL MagGetFullscreenColorEffect(float *effect) { if (!mag_ready) return 0; memcpy(effect, color_effect, sizeof color_effect); return 1; }
+BOOL MagSetFullscreenColorEffect(const float *effect) { if (!mag_ready) return 0; memcpy(color_effect, effect, sizeof color_effect); return 1; }

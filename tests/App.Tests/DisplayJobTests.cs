@@ -11,9 +11,8 @@ using Xunit;
 using static WindowDriver;
 
 // The crosshair, in-game panel and display jobs, started as a user starts them in the main window
-// that TrayApplicationContext opens behind the licence, or through its hotkey handler. The
-// stand-in has no gamma ramp, colour effect or display modes, so those jobs end in the code's own
-// failure status.
+// that TrayApplicationContext opens behind the licence, or through its hotkey handler. The display
+// they change is the one the Windows stand-in keeps, read back through the program's own imports.
 public class DisplayJobTests
 {
     [Fact]
@@ -63,31 +62,40 @@ public class DisplayJobTests
             Open(window, StringTable.LoadText422(), () => All<Button>(window).Any(button => button.Tag is GammaPreset));
             ComboBox displays = All<StyledComboBox>(window).Single();
             Commit(displays, 0);
+            byte[] original = DisplayRamp();
             GammaPreset preset = GammaPresets.GetImported()[1];
             All<Button>(window).First(button => button.Tag == preset).PerformClick();
             Assert.Equal(preset.Name, settings.GammaProfile);
-            Assert.Contains(StringTable.GetCachedString859(), All<Label>(window).Select(label => label.Text));
+            Assert.DoesNotContain(StringTable.GetCachedString859(), All<Label>(window).Select(label => label.Text));
+            byte[] applied = GammaController.BuildRamp(original, settings);
+            Assert.NotEqual(original, applied);
+            Assert.Equal(applied, DisplayRamp());
+            // The gamma hotkey puts the display back, and a second press applies the preset again.
+            Hotkey(window, 0x7D2);
+            Assert.Equal(original, DisplayRamp());
+            Hotkey(window, 0x7D2);
+            Assert.Equal(applied, DisplayRamp());
             All<Button>(window).First(button => button.Text == StringTable.LoadText496()).PerformClick();
             Assert.Equal(StringTable.Lu(), settings.GammaProfile);
-            Assert.DoesNotContain(StringTable.GetCachedString859(), All<Label>(window).Select(label => label.Text));
-            Hotkey(window, 0x7D2);
-            Assert.Contains(StringTable.GetCachedString859(), All<Label>(window).Select(label => label.Text));
+            Assert.Equal(original, DisplayRamp());
         });
     }
 
     [Fact]
     public void InGamePanelFromItsHotkeyAppliesAProfileAndSetsTheCrosshairColour()
     {
-        var settings = new AppSettings { GammaRustOnly = false };
+        // The display as the gamma page saves it; the default name is hidden text, which names no display.
+        var settings = new AppSettings { GammaRustOnly = false, GammaDisplay = Screen.PrimaryScreen.DeviceName };
         WithWindow(settings, window =>
         {
             Hotkey(window, 0x7DA);
             CrosshairOverlayForm panel = Application.OpenForms.OfType<CrosshairOverlayForm>().Single();
             Assert.True(panel.Visible);
             Commit(All<StyledComboBox>(panel).Single(), 2);
+            byte[] original = DisplayRamp();
             All<Button>(panel).First(button => button.Text == StringTable.GammaApply()).PerformClick();
             Assert.Equal(GammaPresets.GetImported()[2].Name, settings.GammaProfile);
-            Assert.Contains(StringTable.GetCachedString859(), All<Label>(panel).Select(label => label.Text));
+            Assert.Equal(GammaController.BuildRamp(original, settings), DisplayRamp());
             All<SegmentButton>(panel).First(button => button.Text == StringTable.LoadText421()).PerformClick();
             All<Button>(panel).First(button => button.BackColor.ToArgb() == Color.Magenta.ToArgb()).PerformClick();
             Assert.Equal(Color.Magenta.ToArgb(), settings.Color.ToArgb());
@@ -97,25 +105,46 @@ public class DisplayJobTests
     }
 
     [Fact]
-    public void DisplayModeButtonShowsTheCodesMessageWhenNoModeCanBeRead()
+    public void DisplayModeDialogListsTheModesAppliesOneAndRevertsIt()
     {
         WithWindow(new AppSettings(), window =>
         {
             Open(window, StringTable.LoadText422(), () => All<Button>(window).Any(button => button.Tag is GammaPreset));
-            string shown = null;
+            DisplayModes.DeviceMode before = DisplayModes.GetCurrentMode(), during = before;
+            DisplayModes.ModeEntry chosen = null;
+            int listed = 0;
+            DateTime end = DateTime.Now.AddSeconds(20);
             using (var answer = new Timer { Interval = 50 })
             {
+                // The picker lists the modes and applies another one; its confirmation prompt is
+                // answered with Revert once the new mode reads back as current.
                 answer.Tick += delegate
                 {
-                    MessageDialog dialog = Application.OpenForms.OfType<MessageDialog>().FirstOrDefault();
-                    if (dialog == null) return;
-                    shown = All<RichTextBox>(dialog).Single().Text;
-                    dialog.DialogResult = DialogResult.OK;
+                    MessageDialog prompt = Application.OpenForms.OfType<MessageDialog>().FirstOrDefault();
+                    Form picker = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == StringTable.GetCachedString788());
+                    if (prompt != null)
+                    {
+                        during = DisplayModes.GetCurrentMode();
+                        prompt.DialogResult = DialogResult.Cancel;
+                    }
+                    else if (picker != null && chosen == null)
+                    {
+                        ComboBox choices = All<StyledComboBox>(picker).Single();
+                        listed = choices.Items.Count;
+                        chosen = choices.Items.Cast<DisplayModes.ModeEntry>().First(entry => !DisplayModes.SameMode(entry.Value, before));
+                        choices.SelectedItem = chosen;
+                        picker.BeginInvoke((Action)(() => All<Button>(picker).First(button => button.Text == StringTable.GetCachedString790()).PerformClick()));
+                    }
+                    else if (picker != null && (!DisplayModes.SameMode(during, before) || DateTime.Now > end)) picker.Close();
                 };
                 answer.Start();
                 All<Button>(window).First(button => button.Text == StringTable.GetCachedString788()).PerformClick();
             }
-            Assert.Equal("Could not read the current refresh rate.", shown);
+            Assert.Equal(DisplayModes.GetAvailableModes().Count, listed);
+            Assert.True(listed > 1);
+            Assert.True(DisplayModes.SameMode(chosen.Value, during));
+            Assert.True(DisplayModes.SameMode(before, DisplayModes.GetCurrentMode()));
+            Assert.False(DisplayModes.HasOriginal);
         });
     }
 
@@ -152,6 +181,17 @@ public class DisplayJobTests
     {
         box.SelectedIndex = index;
         typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(box, new object[] { EventArgs.Empty });
+    }
+
+    // The gamma ramp the primary display holds, read through GammaController's own imports.
+    static byte[] DisplayRamp()
+    {
+        const BindingFlags Imported = BindingFlags.NonPublic | BindingFlags.Static;
+        IntPtr dc = (IntPtr)typeof(GammaController).GetMethod("CreateDC", Imported).Invoke(null, new object[] { Screen.PrimaryScreen.DeviceName, null, null, IntPtr.Zero });
+        byte[] ramp = new byte[256 * 3 * 2];
+        Assert.True((bool)typeof(GammaController).GetMethod("GetDeviceGammaRamp", Imported).Invoke(null, new object[] { dc, ramp }));
+        NativeMethods.DeleteDC(dc);
+        return ramp;
     }
 
     // The message Windows posts for a registered hotkey (WM_HOTKEY with the hotkey's id).

@@ -42,12 +42,13 @@ public class MainWindowTests
     }
 
     [Fact]
-    public void SettingsPageShowsTheSavedHotkeys()
+    public void SettingsPageShowsTheSavedHotkeysAsRegistered()
     {
         var settings = new AppSettings { OverlayKey = (int)Keys.F6, FullPanelKey = (int)Keys.F7, InteractionKey = (int)Keys.F9, GammaKey = (int)Keys.F5 };
         Action<MainForm> preferences = window => OpenPreferences(window);
-        string[] shown = ShowPage(preferences, page => All<ComboBox>(page).Select(box => box.Text), settings);
-        Assert.Equal(new[] { "F6", "F7", "F9", "F5" }, shown);
+        string[] shown = ShowPage(preferences, page => All<ComboBox>(page).Select(box => box.Text)
+            .Concat(All<Label>(page).Select(label => label.Text).Where(text => text == StringTable.LoadText646() || text == StringTable.LoadText647())), settings);
+        Assert.Equal(new[] { "F6", "F7", "F9", "F5", StringTable.LoadText647() }, shown);
     }
 
     // Pages are built after their first paint, so messages are pumped until the page shows rows.
