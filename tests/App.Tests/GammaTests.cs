@@ -30,4 +30,14 @@ public class GammaTests
         }
         Assert.NotEqual(identity, ramp);
     }
+
+    [Fact]
+    public void BuiltInProfileLiftsMidtonesAlikeOnEveryChannelAndKeepsThemRising()
+    {
+        var profile = App2.CalibrationProfile.GetProfile(App.Text.StringTable.li());
+        Assert.NotEqual(0.25, profile.ApplyTone(0.25, 0, 1));
+        Assert.Equal(profile.ApplyTone(0.25, 0, 1), profile.ApplyTone(0.25, 2, 1));
+        for (int level = 1; level < 256; level++)
+            Assert.True(profile.ApplyTone(level / 255.0, 0, 1) >= profile.ApplyTone((level - 1) / 255.0, 0, 1));
+    }
 }

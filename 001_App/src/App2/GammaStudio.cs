@@ -171,7 +171,7 @@ namespace App2
         }
         public double ApplyTone(double value, int channel, double strength)
         {
-            if (tone == null) return value + LookupMidtoneOffset(value, channel) * strength;
+            if (tone == null) return value + LookupMidtoneOffset(value, 100) * strength;
             double position = Math.Max(0, Math.Min(1, value)) * (tone.Length - 1);
             // The index is clamped so that a value of exactly 1 uses the final segment instead of
             // reading past the end.
