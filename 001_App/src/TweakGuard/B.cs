@@ -322,8 +322,8 @@ namespace TweakGuard
                 original = api.ReadSetting(setting, out before);
                 // The probe writes a value that differs from the current one. It uses the Rust
                 // value unless that is already set, and then falls back to 0 or 1 depending on the
-                // key.
-                var after = StringTable.afA() + (before == setting.Value ? (key == StringTable.afK() ? 1U : 0U) : setting.Value);
+                // Rust value.
+                var after = StringTable.afA() + (before == setting.Value ? (setting.Value == 0 ? 1U : 0U) : setting.Value);
                 api.WriteSetting(setting, after);
                 if (api.ReadSetting(setting, out before) != after) throw new InvalidOperationException("The verification probe did not change the GPU setting");
                 // The original text is written back. A marker or predefined text therefore
