@@ -435,8 +435,8 @@ namespace TweakGuard
             selected = index;
             selectionExplicit = true;
             Invalidate(Cell(index));
-            // The child id is index + 1 because id 0 refers to the list itself.
-            AccessibilityNotifyClients(AccessibleEvents.Focus, index + 1);
+            // The framework adds one to the child id because id 0 refers to the list itself.
+            AccessibilityNotifyClients(AccessibleEvents.Focus, index);
         }
         private void ChangeSelected(bool? forcedApply = null)
         {
