@@ -62,11 +62,11 @@ namespace TweakGuard
 
         internal static bool IsClientAuthorized(NamedPipeClientStream pipe, string sid)
         {
-            uint clientId;
-            if (!GetNamedPipeClientProcessId(pipe.SafePipeHandle, out clientId)) return false;
+            uint serverId;
+            if (!GetNamedPipeServerProcessId(pipe.SafePipeHandle, out serverId)) return false;
             // 4096 is the access mask requested for the peer process; an invalid handle is
             // rejected below.
-            using (var process = OpenProcess(4096u, false, clientId))
+            using (var process = OpenProcess(4096u, false, serverId))
             {
                 var imageName = new StringBuilder(32768);
                 var size = imageName.Capacity;
