@@ -60,10 +60,12 @@ namespace TweakGuard
             lock (Gate)
             {
                 ElevatedChannel broker = new ElevatedChannel();
+                bool guardEnabled = false;
                 try
                 {
                     // The store is disabled before its entries are read, so nothing acts on them
-                    // while this method re-applies them.
+                    // while this method re-applies them; it is switched on again if it was on.
+                    guardEnabled = TweakStore.Load().Enabled;
                     TweakStore.SetEnabled(false);
                     OptimizationRecord[] recorded = TweakStore.Load().Entries
                         .Select(GetRecord).ToArray();
@@ -186,6 +188,7 @@ namespace TweakGuard
                 }
                 finally
                 {
+                    if (guardEnabled) TweakStore.SetEnabled(true);
                     broker.Dispose();
                 }
             }
