@@ -15,7 +15,9 @@ public class SetupTests
         var start = new ProcessStartInfo(typeof(Setup).Assembly.Location, arguments) { UseShellExecute = false, RedirectStandardError = true };
         using (Process process = Process.Start(start))
         {
-            string error = process.StandardError.ReadToEnd().Trim();
+            // Mono's X11 layer may first warn on stderr ("Could not set X locale modifiers"); the
+            // installer's own message is the last line.
+            string error = process.StandardError.ReadToEnd().Trim().Split('\n').Last();
             process.WaitForExit();
             exit = process.ExitCode;
             return error;
