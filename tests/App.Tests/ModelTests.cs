@@ -44,12 +44,12 @@ public class ModelTests
         {
             File.WriteAllBytes(path, new byte[] { 1, 2, 3 });
             var record = new OptimizationRecord { Kind = StringTable.Xe(), Target = path };
-            string before = GpuEntry.A(record), after = Convert.ToBase64String(new byte[] { 4, 5 });
+            string before = GpuEntry.ReadRecord(record), after = Convert.ToBase64String(new byte[] { 4, 5 });
             Assert.Equal(Convert.ToBase64String(new byte[] { 1, 2, 3 }), before);
             // In this build the format of the temporary file's name is a hidden text, so the
             // atomic write stops before it touches the file, which keeps its bytes.
-            Assert.Throws<FormatException>(() => GpuEntry.A(record, before, after));
-            Assert.Equal(before, GpuEntry.A(record));
+            Assert.Throws<FormatException>(() => GpuEntry.WriteRecord(record, before, after));
+            Assert.Equal(before, GpuEntry.ReadRecord(record));
         }
         finally { File.Delete(path); }
     }

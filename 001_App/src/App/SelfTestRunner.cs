@@ -41,7 +41,7 @@ namespace App
                 TestRegistryKindChanges();
                 SmokeChecks.VerifyConfigFileEditing(root);
                 SmokeChecks.VerifyRegistryTweaks(root, TweakService.GetAllTweaks());
-                SmokeChecks.A(interactive);
+                SmokeChecks.VerifyMainWindowOpens(interactive);
                 SmokeChecks.VerifyWindowBoundsSave(CreateSubdirectory(root, StringTable.lb()));
                 SmokeChecks.VerifyPasswordDialogLayout(root);
                 SmokeChecks.VerifyPowerPlanTweaks(root);
@@ -49,7 +49,7 @@ namespace App
                 TestFileJournal(CreateSubdirectory(root, StringTable.lc()));
                 TestBatchRetry(CreateSubdirectory(root, StringTable.lD()));
                 TestMotionAndConfigJournal(CreateSubdirectory(root, StringTable.ld()));
-                if (GpuEntry.a(StringTable.lE(), StringTable.le()) || GpuEntry.a(StringTable.lF(), StringTable.lf()) || !GpuEntry.a(StringTable.lE(), StringTable.lG()) || !GpuEntry.a(StringTable.lg(), null))
+                if (GpuEntry.IsAllowedValue(StringTable.lE(), StringTable.le()) || GpuEntry.IsAllowedValue(StringTable.lF(), StringTable.lf()) || !GpuEntry.IsAllowedValue(StringTable.lE(), StringTable.lG()) || !GpuEntry.IsAllowedValue(StringTable.lg(), null))
                 {
                     throw new Exception(StringTable.lH());
                 }
@@ -976,7 +976,7 @@ namespace App
                 throw new Exception(StringTable.nQ());
             }
             string updatedContent = Convert.ToBase64String(Encoding.UTF8.GetBytes(StringTable.nq()));
-            var updated = GpuEntry.A(fileRecord, updatedContent);
+            var updated = GpuEntry.MoveOnto(fileRecord, updatedContent);
             if (updated.Before != updatedContent || !Encoding.UTF8.GetString(Convert.FromBase64String(updated.After)).Contains(StringTable.nR()))
             {
                 throw new Exception(StringTable.nr());
@@ -985,7 +985,7 @@ namespace App
             try
             {
                 // Content that no longer fits the record must be refused.
-                GpuEntry.A(fileRecord, Convert.ToBase64String(Encoding.UTF8.GetBytes(StringTable.nS())));
+                GpuEntry.MoveOnto(fileRecord, Convert.ToBase64String(Encoding.UTF8.GetBytes(StringTable.nS())));
             }
             catch (InvalidOperationException)
             {
@@ -1082,14 +1082,14 @@ namespace App
             Array.Copy(BitConverter.GetBytes(12345L), 0, rawBytes, 4, 8);
             var stringState = new RegistryState(StringTable.Of(), RegistryValueKind.String);
             var binaryState = new RegistryState(rawBytes, RegistryValueKind.Binary);
-            var converted = GpuEntry.A(StringTable.nj(), StringTable.OG(), stringState, binaryState);
+            var converted = GpuEntry.ToggleStartupApproval(StringTable.nj(), StringTable.OG(), stringState, binaryState);
             if (converted == null || ((byte[])GpuEntry.ParseState(converted.After).Value)[0] != 6
                 || !binaryState.SameAs(GpuEntry.ParseState(converted.Before))
-                || GpuEntry.A(StringTable.nj(), StringTable.OG(), stringState, new RegistryState(new byte[] { 7 }, RegistryValueKind.Binary)) != null)
+                || GpuEntry.ToggleStartupApproval(StringTable.nj(), StringTable.OG(), stringState, new RegistryState(new byte[] { 7 }, RegistryValueKind.Binary)) != null)
             {
                 throw new Exception(StringTable.Og());
             }
-            var convertedBack = GpuEntry.A(StringTable.nj(), StringTable.OG(), stringState, GpuEntry.ParseState(converted.After));
+            var convertedBack = GpuEntry.ToggleStartupApproval(StringTable.nj(), StringTable.OG(), stringState, GpuEntry.ParseState(converted.After));
             if (convertedBack == null || ((byte[])GpuEntry.ParseState(convertedBack.After).Value)[0] != 7)
             {
                 throw new Exception(StringTable.OH());
@@ -1194,7 +1194,7 @@ namespace App
                     throw new Exception(StringTable.On());
                 }
                 var expandState = new RegistryState(StringTable.OO(), RegistryValueKind.ExpandString);
-                var record = GpuEntry.A(StringTable.nj(), StringTable.Oo(), expandState, missing);
+                var record = GpuEntry.ToggleStartupApproval(StringTable.nj(), StringTable.Oo(), expandState, missing);
                 // The before state is empty, the identity round-trips the expand string, and byte
                 // 0 of the after state must be 3.
                 if (record == null || record.Before != StringTable.GetCachedString38() || !expandState.SameAs(GpuEntry.ParseState(record.Identity)) || ((byte[])GpuEntry.ParseState(record.After).Value)[0] != 3)

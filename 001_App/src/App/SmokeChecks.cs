@@ -43,7 +43,7 @@ namespace App
         }
 
         /// <summary>Interactive runs open the main window once and close it again.</summary>
-        public static void A(bool interactive)
+        public static void VerifyMainWindowOpens(bool interactive)
         {
             if (!interactive) return;
             var settings = new AppSettings { CrosshairEnabled = false, StartMinimized = false };
@@ -55,7 +55,7 @@ namespace App
                 window.Show();
                 Application.DoEvents();
                 if (!window.Visible || !window.IsHandleCreated)
-                    throw new Exception(nameof(A));
+                    throw new Exception(nameof(VerifyMainWindowOpens));
             }
         }
 

@@ -215,7 +215,7 @@ namespace TweakGuard
                 entry.Notes[3] = entry.Gpu + " supports driver " + api.Driver + " for " + api.Name + ": " + path;
                 // Changes are recommended only when a prior config exists and passes the GpuEntry
                 // check.
-                bool recommended = entry.ConfigBefore != null && GpuEntry.cax(entry.ConfigBefore);
+                bool recommended = entry.ConfigBefore != null && GpuEntry.HoldsAllowedValues(entry.ConfigBefore);
                 foreach (var definition in Settings)
                 {
                     var option = new OptimizationEntry { Name = definition.Label, Source = "graphics settings", State = "detectable" };

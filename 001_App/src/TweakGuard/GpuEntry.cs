@@ -71,7 +71,7 @@ namespace TweakGuard
             {
                 var installed = ProfileManager.ParseSettings(SplitLines(ConfigBefore));
                 var recommended = ProfileManager.CreateDefaultProfile().Values;
-                bool verified = cax(ConfigBefore);
+                bool verified = HoldsAllowedValues(ConfigBefore);
                 foreach (var target in ProfileManager.BuildApplyChanges(MaximumProfile(), null, installed))
                 {
                     string current;
@@ -210,7 +210,7 @@ namespace TweakGuard
         /// approval value (bit 0 of byte 0 set = disabled, bytes 4-11 the time it was disabled).
         /// An absent approval counts as enabled. Null when approved has another shape.
         /// </summary>
-        public static OptimizationRecord A(string kind, string name, RegistryState value, RegistryState approved)
+        public static OptimizationRecord ToggleStartupApproval(string kind, string name, RegistryState value, RegistryState approved)
         {
             byte[] current = approved.Value as byte[];
             if (approved.Exists && (approved.Kind != RegistryValueKind.Binary || current == null || current.Length != 12)) return null;
@@ -223,13 +223,13 @@ namespace TweakGuard
         // ---- Record dispatch by kind ----
 
         /// <summary>The live value of the record's target, in the form of its Before and After.</summary>
-        public static string A(OptimizationRecord record)
+        public static string ReadRecord(OptimizationRecord record)
         {
             return Apply(record, null, null);
         }
 
         /// <summary>Moves the record's target from expected to desired.</summary>
-        public static void A(OptimizationRecord record, string expected, string desired)
+        public static void WriteRecord(OptimizationRecord record, string expected, string desired)
         {
             Apply(record, expected, desired);
         }
@@ -272,7 +272,7 @@ namespace TweakGuard
         }
 
         /// <summary>The SID of the account this process runs as.</summary>
-        public static string cax()
+        public static string CurrentUserSid()
         {
             using (var identity = WindowsIdentity.GetCurrent()) return identity.User.Value;
         }
@@ -296,14 +296,14 @@ namespace TweakGuard
         /// The record moved onto the file's current content: its keys get their After values
         /// there. Null when they already hold them.
         /// </summary>
-        public static OptimizationRecord A(OptimizationRecord record, string current)
+        public static OptimizationRecord MoveOnto(OptimizationRecord record, string current)
         {
             var target = Rebase(record, current, false);
             return target == current ? null : Copy(record, current, target);
         }
 
         /// <summary>For a rollback: the keys get their Before values back on the current content.</summary>
-        public static OptimizationRecord cax(OptimizationRecord record, string current)
+        public static OptimizationRecord MoveBackOnto(OptimizationRecord record, string current)
         {
             return Copy(record, current, Rebase(record, current, true));
         }
@@ -349,13 +349,13 @@ namespace TweakGuard
         }
 
         /// <summary>Whether every setting of the file (base64) holds a value its check allows.</summary>
-        public static bool cax(string content)
+        public static bool HoldsAllowedValues(string content)
         {
-            return ProfileManager.ParseSettings(SplitLines(content)).All(setting => a(setting.Key, setting.Value));
+            return ProfileManager.ParseSettings(SplitLines(content)).All(setting => IsAllowedValue(setting.Key, setting.Value));
         }
 
         /// <summary>A value is allowed for a checked key only if the check lists it; unchecked keys allow any value.</summary>
-        public static bool a(string key, string value)
+        public static bool IsAllowedValue(string key, string value)
         {
             var check = CheckDefinition.Verified.FirstOrDefault(definition => definition.Key == key);
             return check == null || check.Values.Contains(value);

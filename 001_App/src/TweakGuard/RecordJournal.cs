@@ -138,7 +138,7 @@ namespace TweakGuard
                     var expected = rollback ? item.After : item.Before; var target = rollback ? item.Before : item.After; var current = readValue(item);
                     // For this kind, a mismatch on rollback gets a recomputed before/after pair
                     // from the current value, instead of failing the expected check outright.
-                    if (rollback && item.Kind == StringTable.Xe() && current != target) { var adjusted = GpuEntry.cax(item, current); expected = adjusted.Before; target = adjusted.After; }
+                    if (rollback && item.Kind == StringTable.Xe() && current != target) { var adjusted = GpuEntry.MoveBackOnto(item, current); expected = adjusted.Before; target = adjusted.After; }
                     if (current == target) status = rollback ? StringTable.aFR() : StringTable.aFq();
                     else
                     {

@@ -86,7 +86,7 @@ namespace TweakGuard
         {
             elevated = ElevationHelper.IsElevated;
             connectWorker = this.Connect;
-            localWrite = GpuEntry.A;
+            localWrite = GpuEntry.WriteRecord;
             remoteWrite = this.SendRecord;
         }
 
@@ -113,7 +113,7 @@ namespace TweakGuard
         {
             // Only the brokered kind goes to the worker, and only when this process is not
             // elevated; everything else is handled in-process.
-            if (record.Kind != StringTable.GetCachedString364() || elevated) return GpuEntry.A(record);
+            if (record.Kind != StringTable.GetCachedString364() || elevated) return GpuEntry.ReadRecord(record);
             if (record.Target != StringTable.GetCachedString364()) throw new InvalidDataException(StringTable.afX());
             EnsureConnected();
             WriteString(writer, StringTable.afx()); writer.Flush();
@@ -191,7 +191,7 @@ namespace TweakGuard
         void Connect()
         {
             if (channel != null) return;
-            var sid = GpuEntry.cax();
+            var sid = GpuEntry.CurrentUserSid();
             var pipeId = Guid.NewGuid().ToString(StringTable.GetCachedString99());
             var security = new PipeSecurity();
             // Protection is on and inherited rules are dropped, so only the two rules added below
@@ -239,7 +239,7 @@ namespace TweakGuard
                     // The pipe server must be this same executable running as the account named on
                     // the command line; otherwise nothing is served.
                     if (!IsClientAuthorized(pipe, sid)) return 5;
-                    RequestingSid = sid; OtherAccount = sid != GpuEntry.cax();
+                    RequestingSid = sid; OtherAccount = sid != GpuEntry.CurrentUserSid();
                     using (var input = new BinaryReader(pipe, Encoding.UTF8, true))
                     using (var output = new BinaryWriter(pipe, Encoding.UTF8, true))
                         for (;;)
@@ -265,7 +265,7 @@ namespace TweakGuard
                                 // A request that fails the whitelist is refused with a message;
                                 // the loop continues, so one bad request does not end the session.
                                 if (!allowed) throw new InvalidDataException(StringTable.aGD());
-                                GpuEntry.A(record, oldValue, newValue);
+                                GpuEntry.WriteRecord(record, oldValue, newValue);
                             }
                             catch (Exception ex) { error = ex.Message; }
                             // An empty reply means success; SendRecord throws on any non-empty

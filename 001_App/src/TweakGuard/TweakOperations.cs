@@ -141,7 +141,7 @@ namespace TweakGuard
                             }
                             else
                             {
-                                string expected = GpuEntry.A(item);
+                                string expected = GpuEntry.ReadRecord(item);
                                 // The TF kind moves from Before to After here. The other kind goes
                                 // back from After to Before.
                                 string to = item.Kind == StringTable.TF() ? item.After : item.Before;
@@ -153,7 +153,7 @@ namespace TweakGuard
                                     // in Failed.
                                     if (expected != fromState) throw new InvalidOperationException(StringTable.aGh());
                                     write(item, expected, to);
-                                    if (GpuEntry.A(item) != to) throw new IOException(StringTable.aGI());
+                                    if (GpuEntry.ReadRecord(item) != to) throw new IOException(StringTable.aGI());
                                 }
                             }
 
@@ -244,7 +244,7 @@ namespace TweakGuard
                 // Each batch id is the current UTC ticks, a separator and a fresh GUID, so two
                 // calls in the same tick still get distinct ids.
                 item.Batch = DateTime.UtcNow.Ticks.ToString(StringTable.aGj()) + StringTable.YT() + Guid.NewGuid().ToString(StringTable.GetCachedString99());
-                history.RunBatch(new[] { item }, offlineSystem, delegate { return false; }, GpuEntry.A, broker.WriteRecord,
+                history.RunBatch(new[] { item }, offlineSystem, delegate { return false; }, GpuEntry.ReadRecord, broker.WriteRecord,
                     delegate(string text, int _, int __) { messages.Add(text); },
                     delegate { failed = true; }, null, belongs);
                 // A failure carrying that marker text is returned as the marker instead of thrown,
@@ -331,7 +331,7 @@ namespace TweakGuard
                         Before = PowerPlanNative.GetActivePlanGuid().ToString(), After = (balanced ? PowerPlanNative.Balanced : PowerPlanNative.HighPerformance).ToString(),
                         Batch = DateTime.UtcNow.Ticks.ToString(StringTable.aGj()) + StringTable.YT() + Guid.NewGuid().ToString(StringTable.GetCachedString99()) };
                     List<string> lines = new List<string>();
-                    history.RunBatch(new[] { record }, restore, delegate { return false; }, GpuEntry.A, broker.WriteRecord,
+                    history.RunBatch(new[] { record }, restore, delegate { return false; }, GpuEntry.ReadRecord, broker.WriteRecord,
                         delegate(string text, int _, int __) { lines.Add(text); }, null, null, belongs);
                     return String.Join(Environment.NewLine, lines);
                 }
@@ -356,7 +356,7 @@ namespace TweakGuard
                     // so it still matches the journal.
                     if (!restore) entry.Batch = DateTime.UtcNow.Ticks.ToString(StringTable.aGj()) + StringTable.YT() + Guid.NewGuid().ToString(StringTable.GetCachedString99());
                     List<string> results = new List<string>();
-                    history.RunBatch(new[] { entry }, restore, delegate { return false; }, GpuEntry.A, broker.WriteRecord,
+                    history.RunBatch(new[] { entry }, restore, delegate { return false; }, GpuEntry.ReadRecord, broker.WriteRecord,
                         delegate(string text, int _, int __) { results.Add(text); }, null, null, belongs);
                     return String.Join(Environment.NewLine, results);
                 }
@@ -381,7 +381,7 @@ namespace TweakGuard
                     // stay apart.
                     if (!restore) task.Batch = DateTime.UtcNow.Ticks.ToString(StringTable.aGj()) + StringTable.YT() + Guid.NewGuid().ToString(StringTable.GetCachedString99());
                     List<string> results = new List<string>();
-                    history.RunBatch(new[] { task }, restore, delegate { return false; }, GpuEntry.A, broker.WriteRecord,
+                    history.RunBatch(new[] { task }, restore, delegate { return false; }, GpuEntry.ReadRecord, broker.WriteRecord,
                         delegate(string text, int _, int __) { results.Add(text); }, null, null, belongs);
                     return String.Join(Environment.NewLine, results);
                 }
@@ -410,7 +410,7 @@ namespace TweakGuard
                 string expected = restore && item.Kind != StringTable.TF() ? item.After : item.Before;
                 string to = restore && item.Kind != StringTable.TF() ? item.Before : item.After;
 
-                if (GpuEntry.A(item) != expected) throw new InvalidOperationException(StringTable.aGO());
+                if (GpuEntry.ReadRecord(item) != expected) throw new InvalidOperationException(StringTable.aGO());
 
                 try
                 {
@@ -420,7 +420,7 @@ namespace TweakGuard
                     if (item.Kind == StringTable.TF() || restore)
                     {
                         channel.WriteRecord(item, expected, to);
-                        if (GpuEntry.A(item) != to) throw new IOException(StringTable.aGo());
+                        if (GpuEntry.ReadRecord(item) != to) throw new IOException(StringTable.aGo());
                         if (item.Kind == StringTable.TF())
                         {
                             global::App.TweakService.ApplyTweakAction(outcome.Tweak, expected, to, outcome.Action);
@@ -445,7 +445,7 @@ namespace TweakGuard
                         List<string> messages = new List<string>();
                         bool failed = false;
                         item.Batch = DateTime.UtcNow.Ticks.ToString(StringTable.aGj()) + StringTable.YT() + Guid.NewGuid().ToString(StringTable.GetCachedString99());
-                        history.RunBatch(new[] { item }, false, delegate { return false; }, GpuEntry.A, channel.WriteRecord,
+                        history.RunBatch(new[] { item }, false, delegate { return false; }, GpuEntry.ReadRecord, channel.WriteRecord,
                             delegate(string text, int _, int __) { messages.Add(text); }, delegate(OptimizationRecord failedItem) { failed = true; }, null, null);
                         if (failed && messages.Any(delegate(string text) { return text.Contains(StringTable.GetCachedString73()); })) return StringTable.GetCachedString73();
                         if (failed) throw new InvalidOperationException(String.Join(Environment.NewLine, messages));
@@ -574,7 +574,7 @@ namespace TweakGuard
                         Install.VerifyInstallPath(global::App.AppSettings.Load().ConfigPath, StringTable.LoadText511(), record.Target);
                         // The compensating record is built from the current observed value. When
                         // none is needed, the file is simply cleared.
-                        OptimizationRecord compensation = GpuEntry.A(record, GpuEntry.A(record));
+                        OptimizationRecord compensation = GpuEntry.MoveOnto(record, GpuEntry.ReadRecord(record));
                         string message = StringTable.aGs();
                         if (compensation != null)
                         {
@@ -584,7 +584,7 @@ namespace TweakGuard
                             bool failed = false;
                             RecordJournal.OpenDefault().RunBatch(new[] { compensation }, false,
                                 delegate { return false; },
-                                GpuEntry.A, GpuEntry.A, delegate(string text, int _, int __) { message = text; },
+                                GpuEntry.ReadRecord, GpuEntry.WriteRecord, delegate(string text, int _, int __) { message = text; },
                                 delegate { failed = true; }, null, null);
                             if (failed) throw new InvalidOperationException(message);
                         }

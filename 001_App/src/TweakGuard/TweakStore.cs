@@ -40,7 +40,7 @@ namespace TweakGuard
         /// </summary>
         private static T Access<T>(Func<TweakGuardData, T> action, bool save)
         {
-            using (Mutex namedMutex = new Mutex(false, Localization.StringTable.aHb() + GpuEntry.cax()))
+            using (Mutex namedMutex = new Mutex(false, Localization.StringTable.aHb() + GpuEntry.CurrentUserSid()))
             {
                 try
                 {
