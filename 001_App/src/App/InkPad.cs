@@ -126,8 +126,9 @@ namespace App
 			{
 				this.penX.Target = (double)pointF.X;
 				this.penY.Target = (double)pointF.Y;
-				// The pen follows the pointer through springs; a finished run commits the stroke
-				// through the completion action.
+				// The pen follows the pointer through springs; Animate commits the stroke once the
+				// pen settles after release, and a run cut short commits it through the completion
+				// action.
 				this.motion.StartSpring(this, new Func<double, bool>(this.Animate), new Action(this.CommitStroke));
 				return;
 			}

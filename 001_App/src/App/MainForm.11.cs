@@ -153,7 +153,7 @@ namespace App
                 savedDrawing.Checked = Owner.settings.Style == StringTable.LoadText474();
                 picker.Show(choose, new Point(0, choose.Height + 4));
             }
-            public void OnPickerClosed(object s, EventArgs e) { picker.Dispose(); }
+            public void DisposePicker(object s, EventArgs e) { picker.Dispose(); }
             public void OnHexKeyDown(object s, KeyEventArgs e)
             {
                 if (e.KeyCode != Keys.Return) return;

@@ -523,8 +523,7 @@ namespace App
                 string query = text;
                 if (this.category.SelectedIndex > 0)
                 {
-                    // This compares against SelectedText, which is the highlighted part of the
-                    // editable text, not the selected item.
+                    // SelectedText is the text of the selected category pill.
                     definitions = from definition in definitions
                                   where definition.Category == this.category.SelectedText
                                   select definition;

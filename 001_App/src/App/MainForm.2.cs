@@ -375,7 +375,7 @@ namespace App
             crosshairPage.picker.Items.Add(crosshairPage.savedDrawing);
             crosshairPage.picker.Items.Add(StringTable.LoadText475(), null, new System.EventHandler(this.OnCrosshairHideClicked));
             crosshairPage.choose.Click += new System.EventHandler(crosshairPage.OnPickerOpening);
-            crosshairPage.layout.Disposed += new System.EventHandler(crosshairPage.OnPickerClosed);
+            crosshairPage.layout.Disposed += new System.EventHandler(crosshairPage.DisposePicker);
 
             crosshairPage.card = CreatePanel(438, 444, 0, 0); crosshairPage.preview = CreatePanel(438, 444, 482, 0);
             crosshairPage.layout.Controls.Add(crosshairPage.card); crosshairPage.layout.Controls.Add(crosshairPage.preview);

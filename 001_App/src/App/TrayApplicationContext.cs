@@ -26,7 +26,7 @@ namespace App {
             crosshairItem=new ToolStripMenuItem(); crosshairItem.Click+=delegate { crosshair.SetEnabled(!settings.CrosshairEnabled); };
             settings.Changed+=OnSettingsChanged; trayMenu.Items.Add(crosshairItem);
             trayMenu.Items.Add(AppText.GetCachedString1093(),null,delegate { gamma.Reset(); }); trayMenu.Items.Add(new ToolStripSeparator());
-            trayMenu.Items.Add(AppText.GetCachedString1094(),null,delegate { RedrawPanelIfEnabled(); });
+            trayMenu.Items.Add(AppText.GetCachedString1094(),null,delegate { ExitIfPanelEnabled(); });
             ownedTrayIcon=Icon.ExtractAssociatedIcon(Application.ExecutablePath);
             trayIcon=new NotifyIcon { Text=AppText.GetCachedString237(), Icon=ownedTrayIcon==null ? SystemIcons.Application : ownedTrayIcon, Visible=true, ContextMenuStrip=trayMenu };
             optimizationDeferred = new PowerStatePoller();
@@ -63,7 +63,7 @@ namespace App {
 
         private void OnSettingsChanged(object sender, EventArgs e) { UpdateCrosshairItem(); }
 
-        internal void RedrawPanelIfEnabled() {
+        internal void ExitIfPanelEnabled() {
             if (!panel.IsDisposed && panel.Enabled) panel.ExitApplication();
         }
 

@@ -171,7 +171,7 @@ namespace TweakGuard {
 			try {
 				dispatcher.BeginInvoke((Action)delegate {
 					if (companion != null) {
-						companion.RedrawPanelIfEnabled();
+						companion.ExitIfPanelEnabled();
 					} else {
 						splash.Close();
 					}
