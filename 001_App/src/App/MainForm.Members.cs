@@ -11,7 +11,8 @@ using TweakGuard;
 namespace App
 {
     // The window's dispose and statistics handlers, the dialog helpers, and the dialogs and cards
-    // built around the nested closure classes of MainForm.14/15 and I.*.
+    // built around the nested closure classes of MainForm.ToolDialogs, MainForm.FindingsPage and
+    // the small MainForm pieces.
     internal sealed partial class MainForm : Form
     {
         private void OnFormDisposed(object sender, EventArgs e) { AppSettings(); }
