@@ -418,7 +418,7 @@ namespace App
             public Dictionary<string, Control> panes;
             public Action<string> show;
             public Action layout;
-            public MainForm owner7;
+            public MainForm mainForm;
 
             public void ShowPane(string key)
             {
@@ -432,12 +432,12 @@ namespace App
                 {
                     // Any key that matches none of the named panes falls through to the activity
                     // log pane, so an unknown key still gets a pane and is cached under that key.
-                    if (key == StringTable.GetCachedString299()) { control = owner7.BuildCleanupPage(); }
-                    else if (key == StringTable.GetCachedString300()) { control = owner7.BuildRestorePointsPage(); }
-                    else if (key == StringTable.GetCachedString301()) { control = owner7.BuildOptimizationsPage(); }
-                    else if (key == StringTable.GetCachedString302()) { control = owner7.BuildDriversPage(); }
-                    else if (key == StringTable.GetCachedString303()) { control = new OptimizationForm(owner7.settings.DataDirectory, true); }
-                    else { control = owner7.BuildPackagesPage(); }
+                    if (key == StringTable.GetCachedString299()) { control = mainForm.BuildCleanupPage(); }
+                    else if (key == StringTable.GetCachedString300()) { control = mainForm.BuildRestorePointsPage(); }
+                    else if (key == StringTable.GetCachedString301()) { control = mainForm.BuildOptimizationsPage(); }
+                    else if (key == StringTable.GetCachedString302()) { control = mainForm.BuildDriversPage(); }
+                    else if (key == StringTable.GetCachedString303()) { control = new OptimizationForm(mainForm.settings.DataDirectory, true); }
+                    else { control = mainForm.BuildPackagesPage(); }
                     // The new pane stays hidden until it is docked and added, and is shown only at
                     // the end of this method.
                     control.Hide();
@@ -460,7 +460,7 @@ namespace App
 
             public void LayoutPage()
             {
-                int width = owner7.GetMaxContentWidth(page);
+                int width = mainForm.GetMaxContentWidth(page);
                 // Centres the column. With a 1200-pixel client and a 900-pixel content width, left
                 // is 150. Integer division rounds an odd remainder down.
                 int left = (page.ClientSize.Width - width) / 2;
@@ -470,8 +470,8 @@ namespace App
                 column.SuspendLayout();
                 column.SetBounds(left, 0, width, column.Height);
                 // 96 DPI is the scale-1 baseline, so 120 DPI gives 1.25.
-                float scale = DrawingHelpers.GetDpi(owner7) / 96f;
-                nav.Top = owner7.GetBodyTop(page);
+                float scale = DrawingHelpers.GetDpi(mainForm) / 96f;
+                nav.Top = mainForm.GetBodyTop(page);
                 nav.FitToWidth(width, 34);
                 // The gap under the nav is 18 logical pixels. At 144 DPI, scale is 1.5, so the gap
                 // is 27 pixels.

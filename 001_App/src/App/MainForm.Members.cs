@@ -59,7 +59,7 @@ namespace App
             var holder = new ReportDialogHolder();
             using (holder.dialog = CreateDialog(drivers ? StringTable.GetCachedString302() : StringTable.LoadText453(), 695, 453))
             {
-                var handlers = new ReportHandlers { owner20 = holder, driverFlag = new DriverFlag { drivers = drivers } };
+                var handlers = new ReportHandlers { reportDialog = holder, driverFlag = new DriverFlag { drivers = drivers } };
                 handlers.report = new HexTextBox { Location = new Point(SectionCardPadding, SectionCardPadding), Size = new Size(658, 372), Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor = Panel, ForeColor = TextMain, Text = StringTable.GetCachedString305() };
                 handlers.check = CreateButton(StringTable.GetCachedString349(), 190); handlers.check.Location = new Point(SectionCardPadding, 401);
                 var support = CreateButton(StringTable.GetCachedString352(), 190); support.Location = new Point(218, 401);
@@ -90,10 +90,10 @@ namespace App
 
         private void ShowNotesDialog(IWin32Window owner)
         {
-            var host = new DialogHost { owner23 = this };
+            var host = new DialogHost { mainForm = this };
             using (host.dialog = CreateDialog(StringTable.LoadText455(), 720, 560))
             {
-                var panel = new ComparePanel { owner6 = host, archive = new CaptureStore(settings.DataDirectory) };
+                var panel = new ComparePanel { dialogHost = host, archive = new CaptureStore(settings.DataDirectory) };
                 panel.notes = new HexTextBox { Location = new Point(SectionCardPadding, 20), Width = 330, BackColor = Panel, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle };
                 panel.run = CreateButton(StringTable.LoadText455(), 160); panel.run.Location = new Point(360, 16);
                 panel.import = CreateButton(StringTable.GetCachedString787(), 172); panel.import.Location = new Point(530, 16);
@@ -121,7 +121,7 @@ namespace App
 
         private void ShowServiceList(Form owner, Action<string, MemoryStatus> completed)
         {
-            var callbacks = new CleanupCallbacks { owner5 = this, completed = completed };
+            var callbacks = new CleanupCallbacks { mainForm = this, completed = completed };
             var handler = new CleanupDialogHandler { callbacks = callbacks };
             using (handler.dialog = CreateDialog(StringTable.xA(), 635, 360))
             {
@@ -201,7 +201,7 @@ namespace App
         /// <summary>The memory card: live and measured memory, the meter, clean and close buttons, and auto clean.</summary>
         private Panel CreateMemoryCard(Form owner)
         {
-            var state = new MemoryPanel { owner22 = this, owner = owner };
+            var state = new MemoryPanel { mainForm = this, owner = owner };
             state.memory = CreatePanel(SectionMaxWidth - SectionCardPadding * 2, 295, 0, 0);
             state.memory.Anchor = AnchorStyles.Left | AnchorStyles.Top | AnchorStyles.Right;
             state.headline = AddLabel(state.memory, StringTable.GetCachedString38(), 20, 14, TextMain, 14f);
@@ -233,7 +233,7 @@ namespace App
         /// <summary>The application card on the settings page: elevation, autostart, notifications, memory use and tweak count.</summary>
         private Panel CreateStartupCard(ContentPage page)
         {
-            var state = new StatusCardPanel { owner3 = this };
+            var state = new StatusCardPanel { mainForm = this };
             state.card = CreatePanel(800, 300, 0, 0);
             state.heading = AddLabel(state.card, StringTable.GetCachedString796(), 20, 16, TextMain, 11f);
             state.status = AddLabel(state.card, StringTable.GetCachedString38(), 20, 0, TextMuted, 9.5f);

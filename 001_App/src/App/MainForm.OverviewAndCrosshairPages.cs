@@ -16,7 +16,7 @@ namespace App
             var builder = new PageBuilder();
             builder.page = page;
             builder.name = name;
-            builder.owner13 = this;
+            builder.mainForm = this;
             builder.message = AddLabel(builder.page, StringTable.LoadText428(), 15, 19, TextMuted, 9.5f);
             builder.message.AccessibleName = StringTable.LoadText429() + builder.name + StringTable.LoadText430();
             builder.build = null;
@@ -187,7 +187,7 @@ namespace App
             filtersLayout.filters = filters;
             filtersLayout.list = list;
             filtersLayout.sizeFilters = sizeFilters;
-            filtersLayout.owner14 = this;
+            filtersLayout.mainForm = this;
             filtersLayout.layout = filtersLayout.LayoutFilters;
             filtersLayout.page.Resize += filtersLayout.layout;
             filtersLayout.page.VisibleChanged += filtersLayout.layout;

@@ -195,13 +195,13 @@ namespace App
         private sealed class ActionPanelController
         {
             public DialogHolder2 dialogHolder; public HexTextBox status; public FlowLayoutPanel actions; public Action<string> run;
-            public MainForm owner8;
+            public MainForm mainForm;
             public void RunChoice(string choice)
             {
                 bool isPrimary = choice == StringTable.GetCachedString1081();
                 // A null choice, which is the default action, skips confirmation. The other three
                 // choices each get their own confirmation text.
-                if (choice != null && !owner8.Confirm(dialogHolder.dialog.Text, isPrimary ? StringTable.GetCachedString3671() : choice == StringTable.GetCachedString1044() ? StringTable.GetCachedString3670() : StringTable.GetCachedString3669())) return;
+                if (choice != null && !mainForm.Confirm(dialogHolder.dialog.Text, isPrimary ? StringTable.GetCachedString3671() : choice == StringTable.GetCachedString1044() ? StringTable.GetCachedString3670() : StringTable.GetCachedString3669())) return;
                 // Disabling the actions also blocks closing the dialog (see OnClosingWhileBusy)
                 // until the background result or error arrives.
                 actions.Enabled = false; status.Text = StringTable.GetCachedString3672();
@@ -222,7 +222,7 @@ namespace App
             public SchemeDialogHolder dialogHolder; public HexTextBox status; public string scheme; public string outcome;
             public Action render; public FlowLayoutPanel actions; public Button apply, balanced, undo;
             public Action read; public Action<bool, bool> write;
-            public MainForm owner9;
+            public MainForm mainForm;
             private static Func<Tuple<Guid, string, bool, bool, bool>> schemeReader;
             private static Func<OptimizationRecord, bool> targetPredicate;
             /// <summary>
@@ -240,11 +240,11 @@ namespace App
 
             public void WriteScheme(bool rollback, bool useBalanced)
             {
-                if (!owner9.Confirm(dialogHolder.dialog.Text, rollback ? StringTable.GetCachedString3675() : useBalanced ? StringTable.GetCachedString3674() : StringTable.GetCachedString3673())) return;
+                if (!mainForm.Confirm(dialogHolder.dialog.Text, rollback ? StringTable.GetCachedString3675() : useBalanced ? StringTable.GetCachedString3674() : StringTable.GetCachedString3673())) return;
                 actions.Enabled = false;
                 // A read is always issued after a write, on both success and failure, so the
                 // buttons reflect the plan that is actually active.
-                LoadInBackground<string>(dialogHolder.dialog, delegate { return owner9.RunAndLog(StringTable.GetCachedString43(), StringTable.LoadText397(), delegate { return TweakGuard.TweakOperations.SetPowerPlan(rollback, useBalanced); }); },
+                LoadInBackground<string>(dialogHolder.dialog, delegate { return mainForm.RunAndLog(StringTable.GetCachedString43(), StringTable.LoadText397(), delegate { return TweakGuard.TweakOperations.SetPowerPlan(rollback, useBalanced); }); },
                     delegate(string result) { outcome = result; render(); actions.Enabled = true; read(); },
                     delegate(Exception error) { actions.Enabled = true; outcome = error.GetBaseException().Message; render(); read(); });
             }
@@ -269,7 +269,7 @@ namespace App
             {
                 scheme = StringTable.GetCachedString3676() + state.Item2;
                 // Bit 0 of GameModules, while game mode is active, locks all three buttons.
-                bool locked = owner9.gameActive && (owner9.settings.GameModules & 1) != 0;
+                bool locked = mainForm.gameActive && (mainForm.settings.GameModules & 1) != 0;
                 // Apply is offered only when high performance exists and is not already active.
                 // Balanced is offered only when it is active, so at most one of the two is
                 // enabled.
@@ -286,10 +286,10 @@ namespace App
         }
         private sealed class WindowButtonLayout
         {
-            public CardPanel top; public AnimatedButton close, min, preferences; public MainForm owner10;
+            public CardPanel top; public AnimatedButton close, min, preferences; public MainForm mainForm;
             public void PositionButtons(object sender, EventArgs e)
             {
-                float dpi = DrawingHelpers.GetDpi(owner10); int gap = DrawingHelpers.ScaleByDpi(dpi, 4), offsetY = DrawingHelpers.ScaleByDpi(dpi, 8);
+                float dpi = DrawingHelpers.GetDpi(mainForm); int gap = DrawingHelpers.ScaleByDpi(dpi, 4), offsetY = DrawingHelpers.ScaleByDpi(dpi, 8);
                 // The buttons are laid out right to left from the close button. The right margin
                 // is twice the gap, so at 96 DPI (gap 4, offsetY 8) the close button sits 8px from
                 // the edge and 8px down.
@@ -305,20 +305,20 @@ namespace App
             public Rectangle initial;
             public EdgeFlags dragging;
             public EventHandler place;
-            public MainForm owner11;
+            public MainForm mainForm;
             public void LayoutGrips(object sender, EventArgs e)
             {
                 // The grip thickness is 5px scaled for DPI. Index 0 is left, 1 top, 2 right, 3
                 // bottom. The side grips skip the corners, and Math.Max keeps sizes non-negative
                 // on very small windows.
-                int gripSize = DrawingHelpers.ScaleByDpi(DrawingHelpers.GetDpi(owner11), 5), width, height; Size clientSize = owner11.ClientSize; width = clientSize.Width; height = owner11.ClientSize.Height;
+                int gripSize = DrawingHelpers.ScaleByDpi(DrawingHelpers.GetDpi(mainForm), 5), width, height; Size clientSize = mainForm.ClientSize; width = clientSize.Width; height = mainForm.ClientSize.Height;
                 grips[0].SetBounds(0, gripSize, gripSize, Math.Max(0, height - 2 * gripSize));
                 grips[1].SetBounds(0, 0, width, gripSize);
                 grips[2].SetBounds(Math.Max(0, width - gripSize), gripSize, gripSize, Math.Max(0, height - 2 * gripSize));
                 grips[3].SetBounds(0, Math.Max(0, height - gripSize), width, gripSize);
             }
 
-            public void OnDpiChanged(object sender, DpiChangedEventArgs e) { place(owner11, EventArgs.Empty); }
+            public void OnDpiChanged(object sender, DpiChangedEventArgs e) { place(mainForm, EventArgs.Empty); }
         }
         private sealed class ResizeGripHandler
         {
@@ -331,10 +331,10 @@ namespace App
                 // cursor shape is left unchanged.
                 if (parent.dragging != EdgeFlags.None)
                 {
-                    if (grip.Capture) parent.owner11.ResizeWindow(parent.initial, parent.dragging, Point.Subtract(Cursor.Position, new Size(parent.origin)));
+                    if (grip.Capture) parent.mainForm.ResizeWindow(parent.initial, parent.dragging, Point.Subtract(Cursor.Position, new Size(parent.origin)));
                     return;
                 }
-                EdgeFlags edgeHit = parent.owner11.HitTestEdge(edge, parent.owner11.PointToClient(grip.PointToScreen(e.Location)));
+                EdgeFlags edgeHit = parent.mainForm.HitTestEdge(edge, parent.mainForm.PointToClient(grip.PointToScreen(e.Location)));
                 bool horizontal = (edgeHit & (EdgeFlags.Left | EdgeFlags.Right)) != 0, vertical = (edgeHit & (EdgeFlags.Top | EdgeFlags.Bottom)) != 0;
                 // Diagonal cursors are chosen from corner pairs: top-left and bottom-right share
                 // NWSE, and any other two-edge combination gets NESW.
@@ -344,10 +344,10 @@ namespace App
             public void BeginDrag(object sender, MouseEventArgs e)
             {
                 // Resizing starts only with the left button on a normal, non-maximised window.
-                if (e.Button != MouseButtons.Left || parent.owner11.WindowState != FormWindowState.Normal) return;
+                if (e.Button != MouseButtons.Left || parent.mainForm.WindowState != FormWindowState.Normal) return;
                 parent.origin = grip.PointToScreen(e.Location);
-                parent.initial = parent.owner11.Bounds;
-                parent.dragging = parent.owner11.HitTestEdge(edge, parent.owner11.PointToClient(parent.origin));
+                parent.initial = parent.mainForm.Bounds;
+                parent.dragging = parent.mainForm.HitTestEdge(edge, parent.mainForm.PointToClient(parent.origin));
                 grip.Capture = true;
             }
 
@@ -361,8 +361,8 @@ namespace App
                 EdgeFlags finished = parent.dragging; parent.dragging = EdgeFlags.None;
                 // The final resize is skipped if the window state changed during the drag, but
                 // OnResizeEnd is still raised.
-                if (parent.owner11.WindowState == FormWindowState.Normal) parent.owner11.ResizeWindow(parent.initial, finished, Point.Subtract(Cursor.Position, new Size(parent.origin)));
-                parent.owner11.OnResizeEnd(EventArgs.Empty);
+                if (parent.mainForm.WindowState == FormWindowState.Normal) parent.mainForm.ResizeWindow(parent.initial, finished, Point.Subtract(Cursor.Position, new Size(parent.origin)));
+                parent.mainForm.OnResizeEnd(EventArgs.Empty);
             }
         }
         private sealed class TextWidthMeasurer
@@ -375,8 +375,8 @@ namespace App
         }
         private sealed class PageRefreshHandler
         {
-            public ContentPage page; public MainForm owner12;
-            public void RefreshIfCurrent(object sender, EventArgs e) { if (ReferenceEquals(owner12.content, page)) owner12.CenterContent(); }
+            public ContentPage page; public MainForm mainForm;
+            public void RefreshIfCurrent(object sender, EventArgs e) { if (ReferenceEquals(mainForm.content, page)) mainForm.CenterContent(); }
         }
         private sealed class PageBuilder
         {
@@ -386,7 +386,7 @@ namespace App
             public PaintEventHandler afterPaint;
             public Action<Action> ready;
             public string savedPath;
-            public MainForm owner13;
+            public MainForm mainForm;
             public ContentPage page;
             public string name;
 
@@ -395,7 +395,7 @@ namespace App
                 // The build is queued at most once, and only when this page is the current
                 // content. It runs after the paint through BeginInvoke rather than inside the
                 // paint handler.
-                if (build == null || queued || !ReferenceEquals(owner13.content, page)) return;
+                if (build == null || queued || !ReferenceEquals(mainForm.content, page)) return;
                 queued = true; page.BeginInvoke((MethodInvoker)BuildPage);
             }
 
@@ -404,7 +404,7 @@ namespace App
             public void ShowBuildError(Exception error)
             {
                 message.Text = StringTable.GetCachedString3679() + error.GetBaseException().Message;
-                AnimatedButton restore = owner13.CreateButton(StringTable.GetCachedString3680(), 115); restore.Location = new Point(message.Left, message.Bottom + 8);
+                AnimatedButton restore = mainForm.CreateButton(StringTable.GetCachedString3680(), 115); restore.Location = new Point(message.Left, message.Bottom + 8);
                 restore.Click += OnRestoreClicked; page.Controls.Add(restore);
             }
 
@@ -415,7 +415,7 @@ namespace App
                 // Whether a restore is possible is decided now, on the calling thread, so the
                 // returned delegate only builds the UI.
                 bool canRestore = File.Exists(CrosshairUtilities.ResolveImagePath(path));
-                return delegate { owner13.BuildKeyBindPage(path, profiles, canRestore); owner13.RegisterPage(page, name, StringTable.LoadText511(), path); };
+                return delegate { mainForm.BuildKeyBindPage(path, profiles, canRestore); mainForm.RegisterPage(page, name, StringTable.LoadText511(), path); };
             }
 
             public Action CreateDefinitionRestore()
@@ -423,30 +423,30 @@ namespace App
                 string path = MainForm.ReadConfigFileValue(savedPath, StringTable.LoadText561());
                 List<App2.CommandEntry> definitions = App2.CommandCatalog.CreateCatalog();
                 bool canRestore = File.Exists(App2.MetadataFile.GetMetadataPath(path));
-                return delegate { owner13.BuildKeyBindPage(path, definitions, canRestore); owner13.RegisterPage(page, name, StringTable.LoadText561(), path); };
+                return delegate { mainForm.BuildKeyBindPage(path, definitions, canRestore); mainForm.RegisterPage(page, name, StringTable.LoadText561(), path); };
             }
 
-            public void ShowItems(List<SettingDefinition> items) { ready(delegate { owner13.BuildCompareDialog(items); }); }
+            public void ShowItems(List<SettingDefinition> items) { ready(delegate { mainForm.BuildCompareDialog(items); }); }
 
             public void BuildPage()
             {
                 queued = false;
                 // The page may have been disposed, replaced or hidden between queuing and running,
                 // and in any of those cases the build is skipped.
-                if (page.IsDisposed || !ReferenceEquals(owner13.content, page) || !page.Visible) return;
-                page.Paint -= afterPaint; owner13.pageBaseLeft.Remove(message); message.Dispose();
+                if (page.IsDisposed || !ReferenceEquals(mainForm.content, page) || !page.Visible) return;
+                page.Paint -= afterPaint; mainForm.pageBaseLeft.Remove(message); message.Dispose();
                 page.SuspendLayout();
                 try { build(); }
                 finally { page.ResumeLayout(true); }
                 // The left offsets are recorded after layout so that CenterContent can shift
                 // controls from their original positions.
-                foreach (Control control in page.Controls) owner13.pageBaseLeft[control] = control.Left;
-                owner13.CenterContent();
+                foreach (Control control in page.Controls) mainForm.pageBaseLeft[control] = control.Left;
+                mainForm.CenterContent();
                 if (page.Viewport != null) page.Viewport.UpdateScrollRange();
-                owner13.motion.StartTween(page, 5F, 0F, 140, page.SetHeadingOffset);
+                mainForm.motion.StartTween(page, 5F, 0F, 140, page.SetHeadingOffset);
             }
 
-            public void OnRestoreClicked(object sender, EventArgs e) { owner13.ReleasePage(name); }
+            public void OnRestoreClicked(object sender, EventArgs e) { mainForm.ReleasePage(name); }
         }
         private sealed class BackgroundLoader<T0>
         {
@@ -469,7 +469,7 @@ namespace App
         private sealed class FiltersLayout
         {
             public EventHandler layout;
-            public MainForm owner14;
+            public MainForm mainForm;
             public ContentPage page;
             public PillStrip category;
             public FlowLayoutPanel filters;
@@ -478,12 +478,12 @@ namespace App
 
             public void LayoutFilters(object sender, EventArgs e)
             {
-                float dpi = DrawingHelpers.GetDpi(owner14); int width = owner14.GetMaxContentWidth(page), left, gap, listTop, bottom;
+                float dpi = DrawingHelpers.GetDpi(mainForm); int width = mainForm.GetMaxContentWidth(page), left, gap, listTop, bottom;
                 // The content is centred horizontally. For example, a client width of 1000 and a
                 // content width of 800 give left = 100.
                 Size clientSize = page.ClientSize; left = (clientSize.Width - width) / 2; gap = DrawingHelpers.ScaleByDpi(dpi, 8);
                 sizeFilters(width);
-                category.Location = new Point(left, owner14.GetBodyTop(page));
+                category.Location = new Point(left, mainForm.GetBodyTop(page));
                 category.FitToWidth(width, 30);
                 filters.SetBounds(left, category.Bottom + gap, width, filters.GetPreferredSize(new Size(width, 0)).Height);
                 listTop = filters.Bottom + gap;
@@ -493,7 +493,7 @@ namespace App
                 // The list fills the height down to the viewport bottom minus padding, but never
                 // shrinks below 182px scaled for DPI.
                 list.SetBounds(left, listTop, width, Math.Max(DrawingHelpers.ScaleByDpi(dpi, 182), bottom - listTop - page.Padding.Bottom));
-                if (ReferenceEquals(owner14.content, page)) owner14.CenterContent();
+                if (ReferenceEquals(mainForm.content, page)) mainForm.CenterContent();
             }
 
             public void OnPageResized(object sender, EventArgs e) { if (!page.IsDisposed) layout(page, EventArgs.Empty); }

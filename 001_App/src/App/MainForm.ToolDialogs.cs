@@ -117,11 +117,11 @@ namespace App
 		{
 			public string[] names;
 
-			public MainForm owner15;
+			public MainForm mainForm;
 
 			public bool Confirm()
 			{
-				return MessageDialog.CreateMessageDialog(this.owner15, StringTable.aKO() + string.Join(Environment.NewLine, this.names), StringTable.aKo(), MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2, new string[]
+				return MessageDialog.CreateMessageDialog(this.mainForm, StringTable.aKO() + string.Join(Environment.NewLine, this.names), StringTable.aKo(), MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2, new string[]
 				{
 					StringTable.aKP(),
 					StringTable.aKp()
@@ -133,17 +133,17 @@ namespace App
 		{
 			public Form dialog;
 
-			public MainForm owner2;
+			public MainForm mainForm;
 
 			public void OnClick(object sender, EventArgs e)
 			{
-				this.owner2.ShowImportDialog(this.dialog);
+				this.mainForm.ShowImportDialog(this.dialog);
 			}
 		}
 
 		private sealed class ConfigReadWorker
 		{
-			public MainForm.DialogHandler owner16;
+			public MainForm.DialogHandler dialogHandler;
 
 			public HexTextBox output;
 
@@ -160,7 +160,7 @@ namespace App
 			{
 				// The worker can finish after the dialog has closed. In that case the result is
 				// dropped, but the worker is still disposed.
-				bool disposed = this.owner16.dialog.IsDisposed;
+				bool disposed = this.dialogHandler.dialog.IsDisposed;
 				if (!disposed)
 				{
 					this.output.Text = ((e.Error != null) ? e.Error.Message : ((string)e.Result));
@@ -181,7 +181,7 @@ namespace App
 
 		private sealed class ImportHandlers
 		{
-			public MainForm.ImportDialogHolder owner17;
+			public MainForm.ImportDialogHolder importDialog;
 
 			public HexTextBox output;
 
@@ -193,7 +193,7 @@ namespace App
 			{
 				public MainForm.ImportHandlers handlers;
 
-				public MainForm.ImportDialogHolder owner18;
+				public MainForm.ImportDialogHolder importDialog;
 
 				public string path;
 
@@ -209,7 +209,7 @@ namespace App
 					this.worker.Dispose();
 					// This check runs after the worker is disposed. The import button is
 					// re-enabled, and the history refreshed, only while the dialog still exists.
-					bool disposed = this.owner18.dialog.IsDisposed;
+					bool disposed = this.importDialog.dialog.IsDisposed;
 					if (!disposed)
 					{
 						this.handlers.import.Enabled = true;
@@ -220,7 +220,7 @@ namespace App
 						}
 						else
 						{
-							MessageDialog.CreateMessageDialog(this.owner18.dialog, e.Error.Message, StringTable.aLY(), MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1, null);
+							MessageDialog.CreateMessageDialog(this.importDialog.dialog, e.Error.Message, StringTable.aLY(), MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1, null);
 						}
 					}
 				}
@@ -237,12 +237,12 @@ namespace App
 				try
 				{
 					openFileDialog.Filter = StringTable.aKQ();
-					bool cancelled = openFileDialog.ShowDialog(this.owner17.dialog) != DialogResult.OK;
+					bool cancelled = openFileDialog.ShowDialog(this.importDialog.dialog) != DialogResult.OK;
 					if (!cancelled)
 					{
 						MainForm.ImportHandlers.ImportWorker importWorker = new MainForm.ImportHandlers.ImportWorker();
 						importWorker.handlers = this;
-						importWorker.owner18 = this.owner17;
+						importWorker.importDialog = this.importDialog;
 						importWorker.path = openFileDialog.FileName;
 						this.import.Enabled = false;
 						importWorker.worker = new BackgroundWorker();
@@ -269,7 +269,7 @@ namespace App
 
 		private sealed class ThemeHandlers
 		{
-			public MainForm.SettingsDialogHolder owner19;
+			public MainForm.SettingsDialogHolder settingsDialog;
 
 			public StyledComboBox choices;
 
@@ -288,7 +288,7 @@ namespace App
 			{
 				try
 				{
-					DisplayModes.ChangeModeWithConfirmation(this.owner19.dialog, ((DisplayModes.ModeEntry)this.choices.SelectedItem).Value);
+					DisplayModes.ChangeModeWithConfirmation(this.settingsDialog.dialog, ((DisplayModes.ModeEntry)this.choices.SelectedItem).Value);
 					this.restore.Enabled = DisplayModes.HasOriginal;
 					this.note.Text = StringTable.aKq() + new DisplayModes.ModeEntry(DisplayModes.GetCurrentMode());
 				}
@@ -337,7 +337,7 @@ namespace App
 
 			public Action read;
 
-			public MainForm owner3;
+			public MainForm mainForm;
 
 			public void UpdateStatus(object sender, EventArgs e)
 			{
@@ -350,14 +350,14 @@ namespace App
 				}
 				catch (Exception ex)
 				{
-					MessageDialog.CreateMessageDialog(this.owner3, ex.Message, StringTable.GetCachedString796(), MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1, null);
+					MessageDialog.CreateMessageDialog(this.mainForm, ex.Message, StringTable.GetCachedString796(), MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1, null);
 				}
 			}
 
 			public void SaveNotifications(object sender, EventArgs e)
 			{
-				this.owner3.settings.TrayNotifications = this.notifications.Checked;
-				this.owner3.settings.SaveAndNotify();
+				this.mainForm.settings.TrayNotifications = this.notifications.Checked;
+				this.mainForm.settings.SaveAndNotify();
 			}
 
 			public void ToggleStartup(object sender, EventArgs e)
@@ -374,7 +374,7 @@ namespace App
 					}
 					catch (Exception ex)
 					{
-						MessageDialog.CreateMessageDialog(this.owner3, ex.Message, StringTable.GetCachedString301(), MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1, null);
+						MessageDialog.CreateMessageDialog(this.mainForm, ex.Message, StringTable.GetCachedString301(), MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1, null);
 					}
 					this.syncing = true;
 					this.startup.Checked = StartupRegistration.IsEnabled();
@@ -393,7 +393,7 @@ namespace App
 					this.arranging = true;
 					try
 					{
-						float dpi = DrawingHelpers.GetDpi(this.owner3);
+						float dpi = DrawingHelpers.GetDpi(this.mainForm);
 						int padding = DrawingHelpers.ScaleByDpi(dpi, 20);
 						int gap = DrawingHelpers.ScaleByDpi(dpi, 8);
 						// Text labels wrap inside the card minus padding on both sides. The width
@@ -494,7 +494,7 @@ namespace App
 
 		private sealed class ReportHandlers
 		{
-			public MainForm.ReportDialogHolder owner20;
+			public MainForm.ReportDialogHolder reportDialog;
 
 			public MainForm.DriverFlag driverFlag;
 
@@ -512,7 +512,7 @@ namespace App
 			{
 				public MainForm.ReportHandlers handlers;
 
-				public MainForm.ReportDialogHolder owner21;
+				public MainForm.ReportDialogHolder reportDialog;
 
 				public MainForm.DriverFlag driverFlag;
 
@@ -531,7 +531,7 @@ namespace App
 				public void FinishCheck(object sender, RunWorkerCompletedEventArgs e)
 				{
 					this.starter.Dispose();
-					bool disposed = this.owner21.dialog.IsDisposed;
+					bool disposed = this.reportDialog.dialog.IsDisposed;
 					if (!disposed)
 					{
 						this.handlers.check.Enabled = true;
@@ -559,7 +559,7 @@ namespace App
 			{
 				MainForm.ReportHandlers.UpdateCheckWorker checkWorker = new MainForm.ReportHandlers.UpdateCheckWorker();
 				checkWorker.handlers = this;
-				checkWorker.owner21 = this.owner20;
+				checkWorker.reportDialog = this.reportDialog;
 				checkWorker.driverFlag = this.driverFlag;
 				checkWorker.updates = updates;
 				this.check.Enabled = false;
@@ -585,7 +585,7 @@ namespace App
 		{
 			public MainForm.ReportHandlers handlers;
 
-			public MainForm.ReportDialogHolder owner4;
+			public MainForm.ReportDialogHolder reportDialog;
 
 			public MainForm.DriverFlag driverFlag;
 
@@ -625,7 +625,7 @@ namespace App
 
 			public Action arrange;
 
-			public MainForm owner22;
+			public MainForm mainForm;
 
 			public Form owner;
 
@@ -651,42 +651,42 @@ namespace App
 
 			public void ShowMemory()
 			{
-				this.auto.Checked = this.owner22.settings.MemoryAutoClean;
-				bool memoryMeasured = this.owner22.memoryMeasured;
+				this.auto.Checked = this.mainForm.settings.MemoryAutoClean;
+				bool memoryMeasured = this.mainForm.memoryMeasured;
 				if (memoryMeasured)
 				{
-					this.headline.Text = MemoryStatus.DescribeChange(this.owner22.memoryBefore, this.owner22.memoryAfter);
-					this.beforeLabel.Text = ((this.owner22.memoryBefore == null) ? StringTable.GetCachedString38() : (StringTable.aKX() + MemoryStatus.FormatGigabytes(this.owner22.memoryBefore.Available)));
-					this.detail.Text = this.owner22.memoryAction;
-					this.showAvailable(this.owner22.memoryAfter);
+					this.headline.Text = MemoryStatus.DescribeChange(this.mainForm.memoryBefore, this.mainForm.memoryAfter);
+					this.beforeLabel.Text = ((this.mainForm.memoryBefore == null) ? StringTable.GetCachedString38() : (StringTable.aKX() + MemoryStatus.FormatGigabytes(this.mainForm.memoryBefore.Available)));
+					this.detail.Text = this.mainForm.memoryAction;
+					this.showAvailable(this.mainForm.memoryAfter);
 				}
 				else
 				{
-					this.headline.Text = ((this.owner22.memoryLive == null) ? StringTable.aKY() : (MemoryStatus.FormatGigabytes(this.owner22.memoryLive.Available) + StringTable.aKx()));
-					this.showAvailable(this.owner22.memoryLive);
+					this.headline.Text = ((this.mainForm.memoryLive == null) ? StringTable.aKY() : (MemoryStatus.FormatGigabytes(this.mainForm.memoryLive.Available) + StringTable.aKx()));
+					this.showAvailable(this.mainForm.memoryLive);
 				}
 			}
 
 			public void CleanMemory(object sender, EventArgs e)
 			{
-				this.owner22.ShowServiceList(this.owner, new Action<string, MemoryStatus>(this.CleanAndReport));
+				this.mainForm.ShowServiceList(this.owner, new Action<string, MemoryStatus>(this.CleanAndReport));
 			}
 
 			public void ToggleAutoClean(object sender, EventArgs e)
 			{
 				// No write happens when the checkbox already matches the setting, so a
 				// programmatic assignment in ShowMemory does not re-apply settings.
-				bool flag = this.owner22.settings.MemoryAutoClean == this.auto.Checked;
+				bool flag = this.mainForm.settings.MemoryAutoClean == this.auto.Checked;
 				if (!flag)
 				{
-					this.owner22.settings.MemoryAutoClean = this.auto.Checked;
-					this.owner22.ApplySettingsChanges();
+					this.mainForm.settings.MemoryAutoClean = this.auto.Checked;
+					this.mainForm.ApplySettingsChanges();
 				}
 			}
 
 			public void Unsubscribe(object sender, EventArgs e)
 			{
-				this.owner22.MemoryUpdated -= this.update;
+				this.mainForm.MemoryUpdated -= this.update;
 			}
 
 			public void LayoutControls()
@@ -725,13 +725,13 @@ namespace App
 
 			private void CleanAndReport(string action, MemoryStatus before)
 			{
-				this.owner22.RecordMemoryMeasurement(action, before, null);
+				this.mainForm.RecordMemoryMeasurement(action, before, null);
 			}
 		}
 
 		private sealed class CleanupCallbacks
 		{
-			public MainForm owner5;
+			public MainForm mainForm;
 
 			public Action<string, MemoryStatus> completed;
 		}
@@ -744,7 +744,7 @@ namespace App
 
 			public void OnClick(object sender, EventArgs e)
 			{
-				this.callbacks.owner5.ShowAllowlistDialog(this.dialog);
+				this.callbacks.mainForm.ShowAllowlistDialog(this.dialog);
 			}
 		}
 
@@ -787,7 +787,7 @@ namespace App
 					// the main form has closed. The callback runs only while the main form is
 					// alive.
 					this.worker.Dispose();
-					bool isDisposed = this.callbacks.owner5.IsDisposed;
+					bool isDisposed = this.callbacks.mainForm.IsDisposed;
 					if (!isDisposed)
 					{
 						bool flag = !this.dialogHandler.dialog.IsDisposed;
@@ -814,11 +814,11 @@ namespace App
 				bool flag = selected.Length == 0 || MessageDialog.CreateMessageDialog(this.dialogHandler.dialog, StringTable.aKy(), StringTable.GetCachedString812(), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2, null) != DialogResult.Yes;
 				if (!flag)
 				{
-					HashSet<string> hashSet = this.callbacks.owner5.GetMemoryAllowlist();
+					HashSet<string> hashSet = this.callbacks.mainForm.GetMemoryAllowlist();
 					// Process paths are merged into the current allowlist, so existing entries are
 					// kept and duplicates collapse.
 					hashSet.UnionWith(selected.Select(new Func<ProcessSnapshot, string>(MainForm.ExclusionListPanel.PathOf)));
-					this.callbacks.owner5.ApplyTweaks(hashSet);
+					this.callbacks.mainForm.ApplyTweaks(hashSet);
 					this.info.Text = StringTable.aKZ() + hashSet.Count + StringTable.LoadText569();
 				}
 			}
@@ -856,7 +856,7 @@ namespace App
 
 			private List<ProcessSnapshot> LoadExclusions()
 			{
-				return ProcessSnapshot.FindProcesses(this.callbacks.owner5.settings.BackgroundExclusions);
+				return ProcessSnapshot.FindProcesses(this.callbacks.mainForm.settings.BackgroundExclusions);
 			}
 
 			public void ShowExclusions(List<ProcessSnapshot> processes)
@@ -877,17 +877,17 @@ namespace App
 		{
 			public Form dialog;
 
-			public MainForm owner23;
+			public MainForm mainForm;
 
 			public void OnScanClick(object sender, EventArgs e)
 			{
-				this.owner23.ShowImportDialog(this.dialog);
+				this.mainForm.ShowImportDialog(this.dialog);
 			}
 		}
 
 		private sealed partial class ComparePanel
 		{
-			public MainForm.DialogHost owner6;
+			public MainForm.DialogHost dialogHost;
 
 			public HexTextBox notes;
 
@@ -973,7 +973,7 @@ namespace App
 			{
 				MainForm.ComparePanel.CompareWorker compare = new MainForm.ComparePanel.CompareWorker();
 				compare.Owner = this;
-				compare.Host = this.owner6;
+				compare.Host = this.dialogHost;
 				compare.path = path;
 				compare.elevated = elevated;
 				compare.description = this.notes.Text.Trim();
@@ -1010,7 +1010,7 @@ namespace App
 				try
 				{
 					openFileDialog.Filter = StringTable.aKQ();
-					bool flag = openFileDialog.ShowDialog(this.owner6.dialog) == DialogResult.OK;
+					bool flag = openFileDialog.ShowDialog(this.dialogHost.dialog) == DialogResult.OK;
 					if (flag)
 					{
 						this.start(openFileDialog.FileName, false);
@@ -1028,7 +1028,7 @@ namespace App
 
 			public void PickAndCompare(object sender, EventArgs e)
 			{
-				MainForm.InvokeSafely(this.owner6.dialog, new Action(this.PickFiles));
+				MainForm.InvokeSafely(this.dialogHost.dialog, new Action(this.PickFiles));
 			}
 
 			public void PickFiles()
@@ -1039,20 +1039,20 @@ namespace App
 				bool flag = array.Length < 2;
 				if (flag)
 				{
-					MessageDialog.CreateMessageDialog(this.owner6.dialog, StringTable.akD(), StringTable.akd(), MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1, null);
+					MessageDialog.CreateMessageDialog(this.dialogHost.dialog, StringTable.akD(), StringTable.akd(), MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1, null);
 				}
 				else
 				{
 					MainForm.ComparePanel.PickerOkHandler pickerHandler = new MainForm.ComparePanel.PickerOkHandler();
 					pickerHandler.Owner = this;
-					pickerHandler.Host = this.owner6;
-					pickerHandler.picker = this.owner6.owner23.CreateDialog(StringTable.akE(), 595, 158);
+					pickerHandler.Host = this.dialogHost;
+					pickerHandler.picker = this.dialogHost.mainForm.CreateDialog(StringTable.akE(), 595, 158);
 					try
 					{
 						MainForm.ComparePanel.SelectionChangeHandler selection = new MainForm.ComparePanel.SelectionChangeHandler();
 						selection.PickerHandler = pickerHandler;
 						selection.Owner = this;
-						selection.Host = this.owner6;
+						selection.Host = this.dialogHost;
 						selection.one = new StyledComboBox
 						{
 							Location = new Point(16, SectionCardPadding),
@@ -1070,7 +1070,7 @@ namespace App
 						selection.two.Items.AddRange(names);
 						selection.one.SelectedIndex = 1;
 						selection.two.SelectedIndex = 0;
-						selection.use = this.owner6.owner23.CreateButton(StringTable.LoadText505(), 124);
+						selection.use = this.dialogHost.mainForm.CreateButton(StringTable.LoadText505(), 124);
 						selection.use.Location = new Point(453, 106);
 						pickerHandler.picker.Controls.AddRange(new Control[]
 						{
@@ -1082,7 +1082,7 @@ namespace App
 						selection.two.SelectedIndexChanged += selection.OnSelectionChanged;
 						selection.use.Click += pickerHandler.ConfirmPicker;
 						pickerHandler.picker.AcceptButton = selection.use;
-						bool cancelled = pickerHandler.picker.ShowDialog(this.owner6.dialog) != DialogResult.OK;
+						bool cancelled = pickerHandler.picker.ShowDialog(this.dialogHost.dialog) != DialogResult.OK;
 						if (!cancelled)
 						{
 							// The selected indexes map back into the full paths, because the

@@ -208,7 +208,7 @@ internal sealed partial class MainForm : Form {
         }
     }
     private void ApplyTweaks(IEnumerable<SettingDefinition> tweaks){
-        var confirmation=new NameConfirmation {owner15=this};
+        var confirmation=new NameConfirmation {mainForm=this};
         // Only tweaks that need a restart count, and duplicate names are listed once; with none,
         // nothing is asked.
         confirmation.names=tweaks.Where(NeedsRestart).Select(GetName).Distinct().ToArray();
@@ -237,9 +237,9 @@ internal sealed partial class MainForm : Form {
         MessageDialog.CreateMessageDialog(owner,string.Concat(new object[]{StringTable.LoadText434(),hardware.Cpu,StringTable.GetCachedString777(),hardware.Gpu,StringTable.GetCachedString778(),hardware.Ram,StringTable.GetCachedString779(),area.Width,StringTable.GetCachedString780(),area.Height,StringTable.LoadText527(),policy,StringTable.GetCachedString781()}),StringTable.LoadText518(),MessageBoxButtons.OK,MessageBoxIcon.None,MessageBoxDefaultButton.Button1,null);
     }
     private void ShowConfigLog(){
-        var handler=new DialogHandler {owner2=this};
+        var handler=new DialogHandler {mainForm=this};
         using(handler.dialog=new Form {Text=StringTable.LoadText454(),ClientSize=new Size(695,453),BackColor=BackgroundColor,ForeColor=TextMain,Font=Font,StartPosition=FormStartPosition.CenterParent,ShowInTaskbar=false}) {
-        var reader=new ConfigReadWorker {owner16=handler};
+        var reader=new ConfigReadWorker {dialogHandler=handler};
         AddLabel(handler.dialog,StringTable.GetCachedString782(),SectionCardPadding,SectionCardPadding,TextMuted,9.5f);
         ApplyDpiScaling(handler.dialog);
         reader.output=new HexTextBox {Location=new Point(SectionCardPadding,51),Size=new Size(658,339),Multiline=true,ReadOnly=true,ScrollBars=ScrollBars.Vertical,BackColor=Panel,ForeColor=TextMain,Text=StringTable.GetCachedString783()};
@@ -260,7 +260,7 @@ internal sealed partial class MainForm : Form {
     private void ShowImportDialog(Form owner){
         var holder=new ImportDialogHolder();
         using(holder.dialog=new Form {Text=StringTable.GetCachedString785(),ClientSize=new Size(680,470),BackColor=BackgroundColor,ForeColor=TextMain,Font=Font,StartPosition=FormStartPosition.CenterParent,ShowInTaskbar=false}) {
-        var handlers=new ImportHandlers {owner17=holder};
+        var handlers=new ImportHandlers {importDialog=holder};
         AddLabel(holder.dialog,StringTable.GetCachedString786(),SectionCardPadding,SectionCardPadding,TextMuted,8.5f);
         ApplyDpiScaling(holder.dialog);
         handlers.output=new HexTextBox {Location=new Point(SectionCardPadding,58),Size=new Size(644,337),Multiline=true,ReadOnly=true,ScrollBars=ScrollBars.Vertical,BackColor=Panel,ForeColor=TextMain};
@@ -280,7 +280,7 @@ internal sealed partial class MainForm : Form {
         try{
         var holder=new SettingsDialogHolder();
         using(holder.dialog=new Form {Text=StringTable.GetCachedString788(),ClientSize=new Size(510,195),BackColor=BackgroundColor,ForeColor=TextMain,Font=Font,StartPosition=FormStartPosition.CenterParent,ShowInTaskbar=false}) {
-        var theme=new ThemeHandlers {owner19=holder};
+        var theme=new ThemeHandlers {settingsDialog=holder};
         AddLabel(holder.dialog,StringTable.GetCachedString789(),SectionCardPadding,19,TextMuted,8.5f);
         theme.choices=new StyledComboBox {Location=new Point(SectionCardPadding,56),Width=296};
         var modes=DisplayModes.GetAvailableModes();

@@ -84,7 +84,7 @@ namespace App
                 holder.dialog = dialog;
                 ActionPanelController controller = new ActionPanelController();
                 controller.dialogHolder = holder;
-                controller.owner8 = this;
+                controller.mainForm = this;
                 controller.status = new HexTextBox { AccessibleName = StringTable.LoadText391(), Text = StringTable.LoadText392() };
                 controller.actions = CreateActionsPanel(dialog, controller.status);
                 controller.run = controller.RunChoice;
@@ -107,7 +107,7 @@ namespace App
                 holder.dialog = dialog;
                 PowerSchemeController controller = new PowerSchemeController();
                 controller.dialogHolder = holder;
-                controller.owner9 = this;
+                controller.mainForm = this;
                 controller.status = new HexTextBox { AccessibleName = StringTable.LoadText398(), Text = StringTable.LoadText399() };
                 controller.scheme = StringTable.GetCachedString38(); controller.outcome = StringTable.GetCachedString38();
                 controller.render = controller.UpdateStatusText;
@@ -185,7 +185,7 @@ namespace App
             timerResolution = new global::App2.TimerResolution();
             memoryTimer = new System.Windows.Forms.Timer();
             WindowButtonLayout buttons = new WindowButtonLayout();
-            buttons.owner10 = this;
+            buttons.mainForm = this;
             settings = appSettings; crosshair = crosshairOverlay; gamma = gammaController; overlay = overlayForm;
             motion = new MotionController(this) { Economical = appSettings.EconomicalInterface };
             this.WireEvents(); statisticsWorker = new System.ComponentModel.BackgroundWorker();
@@ -344,7 +344,7 @@ namespace App
         private void CreateResizeGrips()
         {
             ResizeGripLayout layout = new ResizeGripLayout();
-            layout.owner11 = this;
+            layout.mainForm = this;
             EdgeFlags[] edges = new[] { EdgeFlags.Left, EdgeFlags.Top, EdgeFlags.Right, EdgeFlags.Bottom };
             layout.grips = new global::System.Windows.Forms.Panel[edges.Length];
             layout.origin = Point.Empty; layout.initial = Rectangle.Empty; layout.dragging = default(EdgeFlags);
@@ -537,7 +537,7 @@ namespace App
             else
             {
                 PageRefreshHandler refresh = new PageRefreshHandler();
-                refresh.owner12 = this;
+                refresh.mainForm = this;
                 // The page starts at the host's client size, before its contents are built, so the
                 // first layout uses real dimensions.
                 content = new ContentPage(BackgroundColor) { Visible = false, Padding = new Padding(SectionSidePadding, 20, SectionSidePadding, 24), Tag = key };

@@ -51,7 +51,7 @@ internal sealed partial class MainForm : Form {
  string[] sections;
  string selected;
  var context=new LayoutContext();
- context.owner7=this;
+ context.mainForm=this;
  context.page=content;
  context.column=new CardPanel{BackColor=BackgroundColor};
  AddHeading(StringTable.GetCachedString296(),StringTable.GetCachedString297(),context.column);
