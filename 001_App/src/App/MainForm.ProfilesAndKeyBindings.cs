@@ -295,13 +295,13 @@ namespace App
                 MainForm.ProfileComparer.ComparisonContext context = new MainForm.ProfileComparer.ComparisonContext();
                 context.Owner = this;
                 context.Profiles = this.Profiles;
-                context.Left2 = this.Profiles.available[this.left.SelectedIndex];
-                context.Right2 = this.Profiles.available[this.right.SelectedIndex];
+                context.LeftProfile = this.Profiles.available[this.left.SelectedIndex];
+                context.RightProfile = this.Profiles.available[this.right.SelectedIndex];
                 // Keys that differ only by case become a single row. The lookups in FormatLine use
                 // each record's own dictionary comparer, so a key stored with different casing may
                 // show as missing on one side.
-                HashSet<string> keys = new HashSet<string>(context.Left2.Values.Keys, StringComparer.OrdinalIgnoreCase);
-                keys.UnionWith(context.Right2.Values.Keys);
+                HashSet<string> keys = new HashSet<string>(context.LeftProfile.Values.Keys, StringComparer.OrdinalIgnoreCase);
+                keys.UnionWith(context.RightProfile.Values.Keys);
                 // Rows are sorted by key using the default comparer, which is culture-sensitive,
                 // so the order can differ from a purely ordinal order.
                 this.output.Text = string.Join(Environment.NewLine, keys.OrderBy<string, string>((string key) => key).Select<string, string>(new Func<string, string>(context.FormatLine)));
@@ -323,9 +323,9 @@ namespace App
 
                 public MainForm.AvailableProfiles Profiles;
 
-                public MetadataRecord Left2;
+                public MetadataRecord LeftProfile;
 
-                public MetadataRecord Right2;
+                public MetadataRecord RightProfile;
 
                 public ComparisonContext()
                 {
@@ -337,7 +337,7 @@ namespace App
                 /// </summary>
                 public string FormatLine(string k)
                 {
-                    return k + StringTable.aLX() + (this.Left2.Values.ContainsKey(k) ? this.Left2.Values[k] : StringTable.Tu()) + StringTable.aLx() + (this.Right2.Values.ContainsKey(k) ? this.Right2.Values[k] : StringTable.Tu());
+                    return k + StringTable.aLX() + (this.LeftProfile.Values.ContainsKey(k) ? this.LeftProfile.Values[k] : StringTable.Tu()) + StringTable.aLx() + (this.RightProfile.Values.ContainsKey(k) ? this.RightProfile.Values[k] : StringTable.Tu());
                 }
             }
         }

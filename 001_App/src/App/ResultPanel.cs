@@ -39,12 +39,12 @@ namespace App
             Status.ForeColor=Color.FromArgb(190,187,195);Detail.AccessibleName=StringTable.GetCachedString294();
             List.MultiSelect=multiple;
             List.AccessibleName=string.Join(StringTable.GetCachedString295(),columns);
-            var table2=new ColumnListPanel(List,columns){Dock=DockStyle.Fill,Margin=new Padding(0,8,0,0)};
+            var listPanel=new ColumnListPanel(List,columns){Dock=DockStyle.Fill,Margin=new Padding(0,8,0,0)};
             // Weights become integers by ×100 with rounding, so 0.35 becomes 35. Anything below
             // 0.005 becomes 0, which hides that column.
-            table2.SetColumnWeights(weights.Select(w=>(int)Math.Round(w*100)).ToArray());
+            listPanel.SetColumnWeights(weights.Select(w=>(int)Math.Round(w*100)).ToArray());
             table.Controls.Add(Actions,0,0);table.Controls.Add(Status,0,1);
-            table.Controls.Add(table2,0,2);table.Controls.Add(Detail,0,3);
+            table.Controls.Add(listPanel,0,2);table.Controls.Add(Detail,0,3);
             Controls.Add(table);
             Action fitActions=delegate{ColumnListPanel.FitActionsRow(table,Actions,0,34);};
             Action fitStatus=delegate{ColumnListPanel.FitLabelRow(table,Status,1);};

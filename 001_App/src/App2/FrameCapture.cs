@@ -113,19 +113,19 @@ namespace App2
             // The whole file is built in memory and written in one step, so a failed write leaves
             // no partial capture.
             using (MemoryStream memory = new MemoryStream())
-            using (BinaryWriter file2 = new BinaryWriter(memory))
+            using (BinaryWriter writer = new BinaryWriter(memory))
             {
-                file2.Write(StringTable.CaptureMagic());
-                file2.Write(run.Measured.ToBinary());
+                writer.Write(StringTable.CaptureMagic());
+                writer.Write(run.Measured.ToBinary());
                 // A null Conditions is stored as the same empty value that Summarize treats as a
                 // plain run.
-                file2.Write(run.Conditions ?? StringTable.GetCachedString38());
-                file2.Write(run.Frames.Length);
+                writer.Write(run.Conditions ?? StringTable.GetCachedString38());
+                writer.Write(run.Frames.Length);
                 foreach (double frame in run.Frames)
-                    file2.Write((double)frame);
+                    writer.Write((double)frame);
                 // The writer is flushed so its buffered bytes reach the stream before it is copied
                 // out.
-                file2.Flush();
+                writer.Flush();
                 TweakGuard.RecordJournal.WriteAtomically(Path.Combine(folder, file + StringTable.CaptureExtension()), memory.ToArray(), null);
             }
         }

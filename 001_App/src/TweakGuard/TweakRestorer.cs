@@ -177,7 +177,7 @@ namespace TweakGuard
             data.WindowsVersion = (versions.Windows ?? data.WindowsVersion);
             data.DriverVersion = (versions.Driver ?? data.DriverVersion);
             data.RustVersion = (versions.Rust ?? data.RustVersion);
-            int num = 0;
+            int errors = 0;
             List<TweakFinding> list = new List<TweakFinding>();
             foreach (TweakGuardEntry entry in data.Entries)
             {
@@ -221,10 +221,10 @@ namespace TweakGuard
                         Entry = entry,
                         Status = ex.Message
                     });
-                    num++;
+                    errors++;
                 }
             }
-            int num2 = 0;
+            int restored = 0;
             if (list.Count > 0)
             {
                 // Reloaded just before restoring, so entries removed or guarding disabled during
@@ -245,11 +245,11 @@ namespace TweakGuard
                             Restore(finding.Entry.Record, finding.Actual, channel);
                         }, true))
                         {
-                            num2++;
+                            restored++;
                         }
                         else
                         {
-                            num++;
+                            errors++;
                         }
                     }
                 }
@@ -265,11 +265,11 @@ namespace TweakGuard
                 Localization.StringTable.aHL(),
                 data.Entries.Count,
                 Localization.StringTable.aHl(),
-                num2,
+                restored,
                 Localization.StringTable.aHM(),
                 report.Findings.Count((TweakFinding item) => item.CanRestore),
                 Localization.StringTable.aHm(),
-                num
+                errors
             });
             TweakStore.WriteReport(report, reason);
             return report;
@@ -322,7 +322,7 @@ namespace TweakGuard
             {
                 Data = data
             };
-            int num = 0;
+            int restored = 0;
             using (ElevatedChannel channel = new ElevatedChannel())
             {
                 foreach (TweakFinding finding in previous.Findings.Where((TweakFinding item) => item.CanRestore))
@@ -341,7 +341,7 @@ namespace TweakGuard
                             Restore(entry.Record, finding.Actual, channel);
                         }, false))
                         {
-                            num++;
+                            restored++;
                         }
                         report.Findings.Add(retry);
                     }
@@ -350,7 +350,7 @@ namespace TweakGuard
             data.Summary = string.Concat(new object[]
             {
                 Localization.StringTable.aHP(),
-                num,
+                restored,
                 Localization.StringTable.aHM(),
                 report.Findings.Count((TweakFinding item) => item.CanRestore)
             });
