@@ -164,7 +164,7 @@ namespace App
 			}
 			// The knob inset is 15% of the track height, at least 1 pixel; for a 20-pixel track
 			// that is 3, giving a 14-pixel knob.
-			int inset = Math.Max(1, (int)Math.Round((double)bounds.Height * 0.15));
+			int inset = Math.Max(1, (int)Math.Round(bounds.Height * 0.15));
 			int knob = bounds.Height - 2 * inset;
 			graphics.FillEllipse(knobBrush, on ? (bounds.Right - knob - inset) : (bounds.Left + inset), bounds.Y + inset, knob, knob);
 		}
@@ -306,7 +306,7 @@ namespace Checklist
 				return;
 			}
 			row.Elapsed = 0.0;
-			row.Fill.Target = (double)(done ? 1 : 0);
+			row.Fill.Target = done ? 1 : 0;
 			// The badge starts shrunk (0.7 when completing, 0.85 when undoing) with an outward
 			// velocity so the spring overshoots back past 1.
 			row.Pop.Position = (done ? 0.7 : 0.85);
@@ -468,7 +468,7 @@ namespace Checklist
 					// band, even when the overshoot scales it past 1.
 					graphics.SetClip(new Rectangle(0, top, DrawingHelpers.ScaleByDpi(dpi, 36), bottom - top), CombineMode.Intersect);
 					GraphicsState markState = graphics.Save();
-					graphics.TranslateTransform(17f * scale, (float)markTop + 11f * scale);
+					graphics.TranslateTransform(17f * scale, markTop + 11f * scale);
 					graphics.ScaleTransform(scale * (float)row.Pop.Position, scale * (float)row.Pop.Position);
 					using (SolidBrush fillBrush = new SolidBrush(MotionController.Blend(Color.FromArgb(48, 48, 54), ChecklistPanel.Success, ChecklistPanel.Progress(row.Fill))))
 					{
@@ -497,7 +497,7 @@ namespace Checklist
 						}
 					}
 					graphics.Restore(markState);
-					graphics.FillRectangle(lineBrush, 7f * scale, (float)markTop + 28f * scale, 20f * scale * ChecklistPanel.Progress(row.Line), Math.Max(1f, scale));
+					graphics.FillRectangle(lineBrush, 7f * scale, markTop + 28f * scale, 20f * scale * ChecklistPanel.Progress(row.Line), Math.Max(1f, scale));
 					graphics.Restore(rowState);
 				}
 			}
@@ -607,10 +607,10 @@ namespace Checklist
 			/// </summary>
 			internal void Reset()
 			{
-				this.Fill.Reset((double)(this.Done ? 1 : 0));
+				this.Fill.Reset(this.Done ? 1 : 0);
 				this.Pop.Reset(1.0);
-				this.Check.Reset((double)(this.Done ? 1 : 0));
-				this.Line.Reset((double)(this.Done ? 1 : 0));
+				this.Check.Reset(this.Done ? 1 : 0);
+				this.Line.Reset(this.Done ? 1 : 0);
 				this.Elapsed = 1.0;
 			}
 

@@ -50,8 +50,8 @@ namespace App
 			System.Drawing.Rectangle square = this.Square;
 			// For a 512-pixel square the scale is 0.5, so a click 100 pixels in maps to 50;
 			// results are clamped to 0..255.
-			float scale = 256f / (float)square.Width;
-			return new PointF(Math.Max(0f, Math.Min(255f, (float)(point.X - square.Left) * scale)), Math.Max(0f, Math.Min(255f, (float)(point.Y - square.Top) * scale)));
+			float scale = 256f / square.Width;
+			return new PointF(Math.Max(0f, Math.Min(255f, (point.X - square.Left) * scale)), Math.Max(0f, Math.Min(255f, (point.Y - square.Top) * scale)));
 		}
 
 		protected override void OnMouseDown(MouseEventArgs e)
@@ -71,9 +71,9 @@ namespace App
 			this.active = new Stroke
 			{
 				Color = this.Ink,
-				Weight = (float)this.Weight
+				Weight = this.Weight
 			};
-			this.penWidth = (float)this.Weight;
+			this.penWidth = this.Weight;
 			this.AddPoint();
 			this.held = true;
 			// Chosen once per stroke, so toggling animations mid-stroke does not mix both modes in
@@ -124,8 +124,8 @@ namespace App
 			PointF pointF = this.ToCanvas(point);
 			if (this.animateStroke)
 			{
-				this.penX.Target = (double)pointF.X;
-				this.penY.Target = (double)pointF.Y;
+				this.penX.Target = pointF.X;
+				this.penY.Target = pointF.Y;
 				// The pen follows the pointer through springs; Animate commits the stroke once the
 				// pen settles after release, and a run cut short commits it through the completion
 				// action.
@@ -150,12 +150,12 @@ namespace App
 			bool moving = false;
 			for (int i = 0; i < steps; i++)
 			{
-				moving = (this.penX.Step(elapsed / (double)steps, 0.12) | this.penY.Step(elapsed / (double)steps, 0.12));
+				moving = (this.penX.Step(elapsed / steps, 0.12) | this.penY.Step(elapsed / steps, 0.12));
 				double speed = Math.Sqrt(this.penX.Velocity * this.penX.Velocity + this.penY.Velocity * this.penY.Velocity);
 				float speedFactor = (float)Math.Min(1.0, speed / 1800.0);
 				// Faster pen movement thins the line, down to 31% of Weight at 1800 canvas units
 				// per second or more, easing 28% of the way to the target each step.
-				this.penWidth += ((float)this.active.Weight * (1f - 0.69f * speedFactor) - this.penWidth) * 0.28f;
+				this.penWidth += (this.active.Weight * (1f - 0.69f * speedFactor) - this.penWidth) * 0.28f;
 				this.AddPoint();
 			}
 			if (!this.held && !moving)
@@ -312,8 +312,8 @@ namespace App
 			{
 				graphics.DrawRectangle(pen, square);
 			}
-			float centerX = (float)square.Left + (float)square.Width / 2f;
-			float centerY = (float)square.Top + (float)square.Height / 2f;
+			float centerX = square.Left + square.Width / 2f;
+			float centerY = square.Top + square.Height / 2f;
 			using (Pen crossPen = new Pen(Color.FromArgb(115, 115, 128), 1f)
 			{
 				DashStyle = DashStyle.Dot
@@ -342,8 +342,8 @@ namespace App
 			{
 				GraphicsState state = graphics.Save();
 				graphics.SetClip(square);
-				graphics.TranslateTransform((float)square.Left, (float)square.Top);
-				graphics.ScaleTransform((float)square.Width / 256f, (float)square.Height / 256f);
+				graphics.TranslateTransform(square.Left, square.Top);
+				graphics.ScaleTransform(square.Width / 256f, square.Height / 256f);
 				InkPad.DrawStroke(graphics, this.active);
 				graphics.Restore(state);
 			}

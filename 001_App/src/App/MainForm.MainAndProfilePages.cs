@@ -249,7 +249,7 @@ namespace App {
                     // The file is read once here. Both the diff and the unchanged-check in
                     // RestoreProfile work from this snapshot.
                     backupFile.source = File.ReadAllBytes(info.path);
-                    var baseValues = ProfileManager.ParseSettings((IEnumerable<string>)FileHelper.ReadAllLines(backupFile.source));
+                    var baseValues = ProfileManager.ParseSettings(FileHelper.ReadAllLines(backupFile.source));
                     backupFile.backup = ProfileManager.ReadSettingsFile(CrosshairUtilities.ResolveImagePath(info.path));
                     var values = ProfileManager.FormatChanges(baseValues, keys.ToDictionary<string, string, string>(KeepText, backupFile.GetBackupValue, StringComparer.OrdinalIgnoreCase));
                     // An empty restore diff returns without a message. The apply branch reports
@@ -261,7 +261,7 @@ namespace App {
                     ProfileManager.RestoreProfile(info.path, keys, backupFile.IsUnchanged);
                 } else {
                     var bytes = File.ReadAllBytes(info.path);
-                    var current = ProfileManager.ParseSettings((IEnumerable<string>)FileHelper.ReadAllLines(bytes));
+                    var current = ProfileManager.ParseSettings(FileHelper.ReadAllLines(bytes));
                     var changed = ProfileManager.BuildApplyChanges(profile, keys, current);
                     var patch = ProfileManager.FormatChanges(current, changed);
                     if(patch.Length == 0) { MessageDialog.CreateMessageDialog(this, StringTable.LoadText536(), StringTable.LoadText423(), MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1, null); return; }

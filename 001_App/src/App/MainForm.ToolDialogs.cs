@@ -439,7 +439,7 @@ namespace App
 				{
 					// 1048576 = 1024*1024, which turns byte counts into MiB; for example,
 					// 209715200 bytes shows as 200.0.
-					this.usage.Text = string.Format(StringTable.aKt(), (double)currentProcess.WorkingSet64 / 1048576.0, (double)currentProcess.PrivateMemorySize64 / 1048576.0);
+					this.usage.Text = string.Format(StringTable.aKt(), currentProcess.WorkingSet64 / 1048576.0, currentProcess.PrivateMemorySize64 / 1048576.0);
 				}
 				this.arrange();
 			}
@@ -642,10 +642,10 @@ namespace App
 				else
 				{
 					// 1073741824 = 1024^3, which turns bytes into GiB.
-					this.available.Text = string.Format(StringTable.aKw(), (double)status.Available / 1073741824.0, (double)status.Total / 1073741824.0);
+					this.available.Text = string.Format(StringTable.aKw(), status.Available / 1073741824.0, status.Total / 1073741824.0);
 					// The meter takes the available fraction, from 0 to 1; for example, 4 GiB free
 					// of 16 gives 0.25.
-					this.meter.SetValue((float)((double)status.Available / (double)status.Total));
+					this.meter.SetValue((float)(status.Available / (double)status.Total));
 				}
 			}
 

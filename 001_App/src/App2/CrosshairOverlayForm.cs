@@ -317,7 +317,7 @@ namespace App2
         {
             Label(StringTable.LoadText421(), 14, 14, true);
             var styles = new StyledComboBox { Location = new Point(14, 42), Width = 210, AccessibleName = StringTable.CrosshairStyle() };
-            styles.Items.AddRange((object[])CrosshairOverlay.Styles);
+            styles.Items.AddRange(CrosshairOverlay.Styles);
             styles.SelectedItem = _settings.Style;
 
             var preview = new CrosshairPreview(_settings) { Location = new Point(285, 38), Size = new Size(115, 90),

@@ -77,7 +77,7 @@ namespace App2 {
                     Interlocked.Exchange(ref pending, 1);
                     // The queued frame checks disposal and generation again on the UI thread. The
                     // finally clears pending and wakes the loop even if frame throws.
-                    try { owner.BeginInvoke((Action)(() => { try { if (Volatile.Read(ref disposed) == 0 && version == generation && Running) { Interlocked.Exchange(ref lastFrame,Stopwatch.GetTimestamp()); frame(); } } finally { Interlocked.Exchange(ref pending, 0); if (Volatile.Read(ref disposed) == 0) Post(); } })); }
+                    try { owner.BeginInvoke(() => { try { if (Volatile.Read(ref disposed) == 0 && version == generation && Running) { Interlocked.Exchange(ref lastFrame,Stopwatch.GetTimestamp()); frame(); } } finally { Interlocked.Exchange(ref pending, 0); if (Volatile.Read(ref disposed) == 0) Post(); } }); }
                     catch (InvalidOperationException) { Interlocked.Exchange(ref pending, 0); wake.WaitOne(16); }
                 }
             }} finally { deadline.Dispose(); wake.Dispose(); }

@@ -8,7 +8,7 @@ using System.Windows.Forms;
 using App.Text;
 namespace App2 {
     internal sealed class MessageDialog : Form {
-        public static DialogResult CreateMessageDialog(string text, string caption = "WELLANO", MessageBoxButtons buttons = MessageBoxButtons.OK, MessageBoxIcon icon = MessageBoxIcon.None, MessageBoxDefaultButton defaultButton = MessageBoxDefaultButton.Button1) { return CreateMessageDialog((IWin32Window)Form.ActiveForm, text, caption, buttons, icon, defaultButton); }
+        public static DialogResult CreateMessageDialog(string text, string caption = "WELLANO", MessageBoxButtons buttons = MessageBoxButtons.OK, MessageBoxIcon icon = MessageBoxIcon.None, MessageBoxDefaultButton defaultButton = MessageBoxDefaultButton.Button1) { return CreateMessageDialog(Form.ActiveForm, text, caption, buttons, icon, defaultButton); }
 
         public static DialogResult CreateMessageDialog(IWin32Window owner, string text, string caption = "WELLANO", MessageBoxButtons buttons = MessageBoxButtons.OK, MessageBoxIcon icon = MessageBoxIcon.None, MessageBoxDefaultButton defaultButton = MessageBoxDefaultButton.Button1, string[] buttonTexts = null) {
             // The owner's monitor is captured before showing, so the layout limits follow the

@@ -262,7 +262,7 @@ namespace App2 {
             lastIdle = idle; lastKernel = kernel; lastUser = user;
             // When two calls fall in the same tick, total is 0 and the method returns 0 instead of
             // dividing by zero. The clamp absorbs small rounding drift.
-            return total == 0 ? 0 : Math.Max(0, Math.Min(100, 100d * (total - idleDelta) / (double)total));
+            return total == 0 ? 0 : Math.Max(0, Math.Min(100, 100d * (total - idleDelta) / total));
         }
         public void Dispose() { if (disk != null) disk.Dispose(); foreach (var counter in gpu) counter.Dispose(); gpu.Clear(); }
         static ulong ToUInt64(FileTime time) { return ((ulong)time.dwHighDateTime << 32) | time.dwLowDateTime; }

@@ -21,6 +21,6 @@ namespace App2
         /// The first non-null reason wins in this order: error, block, tweak reason, then a generic
         /// message.
         /// </summary>
-        public string Unavailability { get { return this.Error ?? this.Blocked ?? Tweak.UnavailableReason ?? (Unavailable ? StringTable.aAp() : (string)null); } }
+        public string Unavailability { get { return this.Error ?? this.Blocked ?? Tweak.UnavailableReason ?? (Unavailable ? StringTable.aAp() : null); } }
     }
 }
