@@ -246,9 +246,8 @@ namespace Checklist
 			this.displayRows = this.rows;
 			this.Controls.Add(this.heading);
 			this.Controls.Add(this.summary);
-			// Matches ListHeight: 25 for the heading plus 6 rows of 39 comes to 259, plus a small
-			// margin.
-			this.Height = 263;
+			// ListHeight: 25 for the heading plus 6 rows of 39 comes to 259, plus a small margin.
+			this.Height = ListHeight;
 			foreach (ChecklistRow row in this.rows)
 			{
 				row.Heading.BackColor = (row.Detail.BackColor = this.BackColor);
@@ -424,7 +423,7 @@ namespace Checklist
 				return;
 			}
 			float dpi = this.GetCurrentDpi();
-			int left = DrawingHelpers.ScaleByDpi(dpi, 36);
+			int left = DrawingHelpers.ScaleByDpi(dpi, TextInset);
 			int width = Math.Max(1, this.Width - left);
 			int lineHeight = DrawingHelpers.ScaleByDpi(dpi, 17);
 			int summaryWidth = Math.Min(this.Width, DrawingHelpers.ScaleByDpi(dpi, 124));
@@ -434,7 +433,7 @@ namespace Checklist
 			for (int i = 0; i < this.displayRows.Length; i++)
 			{
 				ChecklistRow row = this.displayRows[i];
-				int top = DrawingHelpers.ScaleByDpi(dpi, 25 + i * 39);
+				int top = DrawingHelpers.ScaleByDpi(dpi, HeadingHeight + i * RowHeight);
 				row.Heading.SetBounds(left, top, width, lineHeight);
 				row.Detail.SetBounds(left, top + lineHeight, width, lineHeight);
 				this.UpdateHint(row.Detail);
@@ -460,13 +459,13 @@ namespace Checklist
 				for (int i = 0; i < this.rows.Length; i++)
 				{
 					ChecklistRow row = this.displayRows[i];
-					int top = DrawingHelpers.ScaleByDpi(dpi, 25 + i * 39);
-					int bottom = DrawingHelpers.ScaleByDpi(dpi, 25 + (i + 1) * 39);
+					int top = DrawingHelpers.ScaleByDpi(dpi, HeadingHeight + i * RowHeight);
+					int bottom = DrawingHelpers.ScaleByDpi(dpi, HeadingHeight + (i + 1) * RowHeight);
 					int markTop = top + DrawingHelpers.ScaleByDpi(dpi, 1);
 					GraphicsState rowState = graphics.Save();
 					// The clip keeps the popping badge inside its own 36-pixel gutter and row
 					// band, even when the overshoot scales it past 1.
-					graphics.SetClip(new Rectangle(0, top, DrawingHelpers.ScaleByDpi(dpi, 36), bottom - top), CombineMode.Intersect);
+					graphics.SetClip(new Rectangle(0, top, DrawingHelpers.ScaleByDpi(dpi, TextInset), bottom - top), CombineMode.Intersect);
 					GraphicsState markState = graphics.Save();
 					graphics.TranslateTransform(17f * scale, markTop + 11f * scale);
 					graphics.ScaleTransform(scale * (float)row.Pop.Position, scale * (float)row.Pop.Position);

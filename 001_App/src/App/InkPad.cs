@@ -50,7 +50,7 @@ namespace App
 			System.Drawing.Rectangle square = this.Square;
 			// For a 512-pixel square the scale is 0.5, so a click 100 pixels in maps to 50;
 			// results are clamped to 0..255.
-			float scale = 256f / square.Width;
+			float scale = Resolution / (float)square.Width;
 			return new PointF(Math.Max(0f, Math.Min(255f, (point.X - square.Left) * scale)), Math.Max(0f, Math.Min(255f, (point.Y - square.Top) * scale)));
 		}
 
@@ -332,7 +332,7 @@ namespace App
 					});
 					// Matrix33 scales the alpha channel, so the fading image is drawn at the
 					// current fade opacity.
-					graphics.DrawImage(this.fading, square, 0, 0, 256, 256, GraphicsUnit.Pixel, imageAttributes);
+					graphics.DrawImage(this.fading, square, 0, 0, Resolution, Resolution, GraphicsUnit.Pixel, imageAttributes);
 				}
 			}
 			graphics.DrawImage(this.committed, square);
@@ -343,7 +343,7 @@ namespace App
 				GraphicsState state = graphics.Save();
 				graphics.SetClip(square);
 				graphics.TranslateTransform(square.Left, square.Top);
-				graphics.ScaleTransform(square.Width / 256f, square.Height / 256f);
+				graphics.ScaleTransform(square.Width / (float)Resolution, square.Height / (float)Resolution);
 				InkPad.DrawStroke(graphics, this.active);
 				graphics.Restore(state);
 			}
@@ -389,7 +389,7 @@ namespace App
 
 		private readonly List<Stroke> strokes = new List<Stroke>();
 
-		private readonly Bitmap committed = new Bitmap(256, 256, PixelFormat.Format32bppArgb);
+		private readonly Bitmap committed = new Bitmap(Resolution, Resolution, PixelFormat.Format32bppArgb);
 
 		private Stroke active;
 
