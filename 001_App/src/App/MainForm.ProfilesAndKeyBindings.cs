@@ -143,16 +143,16 @@ namespace App
                 // Scroll is reset before placing rows, because the locations set below are
                 // relative to the current scroll offset.
                 this.rows.AutoScrollPosition = System.Drawing.Point.Empty;
-                int num = 8;
+                int top = 8;
                 foreach (KeyValuePair<CheckDefinition, System.Windows.Forms.Control> keyValuePair in this.optionRows)
                 {
                     // Index 0 of the group box means all groups.
-                    bool flag = this.groups.SelectedIndex == 0 || keyValuePair.Key.Group == this.groups.Text;
-                    keyValuePair.Value.Visible = flag;
-                    if (flag)
+                    bool visible = this.groups.SelectedIndex == 0 || keyValuePair.Key.Group == this.groups.Text;
+                    keyValuePair.Value.Visible = visible;
+                    if (visible)
                     {
-                        keyValuePair.Value.Location = new System.Drawing.Point(0, num);
-                        num = num + 39;
+                        keyValuePair.Value.Location = new System.Drawing.Point(0, top);
+                        top = top + 39;
                     }
                 }
                 this.rows.ResumeLayout();
@@ -183,7 +183,7 @@ namespace App
                 // dropped from the pending set instead of being stored.
                 if (this.choice.SelectedIndex <= 0)
                 {
-                    bool flag = this.Changes.pending.Remove(this.key);
+                    this.Changes.pending.Remove(this.key);
                     return;
                 }
                 this.Changes.pending[this.key] = this.choice.Text;
@@ -810,8 +810,7 @@ namespace App
             {
                 // The width is capped at 570 pixels scaled for DPI, and the height grows with the
                 // word-wrapped text plus 4, with a DPI-scaled minimum.
-                int num = Math.Max(1, width - this.summaryLabel.Margin.Horizontal);
-                this.summaryLabel.Width = Math.Min(DrawingHelpers.ScaleByDpi(DrawingHelpers.GetDpi(this.Owner), 570), num);
+                this.summaryLabel.Width = Math.Min(DrawingHelpers.ScaleByDpi(DrawingHelpers.GetDpi(this.Owner), 570), Math.Max(1, width - this.summaryLabel.Margin.Horizontal));
                 this.summaryLabel.Height = Math.Max(DrawingHelpers.ScaleByDpi(DrawingHelpers.GetDpi(this.Owner), SectionSidePadding), TextRenderer.MeasureText(this.summaryLabel.Text, this.summaryLabel.Font, new Size(this.summaryLabel.Width, 0), TextFormatFlags.WordBreak).Height + 4);
             }
 

@@ -26,8 +26,7 @@ namespace App
 					// An empty change list means the file already matches the profile, so nothing
 					// is written and no prompt is shown. A declined prompt also leaves the file
 					// untouched.
-					bool flag = text.Length == 0 || !this.PathHolder.Host.ConfirmOverwrite(this.DialogHolder.dialog, text);
-					if (flag)
+					if (text.Length == 0 || !this.PathHolder.Host.ConfirmOverwrite(this.DialogHolder.dialog, text))
 					{
 						return;
 					}
@@ -49,8 +48,7 @@ namespace App
 			{
 				try
 				{
-					bool flag = MessageDialog.CreateMessageDialog(this.DialogHolder.dialog, StringTable.aKm(), StringTable.aKN(), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2, null) != DialogResult.Yes;
-					if (flag)
+					if (MessageDialog.CreateMessageDialog(this.DialogHolder.dialog, StringTable.aKm(), StringTable.aKN(), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2, null) != DialogResult.Yes)
 					{
 						return;
 					}
@@ -365,8 +363,7 @@ namespace App
 				// The flag stops the CheckedChanged event raised by the write-back below from
 				// calling SetEnabled again. The box is always reset to the registered state, so a
 				// failed change snaps back.
-				bool flag = this.syncing;
-				if (!flag)
+				if (!this.syncing)
 				{
 					try
 					{
@@ -387,8 +384,7 @@ namespace App
 				// Setting card.Height can raise Resize, which calls arrange again. The flag turns
 				// that nested call into a no-op, and the finally block clears it even if layout
 				// throws.
-				bool flag = this.arranging;
-				if (!flag)
+				if (!this.arranging)
 				{
 					this.arranging = true;
 					try
@@ -633,8 +629,7 @@ namespace App
 			{
 				// A null status (no reading) shows placeholder text and an empty meter rather than
 				// failing.
-				bool flag = status == null;
-				if (flag)
+				if (status == null)
 				{
 					this.available.Text = StringTable.aKW();
 					this.meter.SetValue(0f);
@@ -676,8 +671,7 @@ namespace App
 			{
 				// No write happens when the checkbox already matches the setting, so a
 				// programmatic assignment in ShowMemory does not re-apply settings.
-				bool flag = this.mainForm.settings.MemoryAutoClean == this.auto.Checked;
-				if (!flag)
+				if (this.mainForm.settings.MemoryAutoClean != this.auto.Checked)
 				{
 					this.mainForm.settings.MemoryAutoClean = this.auto.Checked;
 					this.mainForm.ApplySettingsChanges();
@@ -790,8 +784,7 @@ namespace App
 					bool isDisposed = this.callbacks.mainForm.IsDisposed;
 					if (!isDisposed)
 					{
-						bool flag = !this.dialogHandler.dialog.IsDisposed;
-						if (flag)
+						if (!this.dialogHandler.dialog.IsDisposed)
 						{
 							this.dialogHandler.dialog.Close();
 						}
@@ -811,8 +804,7 @@ namespace App
 			public void AllowSelected(object sender, EventArgs e)
 			{
 				ProcessSnapshot[] selected = this.list.CheckedItems.Cast<ProcessSnapshot>().ToArray<ProcessSnapshot>();
-				bool flag = selected.Length == 0 || MessageDialog.CreateMessageDialog(this.dialogHandler.dialog, StringTable.aKy(), StringTable.GetCachedString812(), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2, null) != DialogResult.Yes;
-				if (!flag)
+				if (selected.Length != 0 && MessageDialog.CreateMessageDialog(this.dialogHandler.dialog, StringTable.aKy(), StringTable.GetCachedString812(), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2, null) == DialogResult.Yes)
 				{
 					HashSet<string> hashSet = this.callbacks.mainForm.GetMemoryAllowlist();
 					// Process paths are merged into the current allowlist, so existing entries are
@@ -835,8 +827,7 @@ namespace App
 				cleanup.dialogHandler = this.dialogHandler;
 				cleanup.callbacks = this.callbacks;
 				cleanup.selected = this.list.CheckedItems.Cast<ProcessSnapshot>().ToArray<ProcessSnapshot>();
-				bool flag = cleanup.selected.Length == 0 || MessageDialog.CreateMessageDialog(this.dialogHandler.dialog, StringTable.aKz(), StringTable.xA(), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2, null) != DialogResult.Yes;
-				if (!flag)
+				if (cleanup.selected.Length != 0 && MessageDialog.CreateMessageDialog(this.dialogHandler.dialog, StringTable.aKz(), StringTable.xA(), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2, null) == DialogResult.Yes)
 				{
 					// Memory is sampled before the processes are closed, so the result can be
 					// shown as a before and after comparison.
@@ -946,8 +937,7 @@ namespace App
 				FrameCapture capture = this.choice.SelectedIndex == 0 ? this.first : this.second;
 				this.graph.SetSamples((capture == null) ? new double[0] : capture.Frames);
 				this.output.Text = ((this.first == null) ? StringTable.akB() : this.first.Summarize());
-				bool flag = this.second != null;
-				if (flag)
+				if (this.second != null)
 				{
 					this.output.AppendText(StringTable.LoadText715() + this.second.Summarize() + StringTable.LoadText715() + this.second.DescribeDifference(this.first));
 				}
@@ -962,8 +952,7 @@ namespace App
 			{
 				// Only a close started by the user is blocked while a capture or import runs.
 				// Closing from the system or from the owner still goes through.
-				bool flag = this.busy && e.CloseReason == CloseReason.UserClosing;
-				if (flag)
+				if (this.busy && e.CloseReason == CloseReason.UserClosing)
 				{
 					e.Cancel = true;
 				}
@@ -979,8 +968,7 @@ namespace App
 				compare.description = this.notes.Text.Trim();
 				// A live capture (null path) needs a description, because it names the run. An
 				// imported file falls back to a default name.
-				bool flag = compare.path == null && compare.description.Length == 0;
-				if (flag)
+				if (compare.path == null && compare.description.Length == 0)
 				{
 					this.status.Text = StringTable.akb();
 					this.notes.Focus();
@@ -1010,8 +998,7 @@ namespace App
 				try
 				{
 					openFileDialog.Filter = StringTable.aKQ();
-					bool flag = openFileDialog.ShowDialog(this.dialogHost.dialog) == DialogResult.OK;
-					if (flag)
+					if (openFileDialog.ShowDialog(this.dialogHost.dialog) == DialogResult.OK)
 					{
 						this.start(openFileDialog.FileName, false);
 					}
@@ -1036,8 +1023,7 @@ namespace App
 				string[] array = this.archive.ListCaptures();
 				// Two stored captures are needed to compare. Index 1 defaults to the older one and
 				// index 0 to the newer one, assuming the list comes newest first.
-				bool flag = array.Length < 2;
-				if (flag)
+				if (array.Length < 2)
 				{
 					MessageDialog.CreateMessageDialog(this.dialogHost.dialog, StringTable.akD(), StringTable.akd(), MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1, null);
 				}
